@@ -1,0 +1,40 @@
+using Qualero.LineGene.Models;
+
+namespace Qualero.LineGene.Services
+{
+    /// <summary>
+    /// Assay帮助类
+    /// </summary>
+    public static class AssayHelper
+    {
+        /// <summary>
+        /// 获取Asay的目标名称
+        /// </summary>
+        /// <param name="assay"></param>
+        /// <returns></returns>
+        public static string GetTargetName(Assay assay)
+        {
+            // When the detector has several assays, the detector name prefixes the assay or dye
+            // name so targets stay distinct.
+            if (!string.IsNullOrEmpty(assay.Name))
+            {
+                if (assay.Detector.Assays.Count > 1)
+                    return assay.Detector.Name + " " + assay.Name;
+                else
+                    return assay.Name;
+            }
+            else if (assay.Detector.Assays.Count == 1)
+            {
+                // A single unnamed assay is labelled by its detector name alone.
+                return assay.Detector.Name;
+            }
+            else
+            {
+                if (assay.Detector.Assays.Count > 1)
+                    return assay.Detector.Name + " " + assay.DyeName;
+                else
+                    return assay.DyeName;
+            }
+        }
+    }
+}
