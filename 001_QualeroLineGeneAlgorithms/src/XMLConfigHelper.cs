@@ -38,8 +38,9 @@ namespace Qualero.LineGene.Algorithms
                 // whitespace nodes as well as elements.
                 settings.IgnoreComments = false;
                 settings.IgnoreWhitespace = false;
-                XmlReader reader = XmlReader.Create(filePath, settings);
-                xml.Load(reader);
+                // The reader is closed here, so the file can be saved again afterwards.
+                using (XmlReader reader = XmlReader.Create(filePath, settings))
+                    xml.Load(reader);
                 // RootName is set only after a successful load, so a failed read leaves the
                 // previous name in place.
                 RootName = xml.DocumentElement.Name;

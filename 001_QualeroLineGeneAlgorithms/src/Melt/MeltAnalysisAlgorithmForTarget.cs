@@ -16,6 +16,11 @@ namespace Qualero.LineGene.Algorithms.Melt
 {
     public class MeltAnalysisAlgorithmForTarget
     {
+        /// <summary>
+        /// 新熔解峰过滤: 峰高下限占 NewMeltPeakThreshold 的比例 (大曲线上的局部小峰放宽到 0.3).
+        /// </summary>
+        public static double simPeakHeigProb = 0.5;
+
         private struct MeltInfo
         {
             public double temp;

@@ -1,0 +1,169 @@
+namespace Qualero.LineGene.Algorithms.Commons
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using Qualero.LineGene.Algorithms.Core;
+    using Qualero.LineGene.Commons.Log;
+    using Qualero.LineGene.Models;
+
+    /// <summary>
+    /// Ct 分析的上下文. 荧光只校准一次; 每个检测分析时建立一个目标 (<see cref="CurrentTarget"/>),
+    /// 结果先留在目标里, 直到 <see cref="AcceptAnalyzedResult"/> 才写回实验.
+    /// </summary>
+    public class CtAnalyzeAlgorithmContext : ICtAnalyzeAlgorithmContext
+    {
+        private readonly List<CtAnalyzedTarget> _targets = new List<CtAnalyzedTarget>();
+
+        /// <summary>
+        /// 参与 Ct 分析的荧光 (按阶段、循环排序) 的副本.
+        /// </summary>
+        private List<RawFlrData> _quanFlrs = new List<RawFlrData>();
+
+        public CtAnalyzeAlgorithmContext(Experiment exper)
+        {
+            Exper = exper;
+            Logger = LogManager.Default.GetLogger("Analyze");
+            SCurveResults = new Dictionary<AnalyzedWell, Alg01.SCurveFittingResult>();
+        }
+
+        public Experiment Exper { get; private set; }
+
+        public ICtAnalyzedTarget CurrentTarget { get; private set; }
+
+        public ILogger Logger { get; private set; }
+
+        public IDictionary<AnalyzedWell, Alg01.SCurveFittingResult> SCurveResults { get; private set; }
+
+        /// <summary>
+        /// 取出参与 Ct 分析的阶段 (<see cref="CtAnalysisSetting.UsedStages"/>, 未设置时为全部循环阶段)
+        /// 的荧光; <paramref name="isUseRawData"/> 为 false 时先经 <see cref="CalibrationAlg"/> 校准.
+        /// </summary>
+        public void CalibrateFlrData(bool isUseRawData)
+        {
+            IEnumerable<RawFlrData> flrs = isUseRawData
+                ? Exper.RawData.Select(x => x.DeepClone())
+                : new CalibrationAlg().Calibrate(Exper, CalibrationDataType.Intensity);
+
+            int[] usedStages = Exper.Analysis.Setting.CtSetting.UsedStages;
+            if (usedStages == null || usedStages.Length == 0)
+            {
+                usedStages = Enumerable.Range(0, Exper.Program.Stages.Count)
+                    .Where(i => Exper.Program.Stages[i].StageType == RunStageType.SegmentExpand)
+                    .ToArray();
+            }
+
+            _quanFlrs = flrs.Where(x => usedStages.Contains(x.StageIndex))
+                .OrderBy(x => x.StageIndex).ThenBy(x => x.CycleIndex)
+                .ToList();
+        }
+
+        /// <summary>
+        /// 为一个检测建立分析目标: 找到 (或新建) 它的 Ct 设置, 取出用到该检测的孔的定量曲线.
+        /// </summary>
+        public void SetCurrentTarget(Assay assay)
+        {
+            CtAnalysisSetting ctSetting = Exper.Analysis.Setting.CtSetting;
+            CtAssayAnalysisSetting assaySetting = ctSetting.AssaySettings.Find(assay, Exper.Properties.ExperimentType);
+            if (assaySetting == null)
+            {
+                assaySetting = new CtAssayAnalysisSetting
+                {
+                    DetectorName = assay.Detector.Name,
+                    ChannelIndex = assay.ChannelIndex,
+                    AssayName = assay.Name,
+                };
+                ctSetting.AssaySettings.Add(assaySetting);
+            }
+
+            var target = new CtAnalyzedTarget(assay, assaySetting, ctSetting.QuanCurveAlgorithmName);
+            int channelIndex = assay.ChannelIndex;
+            foreach (var well in Exper.Plate.Wells)
+            {
+                if (well.Omit)
+                    continue;
+                AssayTask task = well.FindAssayTasks(t => t.Assay == assay).FirstOrDefault();
+                if (task == null)
+                    continue;
+
+                target.Wells.Add(new AnalyzedWell(well.WellIndex));
+                target.QuanIntensities[well.WellIndex] = _quanFlrs.Select(x => x.Intensities[channelIndex][well.WellIndex]).ToArray();
+                target.WcResults[well.WellIndex] = new CtWcResult(well.WellIndex, channelIndex)
+                {
+                    DetectorName = assay.Detector.Name,
+                    SampleId = well.SampleId,
+                    TaskType = task.TaskType,
+                    KnownConcentration = task.KnownConcentration,
+                };
+                if (!assaySetting.WellSettings.Any(x => x.WellIndex == well.WellIndex))
+                    assaySetting.WellSettings.Add(new WellBaselineSetting { WellIndex = well.WellIndex });
+            }
+
+            _targets.Add(target);
+            CurrentTarget = target;
+        }
+
+        /// <summary>
+        /// 把各检测的结果写回实验: 分析后的定量曲线、每孔 Ct 与浓度、标准曲线和复孔汇总.
+        /// </summary>
+        public void AcceptAnalyzedResult()
+        {
+            AnalysisResult result = Exper.Analysis.Result;
+            foreach (var target in _targets)
+            {
+                int channelIndex = target.ChannelIndex;
+                foreach (var kv in target.QuanIntensities)
+                    Exper.Analysis.CtData.SetIntensities(channelIndex, kv.Key, kv.Value);
+
+                foreach (var wcResult in target.WcResults.Values)
+                {
+                    AnalyzedWell well = target.Wells.First(x => x.WellIndex == wcResult.WellIndex);
+                    wcResult.FittedCurve = well.FittedCurve;
+                    result.WcResults.RemoveAll(x => x.WellIndex == wcResult.WellIndex && x.ChannelIndex == channelIndex);
+                    result.WcResults.Add(wcResult);
+                }
+
+                result.StandardResults.RemoveAll(x => x.DetectorName == target.Assay.Detector.Name && x.ChannelIndex == channelIndex);
+                if (target.StdCurveResult != null)
+                    result.StandardResults.Add(target.StdCurveResult);
+            }
+
+            foreach (var target in _targets)
+                CtScResultHelper.Calculate(Exper, target.Assay);
+        }
+    }
+
+    /// <summary>
+    /// 一个检测的分析目标.
+    /// </summary>
+    internal class CtAnalyzedTarget : ICtAnalyzedTarget
+    {
+        public CtAnalyzedTarget(Assay assay, CtAssayAnalysisSetting ctSetting, string quanCurveAlgorithmName)
+        {
+            Assay = assay;
+            CtSetting = ctSetting;
+            QuanCurveAlgorithmName = quanCurveAlgorithmName;
+            QuanIntensities = new SortedDictionary<int, double[]>();
+            Wells = new List<AnalyzedWell>();
+            WcResults = new SortedDictionary<int, CtWcResult>();
+        }
+
+        public Assay Assay { get; private set; }
+
+        public int ChannelIndex
+        {
+            get { return Assay.ChannelIndex; }
+        }
+
+        public CtAssayAnalysisSetting CtSetting { get; private set; }
+
+        public IDictionary<int, double[]> QuanIntensities { get; private set; }
+
+        public IList<AnalyzedWell> Wells { get; private set; }
+
+        public string QuanCurveAlgorithmName { get; private set; }
+
+        public IDictionary<int, CtWcResult> WcResults { get; private set; }
+
+        public StdCurveResult StdCurveResult { get; set; }
+    }
+}

@@ -1,0 +1,257 @@
+namespace Qualero.LineGene.Models
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+
+    /// <summary>
+    /// 实验的分析设置.
+    /// </summary>
+    [Serializable]
+    public class AnalysisSetting
+    {
+        public AnalysisSetting()
+        {
+            CtSetting = new CtAnalysisSetting();
+            StdCurveSetting = new StdCurveSetting();
+            MeltSetting = new MeltAnalysisSetting();
+            SnpSetting = new SnpAnalysisSetting();
+            RqSetting = new RqAnalysisSetting();
+            HRMSetting = new HRMAnalysisSetting();
+        }
+
+        public CtAnalysisSetting CtSetting { get; set; }
+
+        public StdCurveSetting StdCurveSetting { get; set; }
+
+        public MeltAnalysisSetting MeltSetting { get; set; }
+
+        public SnpAnalysisSetting SnpSetting { get; set; }
+
+        public RqAnalysisSetting RqSetting { get; set; }
+
+        public HRMAnalysisSetting HRMSetting { get; set; }
+    }
+
+    /// <summary>
+    /// Ct 分析设置.
+    /// </summary>
+    [Serializable]
+    public class CtAnalysisSetting
+    {
+        public CtAnalysisSetting()
+        {
+            AlgorithmName = "Linreg";
+            QuanCurveAlgorithmName = "Absolute";
+            IsSCurveFittingEnabled = true;
+            UsedStages = new int[0];
+            AssaySettings = new CtAssayAnalysisSettingCollection();
+        }
+
+        public string AlgorithmName { get; set; }
+
+        /// <summary>
+        /// 定量曲线算法: "Absolute" 或 "Relative".
+        /// </summary>
+        public string QuanCurveAlgorithmName { get; set; }
+
+        public bool IsSCurveFittingEnabled { get; set; }
+
+        /// <summary>
+        /// 参与 Ct 分析的阶段序号.
+        /// </summary>
+        public int[] UsedStages { get; set; }
+
+        public CtAssayAnalysisSettingCollection AssaySettings { get; private set; }
+    }
+
+    /// <summary>
+    /// 一个检测的 Ct 分析设置: 阈值与基线.
+    /// </summary>
+    [Serializable]
+    public class CtAssayAnalysisSetting
+    {
+        public CtAssayAnalysisSetting()
+        {
+            AutomaticThreshold = true;
+            AutomaticBaseline = true;
+            BaselineStart = 3;
+            BaselineEnd = 15;
+            WellSettings = new List<WellBaselineSetting>();
+        }
+
+        public string DetectorName { get; set; }
+
+        public int ChannelIndex { get; set; }
+
+        public string AssayName { get; set; }
+
+        public double Threshold { get; set; }
+
+        public bool AutomaticThreshold { get; set; }
+
+        public bool AutomaticBaseline { get; set; }
+
+        /// <summary>
+        /// 基线起始循环 (从 1 开始).
+        /// </summary>
+        public int BaselineStart { get; set; }
+
+        public int BaselineEnd { get; set; }
+
+        /// <summary>
+        /// 噪声 (SD) 阈值, 由曲线分析得出.
+        /// </summary>
+        public double SDThreshold { get; set; }
+
+        public IList<WellBaselineSetting> WellSettings { get; private set; }
+    }
+
+    [Serializable]
+    public class CtAssayAnalysisSettingCollection : List<CtAssayAnalysisSetting>
+    {
+    }
+
+    /// <summary>
+    /// 单孔基线设置.
+    /// </summary>
+    [Serializable]
+    public class WellBaselineSetting
+    {
+        public WellBaselineSetting()
+        {
+            UseDetectorSetting = true;
+        }
+
+        public int WellIndex { get; set; }
+
+        public bool UseDetectorSetting { get; set; }
+
+        public bool AutomaticBaseline { get; set; }
+
+        public int BaselineStart { get; set; }
+
+        public int BaselineEnd { get; set; }
+    }
+
+    /// <summary>
+    /// 标准曲线设置 (可使用从其他实验导入的标准曲线).
+    /// </summary>
+    [Serializable]
+    public class StdCurveSetting
+    {
+        public StdCurveSetting()
+        {
+            ImportedSetting = new ImportedStdCurveSetting();
+        }
+
+        public bool IsUsedImportedSetting { get; set; }
+
+        public ImportedStdCurveSetting ImportedSetting { get; set; }
+    }
+
+    [Serializable]
+    public class ImportedStdCurveSetting
+    {
+        public ImportedStdCurveSetting()
+        {
+            Items = new List<ImportedStdCurveItem>();
+        }
+
+        public List<ImportedStdCurveItem> Items { get; private set; }
+
+        public ImportedStdCurveItem GetImportedStdCurve(int index)
+        {
+            return Items[index];
+        }
+    }
+
+    /// <summary>
+    /// 导入的标准品曲线.
+    /// </summary>
+    [Serializable]
+    public class ImportedStdCurveItem
+    {
+        public double BaselineGradient { get; set; }
+    }
+
+    /// <summary>
+    /// 熔解分析设置.
+    /// </summary>
+    [Serializable]
+    public class MeltAnalysisSetting
+    {
+        public MeltAnalysisSetting()
+        {
+            AssaySettings = new MeltAssayAnalysisSettingCollection();
+        }
+
+        public int UsedStageIndex { get; set; }
+
+        public MeltAssayAnalysisSettingCollection AssaySettings { get; private set; }
+    }
+
+    /// <summary>
+    /// 一个检测的熔解峰设置.
+    /// </summary>
+    [Serializable]
+    public class MeltAssayAnalysisSetting
+    {
+        public MeltAssayAnalysisSetting()
+        {
+            Used = true;
+            MinTm = -1;
+            MinWidth = 0;
+            MaxWidth = 100;
+            PeakSpace = 2;
+            PeakCloseFactor = 0.5;
+        }
+
+        public string DetectorName { get; set; }
+
+        public int ChannelIndex { get; set; }
+
+        public string AssayName { get; set; }
+
+        public bool Used { get; set; }
+
+        /// <summary>
+        /// 峰高下限; 小于 0 时由分析算出.
+        /// </summary>
+        public double MinTm { get; set; }
+
+        public double MinWidth { get; set; }
+
+        public double MaxWidth { get; set; }
+
+        public double PeakSpace { get; set; }
+
+        public double PeakCloseFactor { get; set; }
+
+        public double MinTem { get; set; }
+
+        public double MaxTem { get; set; }
+
+        /// <summary>
+        /// 分析使用的温度范围; 0 表示不截取.
+        /// </summary>
+        public double NewMinTem { get; set; }
+
+        public double NewMaxTem { get; set; }
+    }
+
+    [Serializable]
+    public class MeltAssayAnalysisSettingCollection : List<MeltAssayAnalysisSetting>
+    {
+        /// <summary>
+        /// 按检测器名称与通道查找检测的设置; 相对定量还要求检测名称相同.
+        /// </summary>
+        public MeltAssayAnalysisSetting Find(Assay assay, ExperimentType experimentType)
+        {
+            var query = this.Where(x => x.DetectorName == assay.Detector.Name && x.ChannelIndex == assay.ChannelIndex);
+            if (experimentType == ExperimentType.RelativeQuantification)
+                return query.FirstOrDefault(x => x.AssayName == assay.Name);
+            return query.FirstOrDefault();
+        }
+    }
+}

@@ -1,0 +1,78 @@
+namespace Qualero.LineGene.Models
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+
+    /// <summary>
+    /// 一次采样的荧光数据: [通道][孔].
+    /// </summary>
+    [Serializable]
+    public class RawFlrData
+    {
+        public RawFlrData()
+        {
+        }
+
+        public RawFlrData(int channelCount, int wellCount)
+        {
+            Intensities = new double[channelCount][];
+            RawIntensities = new double[channelCount][];
+            ChannelTemp = new double[channelCount];
+            IsCalibrated = new bool[channelCount];
+            for (int i = 0; i < channelCount; i++)
+            {
+                Intensities[i] = new double[wellCount];
+                RawIntensities[i] = new double[wellCount];
+            }
+        }
+
+        public byte StageIndex { get; set; }
+
+        public byte CycleIndex { get; set; }
+
+        public double Temp { get; set; }
+
+        /// <summary>
+        /// 各通道采样时的温度 (熔解阶段).
+        /// </summary>
+        public double[] ChannelTemp { get; set; }
+
+        /// <summary>
+        /// 荧光值 [通道][孔].
+        /// </summary>
+        public double[][] Intensities { get; set; }
+
+        /// <summary>
+        /// 未经校准的原始荧光值 [通道][孔].
+        /// </summary>
+        public double[][] RawIntensities { get; set; }
+
+        /// <summary>
+        /// 各通道是否已校准.
+        /// </summary>
+        public bool[] IsCalibrated { get; set; }
+
+        public RawFlrData DeepClone()
+        {
+            var data = (RawFlrData)MemberwiseClone();
+            data.Intensities = Intensities == null ? null : Intensities.Select(x => x == null ? null : (double[])x.Clone()).ToArray();
+            data.RawIntensities = RawIntensities == null ? null : RawIntensities.Select(x => x == null ? null : (double[])x.Clone()).ToArray();
+            data.ChannelTemp = ChannelTemp == null ? null : (double[])ChannelTemp.Clone();
+            data.IsCalibrated = IsCalibrated == null ? null : (bool[])IsCalibrated.Clone();
+            return data;
+        }
+    }
+
+    [Serializable]
+    public class RawFlrDataCollection : List<RawFlrData>
+    {
+        public RawFlrDataCollection()
+        {
+        }
+
+        public RawFlrDataCollection(IEnumerable<RawFlrData> items) : base(items)
+        {
+        }
+    }
+}

@@ -1,0 +1,67 @@
+namespace Qualero.LineGene.Tests.Algorithms
+{
+    using System;
+    using System.IO;
+    using System.Linq;
+    using System.Xml.Linq;
+    using Qualero.LineGene.Algorithms;
+    using Xunit;
+
+    [Collection("CalculateConfig")]
+    public class CalculateConfigTests
+    {
+        private static string NewConfigPath()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "linegene-cfg-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return Path.Combine(dir, "calculate.cfg");
+        }
+
+        private static string ValueOf(string path, string key)
+        {
+            return XDocument.Load(path).Descendants("add").Single(x => (string)x.Attribute("key") == key).Attribute("value").Value;
+        }
+
+        private static void SetValue(string path, string key, string value)
+        {
+            var doc = XDocument.Load(path);
+            doc.Descendants("add").Single(x => (string)x.Attribute("key") == key).SetAttributeValue("value", value);
+            doc.Save(path);
+        }
+
+        [Fact]
+        public void SetThreshold_WritesDefaultsThenReadsChangedValuesAndWriteThresholdSaves()
+        {
+            string path = NewConfigPath();
+            CalculateConfig.SetThreshold(path);
+
+            Assert.True(File.Exists(path));
+            Assert.Equal(10, CalculateConfig.SDTimes);
+            Assert.Equal("300", ValueOf(path, "FlrStartEndDiff"));
+            Assert.Equal("0.55", ValueOf(path, "HighConDeltaQProb"));
+
+            SetValue(path, "FlrStartEndDiff", "250.5");
+            SetValue(path, "IsSD10", "False");
+            CalculateConfig.SetThreshold(path);
+            Assert.Equal(250.5, CalculateConfig.FlrStartEndDiff);
+            Assert.False(CalculateConfig.IsSD10);
+
+            CalculateConfig.MaxTmCount = 4;
+            CalculateConfig.WriteThreshold(path);
+            Assert.Equal("4", ValueOf(path, "MaxTmCount"));
+            CalculateConfig.SetThreshold(path);
+            Assert.Equal(4, CalculateConfig.MaxTmCount);
+        }
+
+        [Fact]
+        public void SetThreshold_ReplacesAnUnreadableFileWithDefaults()
+        {
+            string path = NewConfigPath();
+            File.WriteAllText(path, "not xml");
+            CalculateConfig.SetThreshold(path);
+
+            Assert.Equal(100, CalculateConfig.MinThreshold);
+            Assert.Equal("100", ValueOf(path, "MinThreshold"));
+        }
+    }
+}
