@@ -435,8 +435,7 @@ namespace Qualero.LineGene.Reports.Designer
                 if (elem is ReportLineElement)
                 {
                     var lineElem = elem as ReportLineElement;
-                    (elem as ReportLineElement).X1 = refElem.Location.X;
-                    lineElem.X2 = refElem.Location.X;
+                    lineElem.Location = new Point(refElem.Location.X, lineElem.Location.Y);
                 }
                 else
                 {
@@ -499,8 +498,7 @@ namespace Qualero.LineGene.Reports.Designer
                 if (elem is ReportLineElement)
                 {
                     var lineElem = elem as ReportLineElement;
-                    (elem as ReportLineElement).Y1 = refElem.Location.Y;
-                    lineElem.Y2 = refElem.Location.Y;
+                    lineElem.Location = new Point(lineElem.Location.X, refElem.Location.Y);
                 }
                 else
                 {

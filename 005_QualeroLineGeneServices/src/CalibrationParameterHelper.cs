@@ -67,10 +67,10 @@ namespace Qualero.LineGene.Services
                                 str = zipEntry.Name.Split('/').ToList();
                                 if(str.Last() == "gain_setting.ini")
                                 {
-                                    string path = @"C:\Gain";
+                                    string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
                                     Directory.CreateDirectory(path);
                                     UnZip(filePath, path);
-                                    GainSettingConfig.SetGainConfig(path + "\\" + "gain_setting.ini");                                    
+                                    GainSettingConfig.SetGainConfig(Path.Combine(path, "gain_setting.ini"));                                    
                                     if (!string.IsNullOrEmpty(GainSettingConfig.SerialNo))
                                     {
                                         string serialDir = GetConfigSubDir(GainSettingConfig.SerialNo);
@@ -78,7 +78,7 @@ namespace Qualero.LineGene.Services
                                         {
                                             if (!File.Exists(serialDir))
                                                 Directory.CreateDirectory(serialDir);
-                                            File.Copy(path + "\\" + "gain_setting.ini", serialDir + "\\" + "gain_setting.ini", true);
+                                            File.Copy(Path.Combine(path, "gain_setting.ini"), Path.Combine(serialDir, "gain_setting.ini"), true);
                                         }
                                     }
                                     else
@@ -90,7 +90,7 @@ namespace Qualero.LineGene.Services
                                             {
                                                 if (!File.Exists(temp))
                                                     Directory.CreateDirectory(temp);
-                                                File.Copy(path + "\\" + "gain_setting.ini", temp + "\\" + "gain_setting.ini", true);
+                                                File.Copy(Path.Combine(path, "gain_setting.ini"), Path.Combine(temp, "gain_setting.ini"), true);
                                             }
                                         }
                                     }
@@ -129,8 +129,8 @@ namespace Qualero.LineGene.Services
         private static string GetConfigSubDir(string name)
         {
             string configDir = AppHelper.Config.GetConfigDir();
-            string baseDir = Path.GetFullPath(configDir + "\\");
-            string dir = Path.GetFullPath(configDir + "\\" + name).TrimEnd('\\', '/');
+            string baseDir = Path.GetFullPath(configDir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            string dir = Path.GetFullPath(Path.Combine(configDir, name)).TrimEnd('\\', '/');
             if (dir.Length <= baseDir.Length || !dir.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase)) return null;
             return dir;
         }
@@ -141,12 +141,10 @@ namespace Qualero.LineGene.Services
             ZipEntry entry;//创建一个ZipEntry类， 用来保存从zip压缩包中解压出来的文件、 文件夹或其它实体
             while ((entry = zis.GetNextEntry()) != null)
             {
-                fileToUnZip = fileToUnZip + "\\";//解压的路径应以“ \”结尾
                 string filename = Path.GetFileName(entry.Name);
-                string filePath = Path.GetDirectoryName(fileToUnZip)+"\\";
                 if (filename != String.Empty)
                 {
-                    FileStream fileWriter = File.Create(filePath + filename);
+                    FileStream fileWriter = File.Create(Path.Combine(fileToUnZip, filename));
                     int size = 2048;
                     byte[] data = new byte[2048];
                     while (true)

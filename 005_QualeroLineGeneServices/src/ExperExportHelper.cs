@@ -191,8 +191,7 @@ namespace Qualero.LineGene.Services
                 ExperExportItems.QuanAmpResults,
                 ExperExportItems.QuanCtResults,
                 ExperExportItems.QuantPlateResults,
-                ExperExportItems.QuanSummary,
-                ExperExportItems.QuanAmpData
+                ExperExportItems.QuanSummary
             };
         }
     }

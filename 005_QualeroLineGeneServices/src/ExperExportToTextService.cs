@@ -777,15 +777,15 @@ namespace Qualero.LineGene.Services
         }
         public static string SR(ExperExportItems item)
         {
-            return I18nHelper.GetMessage("ExportToText.ExperExportItems." + item.ToString());
+            return I18nHelper.GetMessage("ExportToText.ExperExportItems." + I18nHelper.GetEnumName(item));
         }
         private static string SR(AssayTaskType item)
         {
-            return I18nHelper.GetMessage("ExportToText.AssayTaskType." + item.ToString());
+            return I18nHelper.GetMessage("ExportToText.AssayTaskType." + I18nHelper.GetEnumName(item));
         }
         private static string SR(SnpGenotype item)
         {
-            return I18nHelper.GetMessage("ExportToText.SnpGenotype." + item.ToString());
+            return I18nHelper.GetMessage("ExportToText.SnpGenotype." + I18nHelper.GetEnumName(item));
         }
 
         /// <summary>

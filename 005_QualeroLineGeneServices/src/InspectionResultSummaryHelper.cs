@@ -95,7 +95,7 @@ namespace Qualero.LineGene.Services
 
             public DataTable GetAssayResults()
             {
-                return GetAbsoluteTestResult(null, KnownColumns.Assay, KnownColumns.CalculatedConcentration, KnownColumns.AqConclusion);
+                return GetAbsoluteTestResult(null, new string[] { KnownColumns.Assay, KnownColumns.CalculatedConcentration, KnownColumns.AqConclusion });
             }
 
             protected override string GetAbsoluteTestItemValue(AqReportAssayItemEx item, string columnName)

@@ -85,7 +85,7 @@ namespace Qualero.LineGene.Services
         {
             // The message key is built from the enum name, so renaming a TaskType value needs a
             // matching resource key.
-            string k = "InspectionSchedule.AssayTaskType." + assayTask.TaskType.ToString();
+            string k = "InspectionSchedule.AssayTaskType." + I18nHelper.GetEnumName(assayTask.TaskType);
             return I18nHelper.GetMessage(k);
         }
 

@@ -38,7 +38,7 @@ namespace Qualero.LineGene.Services
         public static String GetConfigDir(ReportType reportType)
         {
             String dir = AppHelper.Config.GetReportConfigDir();
-            dir = Path.Combine(dir, reportType.ToString());
+            dir = Path.Combine(dir, reportType.GetFolderName());
             if (!Directory.Exists(dir))
                 Directory.CreateDirectory(dir);
             return dir;
@@ -50,7 +50,7 @@ namespace Qualero.LineGene.Services
         public static String GetTemplateDir(ReportType reportType)
         {
             String dir = AppHelper.Config.GetReportConfigDir();
-            dir = Path.Combine(dir, reportType.ToString());
+            dir = Path.Combine(dir, reportType.GetFolderName());
             if (!Directory.Exists(dir))
                 Directory.CreateDirectory(dir);
             return dir;
@@ -192,7 +192,7 @@ namespace Qualero.LineGene.Services
             String path = AppHelper.Config.GetReportConfigDir();
             // The diagnosis version keeps one print setting shared by all report types in the root
             // config folder; otherwise each type has its own.
-            if (!AppHelper.IsDiagnosisVersion) path = System.IO.Path.Combine(path, reportType.ToString());
+            if (!AppHelper.IsDiagnosisVersion) path = System.IO.Path.Combine(path, reportType.GetFolderName());
             path = System.IO.Path.Combine(path, "report_print.cfg");
 
             return ModelFileHelper.CreateModelFile2<ReportPrintSetting>(path);

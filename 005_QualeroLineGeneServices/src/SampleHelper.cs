@@ -11,7 +11,6 @@ using Qualero.LineGene.Services.ExperimentEditHelpers;
 using System.Data;
 using NPOI.HSSF.UserModel;
 using NPOI.HSSF.Util;
-using NPOI.HPSF;
 using NPOI.POIFS.FileSystem;
 using NPOI.SS.UserModel;
 
@@ -250,17 +249,17 @@ namespace Qualero.LineGene.Services
                 return null;
             switch (cell.CellType)
             {
-                case CellType.BLANK:
+                case CellType.Blank:
                     return null;
-                case CellType.BOOLEAN:
+                case CellType.Boolean:
                     return cell.BooleanCellValue;
-                case CellType.NUMERIC:
+                case CellType.Numeric:
                     return cell.NumericCellValue;
-                case CellType.STRING:
+                case CellType.String:
                     return cell.StringCellValue;
-                case CellType.ERROR:
+                case CellType.Error:
                     return cell.ErrorCellValue;
-                case CellType.FORMULA:
+                case CellType.Formula:
                 default:
                     return "=" + cell.CellFormula;
             }
@@ -377,14 +376,14 @@ namespace Qualero.LineGene.Services
 
                 ICellStyle cellStyle = workbook.CreateCellStyle();
                 ICellStyle cellStyle1 = workbook.CreateCellStyle();
-                cellStyle.BorderBottom = BorderStyle.THIN;
-                cellStyle.FillForegroundColor = HSSFColor.LIGHT_CORNFLOWER_BLUE.index;
-                cellStyle.FillPattern = FillPatternType.SOLID_FOREGROUND;
+                cellStyle.BorderBottom = BorderStyle.Thin;
+                cellStyle.FillForegroundColor = HSSFColor.LightCornflowerBlue.Index;
+                cellStyle.FillPattern = FillPattern.SolidForeground;
 
-                cellStyle1.BorderBottom = BorderStyle.THIN;
-                cellStyle1.BorderRight = BorderStyle.THIN;
-                cellStyle1.FillForegroundColor = HSSFColor.BLUE_GREY.index;
-                cellStyle1.FillPattern = FillPatternType.SOLID_FOREGROUND;
+                cellStyle1.BorderBottom = BorderStyle.Thin;
+                cellStyle1.BorderRight = BorderStyle.Thin;
+                cellStyle1.FillForegroundColor = HSSFColor.BlueGrey.Index;
+                cellStyle1.FillPattern = FillPattern.SolidForeground;
                 int i = 0;
                 foreach (DataRow row in table.Rows)
                 {

@@ -313,6 +313,7 @@ namespace Qualero.LineGene.Services
             if (this._guardTask != null)
                 this.Close();
 
+            TcpClientConnection.DefaultPort = TcpPortConfig.TcpPort; // 地址不带端口时用设置 tcp_port (config/user.properties)
             ConnectionFactory.Connect(address, _conn);
             this.ConnectedAddress = address;
             this._isConnected = true;

@@ -72,6 +72,7 @@ namespace Qualero.LineGene.Models
             WcResults = new CtWcResultCollection();
             ScResults = new CtScResultCollection();
             StandardResults = new StdCurveResultCollection();
+            ExWcResults = new CtWcResultCollection();
             MeltResult = new MeltResult();
             SnpResult = new SnpResult();
             RqResult = new RqResult();
@@ -93,6 +94,11 @@ namespace Qualero.LineGene.Models
         /// </summary>
         public StdCurveResultCollection StandardResults { get; private set; }
 
+        /// <summary>
+        /// 导入的标准品曲线 (伪孔) 的结果.
+        /// </summary>
+        public CtWcResultCollection ExWcResults { get; private set; }
+
         public MeltResult MeltResult { get; set; }
 
         public SnpResult SnpResult { get; set; }
@@ -111,6 +117,7 @@ namespace Qualero.LineGene.Models
             WcResults.Clear();
             ScResults.Clear();
             StandardResults.Clear();
+            ExWcResults.Clear();
         }
     }
 
@@ -148,11 +155,11 @@ namespace Qualero.LineGene.Models
     {
         public CtWcResult(int wellIndex, int channelIndex)
         {
-            WellIndex = wellIndex;
+            WellIndex = (short)wellIndex;
             ChannelIndex = channelIndex;
         }
 
-        public int WellIndex { get; private set; }
+        public short WellIndex { get; set; }
 
         public int ChannelIndex { get; private set; }
 
@@ -205,7 +212,7 @@ namespace Qualero.LineGene.Models
 
         public string AssayName { get; private set; }
 
-        public int ChannelIndex { get; private set; }
+        public byte ChannelIndex { get; private set; }
 
         public AssayTaskType TaskType { get; private set; }
 
@@ -226,6 +233,11 @@ namespace Qualero.LineGene.Models
     [Serializable]
     public class CtScResultCollection : List<CtScResult>
     {
+        public CtScResult Find(string sampleId, AssayTask assayTask)
+        {
+            return Find(sampleId, assayTask.Assay, assayTask.TaskType);
+        }
+
         public CtScResult Find(string sampleId, Assay assay, AssayTaskType taskType)
         {
             return this.FirstOrDefault(x => x.SampleId == sampleId && x.DetectorName == assay.Detector.Name

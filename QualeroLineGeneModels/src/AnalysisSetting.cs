@@ -62,7 +62,27 @@ namespace Qualero.LineGene.Models
         /// </summary>
         public int[] UsedStages { get; set; }
 
-        public CtAssayAnalysisSettingCollection AssaySettings { get; private set; }
+        public CtAssayAnalysisSettingCollection AssaySettings { get; set; }
+
+        /// <summary>
+        /// 参与分析的步骤; -1 表示扫描步骤.
+        /// </summary>
+        public int UsedStep { get; set; }
+
+        /// <summary>
+        /// 阳性判读.
+        /// </summary>
+        public bool IsPCJudge { get; set; }
+
+        /// <summary>
+        /// 显示低于阈值的数据.
+        /// </summary>
+        public bool IsShowBelowThreshold { get; set; }
+
+        /// <summary>
+        /// 默认的阴性判定设置.
+        /// </summary>
+        public NegativeJudgementSetting DefaultNegativeJudgementSetting { get; set; }
     }
 
     /// <summary>
@@ -85,6 +105,11 @@ namespace Qualero.LineGene.Models
         public int ChannelIndex { get; set; }
 
         public string AssayName { get; set; }
+
+        /// <summary>
+        /// 设置所属的检测.
+        /// </summary>
+        public Assay Assay { get; set; }
 
         public double Threshold { get; set; }
 
@@ -148,30 +173,74 @@ namespace Qualero.LineGene.Models
         public bool IsUsedImportedSetting { get; set; }
 
         public ImportedStdCurveSetting ImportedSetting { get; set; }
+
+        /// <summary>
+        /// 不再使用导入的标准曲线.
+        /// </summary>
+        public void ClearImportedSetting()
+        {
+            IsUsedImportedSetting = false;
+            ImportedSetting = new ImportedStdCurveSetting();
+        }
     }
 
+    /// <summary>
+    /// 从其他实验导入的标准曲线.
+    /// </summary>
     [Serializable]
     public class ImportedStdCurveSetting
     {
         public ImportedStdCurveSetting()
         {
-            Items = new List<ImportedStdCurveItem>();
+            ImportedAssays = new List<ImportedStdCurveItem>();
+            UsedAssays = new List<ImportedStdCurveItem>();
         }
 
-        public List<ImportedStdCurveItem> Items { get; private set; }
+        public string ExperimentName { get; set; }
+
+        public string FileName { get; set; }
+
+        /// <summary>
+        /// 导入的各标准品曲线.
+        /// </summary>
+        public List<ImportedStdCurveItem> ImportedAssays { get; private set; }
+
+        /// <summary>
+        /// 分析时使用的标准品曲线.
+        /// </summary>
+        public List<ImportedStdCurveItem> UsedAssays { get; private set; }
 
         public ImportedStdCurveItem GetImportedStdCurve(int index)
         {
-            return Items[index];
+            return ImportedAssays[index];
+        }
+
+        /// <summary>
+        /// 导入曲线的采样循环数; 没有导入曲线时为 0.
+        /// </summary>
+        public int GetSamplingCycleCount()
+        {
+            return ImportedAssays.Count == 0 || ImportedAssays[0].Intensities == null ? 0 : ImportedAssays[0].Intensities.Length;
         }
     }
 
     /// <summary>
-    /// 导入的标准品曲线.
+    /// 导入的一条标准品曲线.
     /// </summary>
     [Serializable]
     public class ImportedStdCurveItem
     {
+        public string DetectorName { get; set; }
+
+        public int ChannelIndex { get; set; }
+
+        public double KnownConcentration { get; set; }
+
+        /// <summary>
+        /// 原始荧光 (每循环一个).
+        /// </summary>
+        public double[] Intensities { get; set; }
+
         public double BaselineGradient { get; set; }
     }
 
@@ -188,7 +257,7 @@ namespace Qualero.LineGene.Models
 
         public int UsedStageIndex { get; set; }
 
-        public MeltAssayAnalysisSettingCollection AssaySettings { get; private set; }
+        public MeltAssayAnalysisSettingCollection AssaySettings { get; set; }
     }
 
     /// <summary>

@@ -9,9 +9,9 @@ namespace Qualero.LineGene.Models
     [Serializable]
     public class CalibrationInfo
     {
-        private readonly ExperimentProperties properties;
+        private readonly ExperimentProperty properties;
 
-        public CalibrationInfo(ExperimentProperties properties)
+        public CalibrationInfo(ExperimentProperty properties)
         {
             this.properties = properties;
             Gain = new CaliGain();
@@ -29,7 +29,7 @@ namespace Qualero.LineGene.Models
         public bool FlrProportionEnabled { get; set; }
 
         /// <summary>
-        /// 被动参考染料; 与 <see cref="ExperimentProperties.PassiveReferenceDyeName"/> 是同一个值.
+        /// 被动参考染料; 与 <see cref="ExperimentProperty.PassiveReferenceDyeName"/> 是同一个值.
         /// </summary>
         public string PassiveReferenceDyeName
         {
@@ -52,18 +52,30 @@ namespace Qualero.LineGene.Models
         }
 
         public byte[] Gains { get; set; }
+
+        public GainType GainType { get; set; }
+
+        /// <summary>
+        /// 自动增益的目标荧光.
+        /// </summary>
+        public double[] AutoGainTargetIntensities { get; set; }
     }
 
     /// <summary>
     /// 串扰校正参数: 各染料的串扰系数与各通道不同增益下的荧光强度.
     /// </summary>
     [Serializable]
-    public class CaliCrosstalk
+    public class CaliCrosstalk : SerializableModel
     {
         public CaliCrosstalk()
         {
             DyeCoes = new DyeCoeCollection();
             Gains = new ChannelGainCollection();
+        }
+
+        protected CaliCrosstalk(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+            : base(info, context)
+        {
         }
 
         public DyeCoeCollection DyeCoes { get; private set; }
@@ -115,6 +127,10 @@ namespace Qualero.LineGene.Models
     [Serializable]
     public class DyeCoeCollection : List<DyeCoe>
     {
+        public void Add(DyeCoeCollection dyeCoes)
+        {
+            AddRange(dyeCoes);
+        }
     }
 
     /// <summary>
@@ -146,14 +162,27 @@ namespace Qualero.LineGene.Models
     [Serializable]
     public class ChannelGainCollection : List<ChannelGain>
     {
+        public void Add(ChannelGainCollection gains)
+        {
+            AddRange(gains);
+        }
     }
 
     /// <summary>
     /// 孔间荧光比例.
     /// </summary>
     [Serializable]
-    public class CaliFlrProportion
+    public class CaliFlrProportion : SerializableModel
     {
+        public CaliFlrProportion()
+        {
+        }
+
+        protected CaliFlrProportion(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+            : base(info, context)
+        {
+        }
+
         public double[] Proportions { get; set; }
     }
 
@@ -166,6 +195,7 @@ namespace Qualero.LineGene.Models
         public GainSetting()
         {
             GainZoom = 2;
+            MaxGainNum = 8;
         }
 
         /// <summary>
@@ -174,5 +204,25 @@ namespace Qualero.LineGene.Models
         public double GainZoom { get; set; }
 
         public CrosstalkCoe CrosstalkFlag { get; set; }
+
+        /// <summary>
+        /// 自动增益每 3 个循环增加的增益数.
+        /// </summary>
+        public int AddGainValuePer3Cycle { get; set; }
+
+        /// <summary>
+        /// 串扰标定从该增益开始.
+        /// </summary>
+        public byte CrosstalkStartCycleGain { get; set; }
+
+        /// <summary>
+        /// 本底标定从该增益开始.
+        /// </summary>
+        public byte BaselineStartCycleGain { get; set; }
+
+        /// <summary>
+        /// 增益档数.
+        /// </summary>
+        public int MaxGainNum { get; set; }
     }
 }

@@ -20,6 +20,12 @@ namespace Qualero.LineGene.Models
         GeneQuantum = Absolute,
         Profile = Absolute,
 
+        /// <summary>绝对定量 (混合样本)</summary>
+        AbsoluteQuanPooled = 5,
+
+        /// <summary>定性检测</summary>
+        Qualitative = 6,
+
         /// <summary>相对定量</summary>
         Relative = 1,
         RelativeQuan = Relative,
@@ -78,6 +84,7 @@ namespace Qualero.LineGene.Models
         HoldOn = SegmentNormal,
         Begining = SegmentNormal,
         Hold = SegmentNormal,
+        TemperatureKeep = SegmentNormal,
 
         /// <summary>循环扩增阶段</summary>
         SegmentExpand = 2,
@@ -96,10 +103,21 @@ namespace Qualero.LineGene.Models
         MeltCurve = Dissociation,
         MeltingCurve = Dissociation,
         Curve = Dissociation,
+        Holding = Dissociation,
+        SolubilityCurving = Dissociation,
 
         /// <summary>降温保持 (无限时间)</summary>
         CoolDown = 4,
         Infinite = CoolDown,
+
+        /// <summary>不可中断的阶段.</summary>
+        Uninterruptable = 5,
+
+        /// <summary>可中断的阶段.</summary>
+        Interruptable = 6,
+
+        /// <summary>识别阶段.</summary>
+        Recognition = 7,
     }
 
     /// <summary>
@@ -114,8 +132,11 @@ namespace Qualero.LineGene.Models
         Unknown = 1,
         Unkonw = Unknown,
         Normal = Unknown,
+        Detecting = Unknown,
 
         Standard = 2,
+        AS = Standard,
+        CF = Standard,
 
         Negative = 3,
 
@@ -123,6 +144,15 @@ namespace Qualero.LineGene.Models
 
         Water = 8,
         H2O = Water,
+
+        /// <summary>相对定量的标准比较 (参照样本).</summary>
+        StdRQ = 9,
+
+        /// <summary>外侧冗余孔.</summary>
+        RedundancyOutside = 10,
+
+        /// <summary>内侧冗余孔.</summary>
+        RedundancyInside = 11,
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ namespace Qualero.LineGene.Models
 {
     using System;
     using System.Collections.Generic;
+    using System.Collections.ObjectModel;
     using System.Linq;
 
     /// <summary>
@@ -36,7 +37,62 @@ namespace Qualero.LineGene.Models
     }
 
     /// <summary>
-    /// 反应板.
+    /// 可冻结的列表: 冻结后不能增删.
+    /// </summary>
+    [Serializable]
+    public class FreezableCollection<T> : Collection<T>
+    {
+        [NonSerialized]
+        private bool isFrozen;
+
+        public bool IsFrozen
+        {
+            get { return isFrozen; }
+        }
+
+        public void Freeze()
+        {
+            isFrozen = true;
+        }
+
+        public void Unfreeze()
+        {
+            isFrozen = false;
+        }
+
+        protected override void InsertItem(int index, T item)
+        {
+            CheckFrozen();
+            base.InsertItem(index, item);
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            CheckFrozen();
+            base.RemoveItem(index);
+        }
+
+        protected override void SetItem(int index, T item)
+        {
+            CheckFrozen();
+            base.SetItem(index, item);
+        }
+
+        protected override void ClearItems()
+        {
+            CheckFrozen();
+            base.ClearItems();
+        }
+
+        private void CheckFrozen()
+        {
+            if (isFrozen)
+                throw new InvalidOperationException("The collection is frozen.");
+        }
+    }
+
+    /// <summary>
+    /// 反应板. 孔按列排号: 孔序号 = 列 * 行数 + 行.
     /// </summary>
     [Serializable]
     public class Plate
@@ -46,7 +102,8 @@ namespace Qualero.LineGene.Models
             PlateType = plateType;
             Wells = new WellCollection();
             for (short i = 0; i < plateType.WellCount; i++)
-                Wells.Add(new Well(i));
+                Wells.Add(new Well(i) { Name = GetWellName(i) });
+            Wells.Freeze();
         }
 
         public PlateType PlateType { get; private set; }
@@ -54,7 +111,7 @@ namespace Qualero.LineGene.Models
         public WellCollection Wells { get; private set; }
 
         /// <summary>
-        /// 板上用到的全部检测 (按通道、名称去重, 保持出现顺序).
+        /// 板上用到的全部检测 (保持出现顺序).
         /// </summary>
         public Assay[] GetUsedAssays()
         {
@@ -67,7 +124,15 @@ namespace Qualero.LineGene.Models
         }
 
         /// <summary>
-        /// 孔名, 如 A1, B12 (按列排号: 孔序号 = 列 * 行数 + 行).
+        /// 一行的孔.
+        /// </summary>
+        public Well[] GetRowWells(int row)
+        {
+            return Wells.Where(w => w.WellIndex % PlateType.RowCount == row).ToArray();
+        }
+
+        /// <summary>
+        /// 孔名, 如 A1, H12.
         /// </summary>
         public string GetWellName(int wellIndex)
         {
@@ -75,15 +140,22 @@ namespace Qualero.LineGene.Models
             int col = wellIndex / PlateType.RowCount;
             return string.Format("{0}{1}", (char)('A' + row), col + 1);
         }
+
+        public bool AreEqual(Plate other)
+        {
+            return other != null && PlateType.AreEqual(other.PlateType)
+                && Wells.Count == other.Wells.Count
+                && Wells.Zip(other.Wells, (a, b) => a.AreEqual(b)).All(x => x);
+        }
     }
 
     [Serializable]
-    public class WellCollection : List<Well>
+    public class WellCollection : FreezableCollection<Well>
     {
     }
 
     /// <summary>
-    /// 孔.
+    /// 孔: 样本、是否掩蔽与检测任务.
     /// </summary>
     [Serializable]
     public class Well
@@ -91,32 +163,80 @@ namespace Qualero.LineGene.Models
         public Well(short wellIndex)
         {
             WellIndex = wellIndex;
-            Tasks = new List<DetectorTask>();
+            Tasks = new DetectorTaskCollection();
         }
 
         public short WellIndex { get; private set; }
+
+        public string Name { get; set; }
 
         public string SampleId { get; set; }
 
         public bool Omit { get; set; }
 
-        public IList<DetectorTask> Tasks { get; private set; }
+        public DetectorTaskCollection Tasks { get; private set; }
+
+        public bool IsOmitted()
+        {
+            return Omit;
+        }
 
         public DetectorTask AddAssayTask(Assay assay, AssayTaskType taskType, double knownConcentration)
         {
-            var task = Tasks.FirstOrDefault(t => t.Detector == assay.Detector);
-            if (task == null)
-            {
-                task = new DetectorTask { Detector = assay.Detector };
-                Tasks.Add(task);
-            }
-            task.AddAssayTask(assay, taskType, knownConcentration);
-            return task;
+            return Tasks.AddAssayTask(assay, taskType, knownConcentration);
         }
 
         public IEnumerable<AssayTask> FindAssayTasks(Func<AssayTask, bool> predicate)
         {
             return Tasks.SelectMany(t => t.AssayTasks).Where(predicate);
+        }
+
+        /// <summary>
+        /// 孔号、样本、掩蔽与各任务 (检测器、检测、类型、浓度) 都相同.
+        /// </summary>
+        public bool AreEqual(Well other)
+        {
+            if (other == null || other.WellIndex != WellIndex || other.SampleId != SampleId || other.Omit != Omit)
+                return false;
+            AssayTask[] mine = FindAssayTasks(x => true).ToArray();
+            AssayTask[] theirs = other.FindAssayTasks(x => true).ToArray();
+            return mine.Length == theirs.Length && mine.Zip(theirs, (a, b) => a.AreEqual(b)).All(x => x);
+        }
+
+        public Well DeepClone()
+        {
+            var well = (Well)MemberwiseClone();
+            well.Tasks = new DetectorTaskCollection();
+            foreach (var task in Tasks)
+                well.Tasks.Add(task.DeepClone());
+            return well;
+        }
+    }
+
+    /// <summary>
+    /// 孔内的检测器任务.
+    /// </summary>
+    [Serializable]
+    public class DetectorTaskCollection : List<DetectorTask>
+    {
+        /// <summary>
+        /// 加入检测任务; 同一检测器的任务放在一起.
+        /// </summary>
+        public DetectorTask AddAssayTask(Assay assay, AssayTaskType taskType, double knownConcentration)
+        {
+            var task = this.FirstOrDefault(t => t.Detector == assay.Detector);
+            if (task == null)
+            {
+                task = new DetectorTask();
+                Add(task);
+            }
+            task.AddAssayTask(assay, taskType, knownConcentration);
+            return task;
+        }
+
+        public AssayTask FindAssayTask(Assay assay)
+        {
+            return this.SelectMany(t => t.AssayTasks).FirstOrDefault(x => x.Assay == assay);
         }
     }
 
@@ -131,19 +251,48 @@ namespace Qualero.LineGene.Models
             AssayTasks = new List<AssayTask>();
         }
 
-        public Detector Detector { get; set; }
+        public Detector Detector
+        {
+            get { return AssayTasks.Select(x => x.Detector).FirstOrDefault(); }
+        }
+
+        public string DetectorName
+        {
+            get { return Detector == null ? null : Detector.Name; }
+        }
 
         public IList<AssayTask> AssayTasks { get; private set; }
 
-        public IEnumerable<Assay> Assays
+        public IList<Assay> Assays
         {
-            get { return AssayTasks.Select(x => x.Assay); }
+            get { return AssayTasks.Select(x => x.Assay).ToList(); }
+        }
+
+        /// <summary>
+        /// 任务类型 (第一个检测的).
+        /// </summary>
+        public AssayTaskType TaskType
+        {
+            get { return AssayTasks.Count == 0 ? AssayTaskType.None : AssayTasks[0].TaskType; }
+        }
+
+        public double KnownConcentration
+        {
+            get { return AssayTasks.Count == 0 ? 0 : AssayTasks[0].KnownConcentration; }
         }
 
         public AssayTask AddAssayTask(Assay assay, AssayTaskType taskType, double knownConcentration)
         {
             var task = new AssayTask { Assay = assay, TaskType = taskType, KnownConcentration = knownConcentration };
             AssayTasks.Add(task);
+            return task;
+        }
+
+        public DetectorTask DeepClone()
+        {
+            var task = new DetectorTask();
+            foreach (var assayTask in AssayTasks)
+                task.AssayTasks.Add(assayTask.DeepClone());
             return task;
         }
     }
@@ -165,9 +314,30 @@ namespace Qualero.LineGene.Models
 
         public double KnownConcentration { get; set; }
 
+        /// <summary>
+        /// 标准品等需要已知浓度的任务.
+        /// </summary>
+        public bool IsNeedKnownConcentration
+        {
+            get { return TaskType == AssayTaskType.Standard; }
+        }
+
         public byte ChannelIndex
         {
             get { return Assay.ChannelIndex; }
+        }
+
+        public bool AreEqual(AssayTask other)
+        {
+            return other != null && other.TaskType == TaskType && other.KnownConcentration == KnownConcentration
+                && other.Assay != null && Assay != null && other.Assay.Name == Assay.Name
+                && other.Assay.ChannelIndex == Assay.ChannelIndex && other.Detector.Name == Detector.Name
+                && Assay.RenderSetting.AreEqual(other.Assay.RenderSetting);
+        }
+
+        public AssayTask DeepClone()
+        {
+            return (AssayTask)MemberwiseClone();
         }
     }
 
@@ -179,20 +349,72 @@ namespace Qualero.LineGene.Models
     {
         public Detector()
         {
-            Assays = new List<Assay>();
+            Assays = new AssayCollection(this);
         }
 
         public string Name { get; set; }
 
         public bool IsEndogenousControl { get; set; }
 
-        public IList<Assay> Assays { get; private set; }
+        /// <summary>
+        /// 各检测在同一管中 (多重).
+        /// </summary>
+        public bool IsSameTube { get; set; }
+
+        public AssayCollection Assays { get; private set; }
 
         public Assay AddAssay(string name, Dye dye)
         {
-            var assay = new Assay { Name = name, Dye = dye, Detector = this };
+            var assay = new Assay { Name = name, Dye = dye };
             Assays.Add(assay);
             return assay;
+        }
+
+        public Detector DeepClone()
+        {
+            var detector = (Detector)MemberwiseClone();
+            detector.Assays = new AssayCollection(detector);
+            foreach (var assay in Assays)
+                detector.Assays.Add(assay.DeepClone());
+            return detector;
+        }
+    }
+
+    /// <summary>
+    /// 检测器的检测列表: 加入时设置检测所属的检测器.
+    /// </summary>
+    [Serializable]
+    public class AssayCollection : Collection<Assay>
+    {
+        private readonly Detector owner;
+
+        public AssayCollection(Detector owner)
+        {
+            this.owner = owner;
+        }
+
+        protected override void InsertItem(int index, Assay item)
+        {
+            item.Detector = owner;
+            base.InsertItem(index, item);
+        }
+
+        protected override void SetItem(int index, Assay item)
+        {
+            item.Detector = owner;
+            base.SetItem(index, item);
+        }
+    }
+
+    [Serializable]
+    public class DetectorCollection : List<Detector>
+    {
+        public DetectorCollection()
+        {
+        }
+
+        public DetectorCollection(IEnumerable<Detector> detectors) : base(detectors)
+        {
         }
     }
 
@@ -202,6 +424,11 @@ namespace Qualero.LineGene.Models
     [Serializable]
     public class Assay
     {
+        public Assay()
+        {
+            RenderSetting = new RenderSetting();
+        }
+
         public string Name { get; set; }
 
         public Dye Dye { get; set; }
@@ -219,6 +446,36 @@ namespace Qualero.LineGene.Models
         public byte ChannelIndex
         {
             get { return (byte)(Dye.Channel - 1); }
+        }
+
+        public RenderSetting RenderSetting { get; set; }
+
+        /// <summary>
+        /// 阴性判定依据; Unknown 时用默认设置.
+        /// </summary>
+        public NegativeJudgementTargets Judgement { get; set; }
+
+        public double? ReferenceCt { get; set; }
+
+        public double? ReferenceConcentration { get; set; }
+
+        public string PrintReferenceValue { get; set; }
+
+        /// <summary>
+        /// 质控熔解温度范围 "min,max".
+        /// </summary>
+        public string QualityTemp { get; set; }
+
+        /// <summary>
+        /// 阳性熔解温度范围 "名称-min,max;…".
+        /// </summary>
+        public string PositiveTemp { get; set; }
+
+        public Assay DeepClone()
+        {
+            var assay = (Assay)MemberwiseClone();
+            assay.RenderSetting = RenderSetting.DeepClone();
+            return assay;
         }
     }
 
@@ -251,8 +508,14 @@ namespace Qualero.LineGene.Models
     }
 
     [Serializable]
-    public class DyeCollection : List<Dye>
+    public class DyeCollection : FreezableCollection<Dye>
     {
+        public void Add(DyeCollection dyes)
+        {
+            foreach (var dye in dyes)
+                Add(dye);
+        }
+
         /// <summary>
         /// 染料所在通道 (从 1 开始); 找不到时为 0.
         /// </summary>

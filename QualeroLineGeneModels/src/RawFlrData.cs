@@ -29,7 +29,7 @@ namespace Qualero.LineGene.Models
 
         public byte StageIndex { get; set; }
 
-        public byte CycleIndex { get; set; }
+        public int CycleIndex { get; set; }
 
         public double Temp { get; set; }
 
@@ -43,21 +43,32 @@ namespace Qualero.LineGene.Models
         /// </summary>
         public double[][] Intensities { get; set; }
 
+        private double[][] rawIntensities;
+
         /// <summary>
-        /// 未经校准的原始荧光值 [通道][孔].
+        /// 未经平滑的原始荧光值 [通道][孔]; 没有另存一份时就是 <see cref="Intensities"/>.
         /// </summary>
-        public double[][] RawIntensities { get; set; }
+        public double[][] RawIntensities
+        {
+            get { return rawIntensities ?? Intensities; }
+            set { rawIntensities = value; }
+        }
 
         /// <summary>
         /// 各通道是否已校准.
         /// </summary>
         public bool[] IsCalibrated { get; set; }
 
+        /// <summary>
+        /// 一个循环中各采样步骤的荧光 (多步采样时).
+        /// </summary>
+        public double[][] AllStepIntensities { get; set; }
+
         public RawFlrData DeepClone()
         {
             var data = (RawFlrData)MemberwiseClone();
             data.Intensities = Intensities == null ? null : Intensities.Select(x => x == null ? null : (double[])x.Clone()).ToArray();
-            data.RawIntensities = RawIntensities == null ? null : RawIntensities.Select(x => x == null ? null : (double[])x.Clone()).ToArray();
+            data.rawIntensities = rawIntensities == null ? null : rawIntensities.Select(x => x == null ? null : (double[])x.Clone()).ToArray();
             data.ChannelTemp = ChannelTemp == null ? null : (double[])ChannelTemp.Clone();
             data.IsCalibrated = IsCalibrated == null ? null : (bool[])IsCalibrated.Clone();
             return data;
@@ -73,6 +84,27 @@ namespace Qualero.LineGene.Models
 
         public RawFlrDataCollection(IEnumerable<RawFlrData> items) : base(items)
         {
+        }
+
+        [NonSerialized]
+        private object syncObj;
+
+        /// <summary>
+        /// 运行中增删数据时加锁用.
+        /// </summary>
+        public object SyncObj
+        {
+            get
+            {
+                if (syncObj == null)
+                    syncObj = new object();
+                return syncObj;
+            }
+        }
+
+        public RawFlrDataCollection DeepClone()
+        {
+            return new RawFlrDataCollection(this.Select(x => x.DeepClone()));
         }
     }
 }

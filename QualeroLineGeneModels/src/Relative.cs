@@ -144,9 +144,17 @@ namespace Qualero.LineGene.Models
         public GeneStudyInfo()
         {
             Experiments = new List<StudyExperiment>();
+            Properties = new StringProperties();
         }
 
+        public string StudyName { get; set; }
+
         public IList<StudyExperiment> Experiments { get; private set; }
+
+        /// <summary>
+        /// 其他属性 (保存时间等).
+        /// </summary>
+        public StringProperties Properties { get; private set; }
 
         /// <summary>
         /// 研究的相对定量设置; 新研究为 null, 分析时从第一个实验复制.
@@ -171,14 +179,27 @@ namespace Qualero.LineGene.Models
         {
             FilePath = filePath;
             Dyes = new DyeCollection();
-            Dyes.AddRange(exper.Dyes);
+            Dyes.Add(exper.Dyes);
             Detectors = new List<Detector>(exper.Detectors);
             Wells = new WellCollection();
-            Wells.AddRange(exper.Plate.Wells);
+            foreach (Well well in exper.Plate.Wells)
+                Wells.Add(well);
             WcResults = new CtWcResultCollection();
             WcResults.AddRange(exper.Analysis.Result.WcResults);
             RqSetting = exper.Analysis.Setting.RqSetting;
+            Samples = new List<Sample>(exper.Samples);
+            Program = exper.RunInfo.Program ?? exper.Program;
+            CtSetting = exper.Analysis.Setting.CtSetting;
         }
+
+        public IList<Sample> Samples { get; private set; }
+
+        /// <summary>
+        /// 实验运行的程序.
+        /// </summary>
+        public RunProgram Program { get; private set; }
+
+        public CtAnalysisSetting CtSetting { get; private set; }
 
         public string FilePath { get; private set; }
 
@@ -206,7 +227,10 @@ namespace Qualero.LineGene.Models
             Wells = new WellCollection();
             WcResults = new CtWcResultCollection();
             ScResults = new CtScResultCollection();
+            Samples = new List<Sample>();
         }
+
+        public IList<Sample> Samples { get; private set; }
 
         public DyeCollection Dyes { get; private set; }
 
@@ -235,7 +259,7 @@ namespace Qualero.LineGene.Models
                     if (detector == null || detector.Assays.Count == 0)
                         continue;
 
-                    DetectorTask newTask = new DetectorTask { Detector = detector };
+                    DetectorTask newTask = new DetectorTask();
                     foreach (AssayTask assayTask in task.AssayTasks)
                     {
                         Assay assay = detector.Assays.FirstOrDefault(x => x.Name == assayTask.Assay.Name) ?? detector.Assays[0];

@@ -23,6 +23,32 @@ namespace Qualero.LineGene.Models
 
         public bool IsCoverEnabled { get; set; }
 
+        /// <summary>
+        /// 用另一个程序的阶段与设置替换本程序的.
+        /// </summary>
+        public void UpdateFrom(RunProgram program)
+        {
+            RunProgram copy = program.DeepClone();
+            Stages.Clear();
+            foreach (var stage in copy.Stages)
+                Stages.Add(stage);
+            TubeVolume = copy.TubeVolume;
+            CoverTemp = copy.CoverTemp;
+            IsCoverEnabled = copy.IsCoverEnabled;
+            IsTubeMode = copy.IsTubeMode;
+            IsFastControl = copy.IsFastControl;
+        }
+
+        /// <summary>
+        /// 单管 (而非整板) 控温.
+        /// </summary>
+        public bool IsTubeMode { get; set; }
+
+        /// <summary>
+        /// 快速控温.
+        /// </summary>
+        public bool IsFastControl { get; set; }
+
         public RunProgram DeepClone()
         {
             var program = (RunProgram)MemberwiseClone();
@@ -44,11 +70,16 @@ namespace Qualero.LineGene.Models
     [Serializable]
     public class RunStage
     {
+        public RunStage()
+            : this(RunStageType.None)
+        {
+        }
+
         public RunStage(RunStageType stageType)
         {
             StageType = stageType;
             CycleCount = 1;
-            Steps = new List<RunStep>();
+            Steps = new RunStepCollection();
         }
 
         public RunStageType StageType { get; set; }
@@ -60,7 +91,7 @@ namespace Qualero.LineGene.Models
         /// </summary>
         public int StepHoldingSeconds { get; set; }
 
-        public IList<RunStep> Steps { get; private set; }
+        public RunStepCollection Steps { get; private set; }
 
         public RunStep AddStep(double targetTemp, int holdingSeconds, bool isScan)
         {
@@ -69,12 +100,43 @@ namespace Qualero.LineGene.Models
             return step;
         }
 
+        /// <summary>
+        /// 类型、循环数与各步骤的温度、时间、速率、采样都相同.
+        /// </summary>
+        public bool AreEqual(RunStage other)
+        {
+            if (other == null || other.StageType != StageType || other.CycleCount != CycleCount
+                || other.StepHoldingSeconds != StepHoldingSeconds || other.Steps.Count != Steps.Count)
+                return false;
+            for (int i = 0; i < Steps.Count; i++)
+            {
+                RunStep a = Steps[i];
+                RunStep b = other.Steps[i];
+                if (a.TargetTemp != b.TargetTemp || a.HoldingSeconds != b.HoldingSeconds || a.RampRate != b.RampRate
+                    || a.IsScan != b.IsScan || a.IsDissociation != b.IsDissociation || a.StepTemp != b.StepTemp
+                    || a.ExtionTargetTemp != b.ExtionTargetTemp || a.ExtionBeginCycle != b.ExtionBeginCycle)
+                    return false;
+            }
+            return true;
+        }
+
         public RunStage DeepClone()
         {
             var stage = (RunStage)MemberwiseClone();
-            stage.Steps = Steps.Select(x => { var s = x.DeepClone(); s.Stage = stage; return s; }).ToList();
+            stage.Steps = new RunStepCollection();
+            foreach (var step in Steps)
+            {
+                var s = step.DeepClone();
+                s.Stage = stage;
+                stage.Steps.Add(s);
+            }
             return stage;
         }
+    }
+
+    [Serializable]
+    public class RunStepCollection : List<RunStep>
+    {
     }
 
     /// <summary>
@@ -106,6 +168,16 @@ namespace Qualero.LineGene.Models
         public bool IsScan { get; set; }
 
         public bool IsDissociation { get; set; }
+
+        /// <summary>
+        /// 连续扫描 (熔解中边升温边采样).
+        /// </summary>
+        public bool IsContinueScan { get; set; }
+
+        /// <summary>
+        /// 梯度温度 (0 表示不用梯度).
+        /// </summary>
+        public double GradTemp { get; set; }
 
         /// <summary>
         /// 熔解步的温度增量, 或延伸步每个循环的温度变化.

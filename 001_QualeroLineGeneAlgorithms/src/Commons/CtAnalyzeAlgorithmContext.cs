@@ -71,6 +71,7 @@ namespace Qualero.LineGene.Algorithms.Commons
                     DetectorName = assay.Detector.Name,
                     ChannelIndex = assay.ChannelIndex,
                     AssayName = assay.Name,
+                    Assay = assay,
                 };
                 ctSetting.AssaySettings.Add(assaySetting);
             }

@@ -326,6 +326,10 @@ namespace Qualero.LineGene.Services.DataQuery
                 // it matches any substring.
                 if (cond.Operator == "like")
                 {
+                    // SQLite's own like() ignores ASCII case; this pragma makes it case-sensitive
+                    // on this connection.
+                    cmd.CommandText = "PRAGMA case_sensitive_like = ON";
+                    cmd.ExecuteNonQuery();
                     //SQLite数据库没有like的关键词，因此使用的是自编的UDF
                     cmd.CommandText = "select distinct ID from Samples where ColumnName=@ColumnName and like(@ColumnValue, ColumnValue)";
                 }

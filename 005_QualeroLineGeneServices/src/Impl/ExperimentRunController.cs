@@ -214,7 +214,7 @@ namespace Qualero.LineGene.Services.Impl
 
                 //Run				
                 var start = InstEx.CreateProtocol<StartRunProtocol>();
-                runStageProtocol.IsTubeMode = program.IsTubeMode;
+                start.IsTubeMode = program.IsTubeMode;
                 start.Execute();
                 Context.Instrument.ReadRunMinutes();
 

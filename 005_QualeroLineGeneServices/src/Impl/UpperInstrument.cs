@@ -24,7 +24,7 @@ namespace Qualero.LineGene.Services.Impl
         private IList<Func<bool>> _guardActions = new List<Func<bool>>();
 
         private Action _dryEndCallback;
-        private Action<int[,]> _adjustXAxisResultCallback;
+        private Action<int[,]> _adjustXAxisResultCallback { get { return InstrumentControlHelper.AdjustXAxisResultCallback; } set { InstrumentControlHelper.AdjustXAxisResultCallback = value; } }
 
         private DateTime stateUpdateTime = DateTime.Now;
         private bool isMustUpdateState = true;
@@ -231,6 +231,7 @@ namespace Qualero.LineGene.Services.Impl
             {
                 // Connect.1.保存连接的UpperInstrument对象
                 UpperService.UpperInstrumentsInfo.SetCurrentInstrument(this);
+                if (_guardTask == null) this.StartGuardTask();
             }
 
             return _isConnected;
@@ -443,7 +444,7 @@ namespace Qualero.LineGene.Services.Impl
             var protocol = UpperService.Current.Conn.CreateProtocol<ReadSerialNoProtocol>();
             protocol.Execute();
             this.SerialNo = protocol.SerialNo;
-            return this.SerialNo;
+            return protocol.SerialNo;
         }
 
         /// <summary>

@@ -32,6 +32,8 @@ namespace Qualero.LineGene.Services.Reports
             InspectionSheetCount = _reports.Count;
             _sampleKitResults = Custom1ReportHelper.GetCachedSampleKitResults(exper);
             _config = Custom1ReportHelper.GetCustom1ReportConfig(exper);
+            // Every kit of the config until SetKitNames narrows the list to a template's kits.
+            _kitNames = _config.Kits.Select(x => x.Name).ToList();
             _custom1Fields = new Dictionary<string, string>();
         }
 
@@ -48,16 +50,15 @@ namespace Qualero.LineGene.Services.Reports
             // The fields are rebuilt for each sheet, so no values from the previous sample carry
             // over.
             _custom1Fields.Clear();
-            // SetKitNames must be called before this; a null _kitNames throws here.
             foreach (string kitName in _kitNames)
             {
                 var item = _currentKitResults == null ? null : _currentKitResults.FirstOrDefault(x => x.KitName == kitName);
 
                 // Each kit adds three report fields. If the kit has no result for this sample, or
                 // a value is null, the field shows "FALSE" instead of being left blank.
-                _custom1Fields[_config.ConvertToNameInReport(kitName, "GeneType")] = (item == null || item.Result == null || item.Result.GeneType == null ? "FALSE" : item.Result.GeneType);
-                _custom1Fields[_config.ConvertToNameInReport(kitName, "Medication")] = (item == null || item.Result == null || item.Result.Medication == null ? "FALSE" : item.Result.Medication);
-                _custom1Fields[_config.ConvertToNameInReport(kitName, "MetabolismVelocity")] = (item == null || item.Result == null || item.Result.MetabolismVelocity == null ? "FALSE" : item.Result.MetabolismVelocity);
+                _custom1Fields[Custom1ReportHelper.ConvertToNameInReport(_config, kitName, "GeneType")] = (item == null || item.Result == null || item.Result.GeneType == null ? "FALSE" : item.Result.GeneType);
+                _custom1Fields[Custom1ReportHelper.ConvertToNameInReport(_config, kitName, "Medication")] = (item == null || item.Result == null || item.Result.Medication == null ? "FALSE" : item.Result.Medication);
+                _custom1Fields[Custom1ReportHelper.ConvertToNameInReport(_config, kitName, "MetabolismVelocity")] = (item == null || item.Result == null || item.Result.MetabolismVelocity == null ? "FALSE" : item.Result.MetabolismVelocity);
             }
         }
 

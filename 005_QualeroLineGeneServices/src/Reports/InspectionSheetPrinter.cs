@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Drawing;
 using System.Drawing.Printing;
 using System.Windows.Forms;
 using Qualero.LineGene.Models;
@@ -136,14 +137,16 @@ namespace Qualero.LineGene.Services.Reports
 
       int contentHeight = _render.Context.Zoom(Template.Size.Height);
 
+      // Mono leaves the printable area empty; the whole page is printable then.
+      RectangleF printableArea = e.PageSettings.PrintableArea.IsEmpty ? e.PageBounds : e.PageSettings.PrintableArea;
       // Offsets shift drawing back by the unprintable margin, because OriginAtMargins is false.
-      printValueProvider.OffsetWidth = (int)(0 - e.PageSettings.PrintableArea.Left);
-      printValueProvider.OffsetHeight = (int)(0 - e.PageSettings.PrintableArea.Top);
+      printValueProvider.OffsetWidth = (int)(0 - printableArea.Left);
+      printValueProvider.OffsetHeight = (int)(0 - printableArea.Top);
       if (_reportCountPerPage > 1)
       {
         // Spreads the leftover printable height evenly across the gaps: height 1100, sheet 500, 2
         // per page gives a step of 500 + 100 = 600.
-        contentHeight += (int)(e.PageSettings.PrintableArea.Height - contentHeight * _reportCountPerPage) / (_reportCountPerPage - 1);
+        contentHeight += (int)(printableArea.Height - contentHeight * _reportCountPerPage) / (_reportCountPerPage - 1);
       }
       // Stops at the last sheet, so the final page may be only partly filled.
       for (int j = 0; j < _reportCountPerPage && _x + j < _reportCount; j++)

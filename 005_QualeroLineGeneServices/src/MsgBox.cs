@@ -1,0 +1,50 @@
+namespace Qualero.LineGene.MsgBoxHelper
+{
+    using Qualero.LineGene.Commons.Log;
+
+    /// <summary>
+    /// 消息框: 界面在启动时注册它的实现 (<see cref="MsgBox.Current"/>).
+    /// </summary>
+    public interface IMsgBox
+    {
+        MsgBoxResult ShowYesNo(string message);
+
+        void ShowError(string message);
+
+        void ShowInfo(string message);
+    }
+
+    /// <summary>
+    /// 服务层使用的消息框入口. 没有注册界面时, 消息写入日志, 询问一律回答 No.
+    /// </summary>
+    public static class MsgBox
+    {
+        private static readonly ILogger logger = LogManager.Default.GetLogger("MsgBox");
+
+        public static IMsgBox Current { get; set; }
+
+        public static MsgBoxResult ShowYesNo(string message)
+        {
+            if (Current != null)
+                return Current.ShowYesNo(message);
+            logger.Info("Question answered No without a user interface: " + message);
+            return MsgBoxResult.No;
+        }
+
+        public static void ShowError(string message)
+        {
+            if (Current != null)
+                Current.ShowError(message);
+            else
+                logger.Error(message);
+        }
+
+        public static void ShowInfo(string message)
+        {
+            if (Current != null)
+                Current.ShowInfo(message);
+            else
+                logger.Info(message);
+        }
+    }
+}

@@ -1,0 +1,52 @@
+namespace Qualero.LineGene.Models
+{
+    using System;
+    using System.Collections.Generic;
+
+    /// <summary>
+    /// 字符串属性表: 按键存取字符串值; 取不到时为 null, 设为 null 即删除.
+    /// </summary>
+    [Serializable]
+    public class StringProperties
+    {
+        private readonly Dictionary<string, string> values = new Dictionary<string, string>();
+
+        public string this[string key]
+        {
+            get { return Get(key); }
+            set { Set(key, value); }
+        }
+
+        public IEnumerable<string> Keys
+        {
+            get { return values.Keys; }
+        }
+
+        public string Get(string key)
+        {
+            string value;
+            return values.TryGetValue(key, out value) ? value : null;
+        }
+
+        public void Set(string key, string value)
+        {
+            if (value == null)
+                values.Remove(key);
+            else
+                values[key] = value;
+        }
+
+        public void Add(string key, string value)
+        {
+            Set(key, value);
+        }
+
+        public StringProperties DeepClone()
+        {
+            var clone = new StringProperties();
+            foreach (var kv in values)
+                clone.values[kv.Key] = kv.Value;
+            return clone;
+        }
+    }
+}

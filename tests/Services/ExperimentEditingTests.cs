@@ -1,0 +1,124 @@
+namespace Qualero.LineGene.Tests.Services
+{
+    using System;
+    using System.Linq;
+    using Qualero.LineGene.Models;
+    using Qualero.LineGene.Services;
+    using Qualero.LineGene.Services.ExperimentEditHelpers;
+    using Xunit;
+
+    [Collection("CalculateConfig")]
+    public class ExperimentEditingTests
+    {
+        public ExperimentEditingTests()
+        {
+            ServicesFixture.EnsureStarted();
+        }
+
+        [Fact]
+        public void Startup_ReadsSettingsAndCreatesConfigFiles()
+        {
+            string configDir = AppHelper.Config.GetConfigDir();
+
+            Assert.True(System.IO.File.Exists(System.IO.Path.Combine(configDir, "calculate.cfg")));
+            Assert.Equal(6611, TcpPortConfig.TcpPort);
+            Assert.Equal(4, AppHelper.Config.GetValidChannelCount());
+            Assert.Equal(4, DyeHelper.UsedDyes.Count);
+            Assert.Contains(KnownColumns.SampleName, ColumnHelper.ColumnSetting.SampleColumnNames());
+            Assert.Equal(".fqd", I18nHelper.GetMessage("PcrFileExt.Experiment"));
+            Assert.True(AppHelper.IsSingleMode);
+        }
+
+        [Fact]
+        public void CreateExperiment_BuildsProgramDyesAndDetectorsByType()
+        {
+            Experiment absolute = ExperimentEditor.CreateExperiment(ExperimentType.Absolute, PlateType.Pt96);
+            Assert.Equal(new[] { RunStageType.PreDenaturation, RunStageType.ThermalCycling }, absolute.Program.Stages.Select(x => x.StageType).ToArray());
+            Assert.Equal(4, absolute.Dyes.Count);
+            Assert.Single(absolute.Detectors);
+            Assert.Equal(ExperimentPurpose.Normal, absolute.Properties.Purpose);
+
+            Experiment melt = ExperimentEditor.CreateExperiment(ExperimentType.MeltCurveAssay, PlateType.Pt48);
+            Assert.Equal(RunStageType.MeltCurve, melt.Program.Stages.Last().StageType);
+            Assert.Equal(48, melt.GetWellCount());
+        }
+
+        [Fact]
+        public void Editing_AddsDetectorsAssaysSamplesStagesAndSteps()
+        {
+            Experiment exper = ExperimentEditor.CreateExperiment(ExperimentType.Relative, PlateType.Pt96);
+            Detector detector = exper.CreateDetector();
+            exper.Detectors.Add(detector);
+            Assay assay = exper.CreateAssay(detector);
+            detector.Assays.Add(assay);
+            Sample sample = exper.CreateSample("P-01");
+            RunStage stage = exper.CreateRunStage(RunStageType.MeltCurve);
+            RunStep step = exper.CreateRunStep(stage.Steps.Last());
+
+            Assert.Same(detector, assay.Detector);
+            Assert.NotEqual(exper.Detectors[0].Name, detector.Name);
+            Assert.Equal("P-01", sample.SampleId);
+            Assert.False(string.IsNullOrEmpty(sample.Get(KnownColumns.SamplingTime)));
+            Assert.NotEmpty(stage.Steps);
+            Assert.NotNull(step);
+        }
+
+        [Fact]
+        public void ImportSetup_CopiesPlateTargetsAndSamplesOfTheSameType()
+        {
+            Experiment source = ExperimentFileTests.CreateAnalysedExperiment();
+            Experiment dest = ExperimentEditor.CreateExperiment(ExperimentType.Absolute, PlateType.Pt96);
+
+            dest.ImportSetup(source, ImportFileSetupOptions.Plate | ImportFileSetupOptions.Target | ImportFileSetupOptions.Sample);
+
+            Assert.Equal("U1", dest.Plate.Wells[1].SampleId);
+            Assert.Equal(AssayTaskType.Unknown, dest.Plate.Wells[1].FindAssayTasks(x => true).Single().TaskType);
+            Assert.Contains(dest.Samples, x => x.SampleId == "S1");
+
+            Experiment relative = ExperimentEditor.CreateExperiment(ExperimentType.Relative, PlateType.Pt96);
+            Assert.Throws<ApplicationException>(() => relative.ImportSetup(source, ImportFileSetupOptions.Plate));
+        }
+
+        [Fact]
+        public void CalibrationExperiments_HaveTheirPurposeAndTasks()
+        {
+            Assert.True(ExperimentPurpose.IsBaselineMeasurement(ExperimentEditor.CreateBaselineMeasurementExperiment(PlateType.Pt96)));
+            Experiment crosstalk = ExperimentEditor.CreateCrosstalkCorrectionParameterMeasurementExperiment(PlateType.Pt96);
+            Assert.True(ExperimentPurpose.IsCrosstalkCorrectionParameterMeasurement(crosstalk));
+            Assert.Equal(new[] { "F1", "F2" }, crosstalk.Detectors.Select(x => x.Name).ToArray());
+            Assert.Equal(RunStageType.MeltCurve, crosstalk.Program.Stages.Last().StageType);
+            Assert.True(ExperimentPurpose.IsCrosstalkGainParameterMeasurement(ExperimentEditor.CreateCrosstalkGainParameterMeasurementExperiment(PlateType.Pt96)));
+            Assert.True(ExperimentPurpose.IsReferenceGainMeasurement(ExperimentEditor.CreateReferenceGainMeasurementExperiment(PlateType.Pt96)));
+            Assert.True(ExperimentPurpose.IsWellCalMeasurement(ExperimentEditor.CreateWellCofeeMeasurementExperiment(PlateType.Pt96)));
+        }
+
+        [Fact]
+        public void TargetLibrary_SavesAndReopensTheDetectorsOfEachType()
+        {
+            var editor = new TargetLibraryEditor(ExperimentType.Snp, PlateType.Pt96);
+            editor.CurrentDetector = editor.CreateDetector();
+            editor.CurrentDetector.Name = "rs123";
+            editor.Detectors.Add(editor.CurrentDetector);
+            editor.BackupCurrentDetector();
+            editor.CurrentDetector.Name = "changed";
+            editor.RestoreCurrentDetector();
+            editor.Save();
+
+            var reopened = new TargetLibraryEditor(ExperimentType.Snp, PlateType.Pt96);
+            Assert.Contains(reopened.Detectors, x => x.Name == "rs123");
+            Assert.DoesNotContain(new TargetLibraryEditor(ExperimentType.Hrm, PlateType.Pt96).Detectors, x => x.Name == "rs123");
+        }
+
+        [Fact]
+        public void TaCalculator_GivesTmAndAnnealingAndRejectsABadPrimer()
+        {
+            TaCalculatedTemperature result = TaCalculator.Calculate("AGCGTACGTTAGCATGCAGT", "TTGCAGGCATCGATCGGTAA");
+
+            Assert.InRange(result.Forward, 50, 70);
+            Assert.InRange(result.Reverse, 50, 70);
+            Assert.True(result.Anneling < Math.Min(result.Forward, result.Reverse));
+            var error = Assert.Throws<ApplicationException>(() => TaCalculator.Calculate("AGCTXX", null));
+            Assert.Equal(I18nHelper.GetMessage("TaCalculator.InvalidDNAString"), error.Message);
+        }
+    }
+}
