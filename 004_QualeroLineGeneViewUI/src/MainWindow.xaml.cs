@@ -32,7 +32,7 @@ using System.Threading;
 using System.Windows.Media.Animation;
 using Qualero.LineGene.Services.ExperimentEditHelpers;
 using System.Linq;
-using TargetLibraryEditor = Qualero.LineGene.Services.TargetLibraryEditor;
+using TargetLibraryEditor = Qualero.LineGene.Services.ExperimentEditHelpers.TargetLibraryEditor;
 using Qualero.LineGene.Communications.Protocols;
 using CommunicateWithMetroUIHelper = Qualero.LineGene.Services.CommunicateWithMetroUIHelper;
 using Color = System.Windows.Media.Color;

@@ -88,7 +88,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
 
             // Items are taken in reverse of the helper's priority order. Each item here writes its
             // own file, so the order only affects which file is written first.
-            var allexportItemsInPriority = ExperExportHelper.GetAllExportItems().Where(x => exportItems.HasFlag(x)).ToArray().Reverse().ToArray();
+            var allexportItemsInPriority = ExperExportHelper.GetAllExportItems().Where(x => exportItems.HasFlag(x)).ToArray().AsEnumerable().Reverse().ToArray();
 
             bool isExportMeltStage = false;
             bool isExportQuanStage = false;
@@ -197,7 +197,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
             }
             // Reversing twice leaves the helper's own order unchanged. That order decides the
             // order of sheets in the workbook.
-            var allexportItemsInPriority = ExperExportHelper.GetAllExportItems().Where(x => exportItems.HasFlag(x)).Reverse().ToArray().Reverse();
+            var allexportItemsInPriority = ExperExportHelper.GetAllExportItems().Where(x => exportItems.HasFlag(x)).Reverse().ToArray().AsEnumerable().Reverse();
             DataTable = new List<DataTable>();
 
             var head = new Dictionary<DataTable, List<string>>();
@@ -379,7 +379,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
 
             // Max over an empty sequence throws. Both the outer AssayResults and each WcResults
             // collection must be non-empty.
-            return _exper.Analysis.Result.MeltResult.AssayResults.Max(
+            return (int)_exper.Analysis.Result.MeltResult.AssayResults.Max(
                      ar => ar.WcResults.Max(wr => wr.ValidPeakCount));
 
         }
@@ -468,7 +468,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
 
             // The melt stage comes from the melt analysis setting, not from the stage argument of
             // the per-stage export.
-            short meltStageIndex = _exper.Analysis.Setting.MeltSetting.UsedStageIndex;
+            short meltStageIndex = (short)_exper.Analysis.Setting.MeltSetting.UsedStageIndex;
             var list = _exper.RawData.Where(x => x.StageIndex == meltStageIndex).ToList();
             if (list == null || list.Count < 1)
             {
@@ -1297,7 +1297,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                         formatRage(eh, origTop, origLeft, dt_cycle.Columns.Count, dt_cycle.Rows.Count + 1);
                         origTop += dt_cycle.Rows.Count;
                         break;
-                    case RunStageType.Holding:
+                    case RunStageType.Hold:
                         DataTable dt_hold = createHold(rs);
                         string[,] arr2 = new string[1, 2];
                         arr2[0, 0] = I18nHelper.GetMessage("Export.StageTypeLabel");
@@ -1362,7 +1362,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
 
 
                         break;
-                    case RunStageType.Holding:
+                    case RunStageType.Hold:
                         DataTable dt_hold = createHold(rs);
                         List<string> arr2 = new List<string>();
                         arr2.Add(I18nHelper.GetMessage("Export.StageTypeLabel"));
@@ -1408,7 +1408,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                     throw new ArgumentException("RunStage cannot be None");
                 case RunStageType.Quantification:
                     return createCycle(rs);
-                case RunStageType.Holding:
+                case RunStageType.Hold:
                     return createHold(rs);
                 case RunStageType.Melting:
                     return createMelt(rs);
@@ -1563,7 +1563,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
             // The passive reference channel is exported too, even though no assay uses it. First
             // throws if no dye has that name.
             if (!string.IsNullOrEmpty(_exper.Properties.PassiveReferenceDyeName))
-                channels.Add(_exper.Dyes.First(x => x.Name == _exper.Properties.PassiveReferenceDyeName).Channel);
+                channels.Add((byte)_exper.Dyes.First(x => x.Name == _exper.Properties.PassiveReferenceDyeName).Channel);
             var wells = GetArrangedWells();
 
             foreach (var prc in list)
@@ -1650,7 +1650,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
             foreach (KeyValuePair<int, string> pair in _samplingChannels) dt.Columns.Add(pair.Value);
 
 
-            short meltStageIndex = _exper.Analysis.Setting.MeltSetting.UsedStageIndex;
+            short meltStageIndex = (short)_exper.Analysis.Setting.MeltSetting.UsedStageIndex;
             var list = _exper.RawData.Where(x => x.StageIndex == meltStageIndex).ToList();
             if (list == null || list.Count == 0)
             {
@@ -1662,7 +1662,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
             var channels = new List<byte>(_exper.GetPlateUsedChannels());
 
             if (!string.IsNullOrEmpty(_exper.Properties.PassiveReferenceDyeName))
-                channels.Add(_exper.Dyes.First(x => x.Name == _exper.Properties.PassiveReferenceDyeName).Channel);
+                channels.Add((byte)_exper.Dyes.First(x => x.Name == _exper.Properties.PassiveReferenceDyeName).Channel);
             var wells = GetArrangedWells();
 
             int i = 0;
@@ -3520,8 +3520,8 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                             }
                         }
 
-                        var wells2 = _exper.Plate.Wells.Where(x => x.WellIndex >= ctIndex && x.WellIndex < ctIndex + _exper.Plate.PlateType.ColumnCount).ToList();
-                        foreach (var well in wells2)
+                        var wells3 = _exper.Plate.Wells.Where(x => x.WellIndex >= ctIndex && x.WellIndex < ctIndex + _exper.Plate.PlateType.ColumnCount).ToList();
+                        foreach (var well in wells3)
                         {
                             var cw= aWcResults.Where(x => x.WellIndex == well.WellIndex).FirstOrDefault();
                             if(cw != null)

@@ -85,7 +85,8 @@ namespace Qualero.LineGene.Tests.Communications
             });
             server.IsBackground = true;
             server.Start();
-            TcpClientConnection conn = new TcpClientConnection();
+            // A loaded machine can take longer than the default 3 s to connect on loopback.
+            TcpClientConnection conn = new TcpClientConnection { ReadTimeoutMillseconds = 15000 };
             try
             {
                 ConnectionFactory.Connect(InstrumentAddress.CreateTcpAddress("127.0.0.1:" + port), conn);

@@ -1,6 +1,7 @@
 namespace Qualero.LineGene.Tests.Services
 {
     using System.IO;
+    using System.Linq;
     using Qualero.LineGene.Models;
     using Qualero.LineGene.Services;
     using Xunit;
@@ -51,6 +52,33 @@ namespace Qualero.LineGene.Tests.Services
         {
             File.WriteAllLines(ConnectableUpperHelper.GetSaveFilePath(), new[] { "127.0.0.1 ", "localhost" });
             Assert.Equal(new[] { "127.0.0.1", "localhost" }, ConnectableUpperHelper.Load().ToArray());
+        }
+
+        [Fact]
+        public void SelectableColumns_KeepOnlyTextColumnsOfTheSystem()
+        {
+            var sex = new SelectableColumn(KnownColumns.Sex, "Sex");
+            sex.AddSelectItem("F");
+            sex.AddSelectItem("M");
+            SelectableColumnHelper.Save(new[] { sex, new SelectableColumn(KnownColumns.SamplingTime, "Sampled"), new SelectableColumn("Unknown", "x") });
+
+            var loaded = SelectableColumnHelper.Load();
+
+            Assert.Equal(KnownColumns.Sex, loaded.Single().ColumnName);
+            Assert.Equal(new[] { "F", "M" }, loaded.Single().SelectItems.ToArray());
+        }
+
+        [Fact]
+        public void DefaultNegativeJudgement_IsSavedOverTheBuiltInDefault()
+        {
+            FileHelper.Delete(AppHelper.ConfigFile.GetDefaultNegativeJudgementSettingFile().FilePath);
+            NegativeJudgementSetting builtIn = NegativeJudgementHelper.GetDefaultSetting();
+            Assert.Equal(30, builtIn.ReferenceCt);
+
+            NegativeJudgementHelper.SaveDefaultSetting(new NegativeJudgementSetting(500, 35, NegativeJudgementTargets.Ct));
+            NegativeJudgementSetting saved = NegativeJudgementHelper.GetDefaultSetting();
+            Assert.Equal(NegativeJudgementTargets.Ct, saved.Judgement);
+            Assert.Equal(35, saved.ReferenceCt);
         }
     }
 }

@@ -117,7 +117,7 @@ namespace Qualero.LineGene.Services.Impl
                 // A completed run gets its message from the caller; any other reason gets a
                 // localized message keyed by the reason name.
                 if (_context.StopReason != ExperimentStopReason.Completed)//上层保证了提示信息
-                    _context.Experiment.RunInfo.Message = I18nHelper.GetMessage(string.Format("ExperimentStopReason.{0}", _context.StopReason.ToString()));
+                    _context.Experiment.RunInfo.Message = I18nHelper.GetMessage(string.Format("ExperimentStopReason.{0}", I18nHelper.GetEnumName(_context.StopReason)));
                 RemoveReceivedPacketHandler();
                 ProcessAfterRunEnd();
             }
@@ -507,7 +507,7 @@ namespace Qualero.LineGene.Services.Impl
                 }
 
                 if (_context.StopReason != ExperimentStopReason.Completed)//上层保证了提示信息
-                    _context.Experiment.RunInfo.Message = I18nHelper.GetMessage(string.Format("ExperimentStopReason.{0}", _context.StopReason.ToString()));
+                    _context.Experiment.RunInfo.Message = I18nHelper.GetMessage(string.Format("ExperimentStopReason.{0}", I18nHelper.GetEnumName(_context.StopReason)));
 
                 ProcessAfterRunEnd();
             }
