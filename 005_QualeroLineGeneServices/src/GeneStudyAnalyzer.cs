@@ -120,7 +120,7 @@ namespace Qualero.LineGene.Services
                     // Wells are grouped by sample across experiments, so one sample gives one
                     // summary per detector; only the detector's first assay is used.
                     CtScResult scResult = new CtScResult(firstWell.SampleId, detector.Assays[0], AssayTaskType.Unknown);
-                    var ctResults = mergedExper.WcResults.Where(x => wells.Any(y => y.WellIndex == x.WellIndex)).ToArray();
+                    var ctResults = mergedExper.WcResults.Where(x => x.ChannelIndex == detector.Assays[0].ChannelIndex && wells.Any(y => y.WellIndex == x.WellIndex)).ToArray();
 
                     CtScResultHelper.Calculate(scResult, ctResults);
                     mergedExper.ScResults.Add(scResult);

@@ -21,7 +21,7 @@ namespace Qualero.LineGene.Tests.Algorithms
         /// the input, four-fold expression); "Down" 2.5e4/1e5 (a quarter). Standards 1e6..1e3 in
         /// duplicate carry both assays.
         /// </summary>
-        private static Experiment CreateAnalysedExperiment(RqAnalysisSetting setting)
+        internal static Experiment CreateAnalysedExperiment(RqAnalysisSetting setting)
         {
             AmplificationExperiment.LoadDefaultCalculateConfig();
             Assay target;

@@ -109,6 +109,10 @@ namespace Qualero.LineGene.Algorithms.Commons
         public void AcceptAnalyzedResult()
         {
             AnalysisResult result = Exper.Analysis.Result;
+            // 上次分析的结果 (包括现在已掩蔽的孔的) 全部换成本次的.
+            result.WcResults.Clear();
+            result.StandardResults.Clear();
+            Exper.Analysis.CtData.Intensities.Clear();
             foreach (var target in _targets)
             {
                 int channelIndex = target.ChannelIndex;
@@ -119,11 +123,9 @@ namespace Qualero.LineGene.Algorithms.Commons
                 {
                     AnalyzedWell well = target.Wells.First(x => x.WellIndex == wcResult.WellIndex);
                     wcResult.FittedCurve = well.FittedCurve;
-                    result.WcResults.RemoveAll(x => x.WellIndex == wcResult.WellIndex && x.ChannelIndex == channelIndex);
                     result.WcResults.Add(wcResult);
                 }
 
-                result.StandardResults.RemoveAll(x => x.DetectorName == target.Assay.Detector.Name && x.ChannelIndex == channelIndex);
                 if (target.StdCurveResult != null)
                     result.StandardResults.Add(target.StdCurveResult);
             }
