@@ -42,16 +42,16 @@ namespace Qualero.LineGene.Models
         }
 
         /// <summary>
-        /// 增益从 1 开始.
+        /// 增益档的序号 (增益 - 1) 从 0 开始.
         /// </summary>
-        public double GetIntensity(int wellIndex, int channelIndex, int gain)
+        public double GetIntensity(int wellIndex, int channelIndex, int gainIndex)
         {
-            return intensities[IndexOf(wellIndex, channelIndex, gain)];
+            return intensities[IndexOf(wellIndex, channelIndex, gainIndex)];
         }
 
-        public void SetIntensity(int wellIndex, int channelIndex, int gain, double intensity)
+        public void SetIntensity(int wellIndex, int channelIndex, int gainIndex, double intensity)
         {
-            intensities[IndexOf(wellIndex, channelIndex, gain)] = intensity;
+            intensities[IndexOf(wellIndex, channelIndex, gainIndex)] = intensity;
         }
 
         /// <summary>
@@ -60,14 +60,14 @@ namespace Qualero.LineGene.Models
         public double[] GetIntensities(int wellIndex, int channelIndex)
         {
             double[] result = new double[gainCount];
-            for (int gain = 1; gain <= gainCount; gain++)
-                result[gain - 1] = GetIntensity(wellIndex, channelIndex, gain);
+            for (int gainIndex = 0; gainIndex < gainCount; gainIndex++)
+                result[gainIndex] = GetIntensity(wellIndex, channelIndex, gainIndex);
             return result;
         }
 
-        private int IndexOf(int wellIndex, int channelIndex, int gain)
+        private int IndexOf(int wellIndex, int channelIndex, int gainIndex)
         {
-            return (wellIndex * channelCount + channelIndex) * gainCount + (gain - 1);
+            return (wellIndex * channelCount + channelIndex) * gainCount + gainIndex;
         }
     }
 }
