@@ -173,7 +173,7 @@ namespace Qualero.LineGene.Services
 
                     // Levels are scanned upward, so the first level that saturates sets the
                     // maximum; with MaxGainNum 8 and level index 4 above 3750 the maximum is 5.
-                    if (il > 3750)
+                    if (il > 3750 && gain.MaxGain == gainSetting.MaxGainNum)
                         gain.MaxGain = (byte)(i + 1);
                 }
 

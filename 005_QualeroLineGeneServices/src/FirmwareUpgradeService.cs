@@ -42,7 +42,7 @@ namespace Qualero.LineGene.Services
             this.binFilePath = binFilePath;
         }
 
-        private SerialPort _conn;
+        private SerialLink _conn;
         private int _totalFileLength;
         private int _sendFileLength;
         private List<byte> _receivedBytes;
@@ -90,21 +90,13 @@ namespace Qualero.LineGene.Services
 
             //连接仪器,波特率为19200
             _receivedBytes = new List<byte>();
-            _conn = new SerialPort(portName);
-            _conn.BaudRate = 19200;
-            _conn.DtrEnable = true;
-            _conn.DataBits = 8;
-            _conn.StopBits = StopBits.One;
-            _conn.ReadTimeout = 3000;
-            _conn.WriteTimeout = 3000;
-            _conn.ReceivedBytesThreshold = 1;
-            // Every incoming byte is buffered; the handshake checks the echo and any byte during
-            // data transfer counts as an error.
-            _conn.DataReceived += (sender, e) =>
-            {
-                while (_conn.BytesToRead > 0) _receivedBytes.Add((byte)_conn.ReadByte());
-            };
+            _conn = new SerialLink(portName, 19200);
             _conn.Open();
+            // Every incoming byte is buffered; the handshake checks the echo and any byte during
+            // data transfer counts as an error. SerialLink (which also opens a pseudo-terminal)
+            // has no DataReceived event, so a background reader fills the buffer until it closes.
+            var link = _conn;
+            new Thread(() => { var b = new byte[64]; try { while (link.IsOpen) { int n = link.Read(b, 0, b.Length, 100); lock (_receivedBytes) _receivedBytes.AddRange(b.Take(n)); } } catch (Exception) { } }) { IsBackground = true }.Start();
         }
 
         private void Disconnect()

@@ -15,11 +15,21 @@ namespace Qualero.LineGene.Communications
 
         private SerialPort _port;
         private PseudoTerminal _terminal;
+        private readonly int _baudRate = BaudRate;
 
         public SerialLink(string portName)
         {
             if (string.IsNullOrEmpty(portName)) throw new ArgumentNullException("portName");
             PortName = portName;
+        }
+
+        /// <summary>
+        /// 指定波特率 (如固件升级的 19200).
+        /// </summary>
+        public SerialLink(string portName, int baudRate)
+            : this(portName)
+        {
+            _baudRate = baudRate;
         }
 
         public string PortName { get; private set; }
@@ -32,7 +42,7 @@ namespace Qualero.LineGene.Communications
         public void Open()
         {
             if (IsOpen) throw new InvalidOperationException("Port is already open: " + PortName);
-            SerialPort port = new SerialPort(PortName, BaudRate, Parity.None, 8, StopBits.One);
+            SerialPort port = new SerialPort(PortName, _baudRate, Parity.None, 8, StopBits.One);
             port.Handshake = Handshake.None;
             port.DtrEnable = true;
             port.WriteTimeout = 3000;

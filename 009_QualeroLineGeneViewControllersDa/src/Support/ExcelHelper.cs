@@ -42,7 +42,7 @@ namespace Qualero.LineGene.View.Commons.Util
             var columns = new List<DataColumn>();
             foreach (DataColumn column in dt.Columns)
             {
-                if (delCol && (string.IsNullOrEmpty(column.ColumnName) || column.ColumnName.StartsWith("Column")))
+                if (delCol && NPOIHelper.IsUnnamed(column))
                     continue;
                 columns.Add(column);
             }

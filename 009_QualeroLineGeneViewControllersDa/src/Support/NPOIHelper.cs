@@ -140,7 +140,7 @@ namespace Qualero.LineGene.View.Commons.Util
         /// </summary>
         internal static int WriteTable(ISheet sheet, DataTable table, int top, int left)
         {
-            WriteLine(sheet, top++, left, table.Columns.Cast<DataColumn>().Select(c => UnnamedColumn.IsMatch(c.ColumnName) ? string.Empty : c.ColumnName));
+            WriteLine(sheet, top++, left, table.Columns.Cast<DataColumn>().Select(c => IsUnnamed(c) ? string.Empty : c.ColumnName));
             foreach (DataRow dataRow in table.Rows)
             {
                 IRow row = sheet.GetRow(top) ?? sheet.CreateRow(top);
@@ -170,6 +170,12 @@ namespace Qualero.LineGene.View.Commons.Util
                 cell.SetCellValue(Convert.ToDouble(value));
             else
                 cell.SetCellValue(Convert.ToString(value));
+        }
+
+        /// <summary>A column added without a name (the DataTable calls it Column1, Column2 ...).</summary>
+        internal static bool IsUnnamed(DataColumn column)
+        {
+            return UnnamedColumn.IsMatch(column.ColumnName);
         }
 
         private static void Save(IWorkbook workbook, string path)

@@ -341,7 +341,8 @@ namespace Qualero.LineGene.Stubs.Instrument
                     _pmt = ((SetPMTInfoProtocol)protocol).PMTInfo;
                     return BaseProtocol.ReplyOk;
                 case ProtocolTypes.SetChannelGain:
-                    if (busy) return BaseProtocol.ReplyBusy;
+                    // taken during a run too: the program's auto gain sets new gains after the first cycles
+                    if (_phase == Phase.Drying) return BaseProtocol.ReplyBusy;
                     _gains = ((SetChannelGainProtocol)protocol).Gains;
                     return BaseProtocol.ReplyOk;
                 case ProtocolTypes.SetChannelCoff:

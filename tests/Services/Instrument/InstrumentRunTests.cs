@@ -83,7 +83,7 @@ namespace Qualero.LineGene.Tests.Services
     [Collection("CalculateConfig")]
     public class InstrumentRunTests : IDisposable
     {
-        private const int Cycles = 12;
+        private const int Cycles = 25;
         private readonly StandInInstrument _standIn;
 
         public InstrumentRunTests()
@@ -101,14 +101,22 @@ namespace Qualero.LineGene.Tests.Services
         {
             GenericInstrument instrument = _standIn.Connect();
             Experiment exper = StandInInstrument.CreateRunExperiment(Cycles);
+            exper.Program.IsCoverEnabled = true;
+            exper.Program.CoverTemp = 105;
             var errors = new List<Exception>();
             Thread runner;
             IExperimentRunController controller = StandInInstrument.StartRun(instrument, exper, out runner, errors);
 
             Assert.True(StandInInstrument.WaitUntil(() => exper.RawData.Count > 0, 20000), "no fluorescence arrived");
+            // the cover heated first
+            Assert.False(controller.Context.IsCoverTempControling);
+            Assert.True(exper.RunInfo.Temps.First().CoverTemp < 1000, "the trace does not start with a cold cover");
             Assert.True(controller.Context.IsRunning);
             Assert.True(instrument.IsBusy);
-            Assert.True(exper.RuntimeInfo.LeaveRunSeconds > 0, "no remaining time");
+            int leaveAtStart = exper.RuntimeInfo.LeaveRunSeconds;
+            Assert.True(leaveAtStart > 60, "no remaining time: " + leaveAtStart);
+            Assert.True(StandInInstrument.WaitUntil(() => exper.RawData.Count > Cycles / 2, 30000));
+            Assert.True(exper.RuntimeInfo.LeaveRunSeconds < leaveAtStart, "the remaining time does not go down");
 
             Assert.True(runner.Join(60000), "the run did not end");
             Assert.Empty(errors);
@@ -118,6 +126,7 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Equal("400001", exper.RunInfo.SerialNo);
             Assert.True(exper.RunInfo.Temps.Count > 10);
             Assert.True(exper.RunInfo.Temps.Max(x => x.RealTemp) > 900, "no denaturation in the trace");
+            Assert.True(exper.RunInfo.Temps.Last().CoverTemp > 1000, "no cover temperature in the trace");
 
             int scanStage = exper.RunInfo.Program.Stages.IndexOf(exper.RunInfo.Program.Stages.First(x => x.StageType == RunStageType.ThermalCycling));
             RawFlrData[] cycles = exper.RawData.Where(x => x.StageIndex == scanStage).ToArray();
@@ -127,9 +136,61 @@ namespace Qualero.LineGene.Tests.Services
             Assert.True(Math.Abs(cycles.Last().Intensities[0][50] - cycles.First().Intensities[0][50]) < 1000, "an empty well moved");
             Assert.True(cycles.All(x => x.Intensities[0].Any(v => v > 0)));
 
-            // the run command then analyses the experiment
+            // auto-save (every 30 s while running; called here directly) writes the run to the auto-save folder
+            typeof(ExperimentRunController).GetMethod("AutoSaveExperiment", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(controller, new object[] { exper });
+            string saved = Path.Combine(AppHelper.Config.GetAutoSaveDir(), exper.RunInfo.StartTime.ToString("yyyyMMddHHmmss") + ".fqd");
+            Assert.True(File.Exists(saved), saved);
+            Assert.Equal(Cycles, ExperimentFileHelper.GetFile(saved).Load().RawData.Count(x => x.StageIndex == scanStage));
+
+            // the run command then analyses the experiment: the 1e7 standard crosses about 6.6 cycles before the 1e5 one
             ServiceHelper.GetAnalysisService().AutoAnalyze(exper);
-            Assert.True(exper.HasResult());
+            double ct7 = exper.Analysis.Result.GetWcResult(0, 0).Ct;
+            double ct5 = exper.Analysis.Result.GetWcResult(2, 0).Ct;
+            Assert.True(ct7 > 0 && ct5 > ct7 + 5 && ct5 < ct7 + 8, string.Format("Ct {0} and {1}", ct7, ct5));
+        }
+    }
+
+    /// <summary>
+    /// Job 2, auto gain: in the first cycles ReceivedFluorescenceSerive hands the readings to the
+    /// auto gain, which sends new gains to the running instrument; the cycles read while the gain
+    /// changed are then replaced by the first one read at the new gain.
+    /// </summary>
+    [Collection("CalculateConfig")]
+    public class InstrumentAutoGainTests : IDisposable
+    {
+        private readonly StandInInstrument _standIn;
+
+        public InstrumentAutoGainTests()
+        {
+            _standIn = new StandInInstrument(new InstrumentSettings { SerialNo = "400001", TimeScale = 100, OnlyListedWells = true });
+        }
+
+        public void Dispose()
+        {
+            _standIn.Dispose();
+        }
+
+        [Fact]
+        public void AutoGainRaisesTheGainOfADimChannel()
+        {
+            GenericInstrument instrument = _standIn.Connect();
+            Experiment exper = StandInInstrument.CreateRunExperiment(6);
+            Assert.Equal(GainType.AutoDetermine, exper.Calibration.Gain.GainType);
+            // empty wells read about 850 at gain 4: a target of 3000 asks for one gain step more (zoom 2)
+            exper.AutoGainTargetIntensities = new double[] { 3000, 3000, 3000, 3000, 3000, 3000, 3000, 3000 };
+            var errors = new List<Exception>();
+            Thread runner;
+            IExperimentRunController controller = StandInInstrument.StartRun(instrument, exper, out runner, errors);
+            Assert.True(StandInInstrument.WaitUntil(() => exper.RuntimeInfo.IsAutoGaining, 20000), "auto gain did not start");
+
+            Assert.True(runner.Join(60000), "the run did not end");
+            Assert.Empty(errors);
+            Assert.Equal(ExperimentStopReason.Completed, controller.Context.StopReason);
+            Assert.False(exper.RuntimeInfo.IsAutoGaining);
+            Assert.Equal(5, exper.Calibration.Gain.Gains[0]);
+            Assert.Equal(6, exper.RawData.Count);
+            // every cycle now reads at the doubled gain
+            Assert.True(exper.RawData.All(x => x.Intensities[0][50] > 1400), string.Join(",", exper.RawData.Select(x => x.Intensities[0][50])));
         }
     }
 }

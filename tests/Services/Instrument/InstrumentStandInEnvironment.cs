@@ -104,14 +104,16 @@ namespace Qualero.LineGene.Tests.Services
         }
 
         /// <summary>
-        /// What the run command does: PrepareRunAndValidate, then CreateController(exper).Run() on a
+        /// What the run command does: CreateController(exper), PrepareRunAndValidate, then Run() on a
         /// worker thread.
         /// </summary>
         public static IExperimentRunController StartRun(IInstrument instrument, Experiment exper, out Thread runner, List<Exception> errors)
         {
-            PrepareRunResult prepared = exper.PrepareRunAndValidate(instrument);
-            Assert.True(prepared.CanRun, prepared.Messages == null ? "" : string.Join("; ", prepared.Messages));
+            // as the run command: the controller (and its context) first, then validation with the
+            // context's instrument, then Run on a worker
             IExperimentRunController controller = instrument.CreateController(exper);
+            PrepareRunResult prepared = exper.PrepareRunAndValidate(controller.Context.Instrument);
+            Assert.True(prepared.CanRun, prepared.Messages == null ? "" : string.Join("; ", prepared.Messages));
             runner = new Thread(() =>
             {
                 try
