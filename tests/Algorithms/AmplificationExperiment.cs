@@ -76,6 +76,27 @@ namespace Qualero.LineGene.Tests.Algorithms
             }
         }
 
+        /// <summary>
+        /// Fills two channels from two simulated runs: channel 1 as <see cref="FillRawData"/>
+        /// gives it, channel 2 from a second run of <paramref name="secondQuantities"/>.
+        /// </summary>
+        public static void FillTwoChannelRawData(Experiment exper, System.Collections.Generic.IDictionary<int, double> firstQuantities, double firstPlateau, int firstSeed,
+            System.Collections.Generic.IDictionary<int, double> secondQuantities, double secondPlateau, int secondSeed)
+        {
+            Assay unused;
+            Experiment secondRun = Create(out unused);
+            FillRawData(exper, firstQuantities, firstPlateau, firstSeed);
+            FillRawData(secondRun, secondQuantities, secondPlateau, secondSeed);
+            for (int i = 0; i < exper.RawData.Count; i++)
+            {
+                RawFlrData first = exper.RawData[i];
+                var both = new RawFlrData(2, exper.GetWellCount()) { StageIndex = first.StageIndex, CycleIndex = first.CycleIndex, Temp = first.Temp };
+                both.Intensities = new[] { first.Intensities[0], secondRun.RawData[i].Intensities[0] };
+                both.RawIntensities = new[] { first.RawIntensities[0], secondRun.RawData[i].RawIntensities[0] };
+                exper.RawData[i] = both;
+            }
+        }
+
         private static double Noise(Random random)
         {
             return random.NextDouble() + random.NextDouble() + random.NextDouble() - 1.5;

@@ -25,7 +25,7 @@ namespace Qualero.LineGene.Tests.Algorithms
         /// An HRM experiment with one melt stage, 70-95 °C in 0.2 °C steps, read on FAM and stored
         /// from high to low temperature. Amplitude and background differ from well to well.
         /// </summary>
-        private static Experiment CreateExperiment(string layout)
+        internal static Experiment CreateExperiment(string layout)
         {
             AmplificationExperiment.LoadDefaultCalculateConfig();
             var exper = new Experiment(ExperimentType.Hrm, 1, PlateType.Pt96);

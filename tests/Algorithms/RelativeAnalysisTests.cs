@@ -59,18 +59,7 @@ namespace Qualero.LineGene.Tests.Algorithms
             }
 
             // Two one-channel runs of simulated curves, joined into FAM and HEX.
-            Assay unused;
-            Experiment controlRun = AmplificationExperiment.Create(out unused);
-            AmplificationExperiment.FillRawData(exper, targetQuantities, 6000, 7);
-            AmplificationExperiment.FillRawData(controlRun, controlQuantities, 5000, 11);
-            for (int i = 0; i < exper.RawData.Count; i++)
-            {
-                RawFlrData fam = exper.RawData[i];
-                RawFlrData both = new RawFlrData(2, exper.GetWellCount()) { StageIndex = fam.StageIndex, CycleIndex = fam.CycleIndex, Temp = fam.Temp };
-                both.Intensities = new[] { fam.Intensities[0], controlRun.RawData[i].Intensities[0] };
-                both.RawIntensities = new[] { fam.RawIntensities[0], controlRun.RawData[i].RawIntensities[0] };
-                exper.RawData[i] = both;
-            }
+            AmplificationExperiment.FillTwoChannelRawData(exper, targetQuantities, 6000, 7, controlQuantities, 5000, 11);
 
             AlgorithmManager.Analysis.GetAlgorithm(AnalysisReason.Normal).Execute(exper);
             return exper;

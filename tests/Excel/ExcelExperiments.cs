@@ -95,17 +95,7 @@ namespace Qualero.LineGene.Tests.Excel
                 if (w < 2 || w >= 4) famQuantities[w] = 1e5;
                 if (w >= 2) vicQuantities[w] = 1e5;
             }
-            Experiment vicRun = AmplificationExperiment.Create(out unused);
-            AmplificationExperiment.FillRawData(exper, famQuantities, 6000, 3);
-            AmplificationExperiment.FillRawData(vicRun, vicQuantities, 6000, 4);
-            for (int i = 0; i < exper.RawData.Count; i++)
-            {
-                RawFlrData fam = exper.RawData[i];
-                var both = new RawFlrData(2, exper.GetWellCount()) { StageIndex = fam.StageIndex, CycleIndex = fam.CycleIndex, Temp = fam.Temp };
-                both.Intensities = new[] { fam.Intensities[0], vicRun.RawData[i].Intensities[0] };
-                both.RawIntensities = new[] { fam.RawIntensities[0], vicRun.RawData[i].RawIntensities[0] };
-                exper.RawData[i] = both;
-            }
+            AmplificationExperiment.FillTwoChannelRawData(exper, famQuantities, 6000, 3, vicQuantities, 6000, 4);
             AmplificationExperiment.LoadDefaultCalculateConfig();
             Finish(exper, "Snp run");
             AlgorithmManager.Analysis.GetAlgorithm(AnalysisReason.Normal).Execute(exper);
@@ -117,39 +107,7 @@ namespace Qualero.LineGene.Tests.Excel
         /// </summary>
         public static Experiment Hrm()
         {
-            AmplificationExperiment.LoadDefaultCalculateConfig();
-            var exper = new Experiment(ExperimentType.Hrm, 1, PlateType.Pt96);
-            var fam = new Dye("FAM", 1, true);
-            exper.Dyes.Add(fam);
-            var detector = new Detector { Name = "HRM1" };
-            var assay = detector.AddAssay("HRM1", fam);
-            exper.Detectors.Add(detector);
-            for (int w = 0; w < 8; w++)
-            {
-                exper.Plate.Wells[w].SampleId = "H" + w;
-                exper.Plate.Wells[w].AddAssayTask(assay, AssayTaskType.Unknown, 0);
-            }
-            var melt = new RunStage(RunStageType.MeltCurve) { StepHoldingSeconds = 3 };
-            melt.AddStep(70, 10, false);
-            var step = melt.AddStep(95, 0, true);
-            step.IsDissociation = true;
-            step.StepTemp = 0.2;
-            exper.Program.Stages.Add(melt);
-            var random = new Random(5);
-            for (int i = 125; i >= 0; i--)
-            {
-                double temp = 70 + i * 0.2;
-                var flr = new RawFlrData(1, 96) { StageIndex = 0, CycleIndex = (byte)(125 - i), Temp = temp };
-                flr.ChannelTemp[0] = temp;
-                for (int w = 0; w < 8; w++)
-                {
-                    double tm = w < 4 ? 82.0 : 82.8;
-                    double unmelted = 1 / (1 + Math.Exp((temp - tm) / 0.4));
-                    flr.Intensities[0][w] = (3000 + 1000 * (w % 4)) * unmelted + 600 - 6 * (temp - 70) + (random.NextDouble() - 0.5) * 4;
-                    flr.RawIntensities[0][w] = flr.Intensities[0][w];
-                }
-                exper.RawData.Add(flr);
-            }
+            var exper = HrmAnalysisTests.CreateExperiment("AAAABBBB");
             Finish(exper, "Hrm run");
             AlgorithmManager.Analysis.GetAlgorithm(AnalysisReason.Normal).Execute(exper);
             return exper;
