@@ -131,23 +131,7 @@ namespace Qualero.LineGene.Algorithms.Core
         /// </summary>
         private static double SplineDerivative(double[] x, int n, double[] b, double[] c, double[] d, double t)
         {
-            int i = 0;
-            if (t >= x[n - 1])
-                i = n - 1;
-            else if (t > x[0])
-            {
-                int lo = 0;
-                int hi = n - 1;
-                while (hi - lo > 1)
-                {
-                    int mid = (lo + hi) / 2;
-                    if (x[mid] <= t)
-                        lo = mid;
-                    else
-                        hi = mid;
-                }
-                i = lo;
-            }
+            int i = NumericsMethods.FindInterval(x, n, t);
             double dx = t - x[i];
             return b[i] + dx * (2 * c[i] + 3 * d[i] * dx);
         }

@@ -136,7 +136,7 @@ namespace Qualero.LineGene.Algorithms.Core
         /// <summary>
         /// 最大的 i 使 x[i] ≤ t (t 小于 x[0] 时为 0).
         /// </summary>
-        private static int FindInterval(double[] x, int n, double t)
+        internal static int FindInterval(double[] x, int n, double t)
         {
             if (t <= x[0])
                 return 0;
