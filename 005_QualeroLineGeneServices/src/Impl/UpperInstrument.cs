@@ -268,10 +268,11 @@ namespace Qualero.LineGene.Services.Impl
                     ProcessGuardAction();
                     System.Threading.Thread.Sleep(333);
                     // _guardTask may be cleared from outside, or the link may drop while sleeping.
-                    // Either way the shared upper service is reset before the loop exits.
+                    // The shared upper service (login, instrument list) is reset only when the link
+                    // to the upper server is gone; closing the instrument keeps the login.
                     if ( _guardTask == null || !this.IsConnected )
                     {
-                        UpperService.ResetUpperService();
+                        if (!UpperService.Current.IsConnected) UpperService.ResetUpperService();
                         break;
                     }
                     if (count == UpperService.Current.Conn.ReceivedPacketCount)

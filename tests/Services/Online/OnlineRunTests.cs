@@ -67,6 +67,9 @@ namespace Qualero.LineGene.Tests.Services
         {
             instrument.Close();
             Assert.True(UpperServerFixture.WaitUntil(() => !instrument.IsGuardTaskStarted, 5000));
+            // closing the instrument keeps the login and the instrument list that the next run needs
+            Assert.NotNull(UpperService.CurrentUserSet.UserInfo);
+            Assert.Contains(UpperServerFixture.InstrumentPort, UpperService.UpperInstrumentsInfo.AvailableInstruments.Keys);
             PcrInstrument.Current = null;
         }
 
