@@ -234,12 +234,16 @@ namespace Qualero.LineGene.Models
 
         /// <summary>用户停止.</summary>
         UserStop = 3,
-        Canceled = UserStop,
 
         /// <summary>正常结束.</summary>
         Completed = 4,
-        ExpEnded = Completed,
 
         InstrumentFalt = 5,
+
+        /// <summary>运行被取消: 不分析, 不保存.</summary>
+        Canceled = 6,
+
+        /// <summary>在线模式下关闭运行中的文档而强制结束; 不算完成.</summary>
+        ExpEnded = 7,
     }
 }

@@ -179,7 +179,38 @@ namespace Qualero.LineGene.Tests.Services
                     Assert.Empty(errors);
                     Assert.Equal(RunStatus.Stopped, exper.RunState);
                     Assert.Equal(ExperimentStopReason.UserStop, controller.Context.StopReason);
+                    // the run window skips analysis and saving only for a canceled run
+                    Assert.NotEqual(ExperimentStopReason.Canceled, controller.Context.StopReason);
                     Assert.True(exper.RawData.Count < Cycles);
+                }
+                finally
+                {
+                    Disconnect(instrument);
+                }
+            });
+        }
+
+        [Fact]
+        public void ARunEndedByClosingItsDocumentIsNotCompleted()
+        {
+            UpperServerFixture.InOnlineMode(() =>
+            {
+                UpperServerFixture.LoginAsAdmin();
+                UpperInstrument instrument = ConnectInstrument();
+                try
+                {
+                    Experiment exper = CreateRunExperiment(UpperServerFixture.UniqueName("closed"));
+                    IExperimentRunController controller = instrument.CreateController(exper);
+                    var errors = new List<Exception>();
+                    Thread runner = StartInBackground(controller.Run, errors);
+                    Assert.True(UpperServerFixture.WaitUntil(() => exper.RawData.Count > 0, 20000));
+
+                    // what closing the running document does in online mode
+                    controller.SetExperimentStopReason(ExperimentStopReason.ExpEnded);
+                    Assert.True(runner.Join(60000), "the run did not end");
+                    Assert.Empty(errors);
+                    Assert.NotEqual(ExperimentStopReason.Completed, controller.Context.StopReason);
+                    Assert.Equal("The run was ended when its document was closed.", exper.RunInfo.Message);
                 }
                 finally
                 {
