@@ -119,6 +119,11 @@ namespace Qualero.LineGene.Models
         public bool IsDrying { get; set; }
 
         public bool IsNeedDry { get; set; }
+
+        /// <summary>
+        /// 仪器特性 (板类型、通道数), 连接前据此选仪器.
+        /// </summary>
+        public InstrumentFeature InstFeature { get; set; }
     }
 
     /// <summary>

@@ -120,6 +120,7 @@ namespace Qualero.LineGene.Stubs.UpperServer
                     IsBusy = isRunning || _isDrying,
                     IsDrying = _isDrying,
                     IsNeedDry = _isNeedDry,
+                    InstFeature = _feature,
                 };
             }
         }

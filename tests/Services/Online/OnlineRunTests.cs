@@ -56,6 +56,9 @@ namespace Qualero.LineGene.Tests.Services
             InstrumentState state = instruments.AvailableInstruments[UpperServerFixture.InstrumentPort];
             Assert.Equal(UpperServerFixture.InstrumentSerialNo, state.SerialNo);
             Assert.False(state.IsBusy);
+            // the connect window and auto-connect pick the instrument by its plate type and channels
+            Assert.True(state.InstFeature.PlateType.AreEqual(PlateType.Pt96));
+            Assert.Equal(4, state.InstFeature.ChannelCount);
 
             PcrInstrument.Current = null;
             var instrument = Assert.IsType<UpperInstrument>(PcrInstrument.Current);

@@ -337,7 +337,7 @@ namespace Qualero.LineGene.Communications
         }
 
         /// <summary>
-        /// 仪器状态; 连接地址写作 是否串口 (1) + 地址 (文本).
+        /// 仪器状态; 连接地址写作 是否串口 (1) + 地址 (文本); 最后是仪器特性.
         /// </summary>
         public static void WriteInstrumentState(PacketWriter writer, InstrumentState state)
         {
@@ -355,6 +355,7 @@ namespace Qualero.LineGene.Communications
             writer.WriteBool(state.IsBusy);
             writer.WriteBool(state.IsDrying);
             writer.WriteBool(state.IsNeedDry);
+            WriteInstrumentFeature(writer, state.InstFeature);
         }
 
         public static InstrumentState ReadInstrumentState(PacketReader reader)
@@ -373,6 +374,7 @@ namespace Qualero.LineGene.Communications
             state.IsBusy = reader.ReadBool();
             state.IsDrying = reader.ReadBool();
             state.IsNeedDry = reader.ReadBool();
+            state.InstFeature = ReadInstrumentFeature(reader);
             return state;
         }
 
