@@ -30,6 +30,7 @@ namespace Qualero.LineGene.Stubs.Instrument
         private const double FastRampRate = 4.0;
         private const double NormalRampRate = 2.5;
         private const double DrySeconds = 60;
+        private const int ColumnPitch = 90;
         private static readonly byte[] UpgradeToken = Encoding.ASCII.GetBytes("Upgrade");
 
         private readonly InstrumentSettings _settings;
@@ -353,9 +354,13 @@ namespace Qualero.LineGene.Stubs.Instrument
                 case ProtocolTypes.AdjustXAxis:
                     if (busy) return BaseProtocol.ReplyBusy;
                     bool[] selected = ((AdjustXAxisProtocol)protocol).ChannelSelected;
-                    _pendingOrigin = new int[8, 1];
+                    // per channel: the head's position over column 1 and over the last column
+                    _pendingOrigin = new int[8, 2];
                     for (int c = 0; c < 8; c++)
+                    {
                         _pendingOrigin[c, 0] = selected[c] ? 100 + 10 * c : 0;
+                        _pendingOrigin[c, 1] = selected[c] ? _pendingOrigin[c, 0] + (_feature.PlateType.ColumnCount - 1) * ColumnPitch : 0;
+                    }
                     _originDelay = 2;
                     return BaseProtocol.ReplyOk;
                 case ProtocolTypes.SendDry:

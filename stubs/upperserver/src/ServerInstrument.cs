@@ -21,6 +21,7 @@ namespace Qualero.LineGene.Stubs.UpperServer
         private const double Baseline = 300;
         private const double Plateau = 9000;
         private const double UnknownQuantity = 1e4;
+        private const int ColumnPitch = 90;
 
         private readonly object _sync = new object();
         private readonly UpperServerSettings _settings;
@@ -151,14 +152,19 @@ namespace Qualero.LineGene.Stubs.UpperServer
         }
 
         /// <summary>
-        /// After the set time the result (one point per channel; 0 for a channel not selected) is
-        /// sent as a notification and kept for <see cref="TakeXAxisResult"/>.
+        /// After the set time the result (per channel the position over column 1 and over the last
+        /// column; 0 for a channel not selected) is sent as a notification and kept for
+        /// <see cref="TakeXAxisResult"/>.
         /// </summary>
         public void StartAdjustXAxis(bool[] channelSelected)
         {
-            int[,] result = new int[ChannelCount, 1];
+            int[,] result = new int[ChannelCount, 2];
             for (int c = 0; c < ChannelCount; c++)
-                result[c, 0] = c < channelSelected.Length && channelSelected[c] ? 100 + 10 * c : 0;
+            {
+                bool selected = c < channelSelected.Length && channelSelected[c];
+                result[c, 0] = selected ? 100 + 10 * c : 0;
+                result[c, 1] = selected ? result[c, 0] + (_feature.PlateType.ColumnCount - 1) * ColumnPitch : 0;
+            }
             lock (_sync)
                 _xAxisResult = null;
             Timer timer = null;

@@ -85,6 +85,9 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Equal(100, origin[0, 0]);
             Assert.Equal(0, origin[1, 0]);
             Assert.Equal(120, origin[2, 0]);
+            // the main window shows both positions of a channel, over A1 and over A12
+            Assert.Equal(1090, origin[0, 1]);
+            Assert.Equal(0, origin[1, 1]);
             Assert.True(instrument.IsConnected);
         }
     }

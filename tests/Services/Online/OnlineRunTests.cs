@@ -290,6 +290,7 @@ namespace Qualero.LineGene.Tests.Services
                 Assert.Equal(100, result[0, 0]);
                 Assert.Equal(0, result[1, 0]);
                 Assert.Equal(120, result[2, 0]);
+                Assert.Equal(1110, result[2, 1]);
                 Assert.Null(InstrumentControlHelper.AdjustXAxisResultCallback);
 
                 Assert.Equal(_fixture.Server.Instruments[0].RunMinutes, instrument.ReadRunMinutes());
