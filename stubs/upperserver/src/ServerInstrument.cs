@@ -366,7 +366,8 @@ namespace Qualero.LineGene.Stubs.UpperServer
         /// <summary>
         /// One reading of the sampled channels: a well with a task on the channel's dye amplifies
         /// along a sigmoid that rises one log2(10) cycles earlier per ten-fold more copies (1e6
-        /// copies at cycle 15; unknowns count as 1e4); other wells stay at the baseline.
+        /// copies at cycle 15; unknowns count as 1e4); negative controls, water, unused tasks and
+        /// other wells stay at the baseline.
         /// </summary>
         private static RawFlrData Read(Experiment exper, int stageIndex, int cycle, double temp)
         {
@@ -383,7 +384,7 @@ namespace Qualero.LineGene.Stubs.UpperServer
                 {
                     AssayTask task = exper.Plate.Wells[w].FindAssayTasks(t => t.Assay != null && t.Assay.Dye != null && t.Assay.Dye.Channel == channel).FirstOrDefault();
                     double value = Baseline + w % 7;
-                    if (task != null)
+                    if (task != null && task.TaskType != AssayTaskType.Negative && task.TaskType != AssayTaskType.Water && task.TaskType != AssayTaskType.None)
                     {
                         double quantity = task.KnownConcentration > 0 ? task.KnownConcentration : UnknownQuantity;
                         double midpoint = 15 + (6 - Math.Log10(quantity)) * Math.Log(10, 2);
