@@ -118,6 +118,8 @@ namespace Qualero.LineGene.Communications
         GetAvailableInstruments = 0xB4,
         GetRunningExperInfo = 0xB5,
         GetInstrumentState = 0xB6,
+        /// <summary>打开或关闭连上的仪器的样品架</summary>
+        OpenOrCloseCover = 0xB7,
     }
 
     /// <summary>

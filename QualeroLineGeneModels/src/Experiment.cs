@@ -318,6 +318,11 @@ namespace Qualero.LineGene.Models
 
         public string CreateUserID { get; set; }
 
+        /// <summary>
+        /// 最后修改 (打开上位机实验) 的用户.
+        /// </summary>
+        public string UpdateUserID { get; set; }
+
         public string UserName { get; set; }
 
         public string ConcentrationUnit { get; set; }

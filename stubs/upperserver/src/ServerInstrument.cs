@@ -35,6 +35,7 @@ namespace Qualero.LineGene.Stubs.UpperServer
         private ushort[] _coff = new ushort[0];
         private bool _isDrying;
         private bool _isNeedDry;
+        private bool _isRackOpen;
         private int[,] _xAxisResult;
 
         private Experiment _runExper;
@@ -100,6 +101,15 @@ namespace Qualero.LineGene.Stubs.UpperServer
         {
             get { lock (_sync) return _coff; }
             set { lock (_sync) _coff = value; }
+        }
+
+        /// <summary>
+        /// Whether the sample rack is out.
+        /// </summary>
+        public bool IsRackOpen
+        {
+            get { lock (_sync) return _isRackOpen; }
+            set { lock (_sync) _isRackOpen = value; }
         }
 
         public InstrumentFaltType Falt

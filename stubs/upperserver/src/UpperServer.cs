@@ -391,7 +391,7 @@ namespace Qualero.LineGene.Stubs.UpperServer
                 || request is ReadSerialNoProtocol || request is SetSerialNoProtocol || request is ReadRunTimeProtocol || request is ClearRunTimeProtocol
                 || request is AdjustYAxisProtocol || request is AdjustXAxisProtocol || request is ReadPMTInfoProtocol || request is SetPMTInfoProtocol
                 || request is SetChannelGainProtocol || request is SetChannelCoffProtocol || request is SendDryProtocol || request is StopRunProtocol
-                || request is PlusAndMinusCycleProtocol || request is SkipCurrentRunStageProtocol;
+                || request is PlusAndMinusCycleProtocol || request is SkipCurrentRunStageProtocol || request is OpenOrCloseCoverProtocol;
         }
 
         private byte ExecuteOnInstrument(ClientSession session, ServerInstrument instrument, BaseProtocol request)
@@ -446,6 +446,9 @@ namespace Qualero.LineGene.Stubs.UpperServer
                     return BaseProtocol.ReplyOk;
                 case SkipCurrentRunStageProtocol _:
                     instrument.SkipCurrentStage();
+                    return BaseProtocol.ReplyOk;
+                case OpenOrCloseCoverProtocol p:
+                    instrument.IsRackOpen = p.IsOpen;
                     return BaseProtocol.ReplyOk;
                 default:
                     return BaseProtocol.ReplyBadRequest;

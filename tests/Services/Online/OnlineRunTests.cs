@@ -304,6 +304,15 @@ namespace Qualero.LineGene.Tests.Services
                     instrument.SetSerialNo(UpperServerFixture.InstrumentSerialNo);
                 }
                 Assert.Equal(100, instrument.ReadPMTInfo()[0].Sensitivity);
+
+                // the main window's open and close rack commands
+                foreach (bool isOpen in new[] { true, false })
+                {
+                    var rack = UpperService.Current.Conn.CreateProtocol<OpenOrCloseCoverProtocol>();
+                    rack.IsOpen = isOpen;
+                    rack.Execute();
+                    Assert.Equal(isOpen, _fixture.Server.Instruments[0].IsRackOpen);
+                }
             }
             finally
             {
