@@ -21,7 +21,7 @@ namespace Qualero.LineGene.Services
         private static string _Archive(Experiment exper, string archivedDirectory)
         {
             var archivedPath = GetArchivedPath(exper, archivedDirectory);
-            var flxFile = ModelFileHelper.CreateModelFile<Experiment>(archivedPath);
+            var flxFile = ExperimentFileHelper.GetFile(archivedPath);
             // An existing archive is never overwritten. The same end time, serial and name always
             // give the same path, so archiving twice fails here.
             if (flxFile.Exists())

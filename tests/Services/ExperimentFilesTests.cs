@@ -84,6 +84,30 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Equal(exper.Properties.Name, ExperimentFileHelper.Load(archived).Properties.Name);
         }
 
+        /// <summary>
+        /// An archive carries the current file version, so opening it runs no upgrade: an absolute
+        /// run keeps its negative judgement, a relative run (one assay per target) opens at all.
+        /// </summary>
+        [Fact]
+        public void Archive_OpensAsTheArchivedExperiment()
+        {
+            AppHelper.UserConfig.Set("experiment_archived_directory", Path.Combine(ServicesFixture.WorkRoot, "archive"));
+            Experiment absolute = ExperimentFileTests.CreateAnalysedExperiment();
+            absolute.Properties.Name = "Abs" + Guid.NewGuid().ToString("N");
+            absolute.RunState = RunStatus.AnalysisCompleted;
+            absolute.AnalysisSetting2.DefaultNegativeJudgementSetting = new NegativeJudgementSetting(500, 35, NegativeJudgementTargets.Ct);
+            Experiment relative = ExperimentEditor.CreateExperiment(ExperimentType.Relative, PlateType.Pt96);
+            relative.Properties.Name = "Rel" + Guid.NewGuid().ToString("N");
+            relative.RawData.Add(new RawFlrData(AppConsts.ChannelCount, relative.GetWellCount()));
+            relative.RunState = RunStatus.AnalysisCompleted;
+
+            NegativeJudgementSetting judgement = ExperimentFileHelper.Load(ExperimentArchiveService.Archive(absolute)).AnalysisSetting2.DefaultNegativeJudgementSetting;
+            Experiment opened = ExperimentFileHelper.Load(ExperimentArchiveService.Archive(relative));
+
+            Assert.Equal(new object[] { NegativeJudgementTargets.Ct, 35.0, 500.0 }, new object[] { judgement.Judgement, judgement.ReferenceCt, judgement.ReferenceConcentration });
+            Assert.Equal(relative.Detectors.Select(x => x.Name), opened.Detectors.Select(x => x.Name));
+        }
+
         [Fact]
         public void MetroCommand_ParsesTheCommandLineAndRejectsAMalformedFile()
         {
