@@ -1297,7 +1297,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                         formatRage(eh, origTop, origLeft, dt_cycle.Columns.Count, dt_cycle.Rows.Count + 1);
                         origTop += dt_cycle.Rows.Count;
                         break;
-                    case RunStageType.Hold:
+                    case RunStageType.HoldOn:
                         DataTable dt_hold = createHold(rs);
                         string[,] arr2 = new string[1, 2];
                         arr2[0, 0] = I18nHelper.GetMessage("Export.StageTypeLabel");
@@ -1362,7 +1362,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
 
 
                         break;
-                    case RunStageType.Hold:
+                    case RunStageType.HoldOn:
                         DataTable dt_hold = createHold(rs);
                         List<string> arr2 = new List<string>();
                         arr2.Add(I18nHelper.GetMessage("Export.StageTypeLabel"));
@@ -1408,7 +1408,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                     throw new ArgumentException("RunStage cannot be None");
                 case RunStageType.Quantification:
                     return createCycle(rs);
-                case RunStageType.Hold:
+                case RunStageType.HoldOn:
                     return createHold(rs);
                 case RunStageType.Melting:
                     return createMelt(rs);

@@ -78,13 +78,11 @@ namespace Qualero.LineGene.Models
     {
         None = 0,
 
-        /// <summary>普通阶段 (预变性, 保温)</summary>
+        /// <summary>普通阶段 (预变性)</summary>
         SegmentNormal = 1,
         PreDenaturation = SegmentNormal,
         HoldOn = SegmentNormal,
         Begining = SegmentNormal,
-        Hold = SegmentNormal,
-        TemperatureKeep = SegmentNormal,
 
         /// <summary>循环扩增阶段</summary>
         SegmentExpand = 2,
@@ -109,6 +107,8 @@ namespace Qualero.LineGene.Models
         /// <summary>降温保持 (无限时间)</summary>
         CoolDown = 4,
         Infinite = CoolDown,
+        Hold = CoolDown,
+        TemperatureKeep = CoolDown,
 
         /// <summary>不可中断的阶段.</summary>
         Uninterruptable = 5,

@@ -2,6 +2,7 @@ namespace Qualero.LineGene.Tests.Services
 {
     using System;
     using System.Linq;
+    using Qualero.LineGene.Algorithms;
     using Qualero.LineGene.Models;
     using Qualero.LineGene.Services;
     using Qualero.LineGene.Services.ExperimentEditHelpers;
@@ -54,6 +55,8 @@ namespace Qualero.LineGene.Tests.Services
             Sample sample = exper.CreateSample("P-01");
             RunStage stage = exper.CreateRunStage(RunStageType.MeltCurve);
             RunStep step = exper.CreateRunStep(stage.Steps.Last());
+            exper.Program.Stages.Add(exper.CreateRunStage(RunStageType.Infinite));
+            var units = RunUnitExtender.Extend(exper.Program);
 
             Assert.Same(detector, assay.Detector);
             Assert.NotEqual(exper.Detectors[0].Name, detector.Name);
@@ -61,6 +64,10 @@ namespace Qualero.LineGene.Tests.Services
             Assert.False(string.IsNullOrEmpty(sample.Get(KnownColumns.SamplingTime)));
             Assert.NotEmpty(stage.Steps);
             Assert.NotNull(step);
+            // The endless last stage keeps 8 °C and is left out of the run time.
+            Assert.Equal(8, exper.Program.Stages.Last().Steps.Single().TargetTemp);
+            Assert.True(units.Last().IsInfinite);
+            Assert.InRange(RunUnitExtender.GetTotalRunSeconds(units, 1), 20 + 40 * 35, 7200);
         }
 
         [Fact]

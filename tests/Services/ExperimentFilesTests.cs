@@ -3,6 +3,7 @@ namespace Qualero.LineGene.Tests.Services
     using System;
     using System.IO;
     using System.Linq;
+    using Qualero.LineGene.Algorithms;
     using Qualero.LineGene.Models;
     using Qualero.LineGene.Services;
     using Qualero.LineGene.Services.ExperimentEditHelpers;
@@ -146,7 +147,7 @@ namespace Qualero.LineGene.Tests.Services
     <Hotlid>105</Hotlid>
     <LiqQuant>25</LiqQuant>
     <Stages>
-      <Stage Type=""Hold"">
+      <Stage Type=""PreDenaturation"">
         <CycleCount>1</CycleCount>
         <Steps>
           <Step Temp=""95"" Time=""00:02:00"" Rate=""4"" Sampling=""false"">
@@ -159,6 +160,13 @@ namespace Qualero.LineGene.Tests.Services
           <Step Temp=""95"" Time=""00:00:10"" Rate=""4"" Sampling=""false"">
           </Step>
           <Step Temp=""60"" Time=""00:00:30"" Rate=""4"" Sampling=""true"">
+          </Step>
+        </Steps>
+      </Stage>
+      <Stage Type=""Hold"">
+        <CycleCount>1</CycleCount>
+        <Steps>
+          <Step Temp=""4"" Rate=""4"">
           </Step>
         </Steps>
       </Stage>
@@ -193,6 +201,10 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Equal("Xml run", exper.Properties.Name);
             Assert.Equal(40, exper.Program.Stages[1].CycleCount);
             Assert.True(exper.Program.Stages[1].Steps[1].IsScan);
+            // A Hold stage has no time: it is the endless last stage, left out of the run time.
+            Assert.Equal(120, exper.Program.Stages[0].Steps[0].HoldingSeconds);
+            Assert.Equal(RunStageType.CoolDown, exper.Program.Stages[2].StageType);
+            Assert.InRange(RunUnitExtender.GetTotalRunSeconds(RunUnitExtender.Extend(exper.Program), 1), 120 + 40 * 40, 7200);
             Assert.Equal("HBV", exper.Detectors.Single().Name);
             Assert.Equal("P2", exper.Plate.Wells[1].SampleId);
             Assert.Equal(1000, exper.Plate.Wells[0].FindAssayTasks(x => true).Single().KnownConcentration);
