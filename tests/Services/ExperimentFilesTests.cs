@@ -45,6 +45,25 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Equal(AssayTaskType.Unknown, opened.Plate.Wells[1].FindAssayTasks(x => true).Single().TaskType);
         }
 
+        /// <summary>
+        /// The main window opens a template as a file and reads its contents under its own names:
+        /// the thresholds under ChannelGainSetting, the gain under ReferenceChannelGain.
+        /// </summary>
+        [Fact]
+        public void Template_ContentsReadUnderTheMainWindowNamesAreTheSavedOnes()
+        {
+            Experiment exper = ExperimentFileTests.CreateAnalysedExperiment();
+            string category = "Cat" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            ServiceHelper.GetExperimentTemplateService().Save(category, "Gain", exper, ExperTemplateContents.Target | ExperTemplateContents.Gain);
+
+            string saved = ExperimentFileHelper.Load(Qualero.LineGene.Services.Impl.ExperimentTemplateService.GetTemplateFullPath(category, "Gain"))
+                .Properties.Properties.Get("TemplateContents");
+            var contents = (ExperTemplateContents)int.Parse(saved);
+
+            Assert.True(contents.HasFlag(ExperTemplateContents.ReferenceChannelGain));
+            Assert.False(contents.HasFlag(ExperTemplateContents.ChannelGainSetting));
+        }
+
         [Fact]
         public void RecentFiles_ListTheOpenedExperimentFirst()
         {

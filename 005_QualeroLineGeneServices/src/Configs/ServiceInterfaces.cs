@@ -78,22 +78,22 @@ namespace Qualero.LineGene.Services
         Program = 8,
         RunMethod = Program,
 
+        /// <summary>阈值与基线 (主窗口打开模板时以 ChannelGainSetting 读它).</summary>
         ThresholdAndBaseline = 16,
         BaseLineAndThreshold = ThresholdAndBaseline,
+        ChannelGainSetting = ThresholdAndBaseline,
 
         /// <summary>通道增益.</summary>
         Gain = 32,
         GainParam = Gain,
-        ChannelGainSetting = Gain,
+        ReferenceChannelGain = Gain,
 
         /// <summary>SNP 的 X/Y 阈值.</summary>
         XYThreshold = 64,
         XYManualThreshold = XYThreshold,
         SnpSetting = XYThreshold,
 
-        ReferenceChannelGain = 128,
-
-        All = Target | Sample | Plate | Program | ThresholdAndBaseline | Gain | XYThreshold | ReferenceChannelGain,
+        All = Target | Sample | Plate | Program | ThresholdAndBaseline | Gain | XYThreshold,
     }
 
     /// <summary>
