@@ -30,6 +30,29 @@ namespace Qualero.LineGene.Tests.Services
             Assert.True(AppHelper.IsSingleMode);
         }
 
+        /// <summary>
+        /// Every key that the services build from a name has its English text: the column captions
+        /// (sample sheets, reports, the designer's known controls), the file extensions, the texts
+        /// of enum values.
+        /// </summary>
+        [Fact]
+        public void Messages_HaveAnEnglishTextForEveryKeyTheServicesBuild()
+        {
+            var keys = typeof(KnownColumns).GetFields().Select(x => "Column." + x.GetValue(null)).ToList();
+            keys.AddRange(new[] { "Experiment", "Template", "Archived", "Old.Absolute" }.Select(x => "PcrFileExt." + x));
+            Func<string, Type, string[]> enumKeys = (prefix, type) => Enum.GetValues(type).Cast<Enum>().Select(x => prefix + I18nHelper.GetEnumName(x)).ToArray();
+            keys.AddRange(enumKeys("ExperimentStopReason.", typeof(ExperimentStopReason)));
+            keys.AddRange(enumKeys("InspectionSchedule.AssayTaskType.", typeof(AssayTaskType)));
+            keys.AddRange(enumKeys("ExportToText.AssayTaskType.", typeof(AssayTaskType)));
+            keys.AddRange(enumKeys("ExportToText.SnpGenotype.", typeof(SnpGenotype)));
+            keys.AddRange(enumKeys("SnpGenotype.", typeof(SnpGenotype)));
+            keys.AddRange(enumKeys("AqResultConclusion.", typeof(AqResultConclusion)));
+            keys.AddRange(enumKeys("Report.Ct.", typeof(AqResultConclusion)));
+
+            Assert.Empty(keys.Where(x => I18nHelper.GetMessage(x) == x));
+            Assert.Equal(".fqj", I18nHelper.GetMessage("PcrFileExt.Old.Absolute"));
+        }
+
         [Fact]
         public void CreateExperiment_BuildsProgramDyesAndDetectorsByType()
         {
