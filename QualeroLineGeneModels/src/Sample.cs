@@ -35,8 +35,13 @@ namespace Qualero.LineGene.Models
 
         public RenderSetting RenderSetting { get; set; }
 
+        /// <summary>
+        /// 列的值; 颜色列的值是显示设置的背景色 (HTML 颜色文本, 如 Plum).
+        /// </summary>
         public string Get(string columnName)
         {
+            if (columnName == KnownColumns.Color)
+                return ColorTranslator.ToHtml(RenderSetting.BackColor);
             return Properties.Get(columnName);
         }
 

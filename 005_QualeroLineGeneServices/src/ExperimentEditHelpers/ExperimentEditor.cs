@@ -200,9 +200,9 @@ namespace Qualero.LineGene.Services.ExperimentEditHelpers {
 					{KnownColumns.SampleId, sampleId}
 				};
 
-			// Only date and string columns get a default value; for a date column the default is
-			// resolved against the current time.
-			foreach (var col in exper.ColumnSetting.GetSampleColumns().Where(x => x.DataType == ColumnDataType.Date || x.DataType==ColumnDataType.String))
+			// Only date and string columns other than the sample ID get a default value; for a
+			// date column the default is resolved against the current time.
+			foreach (var col in exper.ColumnSetting.GetSampleColumns().Where(x => x.Name != KnownColumns.SampleId && (x.DataType == ColumnDataType.Date || x.DataType==ColumnDataType.String)))
 				dict.Add(col.Name, col.DefaultValue.AsString(DateTime.Now));
 
 			var smp = CreateSample(exper, dict);

@@ -1,6 +1,7 @@
 namespace Qualero.LineGene.Tests.Services
 {
     using System;
+    using System.Drawing;
     using System.IO;
     using System.Linq;
     using NPOI.HSSF.UserModel;
@@ -62,6 +63,28 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Equal("Li, \"Si\"", target.Samples[0].Get(KnownColumns.Name));
             Assert.Equal("35", target.Samples[1].Get(KnownColumns.Age));
             Assert.Equal("2024-05-01", target.Samples[1].Get(KnownColumns.SamplingTime));
+        }
+
+        /// <summary>
+        /// The colour column is the sample's display colour, written by name and read back; a
+        /// replaced sample whose colour in the file is Transparent gets a new colour of its own.
+        /// </summary>
+        [Fact]
+        public void Csv_ExportThenImport_KeepsTheColourAndGivesATransparentOneANewColour()
+        {
+            var exper = ExportTestData.CreateAnalysedExperiment(ExperimentType.Absolute);
+            exper.Samples[0].RenderSetting.BackColor = Color.Plum;
+            exper.Samples[1].RenderSetting.BackColor = Color.Transparent;
+            string path = Path.Combine(ExportTestData.NewTempDir("linegene-samples-"), "colours.csv");
+            SampleHelper.ExportSampleToCsv(exper, path);
+            var target = CreateTarget();
+            target.Samples.Add(new Sample("S1"));
+            target.Samples.Add(new Sample("S2"));
+
+            SampleHelper.ImportSampleFromCsv(target, path);
+
+            Assert.Equal(Color.Plum.ToArgb(), target.Samples[0].RenderSetting.BackColor.ToArgb());
+            Assert.Contains(target.Samples[1].RenderSetting.BackColor, ColorTables.SampleColors);
         }
 
         [Fact]
