@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using System.Linq;
+using Qualero.LineGene.Models;
 using Qualero.LineGene.Reports;
 
 namespace Qualero.LineGene.Reports.Designer
@@ -208,7 +210,7 @@ namespace Qualero.LineGene.Reports.Designer
     }
 
     /// <summary>
-    /// 表格: 标记和列.
+    /// 表格: 标记和列; 表头 (各列的标题) 与字体, 结果表的参考值, 结论和单位列是否显示.
     /// </summary>
     public class LocalizedReportTableElement : LocalizedReportContentElement
     {
@@ -246,6 +248,84 @@ namespace Qualero.LineGene.Reports.Designer
                     }
                 });
             }
+        }
+
+        /// <summary>
+        /// 各列的表头文字, 以逗号分隔; 少给的列保留原表头.
+        /// </summary>
+        [LocalizedCategory(LocalizedCategoryAttribute.Appearance)]
+        [LocalizedDisplayName("CaptionText")]
+        public string CaptionText
+        {
+            get { return string.Join(",", table.Columns.Select(x => x.HeaderText)); }
+            set
+            {
+                ChangeProperty("CaptionText", () =>
+                {
+                    string[] texts = (value ?? string.Empty).Split(',');
+                    for (int i = 0; i < table.Columns.Count && i < texts.Length; i++)
+                    {
+                        table.Columns[i].HeaderText = texts[i];
+                    }
+                });
+            }
+        }
+
+        /// <summary>
+        /// 表头与各行所用的字体 (表格只有一种字体).
+        /// </summary>
+        [LocalizedCategory(LocalizedCategoryAttribute.Appearance)]
+        [LocalizedDisplayName("CaptionFont")]
+        public Font CaptionFont
+        {
+            get { return table.Font; }
+            set { ChangeProperty("CaptionFont", () => table.Font = value); }
+        }
+
+        [LocalizedCategory(LocalizedCategoryAttribute.Data)]
+        [LocalizedDisplayName("ColumnReferenceVisible")]
+        public bool ColumnReferenceVisible
+        {
+            get { return IsColumnVisible(KnownColumns.AqReferenceValue); }
+            set { SetColumnVisible("ColumnReferenceVisible", KnownColumns.AqReferenceValue, value); }
+        }
+
+        [LocalizedCategory(LocalizedCategoryAttribute.Data)]
+        [LocalizedDisplayName("ColumnConclusionVisible")]
+        public bool ColumnConclusionVisible
+        {
+            get { return IsColumnVisible(KnownColumns.AqConclusion); }
+            set { SetColumnVisible("ColumnConclusionVisible", KnownColumns.AqConclusion, value); }
+        }
+
+        [LocalizedCategory(LocalizedCategoryAttribute.Data)]
+        [LocalizedDisplayName("ColumnUnitVisible")]
+        public bool ColumnUnitVisible
+        {
+            get { return IsColumnVisible(KnownColumns.ConcentrationUnit); }
+            set { SetColumnVisible("ColumnUnitVisible", KnownColumns.ConcentrationUnit, value); }
+        }
+
+        private bool IsColumnVisible(string dataField)
+        {
+            return table.Columns.Any(x => x.DataField == dataField);
+        }
+
+        /// <summary>
+        /// 显示时把列放回结果表的列序中它的位置, 隐藏时去掉它.
+        /// </summary>
+        private void SetColumnVisible(string propertyName, string dataField, bool visible)
+        {
+            ChangeProperty(propertyName, () =>
+            {
+                table.Columns.RemoveAll(x => x.DataField == dataField);
+                if (visible)
+                {
+                    int order = Array.IndexOf(ReportCtrlHelper.AbsoluteResultColumns, dataField);
+                    int index = table.Columns.FindIndex(x => Array.IndexOf(ReportCtrlHelper.AbsoluteResultColumns, x.DataField) > order);
+                    table.Columns.Insert(index < 0 ? table.Columns.Count : index, ReportCtrlHelper.CreateTableColumn(dataField));
+                }
+            });
         }
     }
 

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
+using Qualero.LineGene.Models;
 using Qualero.LineGene.Reports;
 
 namespace Qualero.LineGene.Reports.Designer
@@ -34,6 +36,22 @@ namespace Qualero.LineGene.Reports.Designer
         };
 
         /// <summary>
+        /// 结果表的列 (数据字段, 按此顺序): 检测项, 结果, 单位, 参考值, 结论.
+        /// </summary>
+        public static readonly string[] AbsoluteResultColumns = new string[]
+        {
+            KnownColumns.Assay, KnownColumns.AqTestResult, KnownColumns.ConcentrationUnit, KnownColumns.AqReferenceValue, KnownColumns.AqConclusion,
+        };
+
+        /// <summary>
+        /// 表格的一列, 表头为列名的本地化文字 (消息 "Column.&lt;数据字段&gt;").
+        /// </summary>
+        public static ReportTableColumn CreateTableColumn(string dataField)
+        {
+            return new ReportTableColumn { DataField = dataField, HeaderText = I18nHelper.GetMessage("Column." + dataField) };
+        }
+
+        /// <summary>
         /// 工具树里的固定控件 (消息 "Control.&lt;名字&gt;" 是显示的文字).
         /// </summary>
         public static IEnumerable<string> GetAllCommonCtrlNames()
@@ -59,7 +77,9 @@ namespace Qualero.LineGene.Reports.Designer
                     element = new ReportLineElement { X2 = 200 };
                     break;
                 case AbsoluteResult:
-                    element = new ReportTableElement { Size = new Size(600, 100) };
+                    ReportTableElement table = new ReportTableElement { Size = new Size(600, 100) };
+                    table.Columns.AddRange(AbsoluteResultColumns.Select(x => CreateTableColumn(x)));
+                    element = table;
                     break;
                 case AmplificationCurve:
                 case SnpCurve:

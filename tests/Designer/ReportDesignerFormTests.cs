@@ -141,6 +141,35 @@ namespace Qualero.LineGene.Tests.Designer
             }
         }
 
+        /// <summary>
+        /// 从工具树放下的结果表带着它的列; 属性表显示各列的表头, 参考值, 单位和结论列是否显示.
+        /// </summary>
+        [Fact]
+        public void DropResultTable_ComesWithItsColumnsThatTheGridRenamesHidesAndShows()
+        {
+            using (DesignerSession s = new DesignerSession())
+            {
+                s.Drop(0, ReportCtrlHelper.AbsoluteResult);
+                ReportTableElement table = (ReportTableElement)s.Elements.Single();
+                object wrapper = s.Get(() => s.Field<PropertyGrid>("prgProperty").SelectedObject);
+                PropertyDescriptorCollection properties = TypeDescriptor.GetProperties(wrapper, new Attribute[] { BrowsableAttribute.Yes });
+                Assert.Equal(ReportCtrlHelper.AbsoluteResultColumns.Select(x => I18nHelper.GetMessage("Column." + x)), table.Columns.Select(x => x.HeaderText));
+
+                s.Do(() =>
+                {
+                    properties["ColumnUnitVisible"].SetValue(wrapper, false);
+                    properties["ColumnReferenceVisible"].SetValue(wrapper, false);
+                    properties["ColumnUnitVisible"].SetValue(wrapper, true);
+                    properties["CaptionText"].SetValue(wrapper, "Item,Copies");
+                });
+
+                Assert.Equal(new[] { "Assay", "AqTestResult", "ConcentrationUnit", "AqConclusion" }, table.Columns.Select(x => x.DataField));
+                Assert.Equal(new[] { "Item", "Copies", I18nHelper.GetMessage("Column.ConcentrationUnit") }, table.Columns.Take(3).Select(x => x.HeaderText));
+                Assert.False((bool)properties["ColumnReferenceVisible"].GetValue(wrapper));
+                Assert.True((bool)properties["ColumnConclusionVisible"].GetValue(wrapper));
+            }
+        }
+
         [Fact]
         public void Mouse_MovesTheSelectionAndResizesTheCurrent_LockStopsIt_GridToggles()
         {
