@@ -2,6 +2,7 @@ namespace Qualero.LineGene.Tests.Services
 {
     using System;
     using System.Linq;
+    using Qualero.LineGene.Algorithms;
     using Qualero.LineGene.Models;
     using Qualero.LineGene.Services;
     using Qualero.LineGene.Services.ExperimentEditHelpers;
@@ -29,6 +30,29 @@ namespace Qualero.LineGene.Tests.Services
             Assert.True(AppHelper.IsSingleMode);
         }
 
+        /// <summary>
+        /// Every key that the services build from a name has its English text: the column captions
+        /// (sample sheets, reports, the designer's known controls), the file extensions, the texts
+        /// of enum values.
+        /// </summary>
+        [Fact]
+        public void Messages_HaveAnEnglishTextForEveryKeyTheServicesBuild()
+        {
+            var keys = typeof(KnownColumns).GetFields().Select(x => "Column." + x.GetValue(null)).ToList();
+            keys.AddRange(new[] { "Experiment", "Template", "Archived", "Old.Absolute" }.Select(x => "PcrFileExt." + x));
+            Func<string, Type, string[]> enumKeys = (prefix, type) => Enum.GetValues(type).Cast<Enum>().Select(x => prefix + I18nHelper.GetEnumName(x)).ToArray();
+            keys.AddRange(enumKeys("ExperimentStopReason.", typeof(ExperimentStopReason)));
+            keys.AddRange(enumKeys("InspectionSchedule.AssayTaskType.", typeof(AssayTaskType)));
+            keys.AddRange(enumKeys("ExportToText.AssayTaskType.", typeof(AssayTaskType)));
+            keys.AddRange(enumKeys("ExportToText.SnpGenotype.", typeof(SnpGenotype)));
+            keys.AddRange(enumKeys("SnpGenotype.", typeof(SnpGenotype)));
+            keys.AddRange(enumKeys("AqResultConclusion.", typeof(AqResultConclusion)));
+            keys.AddRange(enumKeys("Report.Ct.", typeof(AqResultConclusion)));
+
+            Assert.Empty(keys.Where(x => I18nHelper.GetMessage(x) == x));
+            Assert.Equal(".fqj", I18nHelper.GetMessage("PcrFileExt.Old.Absolute"));
+        }
+
         [Fact]
         public void CreateExperiment_BuildsProgramDyesAndDetectorsByType()
         {
@@ -54,6 +78,8 @@ namespace Qualero.LineGene.Tests.Services
             Sample sample = exper.CreateSample("P-01");
             RunStage stage = exper.CreateRunStage(RunStageType.MeltCurve);
             RunStep step = exper.CreateRunStep(stage.Steps.Last());
+            exper.Program.Stages.Add(exper.CreateRunStage(RunStageType.Infinite));
+            var units = RunUnitExtender.Extend(exper.Program);
 
             Assert.Same(detector, assay.Detector);
             Assert.NotEqual(exper.Detectors[0].Name, detector.Name);
@@ -61,6 +87,10 @@ namespace Qualero.LineGene.Tests.Services
             Assert.False(string.IsNullOrEmpty(sample.Get(KnownColumns.SamplingTime)));
             Assert.NotEmpty(stage.Steps);
             Assert.NotNull(step);
+            // The endless last stage keeps 8 °C and is left out of the run time.
+            Assert.Equal(8, exper.Program.Stages.Last().Steps.Single().TargetTemp);
+            Assert.True(units.Last().IsInfinite);
+            Assert.InRange(RunUnitExtender.GetTotalRunSeconds(units, 1), 20 + 40 * 35, 7200);
         }
 
         [Fact]

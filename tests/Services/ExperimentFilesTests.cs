@@ -3,6 +3,7 @@ namespace Qualero.LineGene.Tests.Services
     using System;
     using System.IO;
     using System.Linq;
+    using Qualero.LineGene.Algorithms;
     using Qualero.LineGene.Models;
     using Qualero.LineGene.Services;
     using Qualero.LineGene.Services.ExperimentEditHelpers;
@@ -42,6 +43,25 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Empty(opened.Samples);
             Assert.Null(opened.Plate.Wells[1].SampleId);
             Assert.Equal(AssayTaskType.Unknown, opened.Plate.Wells[1].FindAssayTasks(x => true).Single().TaskType);
+        }
+
+        /// <summary>
+        /// The main window opens a template as a file and reads its contents under its own names:
+        /// the thresholds under ChannelGainSetting, the gain under ReferenceChannelGain.
+        /// </summary>
+        [Fact]
+        public void Template_ContentsReadUnderTheMainWindowNamesAreTheSavedOnes()
+        {
+            Experiment exper = ExperimentFileTests.CreateAnalysedExperiment();
+            string category = "Cat" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            ServiceHelper.GetExperimentTemplateService().Save(category, "Gain", exper, ExperTemplateContents.Target | ExperTemplateContents.Gain);
+
+            string saved = ExperimentFileHelper.Load(Qualero.LineGene.Services.Impl.ExperimentTemplateService.GetTemplateFullPath(category, "Gain"))
+                .Properties.Properties.Get("TemplateContents");
+            var contents = (ExperTemplateContents)int.Parse(saved);
+
+            Assert.True(contents.HasFlag(ExperTemplateContents.ReferenceChannelGain));
+            Assert.False(contents.HasFlag(ExperTemplateContents.ChannelGainSetting));
         }
 
         [Fact]
@@ -84,6 +104,30 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Equal(exper.Properties.Name, ExperimentFileHelper.Load(archived).Properties.Name);
         }
 
+        /// <summary>
+        /// An archive carries the current file version, so opening it runs no upgrade: an absolute
+        /// run keeps its negative judgement, a relative run (one assay per target) opens at all.
+        /// </summary>
+        [Fact]
+        public void Archive_OpensAsTheArchivedExperiment()
+        {
+            AppHelper.UserConfig.Set("experiment_archived_directory", Path.Combine(ServicesFixture.WorkRoot, "archive"));
+            Experiment absolute = ExperimentFileTests.CreateAnalysedExperiment();
+            absolute.Properties.Name = "Abs" + Guid.NewGuid().ToString("N");
+            absolute.RunState = RunStatus.AnalysisCompleted;
+            absolute.AnalysisSetting2.DefaultNegativeJudgementSetting = new NegativeJudgementSetting(500, 35, NegativeJudgementTargets.Ct);
+            Experiment relative = ExperimentEditor.CreateExperiment(ExperimentType.Relative, PlateType.Pt96);
+            relative.Properties.Name = "Rel" + Guid.NewGuid().ToString("N");
+            relative.RawData.Add(new RawFlrData(AppConsts.ChannelCount, relative.GetWellCount()));
+            relative.RunState = RunStatus.AnalysisCompleted;
+
+            NegativeJudgementSetting judgement = ExperimentFileHelper.Load(ExperimentArchiveService.Archive(absolute)).AnalysisSetting2.DefaultNegativeJudgementSetting;
+            Experiment opened = ExperimentFileHelper.Load(ExperimentArchiveService.Archive(relative));
+
+            Assert.Equal(new object[] { NegativeJudgementTargets.Ct, 35.0, 500.0 }, new object[] { judgement.Judgement, judgement.ReferenceCt, judgement.ReferenceConcentration });
+            Assert.Equal(relative.Detectors.Select(x => x.Name), opened.Detectors.Select(x => x.Name));
+        }
+
         [Fact]
         public void MetroCommand_ParsesTheCommandLineAndRejectsAMalformedFile()
         {
@@ -122,7 +166,7 @@ namespace Qualero.LineGene.Tests.Services
     <Hotlid>105</Hotlid>
     <LiqQuant>25</LiqQuant>
     <Stages>
-      <Stage Type=""Hold"">
+      <Stage Type=""PreDenaturation"">
         <CycleCount>1</CycleCount>
         <Steps>
           <Step Temp=""95"" Time=""00:02:00"" Rate=""4"" Sampling=""false"">
@@ -135,6 +179,13 @@ namespace Qualero.LineGene.Tests.Services
           <Step Temp=""95"" Time=""00:00:10"" Rate=""4"" Sampling=""false"">
           </Step>
           <Step Temp=""60"" Time=""00:00:30"" Rate=""4"" Sampling=""true"">
+          </Step>
+        </Steps>
+      </Stage>
+      <Stage Type=""Hold"">
+        <CycleCount>1</CycleCount>
+        <Steps>
+          <Step Temp=""4"" Rate=""4"">
           </Step>
         </Steps>
       </Stage>
@@ -169,6 +220,10 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Equal("Xml run", exper.Properties.Name);
             Assert.Equal(40, exper.Program.Stages[1].CycleCount);
             Assert.True(exper.Program.Stages[1].Steps[1].IsScan);
+            // A Hold stage has no time: it is the endless last stage, left out of the run time.
+            Assert.Equal(120, exper.Program.Stages[0].Steps[0].HoldingSeconds);
+            Assert.Equal(RunStageType.CoolDown, exper.Program.Stages[2].StageType);
+            Assert.InRange(RunUnitExtender.GetTotalRunSeconds(RunUnitExtender.Extend(exper.Program), 1), 120 + 40 * 40, 7200);
             Assert.Equal("HBV", exper.Detectors.Single().Name);
             Assert.Equal("P2", exper.Plate.Wells[1].SampleId);
             Assert.Equal(1000, exper.Plate.Wells[0].FindAssayTasks(x => true).Single().KnownConcentration);
