@@ -26,7 +26,7 @@ namespace Qualero.LineGene.Algorithms
                     if (IsTube) seconds += Default.OverTempSeconds;//默认升降温各5.5S
                     else
                     {
-                        if(!IsNoOvershoot)  seconds += Default.OverTempSeconds/2;
+                        if(!IsNoOvershoot)  seconds += Default.OverTempSeconds/2.0;
                     }
                 }
                

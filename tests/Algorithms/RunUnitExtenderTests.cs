@@ -46,7 +46,7 @@ namespace Qualero.LineGene.Tests.Algorithms
 
         [Theory]
         [InlineData(true, false, 296)]
-        [InlineData(false, false, 260)]
+        [InlineData(false, false, 263)]
         [InlineData(false, true, 230)]
         public void GetTotalRunSeconds_AddsOvershootPerMode(bool isTube, bool isNoOvershoot, int expected)
         {
