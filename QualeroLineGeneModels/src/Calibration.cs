@@ -15,18 +15,29 @@ namespace Qualero.LineGene.Models
         {
             this.properties = properties;
             Gain = new CaliGain();
-            Crosstalk = new CaliCrosstalk();
         }
 
         public CaliGain Gain { get; set; }
 
         public CaliCrosstalk Crosstalk { get; set; }
 
-        public bool CrosstalkEnabled { get; set; }
+        /// <summary>
+        /// 串扰校正在有串扰参数时进行; 清除参数 (null) 即关闭.
+        /// </summary>
+        public bool CrosstalkEnabled
+        {
+            get { return Crosstalk != null; }
+        }
 
         public CaliFlrProportion FlrProportion { get; set; }
 
-        public bool FlrProportionEnabled { get; set; }
+        /// <summary>
+        /// 孔间比例校正在有比例参数时进行; 清除参数 (null) 即关闭.
+        /// </summary>
+        public bool FlrProportionEnabled
+        {
+            get { return FlrProportion != null; }
+        }
 
         /// <summary>
         /// 被动参考染料; 与 <see cref="ExperimentProperty.PassiveReferenceDyeName"/> 是同一个值.

@@ -35,9 +35,9 @@ namespace Qualero.LineGene.Tests.Algorithms
             hexCoe.Gains = new byte[] { 4, 4, 4, 4, 4, 4, 4, 4 };
             hexCoe.Intensities[0] = 50;
             hexCoe.Intensities[1] = 1000;
+            exper.Calibration.Crosstalk = new CaliCrosstalk();
             exper.Calibration.Crosstalk.DyeCoes.Add(famCoe);
             exper.Calibration.Crosstalk.DyeCoes.Add(hexCoe);
-            exper.Calibration.CrosstalkEnabled = true;
 
             double[] famTrue = { 1000, 1100, 1300, 2000, 4000 };
             double[] hexTrue = { 800, 850, 900, 1500, 3000 };
@@ -75,8 +75,7 @@ namespace Qualero.LineGene.Tests.Algorithms
         public void Calibrate_ScalesByWellProportionUntilAProportionBelowOneTenth()
         {
             var exper = CreateTwoDyeExperiment();
-            exper.Calibration.CrosstalkEnabled = false;
-            exper.Calibration.FlrProportionEnabled = true;
+            exper.Calibration.Crosstalk = null;
             double[] proportions = Enumerable.Repeat(1.0, 96).ToArray();
             proportions[0] = 0.5;
             proportions[1] = 0.05;
@@ -93,7 +92,7 @@ namespace Qualero.LineGene.Tests.Algorithms
         public void Calibrate_NormalizesByThePassiveReference()
         {
             var exper = CreateTwoDyeExperiment();
-            exper.Calibration.CrosstalkEnabled = false;
+            exper.Calibration.Crosstalk = null;
             exper.Properties.PassiveReferenceDyeName = "HEX";
             foreach (var flr in exper.RawData)
                 flr.Intensities[1][0] = 1000;

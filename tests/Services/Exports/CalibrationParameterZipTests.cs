@@ -76,12 +76,11 @@ namespace Qualero.LineGene.Tests.Services
             string serialNo = NewSerialNo();
             var exper = new Experiment(ExperimentType.Absolute, 2, PlateType.Pt16);
             exper.RunInfo.SerialNo = serialNo;
-            exper.Calibration.CrosstalkEnabled = true;
+            exper.Calibration.Crosstalk = new CaliCrosstalk();
             var coe = new DyeCoe(40, 2) { DyeName = "FAM" };
             coe.Intensities[0] = 1000;
             coe.Intensities[1] = 120;
             exper.Calibration.Crosstalk.DyeCoes.Add(coe);
-            exper.Calibration.FlrProportionEnabled = true;
             exper.Calibration.FlrProportion = new CaliFlrProportion { Proportions = new[] { 1.0, 0.98, 1.02 } };
             string serialDir = Path.Combine(configDir, serialNo);
             Directory.CreateDirectory(serialDir);
