@@ -72,20 +72,21 @@ namespace Qualero.LineGene.Tests.Algorithms
         }
 
         [Fact]
-        public void Calibrate_ScalesByWellProportionUntilAProportionBelowOneTenth()
+        public void Calibrate_ScalesByWellProportionSkippingProportionsBelowOneTenth()
         {
             var exper = CreateTwoDyeExperiment();
             exper.Calibration.Crosstalk = null;
             double[] proportions = Enumerable.Repeat(1.0, 96).ToArray();
             proportions[0] = 0.5;
             proportions[1] = 0.05;
+            proportions[2] = 0.5;
             exper.Calibration.FlrProportion = new CaliFlrProportion { Proportions = proportions };
 
             var flrs = new CalibrationAlg().Calibrate(exper, CalibrationDataType.Intensity).ToArray();
 
             Assert.Equal(2000, flrs[0].Intensities[0][0], 6);
             Assert.Equal(exper.RawData[0].Intensities[1][1], flrs[0].Intensities[1][1], 6);
-            Assert.Equal(exper.RawData[0].Intensities[0][2], flrs[0].Intensities[0][2], 6);
+            Assert.Equal(exper.RawData[0].Intensities[0][2] * 2, flrs[0].Intensities[0][2], 6);
         }
 
         [Fact]

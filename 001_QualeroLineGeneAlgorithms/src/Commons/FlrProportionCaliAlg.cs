@@ -14,10 +14,9 @@ namespace Qualero.LineGene.Algorithms.Commons
             for (int wellIndex = 0; wellIndex < exper.GetWellCount(); wellIndex++)
             {
                 double proportion = exper.Calibration.FlrProportion.Proportions[wellIndex];
-                // A proportion below 0.1 ends the whole loop. This well and every later well are
-                // left unscaled.
+                // A proportion below 0.1 is not used; that well is left unscaled.
                 if (proportion < 0.1)
-                    return;
+                    continue;
 
                 foreach (var flr in flrs)                
                 {
@@ -39,7 +38,7 @@ namespace Qualero.LineGene.Algorithms.Commons
             {
                 double proportion = exper.Calibration.FlrProportion.Proportions[wellIndex];
                 if (proportion < 0.1)
-                    return;
+                    continue;
 
                 for (byte channelIndex = 0; channelIndex < exper.GetValidChannelCount(); channelIndex++)
                     flrs.Intensities[channelIndex][wellIndex] = flrs.Intensities[channelIndex][wellIndex] / proportion;                
