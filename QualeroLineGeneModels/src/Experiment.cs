@@ -31,6 +31,7 @@ namespace Qualero.LineGene.Models
             Calibration = new CalibrationInfo(Properties);
             GainSetting = new GainSetting();
             Analysis = new AnalysisInfo();
+            AnalysisSetting2 = new CtAnalysisSetting();
             Report = new ExperReport();
             ViewState = new ViewState();
             ScanMethod = new ScanMethod();
@@ -97,12 +98,9 @@ namespace Qualero.LineGene.Models
         public AnalysisInfo Analysis { get; set; }
 
         /// <summary>
-        /// Ct 分析设置 (即 Analysis.Setting.CtSetting).
+        /// 实验自身的 Ct 设置: 缺省阈值与缺省阴性判定; 重新建立分析设置时保留.
         /// </summary>
-        public CtAnalysisSetting AnalysisSetting2
-        {
-            get { return Analysis.Setting.CtSetting; }
-        }
+        public CtAnalysisSetting AnalysisSetting2 { get; private set; }
 
         /// <summary>
         /// 从模板打开时模板的设置.

@@ -91,6 +91,8 @@ namespace Qualero.LineGene.Tests.Services
             Experiment exper = ExperimentFileTests.CreateAnalysedExperiment();
             exper.Properties.ExperimentType = ExperimentType.AbsoluteQuan;
             exper.AnalysisSetting2.DefaultNegativeJudgementSetting = new NegativeJudgementSetting(1000, 30, NegativeJudgementTargets.Ct);
+            // the judgement is the experiment's own: a new analysis keeps it
+            ServiceHelper.GetAnalysisService().AutoAnalyze(exper);
 
             exper.PrepareSampleReports();
             ExperimentEditor.AutoDecideAbsoluteQuanAssayConclusion(exper.Report.Items);

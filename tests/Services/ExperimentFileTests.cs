@@ -78,6 +78,7 @@ namespace Qualero.LineGene.Tests.Services
         {
             Experiment exper = CreateAnalysedExperiment();
             exper.Analysis.Result.ScResults.Clear();
+            exper.Analysis.Setting = null;
             exper.Properties.Properties.Set("FileVersion", "20111220");
             string path = NewPath(".fqd");
             ModelFileHelper.CreateModelFile<Experiment>(path).Save(exper);
