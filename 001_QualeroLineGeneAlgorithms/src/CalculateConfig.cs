@@ -72,7 +72,6 @@ namespace Qualero.LineGene.Algorithms
         static bool _Is96A;//A板时Y方向取四
         static bool _IsBumpsPadding;//过万是否使用10万补齐底孔
         static double _AbsMaxRmThreshold;//新熔解RFU峰值阈值  
-        static bool _IsSelvalor;//熔解峰阈值由用户选择: 显示阈值线, 未设置的峰高下限取 2
 
         /// <summary>
         /// The document loaded or created by SetThreshold. WriteThreshold edits and saves this same
@@ -126,7 +125,6 @@ namespace Qualero.LineGene.Algorithms
         public static bool Is96A { get { return _Is96A; } set { _Is96A = value; } }
         public static bool IsBumpsPadding { get { return _IsBumpsPadding; } set { _IsBumpsPadding = value; } }
         public static double AbsMaxRmThreshold { get { return _AbsMaxRmThreshold; } set { _AbsMaxRmThreshold = value; } }
-        public static bool IsSelvalor { get { return _IsSelvalor; } set { _IsSelvalor = value; } }
 
 
  

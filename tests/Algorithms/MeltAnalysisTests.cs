@@ -1,7 +1,9 @@
 namespace Qualero.LineGene.Tests.Algorithms
 {
     using System;
+    using System.IO;
     using System.Linq;
+    using System.Xml.Linq;
     using Qualero.LineGene.Algorithms;
     using Qualero.LineGene.Models;
     using Xunit;
@@ -71,6 +73,29 @@ namespace Qualero.LineGene.Tests.Algorithms
             Assert.Equal(new[] { 78.0, 88.0 }, well2.Peaks.Take(2).Select(x => Math.Round(x.Temp)).OrderBy(x => x).ToArray());
 
             Assert.Equal(0, (int)WellResult(exper, 3).ValidPeakCount);
+        }
+
+        [Fact]
+        public void Analysis_TakesTheUserPeakThresholdSettingFromCalculateCfg()
+        {
+            var exper = CreateMeltExperiment();
+            string path = Path.Combine(Path.GetTempPath(), "linegene-cfg-" + Guid.NewGuid().ToString("N") + ".cfg");
+            CalculateConfig.SetThreshold(path);
+            var doc = XDocument.Load(path);
+            doc.Descendants("add").Single(x => (string)x.Attribute("key") == "IsZhishan").SetAttributeValue("value", "True");
+            doc.Save(path);
+            try
+            {
+                CalculateConfig.SetThreshold(path);
+                AlgorithmManager.Analysis.GetAlgorithm(AnalysisReason.Normal).Execute(exper);
+            }
+            finally
+            {
+                AmplificationExperiment.LoadDefaultCalculateConfig();
+            }
+
+            // an unset lower peak limit is then the fixed 2, not a share of the highest peak
+            Assert.Equal(2, exper.Analysis.Result.MeltResult.AssayResults.Single().PeakThreshold);
         }
 
         [Fact]

@@ -53,7 +53,7 @@ namespace Qualero.LineGene.Algorithms.Melt
                 // A negative MinTm means "not set"; it gets a fixed 2 or 4.5% of the cross-well
                 // peak amplitude threshold max_b[2]. The setting object is changed in place, so
                 // later wells see the filled value.
-                if (CalculateConfig.IsSelvalor)
+                if (CalculateConfig.IsZhishan)
                     assaySetting.MinTm = assaySetting.MinTm < 0 ? 2 : assaySetting.MinTm;
                 else
                     assaySetting.MinTm = assaySetting.MinTm < 0 ? max_b[2] * 0.045 : assaySetting.MinTm;

@@ -680,8 +680,8 @@ namespace Qualero.LineGene.View.UI.Controls
                  && this.SelecteAssay.Detector.Name == peakTemp.OwerMeltAssayResult.DetectorName)
                 {
                     // Even for the selected assay, the threshold line is shown only when
-                    // CalculateConfig.IsSelvalor is set. Otherwise every line stays hidden.
-                    if (CalculateConfig.IsSelvalor)
+                    // CalculateConfig.IsZhishan is set. Otherwise every line stays hidden.
+                    if (CalculateConfig.IsZhishan)
                         peakTemp.SetVisibility(true);
                     else
                         peakTemp.SetVisibility(false);

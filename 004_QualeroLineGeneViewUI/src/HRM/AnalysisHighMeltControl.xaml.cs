@@ -1237,7 +1237,7 @@ namespace Qualero.LineGene.View.UI.HRM
 
         /// <summary>
         /// Only the selected assay's threshold line can be shown, and only when
-        /// CalculateConfig.IsSelvalor is set. All other lines are hidden.
+        /// CalculateConfig.IsZhishan is set. All other lines are hidden.
         /// </summary>
         private void showHiddenThumbs()
         {
@@ -1250,7 +1250,7 @@ namespace Qualero.LineGene.View.UI.HRM
             {
                 if ((SelecteAssay.ChannelIndex == line.OwerMeltAssayResult.ChannelIndex && SelecteAssay.Detector.Name == line.OwerMeltAssayResult.DetectorName))
                 {
-                    if (CalculateConfig.IsSelvalor)
+                    if (CalculateConfig.IsZhishan)
                         line.SetVisibility(true);
                     else
                         line.SetVisibility(false);
