@@ -234,6 +234,20 @@ namespace Qualero.LineGene.Tests.Excel
         }
 
         [Fact]
+        public void Rule_AnOmittedWellIsWrittenWithoutItsCt()
+        {
+            Experiment exper = Absolute();
+            exper.Plate.Wells[1].Omit = true;
+            ServiceHelper.GetAnalysisService().Analyze(exper);
+
+            var wb = Open(ExportAll(exper));
+
+            var ct = Table(Rows(wb, Text(ExperExportItems.QuanResult)));
+            Assert.Equal("", ct.Single(r => r["Well"] == "B1")["Ct"]);
+            Assert.NotEqual("", ct.Single(r => r["Well"] == "A1")["Ct"]);
+        }
+
+        [Fact]
         public void Rule_EmptyWellsAreLeftOutOnlyWhenAsked()
         {
             Experiment exper = Absolute();

@@ -28,7 +28,7 @@ namespace Qualero.LineGene.Tests.Services
             ServiceHelper.GetAnalysisService().Analyze(exper);
 
             Assert.Equal(before, exper.RawData[20].Intensities[0][1]);
-            Assert.Null(exper.Analysis.Result.GetWcResult(1, 0));
+            Assert.Equal(0, exper.Analysis.Result.GetWcResult(1, 0).Ct);
             Assert.True(exper.Analysis.Result.GetWcResult(0, 0).Ct > 0);
             Assert.False(exper.Analysis.IsNeedAnalyzeAgain);
         }

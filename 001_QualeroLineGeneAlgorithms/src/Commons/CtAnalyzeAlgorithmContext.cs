@@ -80,14 +80,11 @@ namespace Qualero.LineGene.Algorithms.Commons
             int channelIndex = assay.ChannelIndex;
             foreach (var well in Exper.Plate.Wells)
             {
-                if (well.Omit)
-                    continue;
                 AssayTask task = well.FindAssayTasks(t => t.Assay == assay).FirstOrDefault();
                 if (task == null)
                     continue;
 
-                target.Wells.Add(new AnalyzedWell(well.WellIndex));
-                target.QuanIntensities[well.WellIndex] = _quanFlrs.Select(x => x.Intensities[channelIndex][well.WellIndex]).ToArray();
+                // 掩蔽的孔不参与分析, 但和其他孔一样有结果 (没有 Ct).
                 target.WcResults[well.WellIndex] = new CtWcResult(well.WellIndex, channelIndex)
                 {
                     DetectorName = assay.Detector.Name,
@@ -95,12 +92,20 @@ namespace Qualero.LineGene.Algorithms.Commons
                     TaskType = task.TaskType,
                     KnownConcentration = task.KnownConcentration,
                 };
-                if (!assaySetting.WellSettings.Any(x => x.WellIndex == well.WellIndex))
-                    assaySetting.WellSettings.Add(new WellBaselineSetting { WellIndex = well.WellIndex });
+                if (!well.Omit)
+                    AddAnalyzedWell(target, well.WellIndex, _quanFlrs.Select(x => x.Intensities[channelIndex][well.WellIndex]).ToArray());
             }
 
             _targets.Add(target);
             CurrentTarget = target;
+        }
+
+        private static void AddAnalyzedWell(CtAnalyzedTarget target, int wellIndex, double[] quanIntensities)
+        {
+            target.Wells.Add(new AnalyzedWell(wellIndex));
+            target.QuanIntensities[wellIndex] = quanIntensities;
+            if (!target.CtSetting.WellSettings.Any(x => x.WellIndex == wellIndex))
+                target.CtSetting.WellSettings.Add(new WellBaselineSetting { WellIndex = wellIndex });
         }
 
         /// <summary>
@@ -121,8 +126,8 @@ namespace Qualero.LineGene.Algorithms.Commons
 
                 foreach (var wcResult in target.WcResults.Values)
                 {
-                    AnalyzedWell well = target.Wells.First(x => x.WellIndex == wcResult.WellIndex);
-                    wcResult.FittedCurve = well.FittedCurve;
+                    AnalyzedWell well = target.Wells.FirstOrDefault(x => x.WellIndex == wcResult.WellIndex);
+                    wcResult.FittedCurve = well == null ? null : well.FittedCurve;
                     result.WcResults.Add(wcResult);
                 }
 
