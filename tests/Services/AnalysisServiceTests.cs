@@ -34,6 +34,30 @@ namespace Qualero.LineGene.Tests.Services
         }
 
         [Fact]
+        public void ImportedStandardCurve_GivesTheStandardsOfAnExperimentWithoutItsOwn()
+        {
+            IAnalysisService service = ServiceHelper.GetAnalysisService();
+            Experiment standards = ExperimentFileTests.CreateAnalysedExperiment();
+            standards.Plate.Wells[1].Tasks.Clear();
+            standards.Plate.Wells[1].AddAssayTask(standards.Detectors[0].Assays[0], AssayTaskType.Standard, 1e3);
+            service.AutoAnalyze(standards);
+            Experiment exper = ExperimentFileTests.CreateAnalysedExperiment();
+            exper.Plate.Wells[0].Tasks.Clear();
+            exper.Plate.Wells[0].AddAssayTask(exper.Detectors[0].Assays[0], AssayTaskType.Unknown, 0);
+
+            AnalysisHelper.ImportStdCurve(exper, standards, "standards.fqd");
+            service.Analyze(exper);
+
+            AnalysisResult result = exper.Analysis.Result;
+            Assert.Equal(new[] { 96, 97 }, result.ExWcResults.Select(x => (int)x.WellIndex).ToArray());
+            StdCurveResult curve = result.StandardResults.Single();
+            Assert.Equal(2, curve.NumberOfValidStandard);
+            Assert.InRange(curve.Slope, -3.6, -3.05);
+            Assert.InRange(result.GetWcResult(0, 0).Concentration, 0.8e5, 1.25e5);
+            Assert.InRange(result.GetWcResult(1, 0).Concentration, 0.8e3, 1.25e3);
+        }
+
+        [Fact]
         public void MeltThresholdChange_RecountsPeaksWithoutANewAnalysis()
         {
             Experiment exper = MeltAnalysisTests.CreateMeltExperiment();

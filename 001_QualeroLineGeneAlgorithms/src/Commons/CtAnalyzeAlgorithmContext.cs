@@ -96,6 +96,24 @@ namespace Qualero.LineGene.Algorithms.Commons
                     AddAnalyzedWell(target, well.WellIndex, _quanFlrs.Select(x => x.Intensities[channelIndex][well.WellIndex]).ToArray());
             }
 
+            // 使用导入的标准曲线时, 每条用到的曲线是一个标准品伪孔, 序号为孔数加上它在导入曲线中的序号.
+            StdCurveSetting stdCurveSetting = Exper.Analysis.Setting.StdCurveSetting;
+            if (stdCurveSetting.IsUsedImportedSetting)
+            {
+                ImportedStdCurveSetting imported = stdCurveSetting.ImportedSetting;
+                foreach (ImportedStdCurveItem item in imported.UsedAssays.Where(x => x.DetectorName == assay.Detector.Name && x.ChannelIndex == channelIndex))
+                {
+                    int exWellIndex = Exper.GetWellCount() + imported.ImportedAssays.IndexOf(item);
+                    target.WcResults[exWellIndex] = new CtWcResult(exWellIndex, channelIndex)
+                    {
+                        DetectorName = assay.Detector.Name,
+                        TaskType = AssayTaskType.Standard,
+                        KnownConcentration = item.KnownConcentration,
+                    };
+                    AddAnalyzedWell(target, exWellIndex, item.Intensities.ToArray());
+                }
+            }
+
             _targets.Add(target);
             CurrentTarget = target;
         }
@@ -116,6 +134,7 @@ namespace Qualero.LineGene.Algorithms.Commons
             AnalysisResult result = Exper.Analysis.Result;
             // 上次分析的结果 (包括现在已掩蔽的孔的) 全部换成本次的.
             result.WcResults.Clear();
+            result.ExWcResults.Clear();
             result.StandardResults.Clear();
             Exper.Analysis.CtData.Intensities.Clear();
             foreach (var target in _targets)
@@ -128,7 +147,10 @@ namespace Qualero.LineGene.Algorithms.Commons
                 {
                     AnalyzedWell well = target.Wells.FirstOrDefault(x => x.WellIndex == wcResult.WellIndex);
                     wcResult.FittedCurve = well == null ? null : well.FittedCurve;
-                    result.WcResults.Add(wcResult);
+                    if (wcResult.WellIndex < Exper.GetWellCount())
+                        result.WcResults.Add(wcResult);
+                    else
+                        result.ExWcResults.Add(wcResult);
                 }
 
                 if (target.StdCurveResult != null)
