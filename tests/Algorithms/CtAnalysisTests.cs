@@ -96,6 +96,23 @@ namespace Qualero.LineGene.Tests.Algorithms
         }
 
         [Fact]
+        public void Execute_SubtractsAManualBaselineAsSet()
+        {
+            // a baseline over every cycle leaves no amplification above it
+            var manual = CreateAnalysedExperiment(exper =>
+            {
+                exper.Analysis.Setting.CtSetting.AssaySettings.Add(new CtAssayAnalysisSetting
+                {
+                    DetectorName = "GeneA", ChannelIndex = 0, AssayName = "GeneA",
+                    AutomaticBaseline = false, BaselineStart = 3, BaselineEnd = AmplificationExperiment.Cycles,
+                });
+            });
+
+            Assert.All(Enumerable.Range(0, 10), w => Assert.Equal(0, manual.Analysis.Result.GetWcResult(w, 0).Ct));
+            Assert.InRange(manual.Analysis.CtData.GetIntensities(0, 0).Max(), -1, 1);
+        }
+
+        [Fact]
         public void Execute_BuildsStandardCurveConcentrationsAndReplicateMeans()
         {
             var exper = CreateAnalysedExperiment();

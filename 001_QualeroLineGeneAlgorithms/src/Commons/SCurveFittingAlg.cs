@@ -1135,7 +1135,10 @@ namespace Qualero.LineGene.Algorithms.Commons
                         BaselineEndCycle = BaselineEndCycle < BCycle_sdt ? BCycle_sdt : BaselineEndCycle;
 
                         bool falg2 = true;
-                        NumericsMethods.EpFitting(intensities, BaselineEndCycle);  
+                        if (wellBaselineSetting.AutomaticBaseline)
+                            NumericsMethods.EpFitting(intensities, BaselineEndCycle);
+                        else
+                            NotAutoBaselineFitting(intensities, wellBaselineSetting);
                         // After the knee, the curve is forced to be non-decreasing, so a drop in
                         // the plateau is held at the previous value.
                         PlatformFitting(intensities, fixed_more_amp_sdm);
@@ -1161,7 +1164,7 @@ namespace Qualero.LineGene.Algorithms.Commons
                 int before_L2 = BaselineEndCycle;
 
                 //更新拟合结果
-                SimulateDoFittingSetValues(intensities, ref result, before_L2, wellBaselineSetting, true);
+                SimulateDoFittingSetValues(intensities, ref result, before_L2, wellBaselineSetting, wellBaselineSetting.AutomaticBaseline);
 
                 // Result cycles are 1-based while array indices are 0-based, hence the +1.
                 result.KneeCycle = Convert.ToDouble(KneeCycle + 1);
@@ -1193,7 +1196,7 @@ namespace Qualero.LineGene.Algorithms.Commons
                         // The baseline end is recomputed on the log scale as the first cycle where
                         // the curve, rounded to 2 decimals, starts to rise.
                         before_L2 = SimpleCalcuBaselineEnd(intensities, 2);
-                        SimulateDoFittingSetValues(intensities, ref result, before_L2, wellBaselineSetting, true);
+                        SimulateDoFittingSetValues(intensities, ref result, before_L2, wellBaselineSetting, wellBaselineSetting.AutomaticBaseline);
                         for (int i = 0; i < Len; i++)
                             target.QuanIntensities[wellIndex][i] = intensities[i];
                     }
