@@ -427,6 +427,7 @@ namespace Qualero.LineGene.Models
         public Assay()
         {
             RenderSetting = new RenderSetting();
+            Properties = new StringProperties();
         }
 
         public string Name { get; set; }
@@ -471,10 +472,16 @@ namespace Qualero.LineGene.Models
         /// </summary>
         public string PositiveTemp { get; set; }
 
+        /// <summary>
+        /// 用户填写的描述列 (预混液、引物、探针…), 键为 AssayColumnHelper 的列名.
+        /// </summary>
+        public StringProperties Properties { get; private set; }
+
         public Assay DeepClone()
         {
             var assay = (Assay)MemberwiseClone();
             assay.RenderSetting = RenderSetting.DeepClone();
+            assay.Properties = Properties.DeepClone();
             return assay;
         }
     }

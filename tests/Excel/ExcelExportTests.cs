@@ -35,6 +35,7 @@ namespace Qualero.LineGene.Tests.Excel
             Assay assay = exper.Detectors[0].Assays[0];
             RawFlrData first = exper.RawData[0];
             first.RawIntensities[assay.ChannelIndex][1] = first.Intensities[assay.ChannelIndex][1] + 1000;
+            assay.Properties.Set("Primer", "GeneA-F/R");
 
             var wb = Open(ExportAll(exper, noSmooth));
 
@@ -47,6 +48,7 @@ namespace Qualero.LineGene.Tests.Excel
             Assert.Equal(new[] { "Experiment type", "Absolute quantification" }, targets[1]);
             Assert.Equal(new[] { "Target", "Dye", "Channel" }, targets[4].Take(3));
             Assert.Equal(new[] { exper.Detectors[0].Name, assay.DyeName, assay.Dye.Channel.ToString() }, targets[5].Take(3));
+            Assert.Equal("GeneA-F/R", targets[5][Array.IndexOf(targets[4], "Primer")]);
 
             var samples = Rows(wb, Text(ExperExportItems.Sample));
             Assert.Contains(KnownColumns.SampleId, samples[0]);

@@ -16,14 +16,6 @@ namespace Qualero.LineGene.Models
             public string TaskName => EnumHelper.GetLocalizationString(assayTask.TaskType);
         }
 
-        extension(Assay assay)
-        {
-            /// <summary>
-            /// The assay's descriptive columns (master mix, primer, probe ...). The models keep none, so the values are empty.
-            /// </summary>
-            public StringProperties Properties => new StringProperties();
-        }
-
         /// <summary>
         /// The replicate (sample) result that a well result belongs to: same sample, detector, channel and task type.
         /// </summary>
