@@ -79,7 +79,7 @@ namespace Qualero.LineGene.Models
         {
             StageType = stageType;
             CycleCount = 1;
-            Steps = new RunStepCollection();
+            Steps = new RunStepCollection(this);
         }
 
         public RunStageType StageType { get; set; }
@@ -123,7 +123,7 @@ namespace Qualero.LineGene.Models
         public RunStage DeepClone()
         {
             var stage = (RunStage)MemberwiseClone();
-            stage.Steps = new RunStepCollection();
+            stage.Steps = new RunStepCollection(stage);
             foreach (var step in Steps)
             {
                 var s = step.DeepClone();
@@ -137,6 +137,26 @@ namespace Qualero.LineGene.Models
     [Serializable]
     public class RunStepCollection : List<RunStep>
     {
+        private readonly RunStage stage;
+
+        public RunStepCollection()
+        {
+        }
+
+        public RunStepCollection(RunStage stage)
+        {
+            this.stage = stage;
+        }
+
+        /// <summary>
+        /// 加入的步骤属于集合所在的阶段 (<see cref="RunStep.Stage"/>).
+        /// </summary>
+        public new void Add(RunStep step)
+        {
+            if (stage != null)
+                step.Stage = stage;
+            base.Add(step);
+        }
     }
 
     /// <summary>

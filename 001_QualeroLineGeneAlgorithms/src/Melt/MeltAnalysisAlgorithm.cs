@@ -104,6 +104,8 @@ namespace Qualero.LineGene.Algorithms.Melt
                     .ToList();
                 foreach (RawFlrData flr in meltData)
                 {
+                    if (flr.ChannelTemp == null)
+                        flr.ChannelTemp = new double[flr.Intensities.Length];
                     if (flr.ChannelTemp[assay.ChannelIndex] <= 0)
                         flr.ChannelTemp[assay.ChannelIndex] = flr.Temp;
                 }
