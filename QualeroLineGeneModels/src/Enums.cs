@@ -142,6 +142,15 @@ namespace Qualero.LineGene.Models
 
         Positive = 4,
 
+        /// <summary>SNP 标准: 等位基因 1.</summary>
+        StdAllele1 = 5,
+
+        /// <summary>SNP 标准: 杂合 (等位基因 1 与 2).</summary>
+        StdHeterozygote = 6,
+
+        /// <summary>SNP 标准: 等位基因 2.</summary>
+        StdAllele2 = 7,
+
         Water = 8,
         H2O = Water,
 
