@@ -35,6 +35,7 @@ namespace Qualero.LineGene.Tests.Excel
             Assay assay = exper.Detectors[0].Assays[0];
             RawFlrData first = exper.RawData[0];
             first.RawIntensities[assay.ChannelIndex][1] = first.Intensities[assay.ChannelIndex][1] + 1000;
+            assay.Properties.Set("Primer", "GeneA-F/R");
 
             var wb = Open(ExportAll(exper, noSmooth));
 
@@ -47,6 +48,7 @@ namespace Qualero.LineGene.Tests.Excel
             Assert.Equal(new[] { "Experiment type", "Absolute quantification" }, targets[1]);
             Assert.Equal(new[] { "Target", "Dye", "Channel" }, targets[4].Take(3));
             Assert.Equal(new[] { exper.Detectors[0].Name, assay.DyeName, assay.Dye.Channel.ToString() }, targets[5].Take(3));
+            Assert.Equal("GeneA-F/R", targets[5][Array.IndexOf(targets[4], "Primer")]);
 
             var samples = Rows(wb, Text(ExperExportItems.Sample));
             Assert.Contains(KnownColumns.SampleId, samples[0]);
@@ -231,6 +233,20 @@ namespace Qualero.LineGene.Tests.Excel
 
             Assert.Equal(new[] { "A1", "A2", "B1" }, horizontal.Select(r => r["Well"]));
             Assert.Equal(new[] { "A1", "B1", "A2" }, vertical.Select(r => r["Well"]));
+        }
+
+        [Fact]
+        public void Rule_AnOmittedWellIsWrittenWithoutItsCt()
+        {
+            Experiment exper = Absolute();
+            exper.Plate.Wells[1].Omit = true;
+            ServiceHelper.GetAnalysisService().Analyze(exper);
+
+            var wb = Open(ExportAll(exper));
+
+            var ct = Table(Rows(wb, Text(ExperExportItems.QuanResult)));
+            Assert.Equal("", ct.Single(r => r["Well"] == "B1")["Ct"]);
+            Assert.NotEqual("", ct.Single(r => r["Well"] == "A1")["Ct"]);
         }
 
         [Fact]

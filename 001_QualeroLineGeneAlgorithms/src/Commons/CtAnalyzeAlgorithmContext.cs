@@ -80,14 +80,11 @@ namespace Qualero.LineGene.Algorithms.Commons
             int channelIndex = assay.ChannelIndex;
             foreach (var well in Exper.Plate.Wells)
             {
-                if (well.Omit)
-                    continue;
                 AssayTask task = well.FindAssayTasks(t => t.Assay == assay).FirstOrDefault();
                 if (task == null)
                     continue;
 
-                target.Wells.Add(new AnalyzedWell(well.WellIndex));
-                target.QuanIntensities[well.WellIndex] = _quanFlrs.Select(x => x.Intensities[channelIndex][well.WellIndex]).ToArray();
+                // 掩蔽的孔不参与分析, 但和其他孔一样有结果 (没有 Ct).
                 target.WcResults[well.WellIndex] = new CtWcResult(well.WellIndex, channelIndex)
                 {
                     DetectorName = assay.Detector.Name,
@@ -95,12 +92,38 @@ namespace Qualero.LineGene.Algorithms.Commons
                     TaskType = task.TaskType,
                     KnownConcentration = task.KnownConcentration,
                 };
-                if (!assaySetting.WellSettings.Any(x => x.WellIndex == well.WellIndex))
-                    assaySetting.WellSettings.Add(new WellBaselineSetting { WellIndex = well.WellIndex });
+                if (!well.Omit)
+                    AddAnalyzedWell(target, well.WellIndex, _quanFlrs.Select(x => x.Intensities[channelIndex][well.WellIndex]).ToArray());
+            }
+
+            // 使用导入的标准曲线时, 每条用到的曲线是一个标准品伪孔, 序号为孔数加上它在导入曲线中的序号.
+            StdCurveSetting stdCurveSetting = Exper.Analysis.Setting.StdCurveSetting;
+            if (stdCurveSetting.IsUsedImportedSetting)
+            {
+                ImportedStdCurveSetting imported = stdCurveSetting.ImportedSetting;
+                foreach (ImportedStdCurveItem item in imported.UsedAssays.Where(x => x.DetectorName == assay.Detector.Name && x.ChannelIndex == channelIndex))
+                {
+                    int exWellIndex = Exper.GetWellCount() + imported.ImportedAssays.IndexOf(item);
+                    target.WcResults[exWellIndex] = new CtWcResult(exWellIndex, channelIndex)
+                    {
+                        DetectorName = assay.Detector.Name,
+                        TaskType = AssayTaskType.Standard,
+                        KnownConcentration = item.KnownConcentration,
+                    };
+                    AddAnalyzedWell(target, exWellIndex, item.Intensities.ToArray());
+                }
             }
 
             _targets.Add(target);
             CurrentTarget = target;
+        }
+
+        private static void AddAnalyzedWell(CtAnalyzedTarget target, int wellIndex, double[] quanIntensities)
+        {
+            target.Wells.Add(new AnalyzedWell(wellIndex));
+            target.QuanIntensities[wellIndex] = quanIntensities;
+            if (!target.CtSetting.WellSettings.Any(x => x.WellIndex == wellIndex))
+                target.CtSetting.WellSettings.Add(new WellBaselineSetting { WellIndex = wellIndex });
         }
 
         /// <summary>
@@ -111,6 +134,7 @@ namespace Qualero.LineGene.Algorithms.Commons
             AnalysisResult result = Exper.Analysis.Result;
             // 上次分析的结果 (包括现在已掩蔽的孔的) 全部换成本次的.
             result.WcResults.Clear();
+            result.ExWcResults.Clear();
             result.StandardResults.Clear();
             Exper.Analysis.CtData.Intensities.Clear();
             foreach (var target in _targets)
@@ -121,9 +145,12 @@ namespace Qualero.LineGene.Algorithms.Commons
 
                 foreach (var wcResult in target.WcResults.Values)
                 {
-                    AnalyzedWell well = target.Wells.First(x => x.WellIndex == wcResult.WellIndex);
-                    wcResult.FittedCurve = well.FittedCurve;
-                    result.WcResults.Add(wcResult);
+                    AnalyzedWell well = target.Wells.FirstOrDefault(x => x.WellIndex == wcResult.WellIndex);
+                    wcResult.FittedCurve = well == null ? null : well.FittedCurve;
+                    if (wcResult.WellIndex < Exper.GetWellCount())
+                        result.WcResults.Add(wcResult);
+                    else
+                        result.ExWcResults.Add(wcResult);
                 }
 
                 if (target.StdCurveResult != null)
