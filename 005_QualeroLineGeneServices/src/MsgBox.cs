@@ -11,11 +11,13 @@ namespace Qualero.LineGene.MsgBoxHelper
 
         void ShowError(string message);
 
-        void ShowInfo(string message);
+        void ShowInformation(string message);
+
+        MsgBoxResult ShowOkCancel(string message);
     }
 
     /// <summary>
-    /// 服务层使用的消息框入口. 没有注册界面时, 消息写入日志, 询问一律回答 No.
+    /// 服务层使用的消息框入口. 没有注册界面时, 消息写入日志, 询问一律回答 No (确定/取消回答 Cancel).
     /// </summary>
     public static class MsgBox
     {
@@ -39,12 +41,20 @@ namespace Qualero.LineGene.MsgBoxHelper
                 logger.Error(message);
         }
 
-        public static void ShowInfo(string message)
+        public static void ShowInformation(string message)
         {
             if (Current != null)
-                Current.ShowInfo(message);
+                Current.ShowInformation(message);
             else
                 logger.Info(message);
+        }
+
+        public static MsgBoxResult ShowOkCancel(string message)
+        {
+            if (Current != null)
+                return Current.ShowOkCancel(message);
+            logger.Info("Question answered Cancel without a user interface: " + message);
+            return MsgBoxResult.Cancel;
         }
     }
 }
