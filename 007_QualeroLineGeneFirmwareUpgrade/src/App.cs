@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Globalization;
+using Qualero.LineGene.Common.Control;
+using Qualero.LineGene.MsgBoxHelper;
 
 namespace Qualero.LineGene.FirmwareUpgrade
 {
@@ -13,6 +15,8 @@ namespace Qualero.LineGene.FirmwareUpgrade
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+
+            MsgBox.Current = new WpfMsgBox();
 
             LoadLanguage();
         }

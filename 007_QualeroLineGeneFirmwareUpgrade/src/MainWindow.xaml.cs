@@ -1,3 +1,4 @@
+extern alias designer;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -5,9 +6,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.IO.Ports;
 using Qualero.LineGene.Common.Control;
-using MsgBoxHelper;
+using Qualero.LineGene.MsgBoxHelper;
 using System.Windows.Threading;
 using Qualero.LineGene.Commons.Log;
+using FileDlgHelper = designer::Qualero.LineGene.FileDlgHelper;
 
 namespace Qualero.LineGene.FirmwareUpgrade
 {
