@@ -27,6 +27,7 @@ namespace Qualero.LineGene.View.UI
 			// Creators are registered first, so views requested later during startup can be built
 			// through ControlCreator.
 			this.RegistryControlCreator();
+			MsgBoxHelper.MsgBox.Current = new WpfMsgBox();
 
 			// 让services的component可以写日志.
 			AppHelper.Logger = AppCommon.Logger;

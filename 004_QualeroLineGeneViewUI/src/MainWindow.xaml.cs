@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Qualero.LineGene;
+using Qualero.LineGene.Algorithms;
 using Qualero.LineGene.Models;
 using Qualero.LineGene.MsgBoxHelper;
 using Qualero.LineGene.Services;
@@ -138,6 +139,7 @@ namespace Qualero.LineGene.View.UI
             e.Handled = true;
             try
             {
+                PcrDocuments.Current.PcrPageNavigator.Navigate(UIConsts.GroupName_Report, UIConsts.Uri_Report_QcSummaryReportPage);
             }
             catch (Exception ex)
             {
@@ -340,7 +342,7 @@ namespace Qualero.LineGene.View.UI
         void RegisterFileCommands()
         {
             CommandBinding commandBind = new CommandBinding(ManagedDocumentCommands.NewDocument, OnExecuteFileCommand, OnCanExecuteFileCommand);
-            InputBinding inputBind = new InputBinding(commandBind.Command, new KeyGesture(Key.N, ModifierKeys.Control));
+            InputBinding inputBind = new InputBinding(commandBind.Command, new KeyGesture(Key.N, ModifierKeys.Control)) { CommandParameter = "1" };
             this.InputBindings.Add(inputBind);
             this.CommandBindings.Add(commandBind);
             this.CommandBindings.Add(new CommandBinding(ManagedDocumentCommands.NewGeneStudy, OnExecuteNewGeneStudyCommand, OnCanExecuteFileCommand));
@@ -917,7 +919,7 @@ namespace Qualero.LineGene.View.UI
                 // The current stage selection is saved first because the merged export below
                 // overwrites it for every stage.
                 int[] oldUsedStages = exper.Analysis.Setting.CtSetting.UsedStages;
-                short oldUsedStageIndex = exper.Analysis.Setting.MeltSetting.UsedStageIndex;
+                short oldUsedStageIndex = (short)exper.Analysis.Setting.MeltSetting.UsedStageIndex;
                 RunStageCollection stages = exper.Program.Stages;
                 // This single-element array is reused for every amplification stage; the settings
                 // hold a reference to it, not a copy.
@@ -1477,6 +1479,7 @@ namespace Qualero.LineGene.View.UI
                 new CommandBinding(ManagedDocumentCommands.DefaultNegativeJudgementSetting,
                     OnExecuteDefaultNegativeJudgementSettingCommand,
                     OnCanExecuteReportCommand));
+            this.CommandBindings.Add(new CommandBinding(ManagedDocumentCommands.NegativeJudgementSetting, OnExecuteNegativeJudgementSettingCommand, OnCanExecuteReportCommand));
 
             this.CommandBindings.Add(
                 new CommandBinding(ManagedDocumentCommands.ConsolidatedReports,
@@ -2411,6 +2414,7 @@ namespace Qualero.LineGene.View.UI
                     OnCanExecuteUpperCommand));
             this.CommandBindings.Add(new CommandBinding(ManagedDocumentCommands.TemplateManagement
                     , OnTemplateManagementCommand, OnCanExecuteUpperCommand));
+            this.CommandBindings.Add(new CommandBinding(ManagedDocumentCommands.CloseUpperConnect, OnCloseUpperConnectCommand, OnCanExecuteUpperCommand));
         }
 
         protected virtual void OnCanExecuteUpperCommand(object sender, CanExecuteRoutedEventArgs e)
@@ -3020,7 +3024,7 @@ namespace Qualero.LineGene.View.UI
             // have no home page, so index 0 is then the first opened document.
             if (!RunFromXmlFileHelper.IsSingleFile && !AppHelper.IsStartupFromMetroUI)
             {
-                PcrDocument home = DocumentCreator.CreateDocument(null);
+                PcrDocument home = DocumentCreator.CreateDocument();
                 home.Title = "Home";
                 home.Tooltip = "Home";
                 home.Id = "Home";

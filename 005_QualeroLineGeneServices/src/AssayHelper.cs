@@ -12,7 +12,7 @@ namespace Qualero.LineGene.Services
         /// </summary>
         /// <param name="assay"></param>
         /// <returns></returns>
-        public static string GetTargetName(Assay assay)
+        public static string GetTargetName(this Assay assay)
         {
             // When the detector has several assays, the detector name prefixes the assay or dye
             // name so targets stay distinct.
@@ -35,6 +35,14 @@ namespace Qualero.LineGene.Services
                 else
                     return assay.DyeName;
             }
+        }
+
+        /// <summary>
+        /// 检测的显示名称: 检测名称, 未命名时为染料名称.
+        /// </summary>
+        public static string GetAssayName(this Assay assay)
+        {
+            return string.IsNullOrEmpty(assay.Name) ? assay.DyeName : assay.Name;
         }
     }
 }

@@ -9,15 +9,19 @@ namespace Qualero.LineGene.MsgBoxHelper
     {
         MsgBoxResult ShowYesNo(string message);
 
-        void ShowError(string message);
-
-        void ShowInformation(string message);
+        MsgBoxResult ShowYesNoCancel(string message);
 
         MsgBoxResult ShowOkCancel(string message);
+
+        void ShowError(string message);
+
+        void ShowWarning(string message);
+
+        void ShowInformation(string message);
     }
 
     /// <summary>
-    /// 服务层使用的消息框入口. 没有注册界面时, 消息写入日志, 询问一律回答 No (确定/取消回答 Cancel).
+    /// 服务层与界面使用的消息框入口. 没有注册界面时, 消息写入日志, 是/否回答 No, 带取消的询问回答 Cancel.
     /// </summary>
     public static class MsgBox
     {
@@ -33,20 +37,12 @@ namespace Qualero.LineGene.MsgBoxHelper
             return MsgBoxResult.No;
         }
 
-        public static void ShowError(string message)
+        public static MsgBoxResult ShowYesNoCancel(string message)
         {
             if (Current != null)
-                Current.ShowError(message);
-            else
-                logger.Error(message);
-        }
-
-        public static void ShowInformation(string message)
-        {
-            if (Current != null)
-                Current.ShowInformation(message);
-            else
-                logger.Info(message);
+                return Current.ShowYesNoCancel(message);
+            logger.Info("Question answered Cancel without a user interface: " + message);
+            return MsgBoxResult.Cancel;
         }
 
         public static MsgBoxResult ShowOkCancel(string message)
@@ -55,6 +51,30 @@ namespace Qualero.LineGene.MsgBoxHelper
                 return Current.ShowOkCancel(message);
             logger.Info("Question answered Cancel without a user interface: " + message);
             return MsgBoxResult.Cancel;
+        }
+
+        public static void ShowError(string message)
+        {
+            if (Current != null)
+                Current.ShowError(message);
+            else
+                logger.Error(message);
+        }
+
+        public static void ShowWarning(string message)
+        {
+            if (Current != null)
+                Current.ShowWarning(message);
+            else
+                logger.Warn(message);
+        }
+
+        public static void ShowInformation(string message)
+        {
+            if (Current != null)
+                Current.ShowInformation(message);
+            else
+                logger.Info(message);
         }
     }
 }

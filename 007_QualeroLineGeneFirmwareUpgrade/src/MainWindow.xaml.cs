@@ -1,4 +1,3 @@
-extern alias designer;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -9,7 +8,6 @@ using Qualero.LineGene.Common.Control;
 using Qualero.LineGene.MsgBoxHelper;
 using System.Windows.Threading;
 using Qualero.LineGene.Commons.Log;
-using FileDlgHelper = designer::Qualero.LineGene.FileDlgHelper;
 
 namespace Qualero.LineGene.FirmwareUpgrade
 {

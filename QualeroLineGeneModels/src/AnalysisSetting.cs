@@ -31,6 +31,20 @@ namespace Qualero.LineGene.Models
         public RqAnalysisSetting RqSetting { get; set; }
 
         public HRMAnalysisSetting HRMSetting { get; set; }
+
+        /// <summary>
+        /// 完整复制 (序列化后再读回).
+        /// </summary>
+        public AnalysisSetting DeepClone()
+        {
+            using (var stream = new System.IO.MemoryStream())
+            {
+                var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                formatter.Serialize(stream, this);
+                stream.Position = 0;
+                return (AnalysisSetting)formatter.Deserialize(stream);
+            }
+        }
     }
 
     /// <summary>
@@ -256,6 +270,11 @@ namespace Qualero.LineGene.Models
         }
 
         public int UsedStageIndex { get; set; }
+
+        /// <summary>
+        /// 熔解分析算法: 0 或 1 (设置界面按它显示各自的检测参数表).
+        /// </summary>
+        public short MeltAlgorithm { get; set; }
 
         public MeltAssayAnalysisSettingCollection AssaySettings { get; set; }
     }

@@ -49,6 +49,58 @@ namespace Qualero.LineGene.Models
         }
 
         public static ColumnSetting ColumnSetting { get; set; }
+
+        /// <summary>
+        /// 使用中的全部列.
+        /// </summary>
+        public static IEnumerable<ColumnDef> AllColumns
+        {
+            get { return ColumnSetting.Columns; }
+        }
+
+        /// <summary>
+        /// 用给出的名称 (按顺序) 替换用户自定义的样本列: 同名的列保留, 其余名称依次改名留下的列,
+        /// 再多的名称新建列, 没有名称的列删除. 名称为空或重复时抛出 <see cref="ApplicationException"/>.
+        /// </summary>
+        public static void SetCustomColumns(string[] names)
+        {
+            if (names.Any(x => string.IsNullOrWhiteSpace(x)))
+                throw new ApplicationException(I18nHelper.GetMessage("CustomizeColumnWindow.NameCannotBeEmpty"));
+            if (names.Distinct().Count() != names.Length)
+                throw new ApplicationException(I18nHelper.GetMessage("CustomizeColumnWindow.NameCannotBeSame"));
+
+            IList<ColumnDef> columns = ColumnSetting.Columns;
+            List<ColumnDef> unmatched = columns.Where(x => x.IsCustom()).ToList();
+            var result = new ColumnDef[names.Length];
+            for (int i = 0; i < names.Length; i++)
+            {
+                result[i] = unmatched.FirstOrDefault(x => x.DisplayName == names[i]);
+                unmatched.Remove(result[i]);
+            }
+            for (int i = 0; i < names.Length; i++)
+            {
+                if (result[i] != null)
+                    continue;
+                if (unmatched.Count > 0)
+                {
+                    result[i] = unmatched[0];
+                    unmatched.RemoveAt(0);
+                }
+                else
+                {
+                    int n = 1;
+                    while (columns.Any(x => x.Name == "Custom" + n) || result.Any(x => x != null && x.Name == "Custom" + n))
+                        n++;
+                    result[i] = new ColumnDef { Name = "Custom" + n, DataType = ColumnDataType.String, Categories = Categoies.Sample };
+                }
+                result[i].DisplayName = names[i];
+            }
+
+            foreach (ColumnDef col in columns.Where(x => x.IsCustom()).ToList())
+                columns.Remove(col);
+            foreach (ColumnDef col in result)
+                columns.Add(col);
+        }
     }
 
     /// <summary>
@@ -95,6 +147,14 @@ namespace Qualero.LineGene.Models
         /// 显示格式 (数值与日期).
         /// </summary>
         public string FormatString { get; set; }
+
+        /// <summary>
+        /// 用户自定义的列 (有自己的显示名).
+        /// </summary>
+        public bool IsCustom()
+        {
+            return !string.IsNullOrEmpty(DisplayName);
+        }
 
         public string GetLocalizedName()
         {

@@ -18,6 +18,7 @@ namespace Qualero.LineGene.Models
         Standard = Absolute,
         GeneQuantFit = Absolute,
         GeneQuantum = Absolute,
+        GeneCommon = Absolute,
         Profile = Absolute,
 
         /// <summary>绝对定量 (混合样本)</summary>
@@ -25,6 +26,7 @@ namespace Qualero.LineGene.Models
 
         /// <summary>定性检测</summary>
         Qualitative = 6,
+        SmallScreen = Qualitative,
 
         /// <summary>相对定量</summary>
         Relative = 1,
@@ -68,6 +70,14 @@ namespace Qualero.LineGene.Models
         Melt = 4,
         MeltCurveAssay = Melt,
         Gen9660_Melt = Melt,
+
+        /// <summary>显示、开发与扩增实验: 运行时区分的类型, 本程序不新建.</summary>
+        normalDisplay = 7,
+        nDevelopment = 8,
+        nAmplification = 9,
+
+        /// <summary>光谱校准实验 (靶标编辑时不可增删通道); 本程序不新建.</summary>
+        SpectralCalibration = 10,
     }
 
     /// <summary>
@@ -93,6 +103,7 @@ namespace Qualero.LineGene.Models
         Quantification = SegmentExpand,
         Amplification = SegmentExpand,
         AmplificationCurve = SegmentExpand,
+        FQPCR = SegmentExpand,
 
         /// <summary>熔解阶段</summary>
         Dissociation = 3,
@@ -118,6 +129,9 @@ namespace Qualero.LineGene.Models
 
         /// <summary>识别阶段.</summary>
         Recognition = 7,
+
+        /// <summary>光谱扫描阶段.</summary>
+        Spectra = 8,
     }
 
     /// <summary>

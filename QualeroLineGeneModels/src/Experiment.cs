@@ -24,7 +24,7 @@ namespace Qualero.LineGene.Models
             Plate = new Plate(plateType);
             Detectors = new DetectorCollection();
             Dyes = new DyeCollection();
-            Samples = new List<Sample>();
+            Samples = new SampleCollection();
             Program = new RunProgram();
             RunInfo = new RunInfo();
             RawData = new RawFlrDataCollection();
@@ -45,7 +45,7 @@ namespace Qualero.LineGene.Models
 
         public DyeCollection Dyes { get; private set; }
 
-        public IList<Sample> Samples { get; private set; }
+        public SampleCollection Samples { get; private set; }
 
         /// <summary>
         /// 设置的运行程序.
@@ -231,6 +231,14 @@ namespace Qualero.LineGene.Models
         public bool HasResult()
         {
             return RawData.Count > 0;
+        }
+
+        /// <summary>
+        /// 是否为归档的实验 (归档时设置 "IsArchived", 普通保存时清除).
+        /// </summary>
+        public bool IsArchivedExperiment()
+        {
+            return Properties.Properties.Get("IsArchived") == bool.TrueString;
         }
 
         /// <summary>

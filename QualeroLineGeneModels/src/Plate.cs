@@ -102,7 +102,7 @@ namespace Qualero.LineGene.Models
             PlateType = plateType;
             Wells = new WellCollection();
             for (short i = 0; i < plateType.WellCount; i++)
-                Wells.Add(new Well(i) { Name = GetWellName(i) });
+                Wells.Add(new Well(i) { Name = GetWellName(i), Plate = this });
             Wells.Freeze();
         }
 
@@ -167,6 +167,11 @@ namespace Qualero.LineGene.Models
         }
 
         public short WellIndex { get; private set; }
+
+        /// <summary>
+        /// 孔所在的板.
+        /// </summary>
+        public Plate Plate { get; set; }
 
         public string Name { get; set; }
 
@@ -363,6 +368,15 @@ namespace Qualero.LineGene.Models
 
         public AssayCollection Assays { get; private set; }
 
+        /// <summary>
+        /// 名称相同, 各检测 (名称与染料) 也相同.
+        /// </summary>
+        public bool AreEqual(Detector other)
+        {
+            return other != null && other.Name == Name && other.Assays.Count == Assays.Count
+                && Assays.Zip(other.Assays, (a, b) => a.AreEqual(b)).All(x => x);
+        }
+
         public Assay AddAssay(string name, Dye dye)
         {
             var assay = new Assay { Name = name, Dye = dye };
@@ -476,6 +490,15 @@ namespace Qualero.LineGene.Models
         /// 用户填写的描述列 (预混液、引物、探针…), 键为 AssayColumnHelper 的列名.
         /// </summary>
         public StringProperties Properties { get; private set; }
+
+        /// <summary>
+        /// 名称与染料 (名称、通道) 相同.
+        /// </summary>
+        public bool AreEqual(Assay other)
+        {
+            return other != null && other.Name == Name
+                && (Dye == null ? other.Dye == null : Dye.AreEqual(other.Dye));
+        }
 
         public Assay DeepClone()
         {

@@ -68,6 +68,16 @@ namespace Qualero.LineGene.Models
         /// 报告上印的参考值文本; 为空时印参考值本身.
         /// </summary>
         public string PrintReferenceValue { get; set; }
+
+        /// <summary>
+        /// 判断方式、参考值与印出的参考文本都相同 (文本 null 与空相同).
+        /// </summary>
+        public bool AreEqual(NegativeJudgementSetting other)
+        {
+            return other != null && Judgement == other.Judgement && ReferenceCt == other.ReferenceCt
+                && ReferenceConcentration == other.ReferenceConcentration
+                && (PrintReferenceValue ?? string.Empty) == (other.PrintReferenceValue ?? string.Empty);
+        }
     }
 
     /// <summary>

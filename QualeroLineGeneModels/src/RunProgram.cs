@@ -49,6 +49,18 @@ namespace Qualero.LineGene.Models
         /// </summary>
         public bool IsFastControl { get; set; }
 
+        /// <summary>
+        /// 各阶段相同, 热盖、反应体积与控温方式也相同.
+        /// </summary>
+        public bool AreEqual(RunProgram other)
+        {
+            return other != null && other.Stages.Count == Stages.Count
+                && Stages.Zip(other.Stages, (a, b) => a.AreEqual(b)).All(x => x)
+                && other.TubeVolume == TubeVolume && other.CoverTemp == CoverTemp
+                && other.IsCoverEnabled == IsCoverEnabled && other.IsTubeMode == IsTubeMode
+                && other.IsFastControl == IsFastControl;
+        }
+
         public RunProgram DeepClone()
         {
             var program = (RunProgram)MemberwiseClone();
@@ -92,6 +104,14 @@ namespace Qualero.LineGene.Models
         public int StepHoldingSeconds { get; set; }
 
         public RunStepCollection Steps { get; private set; }
+
+        /// <summary>
+        /// 每个循环中采样的步骤数.
+        /// </summary>
+        public int ScanCount
+        {
+            get { return Steps.Count(x => x.IsScan); }
+        }
 
         public RunStep AddStep(double targetTemp, int holdingSeconds, bool isScan)
         {

@@ -1,6 +1,7 @@
 namespace Qualero.LineGene.Models
 {
     using System;
+    using System.Collections.Generic;
     using System.Drawing;
 
     /// <summary>
@@ -57,6 +58,14 @@ namespace Qualero.LineGene.Models
             sample.RenderSetting = RenderSetting.DeepClone();
             return sample;
         }
+    }
+
+    /// <summary>
+    /// 实验的样本列表.
+    /// </summary>
+    [Serializable]
+    public class SampleCollection : List<Sample>
+    {
     }
 
     /// <summary>

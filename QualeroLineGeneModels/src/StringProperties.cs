@@ -1,13 +1,14 @@
 namespace Qualero.LineGene.Models
 {
     using System;
+    using System.Collections;
     using System.Collections.Generic;
 
     /// <summary>
-    /// 字符串属性表: 按键存取字符串值; 取不到时为 null, 设为 null 即删除.
+    /// 字符串属性表: 按键存取字符串值; 取不到时为 null, 设为 null 即删除. 可按 (键, 值) 枚举.
     /// </summary>
     [Serializable]
-    public class StringProperties
+    public class StringProperties : IEnumerable<KeyValuePair<string, string>>
     {
         private readonly Dictionary<string, string> values = new Dictionary<string, string>();
 
@@ -39,6 +40,21 @@ namespace Qualero.LineGene.Models
         public void Add(string key, string value)
         {
             Set(key, value);
+        }
+
+        public bool ContainsKey(string key)
+        {
+            return values.ContainsKey(key);
+        }
+
+        public IEnumerator<KeyValuePair<string, string>> GetEnumerator()
+        {
+            return values.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
 
         public StringProperties DeepClone()

@@ -24,7 +24,6 @@ using Microsoft.Win32;
 using Qualero.LineGene.View.Models;
 using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
-using Qualero.LineGene.View.UI.MessageBox;
 using Qualero.LineGene.View.Models.Events;
 using Qualero.LineGene.View.UI.Event;
 using Qualero.LineGene.View.Events;

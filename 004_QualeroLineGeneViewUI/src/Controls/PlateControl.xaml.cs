@@ -20,7 +20,8 @@ using Qualero.LineGene.View.Commons.Util;
 using Qualero.LineGene.View.Models;
 using Qualero.LineGene.View.Models.Models;
 using Qualero.LineGene.View.Models.ViewModels;
-using Qualero.LineGene.View.UI.AppCommon;
+using static Qualero.LineGene.View.UI.AppCommon;
+using PlateType = Qualero.LineGene.Models.PlateType;
 using Qualero.LineGene.View.UI.Common;
 using Qualero.LineGene.View.UI.Converters;
 using Qualero.LineGene.View.UI.Windows;
@@ -2240,7 +2241,7 @@ namespace Qualero.LineGene.View.UI.Controls
             }
         }
 
-        private Qualero.LineGene.Models.StandardCurveSetting StandardCurveSetting
+        private Qualero.LineGene.Models.StdCurveSetting StandardCurveSetting
         {
             get
             {

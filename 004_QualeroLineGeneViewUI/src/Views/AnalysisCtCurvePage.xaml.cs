@@ -24,8 +24,6 @@ using Microsoft.Windows.Controls;
 using System.Windows.Threading;
 using Qualero.LineGene.Models.Enums;
 using Qualero.LineGene.Services;
-using Qualero.LineGene.View.Services.Configuration;
-using Qualero.LineGene.View.Services.Report;
 using Qualero.LineGene.View.Models.Enums;
 
 namespace Qualero.LineGene.View.UI.Views

@@ -14,7 +14,7 @@ using Qualero.LineGene.Services.Impl;
 using Qualero.LineGene.View.Controllers.DataProvider;
 using Qualero.LineGene.View.Models.Models;
 using Qualero.LineGene.View.UI.Windows;
-using Qualero.LineGene.WaitBoxHelper;
+using static Qualero.LineGene.WaitBoxHelper;
 using Qualero.LineGene.Models;
 
 namespace Qualero.LineGene.View.UI.Views

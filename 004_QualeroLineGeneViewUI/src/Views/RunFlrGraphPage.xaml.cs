@@ -17,7 +17,7 @@ using Qualero.LineGene.View.Models.Enums;
 using Qualero.LineGene.View.UI.Controls;
 using Qualero.LineGene.View.UI.Helper;
 using Qualero.LineGene.View.UI.ViewModels;
-using Qualero.LineGene.WaitBoxHelper;
+using static Qualero.LineGene.WaitBoxHelper;
 
 namespace Qualero.LineGene.View.UI.Views
 {

@@ -13,7 +13,7 @@ using Qualero.LineGene.View.Models.Models;
 using System.ComponentModel;
 using Qualero.LineGene.View.Commons.Extension;
 using Qualero.LineGene.View.UI.Consts;
-using Qualero.LineGene.View.UI.AppCommon;
+using static Qualero.LineGene.View.UI.AppCommon;
 using Qualero.LineGene.Services;
 using Qualero.LineGene.View.UI.ConsolidatedReports;
 using Qualero.LineGene.View.Models.Events;

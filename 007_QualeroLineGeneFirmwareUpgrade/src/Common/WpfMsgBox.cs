@@ -14,6 +14,19 @@ namespace Qualero.LineGene.Common.Control
             return Show(message, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes ? MsgBoxResult.Yes : MsgBoxResult.No;
         }
 
+        public MsgBoxResult ShowYesNoCancel(string message)
+        {
+            switch (Show(message, MessageBoxButton.YesNoCancel, MessageBoxImage.Question))
+            {
+                case MessageBoxResult.Yes:
+                    return MsgBoxResult.Yes;
+                case MessageBoxResult.No:
+                    return MsgBoxResult.No;
+                default:
+                    return MsgBoxResult.Cancel;
+            }
+        }
+
         public MsgBoxResult ShowOkCancel(string message)
         {
             return Show(message, MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK ? MsgBoxResult.OK : MsgBoxResult.Cancel;
@@ -22,6 +35,11 @@ namespace Qualero.LineGene.Common.Control
         public void ShowError(string message)
         {
             Show(message, MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+
+        public void ShowWarning(string message)
+        {
+            Show(message, MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
         public void ShowInformation(string message)

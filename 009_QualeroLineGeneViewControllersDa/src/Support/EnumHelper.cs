@@ -10,7 +10,7 @@ namespace Qualero.LineGene.View.Commons.Util
         /// <summary>
         /// The localized text of a value: message "&lt;enum type&gt;.&lt;first declared name&gt;" (aliases share it).
         /// </summary>
-        public static string GetLocalizationString(Enum value)
+        public static string GetLocalizationString(this Enum value)
         {
             return I18nHelper.GetEnumText(value);
         }

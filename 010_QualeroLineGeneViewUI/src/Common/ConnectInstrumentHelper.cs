@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Qualero.LineGene.Models;
 using Qualero.LineGene.MsgBoxHelper;
 using Qualero.LineGene.Services;
-using Qualero.LineGene.WaitBoxHelper;
+using static Qualero.LineGene.WaitBoxHelper;
 
 namespace Qualero.LineGene.View.UI.Common
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using Qualero.LineGene.View.Controllers;
 using Qualero.LineGene.View.Models.Models;
-using Qualero.LineGene.WaitBoxHelper;
+using static Qualero.LineGene.WaitBoxHelper;
 using Qualero.LineGene.Services;
 using Qualero.LineGene.MsgBoxHelper;
 using Qualero.LineGene.Services.Responses;
@@ -98,7 +98,7 @@ namespace Qualero.LineGene.View.UI.Common
             };
 
             Application.Current.Dispatcher.BeginInvoke(
-               (Action)del, DispatcherPriority.Normal);
+               new Action(del), DispatcherPriority.Normal);
         }
         private void bw_SeeRunningExper(object sender, DoWorkEventArgs e)
         {
@@ -210,7 +210,7 @@ namespace Qualero.LineGene.View.UI.Common
                             return;
                         };
                         Application.Current.Dispatcher.BeginInvoke(
-                            (Action)del, DispatcherPriority.Normal);
+                            new Action(del), DispatcherPriority.Normal);
                     }
                     else
                     {
@@ -261,7 +261,7 @@ namespace Qualero.LineGene.View.UI.Common
                         return;
                     });
                     Application.Current.Dispatcher.BeginInvoke(
-                        (Action)del, DispatcherPriority.Normal);
+                        new Action(del), DispatcherPriority.Normal);
                 }
             });
             return res;
@@ -339,7 +339,7 @@ namespace Qualero.LineGene.View.UI.Common
                             return;
                         };
                         Application.Current.Dispatcher.BeginInvoke(
-                            (Action)del, DispatcherPriority.Normal);
+                            new Action(del), DispatcherPriority.Normal);
                     }
                 }
             }
@@ -361,7 +361,7 @@ namespace Qualero.LineGene.View.UI.Common
                     MainPage.StopBusy();
                 });
                 Application.Current.Dispatcher.BeginInvoke(
-                    (Action)del, DispatcherPriority.Normal);
+                    new Action(del), DispatcherPriority.Normal);
 
                 // If the link dropped during drying, only a completion notice is shown and no run
                 // is offered.
@@ -399,7 +399,7 @@ namespace Qualero.LineGene.View.UI.Common
                             return;
                         };
                         Application.Current.Dispatcher.BeginInvoke(
-                            (Action)del2, DispatcherPriority.Normal);
+                            new Action(del2), DispatcherPriority.Normal);
                     }
                     catch (ApplicationException exp)
                     {

@@ -4,7 +4,7 @@ using Qualero.LineGene.Services;
 using Qualero.LineGene.View.Models;
 using Qualero.LineGene.View.Models.Models;
 using Qualero.LineGene.View.UI.Windows;
-using Qualero.LineGene.WaitBoxHelper;
+using static Qualero.LineGene.WaitBoxHelper;
 using System;
 using System.Windows;
 using Qualero.LineGene.Models;

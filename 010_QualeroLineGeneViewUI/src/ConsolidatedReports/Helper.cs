@@ -3,6 +3,7 @@ using Microsoft.Research.DynamicDataDisplay.Charts;
 using System;
 using System.Collections.Generic;
 
+using Qualero.LineGene.Models;
 using Qualero.LineGene.View.UI.Controls;
 using Qualero.LineGene.View.Models.Models;
 using Qualero.LineGene.View.Models.ViewModels;

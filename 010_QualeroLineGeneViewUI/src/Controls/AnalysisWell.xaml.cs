@@ -12,6 +12,7 @@ using Qualero.LineGene.View.Commons.Extension;
 using Qualero.LineGene.View.Commons.Util;
 using Qualero.LineGene.View.Models.ViewModels;
 using Qualero.LineGene.Services;
+using Qualero.LineGene.View.UI.Views;
 
 namespace Qualero.LineGene.View.UI.Controls
 {

@@ -7,6 +7,7 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using SysColor =System.Windows.Media.Color;
 using Qualero.LineGene.Models;
+using Qualero.LineGene.Algorithms;
 using Qualero.LineGene.Services;
 using Qualero.LineGene.View.Common;
 using Qualero.LineGene.View.Models.ViewModels;

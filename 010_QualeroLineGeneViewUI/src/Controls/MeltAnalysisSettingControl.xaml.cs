@@ -61,10 +61,10 @@ namespace Qualero.LineGene.View.UI.Controls
             {
                 // The label is one-based while the key stays the stored index, so index 0 shows as
                 // stage 1.
-                usedStages.Add(new KeyValuePair<short, string>(stageIndex, I18nHelper.GetMessage("AnalysisSettingWindow.RunStage") + " " + (stageIndex + 1)));
+                usedStages.Add(new KeyValuePair<short, string>((short)stageIndex, I18nHelper.GetMessage("AnalysisSettingWindow.RunStage") + " " + (stageIndex + 1)));
             }
             cmbUsedStageIndexes.ItemsSource = usedStages;
-            cmbUsedStageIndexes.SelectedValue = setting.UsedStageIndex;
+            cmbUsedStageIndexes.SelectedValue = (short)setting.UsedStageIndex;
 
             cmbMeltAlgorithm.IsChecked = setting.MeltAlgorithm == 0 ? false : true;
             if (cmbMeltAlgorithm.IsChecked == false)

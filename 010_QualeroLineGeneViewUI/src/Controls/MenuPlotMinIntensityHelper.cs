@@ -16,6 +16,7 @@ namespace Qualero.LineGene.View.UI.Controls
         Run,
         AnalysisQuanPlot,
         AnalysisMeltPlot,
+        FlrOnly = AnalysisMeltPlot,
     }
 
     /// <summary>

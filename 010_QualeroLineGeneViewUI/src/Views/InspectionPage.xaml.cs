@@ -14,7 +14,7 @@ using Qualero.LineGene.View.Models.ViewModels;
 using Qualero.LineGene.View.UI.Common;
 using Qualero.LineGene.View.UI.Windows;
 using System.Drawing.Printing;
-using MsgBoxHelper;
+using Qualero.LineGene.MsgBoxHelper;
 using System.ComponentModel;
 using DataGridColumn = Microsoft.Windows.Controls.DataGridColumn;
 

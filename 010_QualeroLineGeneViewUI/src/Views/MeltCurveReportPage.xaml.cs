@@ -14,6 +14,8 @@ using System.ComponentModel;
 using System.Drawing.Printing;
 using System.Windows;
 using System.Windows.Controls;
+using DataGridColumn = Microsoft.Windows.Controls.DataGridColumn;
+using ExperimentEditHelpers = Qualero.LineGene.Services.ExperimentEditHelpers;
 
 namespace Qualero.LineGene.View.UI.Views
 {
@@ -528,7 +530,7 @@ namespace Qualero.LineGene.View.UI.Views
                 // the report never shows stale results.
                 if (MainPage.BaseDocument.ExperimentViewModel.AnalysisSettingInfoModel.IsSettingChanged())
                 {
-                    MsgBoxHelper.MsgBox.ShowWarning(Qualero.LineGene.Services.I18nHelper.GetMessage("CannotPrintReportBecauseOfNeedAnayzeAgain"));
+                    MsgBoxHelper.MsgBox.ShowWarning(I18nHelper.GetMessage("CannotPrintReportBecauseOfNeedAnayzeAgain"));
                     return;
                 }
                 // With no template selected, nothing is printed and no message is shown.
@@ -540,7 +542,7 @@ namespace Qualero.LineGene.View.UI.Views
             }
             catch (InvalidPrinterException)
             {
-                MsgBoxHelper.MsgBox.ShowWarning(Qualero.LineGene.Services.I18nHelper.GetMessage("InvalidPrinter"));
+                MsgBoxHelper.MsgBox.ShowWarning(I18nHelper.GetMessage("InvalidPrinter"));
             }
             catch (Exception ex)
             {

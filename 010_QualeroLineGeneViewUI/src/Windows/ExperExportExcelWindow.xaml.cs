@@ -51,16 +51,16 @@ namespace Qualero.LineGene.View.UI.Windows
 			var defaultFolder = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal);
 			
 			// Other plate types keep the Personal folder itself.
-			if (Experiment.Plate.PlateType.AreEqual(Models.PlateType.Pt96))
+			if (Experiment.Plate.PlateType.AreEqual(LineGene.Models.PlateType.Pt96))
 			{
 				
 				defaultFolder = System.IO.Path.Combine(defaultFolder, I18nHelper.GetMessage("AnalysisResultExportFolder"));
 			}
-			else if (Experiment.Plate.PlateType.AreEqual(Models.PlateType.Pt48))
+			else if (Experiment.Plate.PlateType.AreEqual(LineGene.Models.PlateType.Pt48))
 			{
 				defaultFolder = System.IO.Path.Combine(defaultFolder, I18nHelper.GetMessage("AnalysisResultExportFolder4800"));
 			}
-			else if (Experiment.Plate.PlateType.AreEqual(Models.PlateType.Pt16))
+			else if (Experiment.Plate.PlateType.AreEqual(LineGene.Models.PlateType.Pt16))
 			{
 				defaultFolder = System.IO.Path.Combine(defaultFolder, I18nHelper.GetMessage("AnalysisResultExportFolder1600"));
 			}

@@ -1,4 +1,4 @@
-using MsgBoxHelper;
+using Qualero.LineGene.MsgBoxHelper;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +12,7 @@ using System.Windows.Shapes;
 using Microsoft.Win32;
 using Qualero.LineGene.Services.Config;
 using System.IO;
-using WaitBoxHelper;
+using static Qualero.LineGene.WaitBoxHelper;
 
 using Qualero.LineGene.View.Controllers.DataProvider;
 using Qualero.LineGene.View.Models.Models;

@@ -3,6 +3,7 @@ using Qualero.LineGene.MsgBoxHelper;
 using Qualero.LineGene.Services;
 using Qualero.LineGene.Services.Impl;
 using Qualero.LineGene.View.Controllers;
+using DataProvider = Qualero.LineGene.View.Controllers.DataProvider;
 using Qualero.LineGene.View.Models;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using Qualero.LineGene.Models;
 using Qualero.LineGene.Models.Extensions;
 using Qualero.LineGene.View.Models.ViewModels;
-using Qualero.LineGene.View.UI.Commons;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -106,7 +105,7 @@ namespace Qualero.LineGene.View.UI.Windows
                     case RunStageType.Cycle:
                         createCycData(rvm);
                         break;
-                    case RunStageType.Holding:
+                    case RunStageType.HoldOn:
                         createHoldingData(rvm);
                         break;
                     case RunStageType.Melting:

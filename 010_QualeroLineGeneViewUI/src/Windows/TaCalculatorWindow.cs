@@ -6,6 +6,7 @@ namespace Qualero.LineGene.View.UI.Windows
     using System.Windows.Controls;
 
     using Qualero.LineGene.Services;
+    using Qualero.LineGene.Services.ExperimentEditHelpers;
     using Qualero.LineGene.View.UI.Controls;
 
     /// <summary>

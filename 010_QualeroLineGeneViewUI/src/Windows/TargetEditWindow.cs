@@ -13,6 +13,7 @@ namespace Qualero.LineGene.View.UI.Windows
 
     using Qualero.LineGene.Models;
     using Qualero.LineGene.Services;
+    using Qualero.LineGene.Services.ExperimentEditHelpers;
     using Qualero.LineGene.View.Commons.Collections;
     using Qualero.LineGene.View.Models.ViewModels;
     using Qualero.LineGene.View.UI.Common;

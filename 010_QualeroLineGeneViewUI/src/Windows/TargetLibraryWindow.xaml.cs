@@ -25,7 +25,7 @@ namespace Qualero.LineGene.View.UI.Windows
         /// </summary>
         private const int AlleleDspPosition = 1;
         private const int AssayNamePosition = 2;
-        Services.TargetLibraryEditor targetLibraryEditor;
+        Services.ExperimentEditHelpers.TargetLibraryEditor targetLibraryEditor;
         TargetLibraryViewModelList TargetLibraryViewModelList;
         /// <summary>
         /// False while no editor is assigned, so initDataGrid and the data-source methods can call
@@ -42,7 +42,7 @@ namespace Qualero.LineGene.View.UI.Windows
                 return TargetLibraryEditor.ExperimentType == ExperimentType.SNP;
             }
         }
-        public Qualero.LineGene.Services.TargetLibraryEditor TargetLibraryEditor
+        public Qualero.LineGene.Services.ExperimentEditHelpers.TargetLibraryEditor TargetLibraryEditor
         {
             get
             {
@@ -251,7 +251,7 @@ namespace Qualero.LineGene.View.UI.Windows
         {
             // An empty selection still yields an empty list rather than null, but
             // SelectedDetectors stays null if the dialog closes without Select.
-            SelectedDetectors = new List<Models.Detector>();
+            SelectedDetectors = new List<LineGene.Models.Detector>();
             if (dgTarget.SelectedItems.Count > 0)
             {
                 foreach (TargetLibraryViewModel item in dgTarget.SelectedItems)

@@ -7,7 +7,7 @@ using System.Windows.Documents;
 using System.Windows.Interop;
 using Qualero.LineGene.Models;
 using Qualero.LineGene.Services;
-using MsgBoxHelper;
+using Qualero.LineGene.MsgBoxHelper;
 using Qualero.LineGene.View.Commons.Util;
 using System.Collections;
 using System.IO;

@@ -1,7 +1,7 @@
 using Qualero.LineGene.Commons.Log;
 using Qualero.LineGene.Models;
 using Qualero.LineGene.Services;
-using MsgBoxHelper;
+using Qualero.LineGene.MsgBoxHelper;
 using System;
 using System.Collections.Generic;
 using System.Windows;

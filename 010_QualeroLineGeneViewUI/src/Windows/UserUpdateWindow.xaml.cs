@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using MsgBoxHelper;
+using Qualero.LineGene.MsgBoxHelper;
 
 namespace Qualero.LineGene.View.UI.Windows
 {
@@ -216,7 +216,7 @@ namespace Qualero.LineGene.View.UI.Windows
             bool _isExist = false;
             // Loads every user and compares in memory; the comparison is case-sensitive and uses
             // the trimmed name.
-            List<Models.UserInfo> _users = Services.UpperService.Current.UserServProvider.UserQuery();
+            List<LineGene.Models.UserInfo> _users = Services.UpperService.Current.UserServProvider.UserQuery();
             foreach (var user in _users)
             {
                 if (user.UserName.Equals(txtUserName.Text.Trim()))

@@ -25,9 +25,9 @@ namespace Qualero.LineGene.View.UI.ConsolidatedReports.Controls
         {
             var info = experModel.Experiment;
             tbExperimentName.Text = info.Properties.Name;
-            // The message key is built from the enum name, so each ExperimentType needs a matching
-            // "ExperimentType.<name>" entry.
-            tbExperimentType.Text = I18nHelper.GetMessage("ExperimentType." + info.Properties.ExperimentType.ToString());
+            // The message key is "ExperimentType.<name>", the name being the first one declared for the
+            // value (the enum has aliases).
+            tbExperimentType.Text = info.Properties.ExperimentType.GetEnumText();
             if (info.HasResult())
             {
                 if (!string.IsNullOrEmpty(info.Properties.UserName))

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 namespace Qualero.LineGene
 {
     /// <summary>
-    /// 打开/保存文件对话框 (WinForms).
+    /// 打开/保存文件对话框 (WinForms). 打开时可以选多个文件.
     /// </summary>
     public static class FileDlgHelper
     {
@@ -50,7 +50,12 @@ namespace Qualero.LineGene
                 {
                     saveDlg.OverwritePrompt = options.OverwritePrompt;
                 }
-                return new FileDlgResult(ShowDialog(dlg) == DialogResult.OK ? dlg.FileName : null);
+                OpenFileDialog openDlg = dlg as OpenFileDialog;
+                if (openDlg != null)
+                {
+                    openDlg.Multiselect = true;
+                }
+                return ShowDialog(dlg) == DialogResult.OK ? new FileDlgResult(dlg.FileNames) : new FileDlgResult(null);
             }
         }
     }
@@ -80,19 +85,27 @@ namespace Qualero.LineGene
     /// </summary>
     public class FileDlgResult
     {
-        private readonly string filename;
+        private readonly string[] filenames;
 
-        public FileDlgResult(string filename)
+        public FileDlgResult(string[] filenames)
         {
-            this.filename = filename;
+            this.filenames = filenames;
         }
 
         /// <summary>
-        /// 选中的文件; 取消时为 null.
+        /// 选中的 (第一个) 文件; 取消时为 null.
         /// </summary>
         public string GetFilename()
         {
-            return filename;
+            return filenames == null || filenames.Length == 0 ? null : filenames[0];
+        }
+
+        /// <summary>
+        /// 打开时选中的全部文件; 取消时为 null.
+        /// </summary>
+        public string[] GetFilenames()
+        {
+            return filenames;
         }
     }
 }

@@ -1,0 +1,231 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Qualero.LineGene.Models;
+using Qualero.LineGene.Services.ExperimentEditHelpers;
+using Qualero.LineGene.View.Models.ViewModels;
+
+namespace Qualero.LineGene.View.UI.Controls
+{
+    /// <summary>
+    /// The targets of an experiment, one line per detector with a check for each of its assays, the
+    /// task type and the standard quantity. A change by the user raises an event; the set methods
+    /// show a state without raising one.
+    /// </summary>
+    public partial class TargetSelectControl : UserControl
+    {
+        private DetectorViewModels detectors;
+        private int silent;
+
+        public TargetSelectControl()
+        {
+            InitializeComponent();
+            DetectorList = new ObservableCollection<DetectorSelectViewModel>();
+            TaskTypes = new List<KeyValuePair<AssayTaskType, string>>();
+            dgTargets.ItemsSource = DetectorList;
+        }
+
+        public event Action<DetectorSelectViewModel> OnTargetCheckChanged;
+
+        public event Action<DetectorSelectViewModel> OnTargetTaskChanged;
+
+        public event Action<DetectorSelectViewModel> OnTargetQuantityChanged;
+
+        public ObservableCollection<DetectorSelectViewModel> DetectorList { get; private set; }
+
+        /// <summary>
+        /// The task types offered, with their texts.
+        /// </summary>
+        public List<KeyValuePair<AssayTaskType, string>> TaskTypes { get; private set; }
+
+        /// <summary>
+        /// One line per detector of the experiment; follows the detector list.
+        /// </summary>
+        public void InitDataBind(DetectorViewModels detectors)
+        {
+            if (this.detectors != null)
+            {
+                this.detectors.CollectionChanged -= Detectors_CollectionChanged;
+            }
+            this.detectors = detectors;
+            TaskTypes = CreateTaskTypes(detectors.Experiment);
+            detectors.CollectionChanged += Detectors_CollectionChanged;
+            reload();
+        }
+
+        /// <summary>
+        /// Writes the value that is being typed into its target.
+        /// </summary>
+        public void CommitEdit()
+        {
+            CommitFocusedText(this);
+            dgTargets.CommitEdit();
+        }
+
+        public void SetItemCheckStatus(DetectorSelectViewModel detector, bool? isChecked)
+        {
+            silent++;
+            try
+            {
+                detector.IsChecked = isChecked;
+                if (isChecked.HasValue)
+                {
+                    foreach (AssaySelectViewModel assay in detector.AssayList)
+                        assay.IsChecked = isChecked.Value;
+                }
+            }
+            finally
+            {
+                silent--;
+            }
+        }
+
+        public void SetTaskType(DetectorSelectViewModel detector, AssayTaskType taskType)
+        {
+            silent++;
+            try
+            {
+                detector.TaskType = taskType;
+            }
+            finally
+            {
+                silent--;
+            }
+        }
+
+        /// <summary>
+        /// The same as SetTaskType.
+        /// </summary>
+        public void SetItemType(DetectorSelectViewModel detector, AssayTaskType taskType)
+        {
+            SetTaskType(detector, taskType);
+        }
+
+        public void SetItemQuantity(DetectorSelectViewModel detector, double quantity)
+        {
+            silent++;
+            try
+            {
+                detector.Quantity = quantity;
+            }
+            finally
+            {
+                silent--;
+            }
+        }
+
+        /// <summary>
+        /// The task types that the experiment offers, with their localized texts.
+        /// </summary>
+        internal static List<KeyValuePair<AssayTaskType, string>> CreateTaskTypes(Experiment experiment)
+        {
+            AssayTaskType[] types = experiment == null ? new AssayTaskType[0] : experiment.GetAvailableTaskTypes();
+            if (types.Length == 0)
+            {
+                types = new[] { AssayTaskType.Unknown, AssayTaskType.Standard, AssayTaskType.Negative, AssayTaskType.Positive, AssayTaskType.Water };
+            }
+            return types.Select(x => new KeyValuePair<AssayTaskType, string>(x, I18nHelper.GetEnumText(x))).ToList();
+        }
+
+        /// <summary>
+        /// Pushes the text of the focused text box inside the control into its binding source.
+        /// </summary>
+        internal static void CommitFocusedText(FrameworkElement owner)
+        {
+            TextBox box = Keyboard.FocusedElement as TextBox;
+            if (box == null || !owner.IsAncestorOf(box))
+                return;
+            var expression = box.GetBindingExpression(TextBox.TextProperty);
+            if (expression != null)
+                expression.UpdateSource();
+        }
+
+        private void Detectors_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            reload();
+        }
+
+        private void reload()
+        {
+            foreach (DetectorSelectViewModel item in DetectorList)
+            {
+                item.PropertyChanged -= Detector_PropertyChanged;
+                foreach (AssaySelectViewModel assay in item.AssayList)
+                    assay.PropertyChanged -= Assay_PropertyChanged;
+            }
+            DetectorList.Clear();
+            foreach (var group in detectors.GroupBy(x => x.Detector))
+            {
+                DetectorSelectViewModel item = new DetectorSelectViewModel(group);
+                item.PropertyChanged += Detector_PropertyChanged;
+                foreach (AssaySelectViewModel assay in item.AssayList)
+                    assay.PropertyChanged += Assay_PropertyChanged;
+                DetectorList.Add(item);
+            }
+        }
+
+        private void Detector_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (silent > 0)
+                return;
+            DetectorSelectViewModel detector = (DetectorSelectViewModel)sender;
+            if (e.PropertyName == "IsChecked")
+            {
+                // The detector's check is passed on to all of its assays.
+                SetItemCheckStatus(detector, detector.IsChecked);
+                raise(OnTargetCheckChanged, detector);
+            }
+            else if (e.PropertyName == "TaskType")
+            {
+                raise(OnTargetTaskChanged, detector);
+            }
+            else if (e.PropertyName == "Quantity")
+            {
+                raise(OnTargetQuantityChanged, detector);
+            }
+        }
+
+        private void Assay_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (silent > 0 || e.PropertyName != "IsChecked")
+                return;
+            DetectorSelectViewModel detector = ((AssaySelectViewModel)sender).DetectorSelectViewModel;
+            // All assays checked checks the detector, none unchecks it, some leave it partly
+            // checked.
+            int count = detector.AssayList.Count(x => x.IsChecked);
+            bool? isChecked = count == 0 ? false : count == detector.AssayList.Count ? true : (bool?)null;
+            silent++;
+            try
+            {
+                detector.IsChecked = isChecked;
+            }
+            finally
+            {
+                silent--;
+            }
+            raise(OnTargetCheckChanged, detector);
+        }
+
+        private void raise(Action<DetectorSelectViewModel> handler, DetectorSelectViewModel detector)
+        {
+            if (handler == null)
+                return;
+            // Changes that the handler makes raise nothing.
+            silent++;
+            try
+            {
+                handler(detector);
+            }
+            finally
+            {
+                silent--;
+            }
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Qualero.LineGene.View.Models.Events.Delegates
+{
+    public delegate void NoArgDelegate();
+}
