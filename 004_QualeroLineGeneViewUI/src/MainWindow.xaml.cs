@@ -1922,6 +1922,7 @@ namespace Qualero.LineGene.View.UI
             e.Handled = true;
             try
             {
+                CalculateSettingView.experiment = GetCurrentExperiment();
                 CalculateSettingView dlg = new CalculateSettingView();
                 if ( dlg.ShowDialog() == true ) CalculateConfig.WriteThreshold( Path.Combine( AppHelper.Config.GetConfigDir(), "calculate.cfg" ) );
             }

@@ -18,13 +18,25 @@ namespace Qualero.LineGene.View.UI.Common
     /// </summary>
     public class PlateSelectWellsHelper
     {
-        private readonly PlateControl plate;
+        private readonly Func<List<WellViewModel>> plateWells;
+        private readonly Action<List<WellViewModel>> selectWells;
         private readonly Popup popup;
         private readonly TextBox txtWells;
 
         public PlateSelectWellsHelper(PlateControl plate, Button button)
+            : this(() => plate.WellViewModelList, plate.SetSelectedCells, button)
         {
-            this.plate = plate;
+        }
+
+        public PlateSelectWellsHelper(WizardPlateControl plate, Button button)
+            : this(() => plate.WellViewModelList, plate.SetSelectedCells, button)
+        {
+        }
+
+        private PlateSelectWellsHelper(Func<List<WellViewModel>> plateWells, Action<List<WellViewModel>> selectWells, Button button)
+        {
+            this.plateWells = plateWells;
+            this.selectWells = selectWells;
 
             txtWells = new TextBox { MinWidth = 160, Margin = new Thickness(0, 0, 4, 0) };
             txtWells.KeyDown += TxtWells_KeyDown;
@@ -133,16 +145,16 @@ namespace Qualero.LineGene.View.UI.Common
 
         private void selectTypedWells()
         {
-            if (plate.WellViewModelList == null)
+            if (plateWells() == null)
                 return;
-            List<WellViewModel> wells = FindWells(plate.WellViewModelList, txtWells.Text);
+            List<WellViewModel> wells = FindWells(plateWells(), txtWells.Text);
             if (wells == null || wells.Count == 0)
             {
                 txtWells.SelectAll();
                 return;
             }
             popup.IsOpen = false;
-            plate.SetSelectedCells(wells);
+            selectWells(wells);
         }
     }
 }

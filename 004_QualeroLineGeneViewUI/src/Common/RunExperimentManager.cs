@@ -17,6 +17,12 @@ namespace Qualero.LineGene.View.UI.Common
 
         private bool _isRunRequired;
 
+        /// <summary>
+        /// Set from the start of the controller's run to its end: the run context reports running
+        /// only once the run service has begun, after the views have been told.
+        /// </summary>
+        private volatile bool _isRunStarted;
+
         private RunExperimentManager()
         {
         }
@@ -45,7 +51,7 @@ namespace Qualero.LineGene.View.UI.Common
 
         public bool IsRunning
         {
-            get { return RunExperimentContext != null && RunExperimentContext.IsRunning; }
+            get { return _isRunStarted || (RunExperimentContext != null && RunExperimentContext.IsRunning); }
         }
 
         /// <summary>
@@ -92,6 +98,7 @@ namespace Qualero.LineGene.View.UI.Common
 
         private void Controller_RunStarted(object sender, EventArgs e)
         {
+            _isRunStarted = true;
             var document = OwnerDocument;
             InvokeOnUIThread(() =>
             {
@@ -103,6 +110,7 @@ namespace Qualero.LineGene.View.UI.Common
 
         private void Controller_RunStopped(object sender, EventArgs e)
         {
+            _isRunStarted = false;
             InvokeOnUIThread(() => OnPropertyChanged("IsRunning"));
         }
 

@@ -27,6 +27,7 @@ using System.Windows.Controls.Primitives;
 using Qualero.LineGene.View.Models.Events;
 using Qualero.LineGene.View.UI.Event;
 using Qualero.LineGene.View.Events;
+using Qualero.LineGene.Algorithms;
 
 namespace Qualero.LineGene.View.UI.Controls
 {
@@ -482,7 +483,7 @@ namespace Qualero.LineGene.View.UI.Controls
             }
         }
 
-        private Color getLineColor(short wellIndex, byte channelIndex)
+        private Color getLineColor(short wellIndex, int channelIndex)
         {
             WellViewModel well = this.getWellsFromWellViewModel(this.WellList, wellIndex);
             return well.WellColor;

@@ -19,6 +19,11 @@ namespace Qualero.LineGene.View.UI.Controls
             this.AddItem("GraphContextMenu.ZoomOut", () => this.plotter.RaiseZoomOut());
         }
 
+        /// <summary>
+        /// Whether the graph shows its peak markers; a graph that has them adds the item that sets it.
+        /// </summary>
+        public bool IsShowPeaks { get; set; }
+
         public Plotter Plotter
         {
             get { return this.plotter; }

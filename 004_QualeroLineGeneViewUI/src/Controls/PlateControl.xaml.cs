@@ -16,6 +16,7 @@ using System.Windows.Shapes;
 using Qualero.LineGene.Models;
 using Qualero.LineGene.MsgBoxHelper;
 using Qualero.LineGene.Services;
+using Qualero.LineGene.Services.ExperimentEditHelpers;
 using Qualero.LineGene.View.Commons.Util;
 using Qualero.LineGene.View.Models;
 using Qualero.LineGene.View.Models.Models;
@@ -319,7 +320,7 @@ namespace Qualero.LineGene.View.UI.Controls
             {
                 //多对多
                 int distance = SelectCell[0].WellIndex - copyedList[0].WellIndex;
-                ushort wellCnt = plateViewModel.PlateViewModel.ExperimentViewModel.Experiment.Plate.PlateType.WellCount;
+                int wellCnt = plateViewModel.PlateViewModel.ExperimentViewModel.Experiment.Plate.PlateType.WellCount;
                 for (int i = 0; i < copyedList.Count; i++)
                 {
                     WellViewModel copyItem = copyedList[i];
@@ -947,7 +948,7 @@ namespace Qualero.LineGene.View.UI.Controls
             Binding binding = new Binding();
             binding.Path = new PropertyPath("Well." + sc.Name);
             column.Binding = binding;
-            column.Header = sc.GetLocalizedName(null);
+            column.Header = sc.GetLocalizedName();
             return column;
         }
 
@@ -2279,24 +2280,24 @@ namespace Qualero.LineGene.View.UI.Controls
             List<Assay> assays = Experiment.Detectors.SelectMany(d => d.Assays).ToList();
             int index = 0;
             StdInfoSourceList.Clear();
-            foreach (ImportedStdCurveUsedAssay usedAssay in StandardCurveSetting.ImportedSetting.UsedAssays)
+            foreach (ImportedStdCurveItem usedAssay in StandardCurveSetting.ImportedSetting.UsedAssays)
             {
-                // Used assays with a negative imported id are skipped, as are those with no assay
-                // in this experiment matching detector, channel and name.
-                if (usedAssay.ImportedAssayId < 0)
+                // Each used curve is one imported standard; one no longer among the imported curves
+                // is skipped, as is one with no assay in this experiment matching detector and channel.
+                if (StandardCurveSetting.ImportedSetting.ImportedAssays.IndexOf(usedAssay) < 0)
                     continue;
-                Assay assay = assays.FirstOrDefault(x => x.Detector.Name == usedAssay.DetectorName && x.ChannelIndex == usedAssay.ChannelIndex && x.Name == usedAssay.AssayName);
+                Assay assay = assays.FirstOrDefault(x => x.Detector.Name == usedAssay.DetectorName && x.ChannelIndex == usedAssay.ChannelIndex);
                 if (assay == null)
                     continue;
-                ImportedStdCurveAssay importedAssay = StandardCurveSetting.ImportedSetting.GetImportedAssay(usedAssay);
-                foreach (ImportedStdCurveItem curve in importedAssay.Curves)
+                ImportedStdCurveItem[] importedAssay = { usedAssay };
+                foreach (ImportedStdCurveItem curve in importedAssay)
                 {
                     // Imported standard points are numbered after the plate's wells. On a 96-well
                     // plate, external index 0 becomes 96.
-                    int stdWellIndex = StandardCurveSetting.ImportedSetting.GetExWellIndex(usedAssay, curve) + Experiment.GetWellCount();
+                    int stdWellIndex = StandardCurveSetting.ImportedSetting.ImportedAssays.IndexOf(curve) + Experiment.GetWellCount();
                     CtWcResult wcResult = Experiment.Analysis.Result.ExWcResults.FirstOrDefault(x => x.WellIndex == stdWellIndex);
-                    CtScResult scResult = Experiment.GetStandardCtScResult(assay, curve.Concentration);
-                    StdWellInfoViewModel stdInfo = new StdWellInfoViewModel(curve, usedAssay, assay);
+                    CtScResult scResult = Experiment.GetStandardCtScResult(assay, curve.KnownConcentration);
+                    StdWellInfoViewModel stdInfo = new StdWellInfoViewModel(curve, assay);
                     stdInfo.WellIndex = stdWellIndex;
                     StdInfoSourceList.Add(stdInfo);
                     if (scResult != null)

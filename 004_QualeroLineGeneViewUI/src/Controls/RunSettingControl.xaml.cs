@@ -218,7 +218,7 @@ namespace Qualero.LineGene.View.UI.Controls
             else if (RunExperimentController.RunExperimentContext.IsCoverTempControling)
                 txbRunState.Text = I18nHelper.GetMessage("RunStatus.CoverTempControling");
             else
-                txbRunState.Text = I18nHelper.GetMessage("RunStatus." + this.Document.Experiment.RunState.ToString());
+                txbRunState.Text = I18nHelper.GetMessage("RunStatus." + I18nHelper.GetEnumName(this.Document.Experiment.RunState));
 
             //开始时间
             if (this.Document.Experiment.RunInfo != null)

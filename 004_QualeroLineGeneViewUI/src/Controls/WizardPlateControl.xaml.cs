@@ -25,6 +25,7 @@ using Qualero.LineGene.Models.Constants;
 using System.Collections.ObjectModel;
 using Qualero.LineGene.View.Commons;
 using Qualero.LineGene.Services;
+using Qualero.LineGene.Services.ExperimentEditHelpers;
 using DataGridCell = Microsoft.Windows.Controls.DataGridCell;
 using DataGridCellInfo = Microsoft.Windows.Controls.DataGridCellInfo;
 using DataGridColumn = Microsoft.Windows.Controls.DataGridColumn;
@@ -381,6 +382,7 @@ namespace Qualero.LineGene.View.UI.Controls
             InitializeComponent();
 
             cmcopyPate.Opened += new RoutedEventHandler(cmcopyPate_Opened);
+            _selectWellsHelper = new PlateSelectWellsHelper(this, btnSelectWells);
         }
 
         #endregion

@@ -24,6 +24,8 @@ using Qualero.LineGene.View.Models.ViewModels;
 using Qualero.LineGene.View.Models.Enums;
 using Qualero.LineGene.View.Models.Events.Delegates;
 using Qualero.LineGene.Services;
+using Qualero.LineGene.Algorithms;
+using Microsoft.Research.DynamicDataDisplay.PointMarkers;
 
 namespace Qualero.LineGene.View.UI.HRM
 {
@@ -58,6 +60,10 @@ namespace Qualero.LineGene.View.UI.HRM
         private List<FlrGraphModel> meltGraphDfDtViewModelList = new List<FlrGraphModel>();
         private List<FlrGraphModel> alignedGraphFlrViewModelList = new List<FlrGraphModel>();
         private List<FlrGraphModel> diffGraphFlrViewModelList = new List<FlrGraphModel>();
+        /// <summary>
+        /// The peak markers on the derivative plot, one model per derivative curve with valid peaks.
+        /// </summary>
+        private List<FlrGraphModel> meltPointGraphFlrViewModelList = new List<FlrGraphModel>();
         private GraphColorDisplayType graphColorDisplayType = GraphColorDisplayType.WellColor;
         private IList<WellViewModel> chaceSelectedWell = null;
         private ObservableCollection<DetectorViewModel> targetList = new ObservableCollection<DetectorViewModel>();
@@ -176,6 +182,15 @@ namespace Qualero.LineGene.View.UI.HRM
             plotterAli.OnZoomOut += zoomOutHandler;
             plotterDif.OnZoomIn += zoomInHandler;
             plotterDif.OnZoomOut += zoomOutHandler;
+
+            // "Show peaks" on the derivative plot's menu shows the peak markers of the curves.
+            MenuItem miShowPeaks = new MenuItem { Header = I18nHelper.GetMessage("GraphContextMenu.ShowPeaks"), IsCheckable = true };
+            miShowPeaks.Click += (s, e) =>
+            {
+                plotterDer.CoustomContextMenu.IsShowPeaks = miShowPeaks.IsChecked;
+                ShowHiddenGraphs();
+            };
+            plotterDer.CoustomContextMenu.Items.Add(miShowPeaks);
 
             // During a manual fit the melt plot gets an invisible line 500 high, so the fitted Y
             // range covers at least that much. Afterwards the line drops back to the menu's
@@ -482,6 +497,11 @@ namespace Qualero.LineGene.View.UI.HRM
             this.meltGraphDfDtViewModelList.Clear();
             this.alignedGraphFlrViewModelList.Clear();
             this.diffGraphFlrViewModelList.Clear();
+            foreach (var flr in this.meltPointGraphFlrViewModelList)
+            {
+                plotterDer.Children.Remove(flr.LineAndMarker.MarkerGraph);
+            }
+            this.meltPointGraphFlrViewModelList.Clear();
 
             clearAllChildGraphs();
             clearPeakTempVerLines();
@@ -647,6 +667,7 @@ namespace Qualero.LineGene.View.UI.HRM
 
             createGraphAction(this.plotterFlr, (x) => x.Intensities);
             createGraphAction(this.plotterDer, (x) => x.Derivatives);
+            createPeakMarkers();
             HRMResult hrmMelt = item.Analysis.Result.HRMResult;
             // Without an HRM result there are no normalized or difference curves, and the peak
             // threshold lines are not created either.
@@ -799,6 +820,34 @@ namespace Qualero.LineGene.View.UI.HRM
             };
 
             return flrGraphModel;
+        }
+
+        /// <summary>
+        /// Marks the valid peaks (temperature, -dF/dT) of each derivative curve, shown only while
+        /// "Show peaks" is checked. A marker model takes the well, target and genotype of its curve.
+        /// </summary>
+        private void createPeakMarkers()
+        {
+            foreach (FlrGraphModel der in this.meltGraphDfDtViewModelList)
+            {
+                MeltWcResult wd = der.WdMeltResult;
+                if (wd.Peaks == null || wd.ValidPeakCount < 1) continue;
+                Point[] points = wd.Peaks.Take((int)wd.ValidPeakCount).Select(p => new Point(p.Temp, p.Derivative)).ToArray();
+                MarkerPointsGraph markerGraph = new MarkerPointsGraph(new RawDataSource(points)) { Marker = new CirclePointMarker { Size = 7 } };
+                markerGraph.Visibility = plotterDer.CoustomContextMenu.IsShowPeaks ? Visibility.Visible : Visibility.Collapsed;
+                plotterDer.Children.Add(markerGraph);
+                FlrGraphModel marker = new FlrGraphModel()
+                {
+                    LineAndMarker = new LineAndMarker<MarkerPointsGraph> { MarkerGraph = markerGraph },
+                    WellInfo = der.WellInfo,
+                    WdMeltResult = wd,
+                    Assay = der.Assay,
+                    Genotype = der.Genotype,
+                    Tag = 1,
+                };
+                marker.GraphColorDisplayType = graphColorDisplayType;
+                meltPointGraphFlrViewModelList.Add(marker);
+            }
         }
 
         void chart_MouseLeave(object sender, MouseEventArgs e)
@@ -954,7 +1003,7 @@ namespace Qualero.LineGene.View.UI.HRM
         }
         #endregion
         #region 颜色设置
-        private Color getLineColor(short wellIndex, byte channelIndex)
+        private Color getLineColor(short wellIndex, int channelIndex)
         {
             WellViewModel wvm = getWellsFromWellViewModel(WellList, wellIndex);
             return wvm.WellColor;
@@ -1026,6 +1075,14 @@ namespace Qualero.LineGene.View.UI.HRM
                 bool visible = graphFilter(flr);
                 flr.LineGraph.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
             }
+            // Peak markers need both the target and well filter and the peaks option from the
+            // derivative plot's context menu.
+            bool bShow = plotterDer.CoustomContextMenu.IsShowPeaks;
+            foreach (var flr in this.meltPointGraphFlrViewModelList)
+            {
+                bool visible = graphFilter(flr);
+                flr.LineAndMarker.MarkerGraph.Visibility = visible && bShow ? Visibility.Visible : Visibility.Collapsed;
+            }
             CoverFitToView();
         }
 
@@ -1079,6 +1136,10 @@ namespace Qualero.LineGene.View.UI.HRM
                 flr.GraphColorDisplayType = type;
             }
             foreach (var flr in this.diffGraphFlrViewModelList)
+            {
+                flr.GraphColorDisplayType = type;
+            }
+            foreach (var flr in this.meltPointGraphFlrViewModelList)
             {
                 flr.GraphColorDisplayType = type;
             }
@@ -1383,6 +1444,11 @@ namespace Qualero.LineGene.View.UI.HRM
             {
                 ctrlTarget.Experiment = value.Experiment;
                 experimentViewModel = value;
+                if (menuHelper == null)
+                {
+                    menuHelper = new MenuPlotMinIntensityHelper(value.Experiment, plotterFlr, MenuPlotMinIntensityKind.FlrOnly);
+                    menuHelper.SetAdjustPoint += menuHelper_SetAdjustPoint;
+                }
                 updateUserInterface();
             }
         }
@@ -1395,7 +1461,7 @@ namespace Qualero.LineGene.View.UI.HRM
         private double getMinTemp()
         {
 
-            MeltAssayResultCollection result = this.MeltResult.AssayResults;
+            var result = this.MeltResult.AssayResults;
             return result.SelectMany(r => r.WcResults).ElementAt(0).StartTemp;
 
         }
@@ -1406,7 +1472,7 @@ namespace Qualero.LineGene.View.UI.HRM
         /// <returns></returns>
         private double getMaxTemp()
         {
-            MeltAssayResultCollection result = this.MeltResult.AssayResults;
+            var result = this.MeltResult.AssayResults;
             return result.SelectMany(r => r.WcResults).ElementAt(0).EndTemp;
         }
         

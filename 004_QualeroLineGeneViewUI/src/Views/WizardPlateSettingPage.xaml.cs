@@ -692,11 +692,11 @@ namespace Qualero.LineGene.View.UI.Views
             foreach (WellViewModel well in this.ctrlPlate.SelectCell)
             {
                 TargetSelectViewModel sameNameTarget = well.Targets.FirstOrDefault(x => x.TargetName == changedTarget.TargetName);
-                // In Absolute and Relative mode, any target on the same channel is cleared from
-                // the well before the toggled one is processed. Each channel therefore holds at
-                // most one target.
+                // In absolute quantification (and genotyping) mode, any target on the same channel
+                // is cleared from the well before the toggled one is processed. Each channel
+                // therefore holds at most one target. Relative (ComparativeCT) is handled below.
                 if (ExperimentViewModel.Experiment.Properties.ExperimentType == ExperimentType.Absolute ||
-                    ExperimentViewModel.Experiment.Properties.ExperimentType == ExperimentType.Relative)
+                    ExperimentViewModel.Experiment.Properties.ExperimentType == ExperimentType.Genotyping)
                 {
                     // This clearing runs on both check and uncheck. An uncheck then finds no
                     // existing target below.

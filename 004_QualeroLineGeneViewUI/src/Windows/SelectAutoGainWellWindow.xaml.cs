@@ -64,8 +64,8 @@ namespace Qualero.LineGene.View.UI.Windows
 				DataRow newRow = dt.NewRow();
 				for (int col = 0; col < Exper.Plate.PlateType.ColumnCount; col++)
 				{
-					// Wells are numbered row-major. With 12 columns, row 1 col 2 is index 14.
-					newRow[col] = Exper.Plate.GetWellName(row * Exper.Plate.PlateType.ColumnCount + col);
+					// Wells are numbered down each column. With 8 rows, row 1 col 2 is index 17 (B3).
+					newRow[col] = Exper.Plate.GetWellName(col * Exper.Plate.PlateType.RowCount + row);
 				}
 				dt.Rows.Add(newRow);
 			}

@@ -189,7 +189,7 @@ namespace Qualero.LineGene.View.UI.Windows
 
         private string getWellName(int row, int col)
         {
-            int index = row * Experiment.Plate.PlateType.ColumnCount + col;
+            int index = col * Experiment.Plate.PlateType.RowCount + row;
             return Experiment.Plate.GetWellName(index);
         }
 

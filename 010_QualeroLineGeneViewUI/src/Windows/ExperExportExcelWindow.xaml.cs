@@ -45,7 +45,7 @@ namespace Qualero.LineGene.View.UI.Windows
 			// Only flags present in ExportItems are offered, all checked. ExportItems and
 			// Experiment must be set before the window loads.
 			allItems = allItems.Where(x => ExportItems.HasFlag(x)).ToArray();
-			var selectItems = allItems.Select(x => new ExportSelectItem(x, I18nHelper.GetMessage("ExperExportItems." + x.ToString()), true, true)).ToArray();
+			var selectItems = allItems.Select(x => new ExportSelectItem(x, I18nHelper.GetMessage("ExperExportItems." + I18nHelper.GetEnumName(x)), true, true)).ToArray();
 			this.clbExportItems.ItemsSource = selectItems;
 
 			var defaultFolder = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal);
@@ -165,7 +165,7 @@ namespace Qualero.LineGene.View.UI.Windows
 
 				var allItems = ExperExportHelper.GetAllExportItems();
 				allItems = allItems.Where(x => ExportItems.HasFlag(x)).ToArray();
-				var selectItems = allItems.Select(x => new ExportSelectItem(x, I18nHelper.GetMessage("ExperExportItems." + x.ToString()), true, true)).ToArray();
+				var selectItems = allItems.Select(x => new ExportSelectItem(x, I18nHelper.GetMessage("ExperExportItems." + I18nHelper.GetEnumName(x)), true, true)).ToArray();
 				// Replacing the source checks every item again, so earlier choices are lost.
 				this.clbExportItems.ItemsSource = selectItems;
 
@@ -182,7 +182,7 @@ namespace Qualero.LineGene.View.UI.Windows
 				var allItems = ExperExportHelper.GetAllExportItems();
 				// Folder mode offers NPOIExportItems, labelled from a different message prefix.
 				allItems = allItems.Where(x => NPOIExportItems.HasFlag(x)).ToArray();
-				var selectItems = allItems.Select(x => new ExportSelectItem(x, I18nHelper.GetMessage("ExperExportExcelWindow." + x.ToString()), true, true)).ToArray();
+				var selectItems = allItems.Select(x => new ExportSelectItem(x, I18nHelper.GetMessage("ExperExportExcelWindow." + I18nHelper.GetEnumName(x)), true, true)).ToArray();
 				this.clbExportItems.ItemsSource = selectItems;
 
 				// Drops the extension, e.g. "C:\out\Run1.xls" becomes "C:\out\Run1".

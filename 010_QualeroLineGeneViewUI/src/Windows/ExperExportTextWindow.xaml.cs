@@ -62,7 +62,7 @@ namespace Qualero.LineGene.View.UI.Windows
 
             //默认用实验名，没有则用时间
             string fileName = FileHelper.AsFileName(Experiment.Properties.Name);
-            var items = allItems.Select(x => new ExperExportSelectItem(x, I18nHelper.GetMessage("ExperExportItems." + x.ToString()), true)).ToArray();
+            var items = allItems.Select(x => new ExperExportSelectItem(x, I18nHelper.GetMessage("ExperExportItems." + I18nHelper.GetEnumName(x)), true)).ToArray();
             foreach (var item in items)
             {
                 item.IsSelected = true;

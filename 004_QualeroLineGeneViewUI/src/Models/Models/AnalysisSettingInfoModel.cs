@@ -2,7 +2,6 @@ namespace Qualero.LineGene.View.Models.Models
 {
     using System;
     using System.IO;
-    using System.Linq;
     using System.Runtime.Serialization.Formatters.Binary;
     using System.Text;
     using Qualero.LineGene.Models;
@@ -23,6 +22,8 @@ namespace Qualero.LineGene.View.Models.Models
         private string analyzedPassiveDye;
 
         private string lastPlate;
+
+        private int plateVersion;
 
         public AnalysisSettingInfoModel(Experiment experiment)
         {
@@ -47,8 +48,6 @@ namespace Qualero.LineGene.View.Models.Models
                 return this.plateVersion;
             }
         }
-
-        private int plateVersion;
 
         /// <summary>
         /// 当前的结果已不对应当前的设置: 标记为需要重新分析, 或板设置、分析设置、被动参考染料与分析时不同.

@@ -1,6 +1,7 @@
 using System.Text;
 using System.Windows.Media;
 using Microsoft.Research.DynamicDataDisplay;
+using Microsoft.Research.DynamicDataDisplay.PointMarkers;
 using Qualero.LineGene.Models;
 using Qualero.LineGene.View.Models.Enums;
 using Qualero.LineGene.View.Models.ViewModels;
@@ -22,6 +23,11 @@ namespace Qualero.LineGene.View.Models.Models
         }
 
         public LineGraph LineGraph { get; set; }
+
+        /// <summary>
+        /// The markers drawn at points of the curve (e.g. its melt peaks), or null.
+        /// </summary>
+        public LineAndMarker<MarkerPointsGraph> LineAndMarker { get; set; }
 
         public WellViewModel WellInfo { get; set; }
 
@@ -66,6 +72,12 @@ namespace Qualero.LineGene.View.Models.Models
                 this.graphColorDisplayType = value;
                 if (this.LineGraph != null)
                     this.LineGraph.Stroke = new SolidColorBrush(this.GetColor(value));
+                if (this.LineAndMarker != null && this.LineAndMarker.MarkerGraph.Marker != null)
+                {
+                    PointMarker marker = this.LineAndMarker.MarkerGraph.Marker;
+                    marker.Fill = new SolidColorBrush(this.GetColor(value));
+                    this.LineAndMarker.MarkerGraph.Marker = marker;
+                }
             }
         }
 

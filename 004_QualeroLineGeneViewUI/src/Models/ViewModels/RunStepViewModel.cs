@@ -68,6 +68,32 @@ namespace Qualero.LineGene.View.Models.ViewModels
             }
         }
 
+        /// <summary>
+        /// 保持时间: 时间部分为步骤的保持秒数 (日期为 DateTime.MinValue 的日期).
+        /// </summary>
+        public System.DateTime HoldingTime
+        {
+            get { return System.DateTime.MinValue.AddSeconds(this.RunStep.HoldingSeconds); }
+            set
+            {
+                this.RunStep.HoldingSeconds = (int)value.TimeOfDay.TotalSeconds;
+                this.OnPropertyChanged("HoldingTime");
+            }
+        }
+
+        /// <summary>
+        /// 升降温速率 (°C/s).
+        /// </summary>
+        public double RampRate
+        {
+            get { return this.RunStep.RampRate; }
+            set
+            {
+                this.RunStep.RampRate = value;
+                this.OnPropertyChanged("RampRate");
+            }
+        }
+
         public bool IsScan
         {
             get { return this.RunStep.IsScan; }

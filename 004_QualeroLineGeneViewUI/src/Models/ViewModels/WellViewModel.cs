@@ -33,7 +33,7 @@ namespace Qualero.LineGene.View.Models.ViewModels
         private bool isLoading;
 
         public WellViewModel(ExperimentViewModel experimentViewModel, Well well)
-            : this(experimentViewModel, well, false, well.WellIndex % well.Plate.PlateType.RowCount, well.WellIndex / well.Plate.PlateType.RowCount)
+            : this(experimentViewModel, well, false, well.Plate.PlateType.GetWellLocation(well.WellIndex).Y, well.Plate.PlateType.GetWellLocation(well.WellIndex).X)
         {
             if (!string.IsNullOrEmpty(well.SampleId))
             {
@@ -79,7 +79,7 @@ namespace Qualero.LineGene.View.Models.ViewModels
         }
 
         /// <summary>
-        /// 孔所在的行 (从 0 开始).
+        /// 孔所在的行 (从 0 开始), 按模型的孔号规则 (PlateType.GetWellLocation).
         /// </summary>
         public int RowCount
         {
@@ -199,13 +199,15 @@ namespace Qualero.LineGene.View.Models.ViewModels
         /// <summary>
         /// 孔内容 (样本与靶标) 放到另一个位置的副本, 不写入实验.
         /// </summary>
-        /// <param name="position">新位置按行排的序号: 行 * 列数 + 列.</param>
+        /// <param name="position">新位置按行排的序号: 行 * 列数 + 列; 在板外时副本的孔号为 -1.</param>
         public WellViewModel Clone(int position)
         {
             PlateType plateType = this.Well.Plate.PlateType;
             int newRow = position / plateType.ColumnCount;
             int newColumn = position % plateType.ColumnCount;
-            int wellIndex = newColumn * plateType.RowCount + newRow;
+            int wellIndex = Enumerable.Range(0, plateType.WellCount)
+                .Where(i => plateType.GetWellLocation(i) == new System.Drawing.Point(newColumn, newRow))
+                .DefaultIfEmpty(-1).First();
             var well = new Well((short)wellIndex)
             {
                 Name = this.Well.Plate.GetWellName(wellIndex),

@@ -58,6 +58,32 @@ namespace Qualero.LineGene.View.Models.ViewModels
         }
 
         /// <summary>
+        /// 检测的显示颜色; 设置 (纯色画刷) 时写入检测的显示设置.
+        /// </summary>
+        public System.Windows.Media.Brush Color
+        {
+            get
+            {
+                System.Drawing.Color color = this.Assay.RenderSetting == null ? System.Drawing.Color.Empty : this.Assay.RenderSetting.BackColor;
+                return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B));
+            }
+            set
+            {
+                var brush = value as System.Windows.Media.SolidColorBrush;
+                if (brush == null)
+                {
+                    return;
+                }
+                if (this.Assay.RenderSetting == null)
+                {
+                    this.Assay.RenderSetting = new RenderSetting();
+                }
+                this.Assay.RenderSetting.BackColor = System.Drawing.Color.FromArgb(brush.Color.A, brush.Color.R, brush.Color.G, brush.Color.B);
+                this.OnPropertyChanged("Color");
+            }
+        }
+
+        /// <summary>
         /// SNP 实验中代替通道显示的等位基因名称.
         /// </summary>
         public string AlleleDspName

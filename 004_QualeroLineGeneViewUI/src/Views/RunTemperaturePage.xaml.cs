@@ -1,0 +1,191 @@
+using System;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
+using Microsoft.Research.DynamicDataDisplay;
+using Microsoft.Research.DynamicDataDisplay.DataSources;
+using Qualero.LineGene.Models;
+using Qualero.LineGene.View.Models.Models;
+using Qualero.LineGene.View.Models.ViewModels;
+
+namespace Qualero.LineGene.View.UI.Views
+{
+    /// <summary>
+    /// The temperature page of the run group: the block, target and lid temperatures recorded
+    /// during the run (RunInfo.Temps, in 0.1 °C), and the column temperatures of a running
+    /// gradient step.
+    /// </summary>
+    public partial class RunTemperaturePage : UserControl, IPcrSubPage, IDisposable
+    {
+        private IPcrMainPage _MainPage;
+
+        private RunMonitorViewModel source = null;
+
+        private readonly DispatcherTimer dt;
+
+        private readonly ObservableCollection<Point> realTemps = new ObservableCollection<Point>();
+
+        private readonly ObservableCollection<Point> targetTemps = new ObservableCollection<Point>();
+
+        private readonly ObservableCollection<Point> coverTemps = new ObservableCollection<Point>();
+
+        /// <summary>
+        /// The run record shown; a new run gives the experiment a new RunInfo.
+        /// </summary>
+        private RunInfo shownRunInfo = null;
+
+        public RunTemperaturePage()
+        {
+            InitializeComponent();
+            // Ticks only while the document runs, as on the other run pages.
+            dt = new DispatcherTimer();
+            dt.Tick += new EventHandler(dt_Tick);
+            dt.Interval = TimeSpan.FromSeconds(1.0);
+
+            plotterTemp.AddLineGraph(new EnumerableDataSource<Point>(realTemps), Colors.Red, 2, "Block");
+            plotterTemp.AddLineGraph(new EnumerableDataSource<Point>(targetTemps), Colors.Green, 1, "Target");
+            plotterTemp.AddLineGraph(new EnumerableDataSource<Point>(coverTemps), Colors.Blue, 1, "Lid");
+        }
+
+        #region IPcrSubPage 成员
+
+        public IPcrMainPage MainPage
+        {
+            get { return _MainPage; }
+            set
+            {
+                _MainPage = value;
+                if (_MainPage == null)
+                {
+                    return;
+                }
+                _MainPage.BaseDocument.PropertyChanged += BaseDocument_PropertyChanged;
+                ctrlRunSetting.Document = _MainPage.BaseDocument;
+                ctrlGradTemp.SetPlateType(_MainPage.BaseDocument.Experiment.Plate.PlateType);
+                source = _MainPage.BaseDocument.ExperimentViewModel.RunMonitorViewModel;
+                dt.IsEnabled = _MainPage.BaseDocument.IsRunning;
+            }
+        }
+
+        /// <summary>
+        /// The page takes no data context of its own.
+        /// </summary>
+        public object Data_Context
+        {
+            get { return DataContext; }
+            set { DataContext = value; }
+        }
+
+        public void PageNavigated()
+        {
+            showTemps();
+        }
+
+        public bool RequireNavigateOut()
+        {
+            return true;
+        }
+
+        public bool RequireNavigateIn()
+        {
+            return true;
+        }
+
+        #endregion
+
+        private void Page_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (MainPage != null)
+            {
+                showTemps();
+            }
+        }
+
+        private void BaseDocument_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "IsRunning")
+            {
+                bool running = (sender as PcrDocument).IsRunning;
+                dt.IsEnabled = running;
+                if (!running)
+                {
+                    spGrad.Visibility = Visibility.Collapsed;
+                    showTemps();
+                }
+            }
+        }
+
+        private void dt_Tick(object sender, EventArgs e)
+        {
+            if (source == null)
+            {
+                return;
+            }
+            RuntimeInfoViewModel rtivm = source.RuntimeInfoViewModel;
+            ctrlRunSetting.RuntimeInfo = rtivm;
+            showTemps();
+            showGradTemps(rtivm);
+        }
+
+        /// <summary>
+        /// Adds the records not drawn yet; a new run record is drawn from its start.
+        /// </summary>
+        private void showTemps()
+        {
+            RunInfo runInfo = MainPage.BaseDocument.Experiment.RunInfo;
+            if (runInfo != shownRunInfo || runInfo == null || runInfo.Temps.Count < realTemps.Count)
+            {
+                realTemps.Clear();
+                targetTemps.Clear();
+                coverTemps.Clear();
+                shownRunInfo = runInfo;
+            }
+            if (runInfo == null || runInfo.Temps.Count == realTemps.Count)
+            {
+                return;
+            }
+            for (int i = realTemps.Count; i < runInfo.Temps.Count; i++)
+            {
+                RunTemp temp = runInfo.Temps[i];
+                realTemps.Add(new Point(temp.Seconds, temp.RealTemp / 10.0));
+                targetTemps.Add(new Point(temp.Seconds, temp.TargetTemp / 10.0));
+                coverTemps.Add(new Point(temp.Seconds, temp.CoverTemp / 10.0));
+            }
+            plotterTemp.FitToView();
+        }
+
+        /// <summary>
+        /// A step of the running program with a gradient shows the temperature of each column,
+        /// from its target temperature to the target plus the gradient.
+        /// </summary>
+        private void showGradTemps(RuntimeInfoViewModel rtivm)
+        {
+            RunProgram program = MainPage.BaseDocument.Experiment.RunInfo == null ? null : MainPage.BaseDocument.Experiment.RunInfo.Program;
+            RunStep step = null;
+            if (program != null && rtivm.RunStage >= 0 && rtivm.RunStage < program.Stages.Count)
+            {
+                RunStage stage = program.Stages[rtivm.RunStage];
+                if (rtivm.RunStep >= 0 && rtivm.RunStep < stage.Steps.Count)
+                {
+                    step = stage.Steps[rtivm.RunStep];
+                }
+            }
+            if (step == null || step.GradTemp == 0)
+            {
+                spGrad.Visibility = Visibility.Collapsed;
+                return;
+            }
+            ctrlGradTemp.SetTemps(step.TargetTemp, step.TargetTemp + step.GradTemp);
+            spGrad.Visibility = Visibility.Visible;
+        }
+
+        public void Dispose()
+        {
+            dt.Stop();
+            ctrlRunSetting.Dispose();
+        }
+    }
+}

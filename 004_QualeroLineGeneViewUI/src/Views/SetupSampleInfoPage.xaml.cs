@@ -1,0 +1,139 @@
+using System.ComponentModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using Qualero.LineGene.Models;
+using Qualero.LineGene.Services;
+using Qualero.LineGene.Services.ExperimentEditHelpers;
+using Qualero.LineGene.View.Models.Models;
+using Qualero.LineGene.View.Models.ViewModels;
+
+namespace Qualero.LineGene.View.UI.Views
+{
+    /// <summary>
+    /// The sample page of the setup group: the experiment's samples, added by ID and deleted.
+    /// </summary>
+    public partial class SetupSampleInfoPage : UserControl, IPcrSubPage
+    {
+        private IPcrMainPage _MainPage;
+
+        public SetupSampleInfoPage()
+        {
+            InitializeComponent();
+        }
+
+        #region IPcrSubPage 成员
+
+        public IPcrMainPage MainPage
+        {
+            get { return _MainPage; }
+            set
+            {
+                _MainPage = value;
+                if (_MainPage == null)
+                {
+                    return;
+                }
+                _MainPage.BaseDocument.PropertyChanged += BaseDocument_PropertyChanged;
+                setEnable(_MainPage.BaseDocument);
+            }
+        }
+
+        /// <summary>
+        /// The document's SampleInfoViewModel.
+        /// </summary>
+        public object Data_Context
+        {
+            get { return this.DataContext; }
+            set { this.DataContext = value; }
+        }
+
+        public void PageNavigated()
+        {
+            setEnable(MainPage.BaseDocument);
+        }
+
+        public bool RequireNavigateOut()
+        {
+            MainPage.BaseDocument.ExperimentViewModel.OnContentChanged();
+            return true;
+        }
+
+        public bool RequireNavigateIn()
+        {
+            return true;
+        }
+
+        #endregion
+
+        private ExperimentViewModel ExperimentViewModel
+        {
+            get { return MainPage.BaseDocument.ExperimentViewModel; }
+        }
+
+        private void setEnable(PcrDocument doc)
+        {
+            this.IsEnabled = doc.IsDocumentEditAble;
+            spButtons.IsEnabled = !doc.IsRunning;
+        }
+
+        private void BaseDocument_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "IsRunning")
+            {
+                setEnable(sender as PcrDocument);
+            }
+        }
+
+        /// <summary>
+        /// Adds the sample of the typed ID; with no ID typed, the ID after the last sample's. An ID
+        /// already listed only selects that sample.
+        /// </summary>
+        private void btnAdd_Click(object sender, RoutedEventArgs e)
+        {
+            var samples = ExperimentViewModel.SampleInfoViewModel.Samples;
+            string sampleId = txtSampleId.Text.Trim();
+            if (sampleId.Length == 0)
+            {
+                SampleViewModel last = samples.LastOrDefault();
+                sampleId = last == null ? SampleHelper.GenerateSampleId("S", 1)[0] : SampleHelper.GenerateSampleId(last.SampleId, 2)[1];
+                while (samples.Any(x => x.SampleId == sampleId))
+                {
+                    sampleId = SampleHelper.GenerateSampleId(sampleId, 2)[1];
+                }
+            }
+
+            SampleViewModel sample = samples.FirstOrDefault(x => x.SampleId == sampleId);
+            if (sample == null)
+            {
+                sample = new SampleViewModel(MainPage.BaseDocument.Experiment.CreateSample(sampleId));
+                samples.Add(sample);
+            }
+            dgSamples.SelectedItem = sample;
+            dgSamples.ScrollIntoView(sample);
+            txtSampleId.Text = string.Empty;
+        }
+
+        /// <summary>
+        /// Deletes the selected samples; the wells that held one keep no sample.
+        /// </summary>
+        private void btnDelete_Click(object sender, RoutedEventArgs e)
+        {
+            var selected = dgSamples.SelectedItems.OfType<SampleViewModel>().ToList();
+            if (selected.Count == 0)
+            {
+                return;
+            }
+            PlateViewModel wells = ExperimentViewModel.PlateSettingViewModel.Wells;
+            foreach (SampleViewModel sample in selected)
+            {
+                foreach (WellViewModel well in wells.SelectMany(x => x.RowWells).Where(x => x.SampleId == sample.SampleId))
+                {
+                    well.Sample = null;
+                }
+                ExperimentViewModel.SampleInfoViewModel.Samples.Remove(sample);
+            }
+            ExperimentViewModel.OnContentChanged();
+        }
+    }
+}
