@@ -95,17 +95,24 @@ namespace Qualero.LineGene.Services
         }
 
         /// <summary>
-        /// 使用的导入标准曲线: 导入曲线中与本实验用到的检测 (检测器与通道) 相同的那些.
+        /// 本实验用到的每个检测 (检测器、通道与名称) 一个使用设置, 新加的不使用导入检测; 不再用到的检测的设置去掉.
         /// </summary>
         public static void PrepeareUsedImportedStdCurves(Experiment exper)
         {
             ImportedStdCurveSetting imported = exper.Analysis.Setting.StdCurveSetting.ImportedSetting;
             Assay[] assays = exper.Plate.GetUsedAssays();
-            imported.UsedAssays.RemoveAll(x => !assays.Any(a => a.Detector.Name == x.DetectorName && a.ChannelIndex == x.ChannelIndex));
+            imported.UsedAssays.RemoveAll(x => !assays.Any(a => IsUsedAssayOf(x, a)));
+            foreach (Assay assay in assays.Where(a => !imported.UsedAssays.Any(x => IsUsedAssayOf(x, a))))
+                imported.UsedAssays.Add(new ImportedStdCurveUsedAssay { DetectorName = assay.Detector.Name, ChannelIndex = assay.ChannelIndex, AssayName = assay.Name, ImportedAssayId = -1 });
+        }
+
+        private static bool IsUsedAssayOf(ImportedStdCurveUsedAssay used, Assay assay)
+        {
+            return used.DetectorName == assay.Detector.Name && used.ChannelIndex == assay.ChannelIndex && used.AssayName == assay.Name;
         }
 
         /// <summary>
-        /// 本实验自己没有标准品的检测, 建议使用导入的同名标准曲线.
+        /// 本实验自己没有标准品的检测, 建议使用导入的同名检测 (检测器与通道).
         /// </summary>
         public static void SuggestUsedImportedStdCurves(Experiment exper)
         {
@@ -115,11 +122,8 @@ namespace Qualero.LineGene.Services
                 bool hasOwnStandards = exper.Plate.Wells.Any(w => w.FindAssayTasks(t => t.Assay == assay && t.TaskType == AssayTaskType.Standard).Any());
                 if (hasOwnStandards)
                     continue;
-                foreach (ImportedStdCurveItem item in imported.ImportedAssays.Where(x => x.DetectorName == assay.Detector.Name && x.ChannelIndex == assay.ChannelIndex))
-                {
-                    if (!imported.UsedAssays.Contains(item))
-                        imported.UsedAssays.Add(item);
-                }
+                foreach (ImportedStdCurveUsedAssay used in imported.UsedAssays.Where(x => IsUsedAssayOf(x, assay)))
+                    used.ImportedAssayId = imported.ImportedAssays.FindIndex(x => x.DetectorName == assay.Detector.Name && x.ChannelIndex == assay.ChannelIndex);
             }
         }
     }
@@ -129,9 +133,9 @@ namespace Qualero.LineGene.Services
     /// </summary>
     public class StandardCurveExtractor
     {
-        public IEnumerable<ImportedStdCurveItem> Extract(Experiment exper)
+        public IEnumerable<ImportedStdCurveAssay> Extract(Experiment exper)
         {
-            var items = new List<ImportedStdCurveItem>();
+            var assays = new List<ImportedStdCurveAssay>();
             int[] usedStages = exper.Analysis.Setting.CtSetting.UsedStages;
             RawFlrData[] flrs = exper.RawData.Where(x => usedStages == null || usedStages.Length == 0 || usedStages.Contains(x.StageIndex)).ToArray();
             foreach (Well well in exper.Plate.Wells.Where(w => !w.Omit))
@@ -139,16 +143,20 @@ namespace Qualero.LineGene.Services
                 foreach (AssayTask task in well.FindAssayTasks(t => t.TaskType == AssayTaskType.Standard && t.KnownConcentration > 0))
                 {
                     int channel = task.ChannelIndex;
-                    items.Add(new ImportedStdCurveItem
+                    ImportedStdCurveAssay assay = assays.FirstOrDefault(x => x.DetectorName == task.Detector.Name && x.ChannelIndex == channel);
+                    if (assay == null)
                     {
-                        DetectorName = task.Detector.Name,
-                        ChannelIndex = channel,
-                        KnownConcentration = task.KnownConcentration,
+                        assay = new ImportedStdCurveAssay { DetectorName = task.Detector.Name, ChannelIndex = channel };
+                        assays.Add(assay);
+                    }
+                    assay.Curves.Add(new ImportedStdCurveItem
+                    {
+                        Concentration = task.KnownConcentration,
                         Intensities = flrs.Select(x => x.Intensities[channel][well.WellIndex]).ToArray(),
                     });
                 }
             }
-            return items;
+            return assays;
         }
     }
 }

@@ -64,5 +64,21 @@ namespace Qualero.LineGene.Services
             }
             return exper.ReferenceDyeDetector;
         }
+
+        /// <summary>
+        /// 导入的标准曲线中一个检测同一浓度的各标准品伪孔的汇总结果; 没有这样的伪孔时为 null.
+        /// </summary>
+        public static CtScResult GetStandardCtScResult(this Experiment exper, Assay assay, double knownConcentration)
+        {
+            CtWcResult[] wells = exper.Analysis.Result.ExWcResults
+                .Where(x => x.DetectorName == assay.Detector.Name && x.ChannelIndex == assay.ChannelIndex
+                    && x.TaskType == AssayTaskType.Standard && x.KnownConcentration == knownConcentration)
+                .ToArray();
+            if (wells.Length == 0)
+                return null;
+            var scResult = new CtScResult(string.Empty, assay, AssayTaskType.Standard);
+            Qualero.LineGene.Algorithms.Commons.CtScResultHelper.Calculate(scResult, wells);
+            return scResult;
+        }
     }
 }

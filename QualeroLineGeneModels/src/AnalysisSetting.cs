@@ -13,7 +13,7 @@ namespace Qualero.LineGene.Models
         public AnalysisSetting()
         {
             CtSetting = new CtAnalysisSetting();
-            StdCurveSetting = new StdCurveSetting();
+            StdCurveSetting = new StandardCurveSetting();
             MeltSetting = new MeltAnalysisSetting();
             SnpSetting = new SnpAnalysisSetting();
             RqSetting = new RqAnalysisSetting();
@@ -22,7 +22,7 @@ namespace Qualero.LineGene.Models
 
         public CtAnalysisSetting CtSetting { get; set; }
 
-        public StdCurveSetting StdCurveSetting { get; set; }
+        public StandardCurveSetting StdCurveSetting { get; set; }
 
         public MeltAnalysisSetting MeltSetting { get; set; }
 
@@ -177,9 +177,9 @@ namespace Qualero.LineGene.Models
     /// 标准曲线设置 (可使用从其他实验导入的标准曲线).
     /// </summary>
     [Serializable]
-    public class StdCurveSetting
+    public class StandardCurveSetting
     {
-        public StdCurveSetting()
+        public StandardCurveSetting()
         {
             ImportedSetting = new ImportedStdCurveSetting();
         }
@@ -200,14 +200,15 @@ namespace Qualero.LineGene.Models
 
     /// <summary>
     /// 从其他实验导入的标准曲线.
+    /// 用到的标准品曲线在分析时是孔之外的伪孔: 按 UsedAssays 的顺序, 每个用到的导入检测的各条曲线依次编号 (从 0 开始).
     /// </summary>
     [Serializable]
     public class ImportedStdCurveSetting
     {
         public ImportedStdCurveSetting()
         {
-            ImportedAssays = new List<ImportedStdCurveItem>();
-            UsedAssays = new List<ImportedStdCurveItem>();
+            ImportedAssays = new List<ImportedStdCurveAssay>();
+            UsedAssays = new List<ImportedStdCurveUsedAssay>();
         }
 
         public string ExperimentName { get; set; }
@@ -215,18 +216,57 @@ namespace Qualero.LineGene.Models
         public string FileName { get; set; }
 
         /// <summary>
-        /// 导入的各标准品曲线.
+        /// 导入的各检测及其标准品曲线.
         /// </summary>
-        public List<ImportedStdCurveItem> ImportedAssays { get; private set; }
+        public List<ImportedStdCurveAssay> ImportedAssays { get; private set; }
 
         /// <summary>
-        /// 分析时使用的标准品曲线.
+        /// 本实验各检测使用的导入检测.
         /// </summary>
-        public List<ImportedStdCurveItem> UsedAssays { get; private set; }
+        public List<ImportedStdCurveUsedAssay> UsedAssays { get; private set; }
 
-        public ImportedStdCurveItem GetImportedStdCurve(int index)
+        /// <summary>
+        /// 使用的导入检测; 没有使用时为 null.
+        /// </summary>
+        public ImportedStdCurveAssay GetImportedAssay(ImportedStdCurveUsedAssay usedAssay)
         {
-            return ImportedAssays[index];
+            int id = usedAssay.ImportedAssayId;
+            return id >= 0 && id < ImportedAssays.Count ? ImportedAssays[id] : null;
+        }
+
+        /// <summary>
+        /// 一个用到的检测的一条曲线的伪孔序号.
+        /// </summary>
+        public int GetExWellIndex(ImportedStdCurveUsedAssay usedAssay, ImportedStdCurveItem curve)
+        {
+            int exIndex = 0;
+            foreach (ImportedStdCurveUsedAssay used in UsedAssays)
+            {
+                ImportedStdCurveAssay assay = GetImportedAssay(used);
+                if (assay == null)
+                    continue;
+                if (used == usedAssay)
+                    return exIndex + assay.Curves.IndexOf(curve);
+                exIndex += assay.Curves.Count;
+            }
+            return -1;
+        }
+
+        /// <summary>
+        /// 伪孔序号对应的曲线 (GetExWellIndex 的逆).
+        /// </summary>
+        public ImportedStdCurveItem GetImportedStdCurve(int exIndex)
+        {
+            foreach (ImportedStdCurveUsedAssay used in UsedAssays)
+            {
+                ImportedStdCurveAssay assay = GetImportedAssay(used);
+                if (assay == null)
+                    continue;
+                if (exIndex < assay.Curves.Count)
+                    return assay.Curves[exIndex];
+                exIndex -= assay.Curves.Count;
+            }
+            return null;
         }
 
         /// <summary>
@@ -234,8 +274,27 @@ namespace Qualero.LineGene.Models
         /// </summary>
         public int GetSamplingCycleCount()
         {
-            return ImportedAssays.Count == 0 || ImportedAssays[0].Intensities == null ? 0 : ImportedAssays[0].Intensities.Length;
+            ImportedStdCurveItem curve = ImportedAssays.SelectMany(x => x.Curves).FirstOrDefault();
+            return curve == null || curve.Intensities == null ? 0 : curve.Intensities.Length;
         }
+    }
+
+    /// <summary>
+    /// 导入的一个检测 (检测器与通道) 及其各标准品曲线.
+    /// </summary>
+    [Serializable]
+    public class ImportedStdCurveAssay
+    {
+        public ImportedStdCurveAssay()
+        {
+            Curves = new List<ImportedStdCurveItem>();
+        }
+
+        public string DetectorName { get; set; }
+
+        public int ChannelIndex { get; set; }
+
+        public List<ImportedStdCurveItem> Curves { get; private set; }
     }
 
     /// <summary>
@@ -244,11 +303,10 @@ namespace Qualero.LineGene.Models
     [Serializable]
     public class ImportedStdCurveItem
     {
-        public string DetectorName { get; set; }
-
-        public int ChannelIndex { get; set; }
-
-        public double KnownConcentration { get; set; }
+        /// <summary>
+        /// 已知浓度.
+        /// </summary>
+        public double Concentration { get; set; }
 
         /// <summary>
         /// 原始荧光 (每循环一个).
@@ -256,6 +314,21 @@ namespace Qualero.LineGene.Models
         public double[] Intensities { get; set; }
 
         public double BaselineGradient { get; set; }
+    }
+
+    /// <summary>
+    /// 本实验的一个检测使用的导入检测 (ImportedAssays 中的序号; 小于 0 为不使用).
+    /// </summary>
+    [Serializable]
+    public class ImportedStdCurveUsedAssay
+    {
+        public string DetectorName { get; set; }
+
+        public int ChannelIndex { get; set; }
+
+        public string AssayName { get; set; }
+
+        public int ImportedAssayId { get; set; }
     }
 
     /// <summary>

@@ -96,21 +96,24 @@ namespace Qualero.LineGene.Algorithms.Commons
                     AddAnalyzedWell(target, well.WellIndex, _quanFlrs.Select(x => x.Intensities[channelIndex][well.WellIndex]).ToArray());
             }
 
-            // 使用导入的标准曲线时, 每条用到的曲线是一个标准品伪孔, 序号为孔数加上它在导入曲线中的序号.
-            StdCurveSetting stdCurveSetting = Exper.Analysis.Setting.StdCurveSetting;
+            // 使用导入的标准曲线时, 本检测使用的导入检测的每条曲线是一个标准品伪孔, 序号为孔数加上它的伪孔序号.
+            StandardCurveSetting stdCurveSetting = Exper.Analysis.Setting.StdCurveSetting;
             if (stdCurveSetting.IsUsedImportedSetting)
             {
                 ImportedStdCurveSetting imported = stdCurveSetting.ImportedSetting;
-                foreach (ImportedStdCurveItem item in imported.UsedAssays.Where(x => x.DetectorName == assay.Detector.Name && x.ChannelIndex == channelIndex))
+                foreach (ImportedStdCurveUsedAssay used in imported.UsedAssays.Where(x => x.DetectorName == assay.Detector.Name && x.ChannelIndex == channelIndex && x.AssayName == assay.Name && x.ImportedAssayId >= 0))
                 {
-                    int exWellIndex = Exper.GetWellCount() + imported.ImportedAssays.IndexOf(item);
-                    target.WcResults[exWellIndex] = new CtWcResult(exWellIndex, channelIndex)
+                    foreach (ImportedStdCurveItem item in imported.GetImportedAssay(used).Curves)
                     {
-                        DetectorName = assay.Detector.Name,
-                        TaskType = AssayTaskType.Standard,
-                        KnownConcentration = item.KnownConcentration,
-                    };
-                    AddAnalyzedWell(target, exWellIndex, item.Intensities.ToArray());
+                        int exWellIndex = Exper.GetWellCount() + imported.GetExWellIndex(used, item);
+                        target.WcResults[exWellIndex] = new CtWcResult(exWellIndex, channelIndex)
+                        {
+                            DetectorName = assay.Detector.Name,
+                            TaskType = AssayTaskType.Standard,
+                            KnownConcentration = item.Concentration,
+                        };
+                        AddAnalyzedWell(target, exWellIndex, item.Intensities.ToArray());
+                    }
                 }
             }
 
