@@ -1771,7 +1771,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
 
             if (_wellArrangeMethod == ExperExportWellArrangeMethod.Horizontal)
             {
-                wells = _exper.Plate.RowByRow().ToArray();
+                wells = _exper.Plate.Wells.ToArray();
             }
             else
             {
@@ -2983,7 +2983,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                         int count1 = 1;
                         // Wells are taken as a run of ColumnCount consecutive WellIndex values, so
                         // well indexes are assumed to go row by row.
-                        var wells = _exper.Plate.RowByRow().Skip(contentIndex).Take(_exper.Plate.PlateType.ColumnCount).ToList();
+                        var wells = _exper.Plate.Wells.Where(x => x.WellIndex >= contentIndex && x.WellIndex < contentIndex + _exper.Plate.PlateType.ColumnCount).ToList();
                         foreach (var well in wells)
                         {
                             foreach (var task in well.Tasks)
@@ -3002,7 +3002,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                     case 2:
                         var newRow2 = dataTable.NewRow();
                         int count2 = 1;
-                        var wells2 = _exper.Plate.RowByRow().Skip(sampleIndex).Take(_exper.Plate.PlateType.ColumnCount).ToList();
+                        var wells2 = _exper.Plate.Wells.Where(x => x.WellIndex >= sampleIndex && x.WellIndex < sampleIndex + _exper.Plate.PlateType.ColumnCount).ToList();
                         foreach (var well in wells2)
                         {
                             foreach (var task in well.Tasks)
@@ -3043,7 +3043,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                             meltWcResults.Add(item.WcResults);
                         }
 
-                        var wells31 = _exper.Plate.RowByRow().Skip(peak1Index).Take(_exper.Plate.PlateType.ColumnCount).ToList();
+                        var wells31 = _exper.Plate.Wells.Where(x => x.WellIndex >= peak1Index && x.WellIndex < peak1Index + _exper.Plate.PlateType.ColumnCount).ToList();
 
                         foreach (var well in wells31)
                         {
@@ -3085,7 +3085,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                             meltWcResults1.Add(item.WcResults);
                         }
 
-                        var wells4 = _exper.Plate.RowByRow().Skip(peak2Index).Take(_exper.Plate.PlateType.ColumnCount).ToList();
+                        var wells4 = _exper.Plate.Wells.Where(x=>x.WellIndex >= peak2Index && x.WellIndex < peak2Index + _exper.Plate.PlateType.ColumnCount).ToList();
 
                         foreach (var well in wells4)
                         {
@@ -3455,7 +3455,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                     case 1:
                         var newRow1 = dataTable.NewRow();
                         int count1 = 1;
-                        var wells = _exper.Plate.RowByRow().Skip(contentIndex).Take(_exper.Plate.PlateType.ColumnCount).ToList();
+                        var wells = _exper.Plate.Wells.Where(x => x.WellIndex >= contentIndex && x.WellIndex < contentIndex + _exper.Plate.PlateType.ColumnCount).ToList();
                         foreach (var well in wells)
                         {
                             foreach (var task in well.Tasks)
@@ -3474,7 +3474,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                     case 2:
                         var newRow2 = dataTable.NewRow();
                         int count2 = 1;
-                        var wells2 = _exper.Plate.RowByRow().Skip(sampleIndex).Take(_exper.Plate.PlateType.ColumnCount).ToList();
+                        var wells2 = _exper.Plate.Wells.Where(x => x.WellIndex >= sampleIndex && x.WellIndex < sampleIndex + _exper.Plate.PlateType.ColumnCount).ToList();
                         foreach (var well in wells2)
                         {
                             foreach (var task in well.Tasks)
@@ -3520,7 +3520,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                             }
                         }
 
-                        var wells3 = _exper.Plate.RowByRow().Skip(ctIndex).Take(_exper.Plate.PlateType.ColumnCount).ToList();
+                        var wells3 = _exper.Plate.Wells.Where(x => x.WellIndex >= ctIndex && x.WellIndex < ctIndex + _exper.Plate.PlateType.ColumnCount).ToList();
                         foreach (var well in wells3)
                         {
                             var cw= aWcResults.Where(x => x.WellIndex == well.WellIndex).FirstOrDefault();

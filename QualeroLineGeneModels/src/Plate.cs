@@ -92,7 +92,7 @@ namespace Qualero.LineGene.Models
     }
 
     /// <summary>
-    /// 反应板. 孔按列排号: 孔序号 = 列 * 行数 + 行.
+    /// 反应板. 孔按行排号: 孔序号 = 行 * 列数 + 列.
     /// </summary>
     [Serializable]
     public class Plate
@@ -128,7 +128,7 @@ namespace Qualero.LineGene.Models
         /// </summary>
         public Well[] GetRowWells(int row)
         {
-            return Wells.Where(w => w.WellIndex % PlateType.RowCount == row).ToArray();
+            return Wells.Where(w => w.WellIndex / PlateType.ColumnCount == row).ToArray();
         }
 
         /// <summary>
@@ -136,8 +136,8 @@ namespace Qualero.LineGene.Models
         /// </summary>
         public string GetWellName(int wellIndex)
         {
-            int row = wellIndex % PlateType.RowCount;
-            int col = wellIndex / PlateType.RowCount;
+            int row = wellIndex / PlateType.ColumnCount;
+            int col = wellIndex % PlateType.ColumnCount;
             return string.Format("{0}{1}", (char)('A' + row), col + 1);
         }
 

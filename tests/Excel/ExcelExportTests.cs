@@ -55,7 +55,7 @@ namespace Qualero.LineGene.Tests.Excel
             Assert.Equal(new[] { "S1", "U1" }, samples.Skip(2).Select(r => r[Array.IndexOf(samples[0], KnownColumns.SampleId)]));
 
             var plate = Table(Rows(wb, Text(ExperExportItems.Plate)));
-            Assert.Equal(new[] { "A1", "B1" }, plate.Select(r => r["Well"]));
+            Assert.Equal(new[] { "A1", "A2" }, plate.Select(r => r["Well"]));
             Assert.Equal(new[] { "Standard", "Unknown" }, plate.Select(r => r["Task"]));
             Assert.Equal("100000", plate[0]["Standard concentration"]);
 
@@ -65,20 +65,20 @@ namespace Qualero.LineGene.Tests.Excel
 
             var raw = Table(Rows(wb, Text(ExperExportItems.QuanRawData)));
             string channel = "F" + (assay.ChannelIndex + 1);
-            var b1 = raw.First(r => r["Well"] == "B1");
-            Assert.Equal((first.StageIndex + 1).ToString(), b1["Stage"]);
-            Assert.Equal("1", b1["Cycle"]);
+            var a2 = raw.First(r => r["Well"] == "A2");
+            Assert.Equal((first.StageIndex + 1).ToString(), a2["Stage"]);
+            Assert.Equal("1", a2["Cycle"]);
             double expected = noSmooth ? first.RawIntensities[assay.ChannelIndex][1] : first.Intensities[assay.ChannelIndex][1];
-            Assert.Equal(expected.ToString("f2"), b1[channel]);
+            Assert.Equal(expected.ToString("f2"), a2[channel]);
 
             var ct = Table(Rows(wb, Text(ExperExportItems.QuanResult)));
             CtWcResult wc = exper.Analysis.Result.GetWcResult(1, assay.ChannelIndex);
-            Assert.Equal(Math.Round(wc.Ct, 2).ToString("f2"), ct.Single(r => r["Well"] == "B1")["Ct"]);
-            Assert.Equal("U1", ct.Single(r => r["Well"] == "B1")["Sample ID"]);
+            Assert.Equal(Math.Round(wc.Ct, 2).ToString("f2"), ct.Single(r => r["Well"] == "A2")["Ct"]);
+            Assert.Equal("U1", ct.Single(r => r["Well"] == "A2")["Sample ID"]);
 
             var amp = Table(Rows(wb, "Amplification-" + assay.DyeName));
             Assert.Equal(exper.Analysis.CtData.GetIntensities(assay.ChannelIndex, 1).Length, amp.Count);
-            Assert.Equal(exper.Analysis.CtData.GetIntensities(assay.ChannelIndex, 1)[9], double.Parse(amp[9]["B1"], System.Globalization.CultureInfo.InvariantCulture), 6);
+            Assert.Equal(exper.Analysis.CtData.GetIntensities(assay.ChannelIndex, 1)[9], double.Parse(amp[9]["A2"], System.Globalization.CultureInfo.InvariantCulture), 6);
 
             var result = Table(Rows(wb, "SampleResult"));
             Assert.Equal(exper.Detectors[0].Name, result.Single(r => r["Sample ID"] == "U1")["Result"]);
@@ -112,7 +112,7 @@ namespace Qualero.LineGene.Tests.Excel
             var wb = Open(ExportAll(exper));
 
             var snp = Table(Rows(wb, Text(ExperExportItems.SnpResult)));
-            Assert.Equal(new[] { "A1", "B1", "C1", "D1", "E1", "F1" }, snp.Select(r => r["Well"]));
+            Assert.Equal(new[] { "A1", "A2", "A3", "A4", "A5", "A6" }, snp.Select(r => r["Well"]));
             Assert.Equal(new[] { "C/C", "C/C", "T/T", "T/T", "C/T", "C/T" }, snp.Select(r => r["Genotype"]));
             Assert.Equal(new[] { "FAM", "VIC" }, new[] { snp[0]["Allele 1 dye"], snp[0]["Allele 2 dye"] });
             SnpWdResult a1 = exper.Analysis.Result.SnpResult.WdResults.Single(x => x.WellIndex == 0);
@@ -140,7 +140,7 @@ namespace Qualero.LineGene.Tests.Excel
 
             var details = Table(Rows(wb, Text(ExperExportItems.MeltDetailResult)));
             Assert.Equal(4 * 71, details.Count);
-            Assert.Equal(Enumerable.Range(1, 71).Select(i => i.ToString()), details.Where(r => r["Well"] == "B1").Select(r => r["Point"]));
+            Assert.Equal(Enumerable.Range(1, 71).Select(i => i.ToString()), details.Where(r => r["Well"] == "A2").Select(r => r["Point"]));
         }
 
         [Fact]
@@ -157,7 +157,7 @@ namespace Qualero.LineGene.Tests.Excel
             Assert.Equal(a1.AlignedData.First().ToString("f2"), aligned[0]["Aligned fluorescence"]);
             var difference = Table(Rows(wb, Text(ExperExportItems.HRMDifference)));
             Assert.Equal(a1.DifferenceData.First().ToString("f2"), difference[0]["Difference"]);
-            Assert.Equal(new[] { "A1", "H1" }, new[] { difference.First()["Well"], difference.Last()["Well"] });
+            Assert.Equal(new[] { "A1", "A8" }, new[] { difference.First()["Well"], difference.Last()["Well"] });
         }
 
         [Fact]
@@ -177,18 +177,18 @@ namespace Qualero.LineGene.Tests.Excel
 
             CtWcResult wc = exper.Analysis.Result.GetWcResult(1, 0);
             var summary = Table(FirstSheet(Open(Path.Combine(stageDir, "Abs run-Quantification summary.xls"))));
-            Assert.Equal(Math.Round(wc.Ct, 2).ToString(), summary.Single(r => r["Well"] == "B1")["Ct"]);
+            Assert.Equal(Math.Round(wc.Ct, 2).ToString(), summary.Single(r => r["Well"] == "A2")["Ct"]);
 
             string dye = exper.Detectors[0].Assays[0].DyeName;
             var plate = Rows(Open(Path.Combine(stageDir, "Abs run-Quantification plate.xls")), dye);
             Assert.Equal(1 + 8 * 3, plate.Count);
-            Assert.Equal(new[] { "A", "1", "Standard", "" }, plate[1].Take(4));
-            Assert.Equal(new[] { "", "2", "S1" }, plate[2].Take(3));
-            Assert.Equal(new[] { "B", "1", "Unknown" }, plate[4].Take(3));
-            Assert.Equal(new[] { "", "3", Math.Round(wc.Ct, 2).ToString() }, plate[6].Take(3));
+            Assert.Equal(new[] { "A", "1", "Standard", "Unknown", "" }, plate[1].Take(5));
+            Assert.Equal(new[] { "", "2", "S1", "U1" }, plate[2].Take(4));
+            Assert.Equal(new[] { "B", "1", "" }, plate[4].Take(3));
+            Assert.Equal(new[] { "", "3", Math.Round(wc.Ct, 2).ToString() }, new[] { plate[3][0], plate[3][1], plate[3][3] });
 
             var amp = Table(Rows(Open(Path.Combine(stageDir, "Abs run-Amplification data.xls")), dye));
-            Assert.Equal(exper.Analysis.CtData.GetIntensities(0, 1)[0].ToString(), amp[0]["B1"]);
+            Assert.Equal(exper.Analysis.CtData.GetIntensities(0, 1)[0].ToString(), amp[0]["A2"]);
         }
 
         [Fact]
@@ -217,15 +217,15 @@ namespace Qualero.LineGene.Tests.Excel
             var plate = Rows(Open(Path.Combine(stageDir, "Melt run-Melt plate.xls")), "FAM");
             Assert.Equal(1 + 8 * 4, plate.Count);
             Assert.Equal(a1.Peaks[0].Derivative.ToString(), plate[3][2]);
-            Assert.Equal("M1", plate[6][2]);
+            Assert.Equal("M1", plate[2][3]);
         }
 
         [Fact]
         public void Rule_WellsGoRowByRowOrColumnByColumn()
         {
             Experiment exper = Absolute();
-            exper.Plate.Wells[8].SampleId = "U1";
-            exper.Plate.Wells[8].AddAssayTask(exper.Detectors[0].Assays[0], AssayTaskType.Unknown, 0);
+            exper.Plate.Wells[12].SampleId = "U1";
+            exper.Plate.Wells[12].AddAssayTask(exper.Detectors[0].Assays[0], AssayTaskType.Unknown, 0);
             ServiceHelper.GetAnalysisService().AutoAnalyze(exper);
 
             var horizontal = Table(Rows(Open(ExportAll(exper, items: ExperExportItems.Plate)), Text(ExperExportItems.Plate)));
@@ -245,7 +245,7 @@ namespace Qualero.LineGene.Tests.Excel
             var wb = Open(ExportAll(exper));
 
             var ct = Table(Rows(wb, Text(ExperExportItems.QuanResult)));
-            Assert.Equal("", ct.Single(r => r["Well"] == "B1")["Ct"]);
+            Assert.Equal("", ct.Single(r => r["Well"] == "A2")["Ct"]);
             Assert.NotEqual("", ct.Single(r => r["Well"] == "A1")["Ct"]);
         }
 
@@ -260,7 +260,7 @@ namespace Qualero.LineGene.Tests.Excel
             Assert.Equal(96, all.Count);
             Assert.Equal(new[] { "A1", "A2", "A3" }, all.Take(3).Select(r => r["Well"]));
             Assert.Equal("", all[2]["Target"]);
-            Assert.Equal(new[] { "A1", "B1" }, used.Select(r => r["Well"]));
+            Assert.Equal(new[] { "A1", "A2" }, used.Select(r => r["Well"]));
         }
     }
 }

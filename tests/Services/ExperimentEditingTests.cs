@@ -67,6 +67,18 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Equal(48, melt.GetWellCount());
         }
 
+        /// <summary>
+        /// Wells are numbered row by row: index = row * ColumnCount + column.
+        /// </summary>
+        [Fact]
+        public void Plate_NumbersTheWellsRowByRow()
+        {
+            Plate plate = ExperimentEditor.CreateExperiment(ExperimentType.Absolute, PlateType.Pt96).Plate;
+            Assert.Equal(new[] { "A1", "A12", "B1", "C4", "H12" }, new[] { 0, 11, 12, 27, 95 }.Select(i => plate.Wells[i].Name).ToArray());
+            Assert.Equal(Enumerable.Range(24, 12), plate.GetRowWells(2).Select(w => (int)w.WellIndex));
+            Assert.Equal(new System.Drawing.Point(3, 2), PlateType.Pt96.GetWellLocation(27));
+        }
+
         [Fact]
         public void Editing_AddsDetectorsAssaysSamplesStagesAndSteps()
         {

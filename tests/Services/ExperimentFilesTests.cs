@@ -225,7 +225,7 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Equal(RunStageType.CoolDown, exper.Program.Stages[2].StageType);
             Assert.InRange(RunUnitExtender.GetTotalRunSeconds(RunUnitExtender.Extend(exper.Program), 1), 120 + 40 * 40, 7200);
             Assert.Equal("HBV", exper.Detectors.Single().Name);
-            Assert.Equal("P2", exper.Plate.Wells[1].SampleId);
+            Assert.Equal("P2", exper.Plate.Wells[12].SampleId);
             Assert.Equal(1000, exper.Plate.Wells[0].FindAssayTasks(x => true).Single().KnownConcentration);
             Assert.Equal(new[] { "P2", "S1" }, exper.Samples.Select(x => x.SampleId).OrderBy(x => x).ToArray());
             Assert.Equal(1200, exper.AnalysisSetting2.AssaySettings.Single().Threshold);

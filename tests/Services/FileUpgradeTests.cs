@@ -18,9 +18,9 @@ namespace Qualero.LineGene.Tests.Services
     {
         /// <summary>
         /// The CSV export of a legacy file: one FAM target, by default a standard in A1 and an
-        /// unknown in B1, a hold and 40 scanned cycles of amplification data; with
+        /// unknown in A2, a hold and 40 scanned cycles of amplification data; with
         /// <paramref name="melt"/> a melt stage from 60 to 95 °C in 0.5 °C steps where A1 melts at
-        /// 80 °C and B1 at 86 °C.
+        /// 80 °C and A2 at 86 °C.
         /// </summary>
         private static string CreateLegacyCsv(string[] plateRows = null, bool melt = false)
         {

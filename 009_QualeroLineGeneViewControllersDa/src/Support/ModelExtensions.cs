@@ -30,19 +30,11 @@ namespace Qualero.LineGene.Models
 
         /// <summary>
         /// Column (X) and row (Y), zero-based, of a well, as <see cref="Plate.GetWellName"/> names it: the models
-        /// number the wells down each column (A1 = 0, B1 = 1 ... H1 = 7, A2 = 8).
+        /// number the wells row by row (A1 = 0, A2 = 1 ... A12 = 11, B1 = 12).
         /// </summary>
         public static Point GetWellLocation(this PlateType plateType, int wellIndex)
         {
-            return new Point(wellIndex / plateType.RowCount, wellIndex % plateType.RowCount);
-        }
-
-        /// <summary>
-        /// The wells row by row (A1, A2 ... A12, B1 ...), whatever order the plate keeps them in.
-        /// </summary>
-        public static IEnumerable<Well> RowByRow(this Plate plate)
-        {
-            return plate.Wells.OrderBy(w => plate.PlateType.GetWellLocation(w.WellIndex).Y).ThenBy(w => plate.PlateType.GetWellLocation(w.WellIndex).X);
+            return new Point(wellIndex % plateType.ColumnCount, wellIndex / plateType.ColumnCount);
         }
 
         /// <summary>The melt result of a detector on a channel, or null.</summary>

@@ -174,9 +174,9 @@ namespace Qualero.LineGene.View.UI.Views
                 for (int colIdx = 0; colIdx < width; colIdx++)
                 {
 
-                    // Wells are numbered down each column, so on an 8-row plate row 2, column 3
-                    // maps to index 3 * 8 + 2 = 26.
-                    int wIdx = colIdx * height + rowIdx;
+                    // Wells are stored row-major, so on a 12-column plate row 2, column 3 maps to
+                    // index 2 * 12 + 3 = 27.
+                    int wIdx = rowIdx * width + colIdx;
                     Well well = Experiment.Plate.Wells[wIdx];
                     AnalysisWellCellDspViewModel wellModel = new AnalysisWellCellDspViewModel(well);
                     wellModel.Experiment = Experiment;

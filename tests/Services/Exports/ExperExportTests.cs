@@ -80,12 +80,12 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Equal(7 + ExportTestData.Cycles, header.Length);
             string[] a1 = lines[3].Split('\t');
             Assert.Equal(new[] { "A1", I18nHelper.GetMessage("ExportToText.AssayTaskType.Standard"), "S1", "Serum", ConcentrationHelper.Format(1000), "GeneA", "FAM", "100", "110" }, a1.Take(9).ToArray());
-            Assert.Equal("B1", lines[4].Split('\t')[0]);
-            Assert.Equal("A2", lines[5].Split('\t')[0]);
+            Assert.Equal("A2", lines[4].Split('\t')[0]);
+            Assert.Equal("A3", lines[5].Split('\t')[0]);
 
             // Results: Ct rounded to two decimals with the replicate mean and SD.
-            string b1 = lines.Skip(resultTitle).First(x => x.StartsWith("B1\t"));
-            Assert.Equal(new[] { "B1", I18nHelper.GetMessage("ExportToText.AssayTaskType.Unknown"), "S2", "Plasma", "GeneA", "FAM", "25.46", "25.6", "0.2" }, b1.Split('\t').Take(9).ToArray());
+            string a2 = lines.Skip(resultTitle).First(x => x.StartsWith("A2\t"));
+            Assert.Equal(new[] { "A2", I18nHelper.GetMessage("ExportToText.AssayTaskType.Unknown"), "S2", "Plasma", "GeneA", "FAM", "25.46", "25.6", "0.2" }, a2.Split('\t').Take(9).ToArray());
         }
 
         [Fact]
@@ -109,7 +109,7 @@ namespace Qualero.LineGene.Tests.Services
             string[] amp = File.ReadAllLines(Path.Combine(dir, "Run1-amp.TXT"));
             Assert.Equal(Title(ExperExportItems.QuanAmpData), amp[0]);
             // Amplification data are the analysed curves of the wells that have one.
-            Assert.Equal(new[] { "A1", "B1", "A2", "A1", "B1", "A2" }, amp.Skip(2).Where(x => x.Length > 0 && !x.StartsWith(Text("Well"))).Select(x => x.Split('\t')[0]).ToArray());
+            Assert.Equal(new[] { "A1", "A2", "A3", "A1", "A2", "A3" }, amp.Skip(2).Where(x => x.Length > 0 && !x.StartsWith(Text("Well"))).Select(x => x.Split('\t')[0]).ToArray());
             Assert.Equal(new[] { "0", "10" }, amp[3].Split('\t').Skip(7).Take(2).ToArray());
         }
 

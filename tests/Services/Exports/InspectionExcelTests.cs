@@ -102,8 +102,8 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Equal(new[] { "S1", "A1", "Serum", standard, "Zhang San", "", "35", "", "GeneA A-FAM", "" }, RowText(sheet, 3, 10));
             // Later rows of a well leave the sample id blank.
             Assert.Equal(new[] { "", "A1", "Serum", standard, "Zhang San", "", "35", "", "GeneA A-HEX", "" }, RowText(sheet, 4, 10));
-            Assert.Equal(new[] { "S2", "B1", "Plasma", unknown, "Li, \"Si\"", "", "7", "", "GeneA A-FAM", "" }, RowText(sheet, 5, 10));
-            Assert.Equal("A2", RowText(sheet, 8, 2)[1]);
+            Assert.Equal(new[] { "S2", "A2", "Plasma", unknown, "Li, \"Si\"", "", "7", "", "GeneA A-FAM", "" }, RowText(sheet, 5, 10));
+            Assert.Equal("A3", RowText(sheet, 8, 2)[1]);
             Assert.Null(sheet.GetRow(9));
         }
 

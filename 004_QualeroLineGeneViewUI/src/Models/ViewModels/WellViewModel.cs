@@ -33,7 +33,7 @@ namespace Qualero.LineGene.View.Models.ViewModels
         private bool isLoading;
 
         public WellViewModel(ExperimentViewModel experimentViewModel, Well well)
-            : this(experimentViewModel, well, false, well.WellIndex % well.Plate.PlateType.RowCount, well.WellIndex / well.Plate.PlateType.RowCount)
+            : this(experimentViewModel, well, false, well.WellIndex / well.Plate.PlateType.ColumnCount, well.WellIndex % well.Plate.PlateType.ColumnCount)
         {
             if (!string.IsNullOrEmpty(well.SampleId))
             {
@@ -199,16 +199,15 @@ namespace Qualero.LineGene.View.Models.ViewModels
         /// <summary>
         /// 孔内容 (样本与靶标) 放到另一个位置的副本, 不写入实验.
         /// </summary>
-        /// <param name="position">新位置按行排的序号: 行 * 列数 + 列.</param>
+        /// <param name="position">新位置的孔序号 (按行排): 行 * 列数 + 列.</param>
         public WellViewModel Clone(int position)
         {
             PlateType plateType = this.Well.Plate.PlateType;
             int newRow = position / plateType.ColumnCount;
             int newColumn = position % plateType.ColumnCount;
-            int wellIndex = newColumn * plateType.RowCount + newRow;
-            var well = new Well((short)wellIndex)
+            var well = new Well((short)position)
             {
-                Name = this.Well.Plate.GetWellName(wellIndex),
+                Name = this.Well.Plate.GetWellName(position),
                 SampleId = this.SampleId,
                 Omit = this.Well.Omit,
                 Plate = this.Well.Plate,

@@ -103,9 +103,9 @@ namespace Qualero.LineGene.View.UI.Views.Other
             tbSummary.Clear();
 
             Well[] wellsa = null;
-            // Horizontal goes row by row (A1, A2 ... A12, B1 ...).
+            // Horizontal keeps the order of Plate.Wells as stored.
             if (rdbHor.IsChecked.GetValueOrDefault())
-                wellsa = Experiment.Plate.RowByRow().ToArray();
+                wellsa = Experiment.Plate.Wells.ToArray();
             else
             {
                 // Vertical order puts each well at column * RowCount + row. With 8 rows, X=2 and
