@@ -100,8 +100,42 @@ namespace Microsoft.Research.DynamicDataDisplay
         }
     }
 
+    /// <summary>
+    /// A graph drawn from the points of its data source (LineGraph, MarkerPointsGraph): drawn again
+    /// when the data or the viewport changes.
+    /// </summary>
+    public abstract class PointGraph : FrameworkElement, IPlotterElement, IDataBounded
+    {
+        private readonly GraphLink _link;
+
+        protected PointGraph()
+        {
+            _link = new GraphLink(this, InvalidateVisual);
+        }
+
+        public IPointDataSource DataSource
+        {
+            get { return _link.Source; }
+            set { _link.Source = value; }
+        }
+
+        public Plotter Plotter { get { return _link.Plotter; } }
+
+        DataRect? IDataBounded.DataBounds { get { return _link.Bounds(); } }
+
+        public void OnPlotterAttached(Plotter plotter) { _link.Attach(plotter); }
+
+        public void OnPlotterDetaching(Plotter plotter) { _link.Detach(); }
+
+        /// <summary>The points on screen, leaving out points that are not numbers.</summary>
+        protected List<Point> ScreenPoints()
+        {
+            return _link.ScreenPoints();
+        }
+    }
+
     /// <summary>A line through the points of its data source.</summary>
-    public class LineGraph : FrameworkElement, IPlotterElement, IDataBounded
+    public class LineGraph : PointGraph
     {
         public static readonly DependencyProperty StrokeProperty = DependencyProperty.Register(
             "Stroke", typeof(Brush), typeof(LineGraph), new FrameworkPropertyMetadata(Brushes.Blue, FrameworkPropertyMetadataOptions.AffectsRender));
@@ -109,23 +143,13 @@ namespace Microsoft.Research.DynamicDataDisplay
         public static readonly DependencyProperty StrokeThicknessProperty = DependencyProperty.Register(
             "StrokeThickness", typeof(double), typeof(LineGraph), new FrameworkPropertyMetadata(1d, FrameworkPropertyMetadataOptions.AffectsRender));
 
-        private readonly GraphLink _link;
-
         public LineGraph()
         {
-            _link = new GraphLink(this, InvalidateVisual);
         }
 
         public LineGraph(IPointDataSource dataSource)
-            : this()
         {
             DataSource = dataSource;
-        }
-
-        public IPointDataSource DataSource
-        {
-            get { return _link.Source; }
-            set { _link.Source = value; }
         }
 
         public Brush Stroke
@@ -160,17 +184,9 @@ namespace Microsoft.Research.DynamicDataDisplay
             set { Panel.SetZIndex(this, value); }
         }
 
-        public Plotter Plotter { get { return _link.Plotter; } }
-
-        DataRect? IDataBounded.DataBounds { get { return _link.Bounds(); } }
-
-        public void OnPlotterAttached(Plotter plotter) { _link.Attach(plotter); }
-
-        public void OnPlotterDetaching(Plotter plotter) { _link.Detach(); }
-
         protected override void OnRender(DrawingContext dc)
         {
-            List<Point> points = _link.ScreenPoints();
+            List<Point> points = ScreenPoints();
             if (points.Count < 2)
                 return;
             StreamGeometry geometry = new StreamGeometry();
@@ -185,26 +201,17 @@ namespace Microsoft.Research.DynamicDataDisplay
     }
 
     /// <summary>Draws its marker at each point of its data source.</summary>
-    public class MarkerPointsGraph : FrameworkElement, IPlotterElement, IDataBounded
+    public class MarkerPointsGraph : PointGraph
     {
-        private readonly GraphLink _link;
         private PointMarker _marker;
 
         public MarkerPointsGraph()
         {
-            _link = new GraphLink(this, InvalidateVisual);
         }
 
         public MarkerPointsGraph(IPointDataSource dataSource)
-            : this()
         {
             DataSource = dataSource;
-        }
-
-        public IPointDataSource DataSource
-        {
-            get { return _link.Source; }
-            set { _link.Source = value; }
         }
 
         public PointMarker Marker
@@ -217,19 +224,11 @@ namespace Microsoft.Research.DynamicDataDisplay
             }
         }
 
-        public Plotter Plotter { get { return _link.Plotter; } }
-
-        DataRect? IDataBounded.DataBounds { get { return _link.Bounds(); } }
-
-        public void OnPlotterAttached(Plotter plotter) { _link.Attach(plotter); }
-
-        public void OnPlotterDetaching(Plotter plotter) { _link.Detach(); }
-
         protected override void OnRender(DrawingContext dc)
         {
             if (_marker == null)
                 return;
-            foreach (Point p in _link.ScreenPoints())
+            foreach (Point p in ScreenPoints())
                 _marker.Render(dc, p);
         }
     }
@@ -324,21 +323,23 @@ namespace Microsoft.Research.DynamicDataDisplay
         public static LineAndMarker<MarkerPointsGraph> AddLineGraph(this Plotter2D plotter, IPointDataSource pointSource,
             Pen linePen, PointMarker marker, Description description)
         {
-            LineGraph line = new LineGraph(pointSource) { LinePen = linePen, Description = description };
-            MarkerPointsGraph markers = new MarkerPointsGraph(pointSource) { Marker = marker };
-            plotter.Children.Add(line);
-            plotter.Children.Add(markers);
-            return new LineAndMarker<MarkerPointsGraph> { LineGraph = line, MarkerGraph = markers };
+            return AddLineAndMarker(plotter, pointSource, linePen, description, new MarkerPointsGraph(pointSource) { Marker = marker });
         }
 
         public static LineAndMarker<ElementMarkerPointsGraph> AddLineGraph(this Plotter2D plotter, IPointDataSource pointSource,
             Pen linePen, ShapeElementPointMarker marker, Description description)
         {
+            return AddLineAndMarker(plotter, pointSource, linePen, description, new ElementMarkerPointsGraph(pointSource) { Marker = marker });
+        }
+
+        /// <summary>Adds a line through the points, then the marker graph over them.</summary>
+        private static LineAndMarker<T> AddLineAndMarker<T>(Plotter2D plotter, IPointDataSource pointSource, Pen linePen,
+            Description description, T markers) where T : IPlotterElement
+        {
             LineGraph line = new LineGraph(pointSource) { LinePen = linePen, Description = description };
-            ElementMarkerPointsGraph markers = new ElementMarkerPointsGraph(pointSource) { Marker = marker };
             plotter.Children.Add(line);
             plotter.Children.Add(markers);
-            return new LineAndMarker<ElementMarkerPointsGraph> { LineGraph = line, MarkerGraph = markers };
+            return new LineAndMarker<T> { LineGraph = line, MarkerGraph = markers };
         }
     }
 }

@@ -10,7 +10,7 @@ using System.Windows.Input;
 
 namespace Microsoft.Windows.Controls
 {
-    public abstract class UpDownBase<T> : Control where T : struct, IComparable<T>
+    public abstract class UpDownBase<T> : Control where T : struct, IComparable<T>, IFormattable
     {
         public static readonly DependencyProperty ValueProperty = DependencyProperty.Register(
             "Value", typeof(T?), typeof(UpDownBase<T>),
@@ -93,8 +93,6 @@ namespace Microsoft.Windows.Controls
         /// <summary>Reads a value from the text; false where the text is no value.</summary>
         protected abstract bool TryParse(string text, out T value);
 
-        protected abstract string Format(T value, string format);
-
         /// <summary>The value moved by one increment up (+1) or down (-1).</summary>
         protected abstract T Step(T value, int direction);
 
@@ -159,6 +157,11 @@ namespace Microsoft.Windows.Controls
             }
         }
 
+        private string Format(T value)
+        {
+            return value.ToString(FormatString, CultureInfo.CurrentCulture);
+        }
+
         private void UpdateSpinner()
         {
             if (_spinner != null)
@@ -199,7 +202,7 @@ namespace Microsoft.Windows.Controls
             UpDownBase<T> box = (UpDownBase<T>)d;
             T? value = (T?)e.NewValue;
             if (!box._syncing)
-                box.ShowText(value.HasValue ? box.Format(value.Value, box.FormatString) : string.Empty);
+                box.ShowText(value.HasValue ? box.Format(value.Value) : string.Empty);
             box.RaiseEvent(new RoutedPropertyChangedEventArgs<object>(e.OldValue, e.NewValue, ValueChangedEvent));
         }
 
@@ -228,10 +231,10 @@ namespace Microsoft.Windows.Controls
                     box._syncing = false;
                 }
                 if (box.Value.HasValue && box.Value.Value.CompareTo(parsed) != 0)
-                    box.ShowText(box.Format(box.Value.Value, box.FormatString));
+                    box.ShowText(box.Format(box.Value.Value));
             }
             else if (box.Value.HasValue)
-                box.ShowText(box.Format(box.Value.Value, box.FormatString));
+                box.ShowText(box.Format(box.Value.Value));
         }
 
         private static void OnRangeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -243,7 +246,7 @@ namespace Microsoft.Windows.Controls
         {
             UpDownBase<T> box = (UpDownBase<T>)d;
             if (box.Value.HasValue)
-                box.ShowText(box.Format(box.Value.Value, box.FormatString));
+                box.ShowText(box.Format(box.Value.Value));
         }
 
         private static void OnShowButtonSpinnerChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -266,11 +269,6 @@ namespace Microsoft.Windows.Controls
         protected override bool TryParse(string text, out double value)
         {
             return double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out value);
-        }
-
-        protected override string Format(double value, string format)
-        {
-            return value.ToString(format, CultureInfo.CurrentCulture);
         }
 
         protected override double Step(double value, int direction)
@@ -297,11 +295,6 @@ namespace Microsoft.Windows.Controls
             return int.TryParse(text, NumberStyles.Integer, CultureInfo.CurrentCulture, out value);
         }
 
-        protected override string Format(int value, string format)
-        {
-            return value.ToString(format, CultureInfo.CurrentCulture);
-        }
-
         protected override int Step(int value, int direction)
         {
             return value + direction * Increment;
@@ -319,11 +312,6 @@ namespace Microsoft.Windows.Controls
                 && DateTime.TryParseExact(text, FormatString, CultureInfo.CurrentCulture, DateTimeStyles.None, out value))
                 return true;
             return DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out value);
-        }
-
-        protected override string Format(DateTime value, string format)
-        {
-            return value.ToString(format, CultureInfo.CurrentCulture);
         }
 
         protected override DateTime Step(DateTime value, int direction)

@@ -28,7 +28,7 @@ namespace Qualero.LineGene.View.UI.Controls
     /// </summary>
     public partial class CurveAnalysisControl : UserControl, IDisposable
     {
-        private readonly List<FlrGraphModel> graphModels = new List<FlrGraphModel>();
+        private readonly FlrCurveList curves;
         private readonly AmplificationCurveViewportRestriction restriction = new AmplificationCurveViewportRestriction();
         private readonly ObservableCollection<Point> adjustPoints = new ObservableCollection<Point>();
         private readonly ViewportUIContainer thresholdContainer = new ViewportUIContainer();
@@ -42,7 +42,6 @@ namespace Qualero.LineGene.View.UI.Controls
         private TargetSelectItem selectedItem;
         private IList<WellViewModel> selectedWell;
         private List<int> selectedImportedCurveWellIndexList = new List<int>();
-        private GraphColorDisplayType graphColorDisplayType = GraphColorDisplayType.WellColor;
         private double thresholdValue;
         private double sdThresholdValue;
         private double? maxThresholdValue;
@@ -51,6 +50,7 @@ namespace Qualero.LineGene.View.UI.Controls
         public CurveAnalysisControl()
         {
             this.InitializeComponent();
+            this.curves = new FlrCurveList(this.plotter, (model, e) => CreateToolTip(model));
             this.plotter.Viewport.Restrictions.Add(this.restriction);
             this.plotter.Legend.ManageEventsOnPlotterChildrenChanged = false;
             this.plotter.LegendVisible = false;
@@ -86,13 +86,8 @@ namespace Qualero.LineGene.View.UI.Controls
 
         public GraphColorDisplayType GraphColorDisplayType
         {
-            get { return this.graphColorDisplayType; }
-            set
-            {
-                this.graphColorDisplayType = value;
-                foreach (FlrGraphModel model in this.graphModels)
-                    model.GraphColorDisplayType = value;
-            }
+            get { return this.curves.GraphColorDisplayType; }
+            set { this.curves.GraphColorDisplayType = value; }
         }
 
         public double ThresholdValue
@@ -169,7 +164,7 @@ namespace Qualero.LineGene.View.UI.Controls
         public void ShowGraph(ObservableCollection<SingleFlrLine>[,] lines, AnalysisResult result)
         {
             this.lines = lines;
-            this.clearCurves();
+            this.curves.Clear();
             if (lines == null || this.wellList == null)
                 return;
             bool log = this.IsLog;
@@ -186,11 +181,7 @@ namespace Qualero.LineGene.View.UI.Controls
                     EnumerableDataSource<SingleFlrLine> source = new EnumerableDataSource<SingleFlrLine>(lines[c, w]);
                     source.SetXMapping(x => x.CycleIndex);
                     source.SetYMapping(x => ToDisplay(x.Intensity, log));
-                    LineGraph graph = this.plotter.AddLineGraph(source, well.WellColor, 1);
-                    graph.MouseEnter += this.graph_MouseEnter;
-                    FlrGraphModel model = new FlrGraphModel { LineGraph = graph, WellInfo = well, Assay = target.Assay, Tag = 0 };
-                    model.GraphColorDisplayType = this.graphColorDisplayType;
-                    this.graphModels.Add(model);
+                    this.curves.Add(source, well, target.Assay);
                 }
             }
             this.setAdjustPoint();
@@ -237,7 +228,7 @@ namespace Qualero.LineGene.View.UI.Controls
         public void Dispose()
         {
             this.plotter.Viewport.PropertyChanged -= this.Viewport_PropertyChanged;
-            this.clearCurves();
+            this.curves.Clear();
             this.plotter.Children.Clear();
         }
 
@@ -252,16 +243,17 @@ namespace Qualero.LineGene.View.UI.Controls
             return null;
         }
 
-        private static double ToDisplay(double value, bool log)
+        /// <summary>
+        /// An intensity as the plot shows it: on the log scale, the log of it (at least 1).
+        /// </summary>
+        internal static double ToDisplay(double value, bool log)
         {
             return log ? Math.Log10(Math.Max(value, 1)) : value;
         }
 
         private void applyFilter()
         {
-            Func<FlrGraphModel, bool> filter = FlrGraphFilterHelper.getGraphFilterForStdCurve(this.selectedItem, this.selectedWell, this.selectedImportedCurveWellIndexList);
-            foreach (FlrGraphModel model in this.graphModels)
-                model.LineGraph.Visibility = filter(model) ? Visibility.Visible : Visibility.Collapsed;
+            this.curves.ApplyFilter(FlrGraphFilterHelper.getGraphFilterForStdCurve(this.selectedItem, this.selectedWell, this.selectedImportedCurveWellIndexList));
             this.raiseMaxThreshold();
         }
 
@@ -272,7 +264,7 @@ namespace Qualero.LineGene.View.UI.Controls
             if (assay != null && this.lines != null)
             {
                 int channel = assay.ChannelIndex;
-                foreach (FlrGraphModel model in this.graphModels.Where(m => m.Assay == assay))
+                foreach (FlrGraphModel model in this.curves.Models.Where(m => m.Assay == assay))
                 {
                     ObservableCollection<SingleFlrLine> line = this.lines[channel, model.WellInfo.WellIndex];
                     if (line != null && line.Count > 0)
@@ -283,16 +275,6 @@ namespace Qualero.LineGene.View.UI.Controls
             this.maxThresholdValue = max;
             if (old != max && this.OnThresholdMaxValueChanged != null)
                 this.OnThresholdMaxValueChanged(this, new ChangedEventArgs<double?>(old, max));
-        }
-
-        private void clearCurves()
-        {
-            foreach (FlrGraphModel model in this.graphModels)
-            {
-                model.LineGraph.MouseEnter -= this.graph_MouseEnter;
-                this.plotter.Children.Remove(model.LineGraph);
-            }
-            this.graphModels.Clear();
         }
 
         /// <summary>
@@ -379,17 +361,6 @@ namespace Qualero.LineGene.View.UI.Controls
                 this.ShowGraph(this.lines, null);
             this.restriction.IsLogarithmicDisplay = this.IsLog;
             this.plotter.FitToView();
-        }
-
-        private void graph_MouseEnter(object sender, MouseEventArgs e)
-        {
-            LineGraph graph = (LineGraph)sender;
-            FlrGraphModel model = this.graphModels.FirstOrDefault(m => m.LineGraph == graph);
-            if (model == null)
-                return;
-            foreach (FlrGraphModel other in this.graphModels)
-                other.LineGraph.StrokeThickness = other == model ? 3 : 1;
-            graph.ToolTip = CreateToolTip(model);
         }
 
         /// <summary>

@@ -2242,7 +2242,7 @@ namespace Qualero.LineGene.View.UI.Controls
             }
         }
 
-        private Qualero.LineGene.Models.StdCurveSetting StandardCurveSetting
+        private Qualero.LineGene.Models.StandardCurveSetting StandardCurveSetting
         {
             get
             {
@@ -2280,24 +2280,24 @@ namespace Qualero.LineGene.View.UI.Controls
             List<Assay> assays = Experiment.Detectors.SelectMany(d => d.Assays).ToList();
             int index = 0;
             StdInfoSourceList.Clear();
-            foreach (ImportedStdCurveItem usedAssay in StandardCurveSetting.ImportedSetting.UsedAssays)
+            foreach (ImportedStdCurveUsedAssay usedAssay in StandardCurveSetting.ImportedSetting.UsedAssays)
             {
-                // Each used curve is one imported standard; one no longer among the imported curves
-                // is skipped, as is one with no assay in this experiment matching detector and channel.
-                if (StandardCurveSetting.ImportedSetting.ImportedAssays.IndexOf(usedAssay) < 0)
+                // Used assays with a negative imported id are skipped, as are those with no assay
+                // in this experiment matching detector, channel and name.
+                if (usedAssay.ImportedAssayId < 0)
                     continue;
-                Assay assay = assays.FirstOrDefault(x => x.Detector.Name == usedAssay.DetectorName && x.ChannelIndex == usedAssay.ChannelIndex);
+                Assay assay = assays.FirstOrDefault(x => x.Detector.Name == usedAssay.DetectorName && x.ChannelIndex == usedAssay.ChannelIndex && x.Name == usedAssay.AssayName);
                 if (assay == null)
                     continue;
-                ImportedStdCurveItem[] importedAssay = { usedAssay };
-                foreach (ImportedStdCurveItem curve in importedAssay)
+                ImportedStdCurveAssay importedAssay = StandardCurveSetting.ImportedSetting.GetImportedAssay(usedAssay);
+                foreach (ImportedStdCurveItem curve in importedAssay.Curves)
                 {
                     // Imported standard points are numbered after the plate's wells. On a 96-well
                     // plate, external index 0 becomes 96.
-                    int stdWellIndex = StandardCurveSetting.ImportedSetting.ImportedAssays.IndexOf(curve) + Experiment.GetWellCount();
+                    int stdWellIndex = StandardCurveSetting.ImportedSetting.GetExWellIndex(usedAssay, curve) + Experiment.GetWellCount();
                     CtWcResult wcResult = Experiment.Analysis.Result.ExWcResults.FirstOrDefault(x => x.WellIndex == stdWellIndex);
-                    CtScResult scResult = Experiment.GetStandardCtScResult(assay, curve.KnownConcentration);
-                    StdWellInfoViewModel stdInfo = new StdWellInfoViewModel(curve, assay);
+                    CtScResult scResult = Experiment.GetStandardCtScResult(assay, curve.Concentration);
+                    StdWellInfoViewModel stdInfo = new StdWellInfoViewModel(curve, usedAssay, assay);
                     stdInfo.WellIndex = stdWellIndex;
                     StdInfoSourceList.Add(stdInfo);
                     if (scResult != null)

@@ -22,7 +22,7 @@ namespace Qualero.LineGene.View.UI.Controls
     /// </summary>
     public partial class RunningFlrControl : UserControl
     {
-        private readonly List<FlrGraphModel> graphModels = new List<FlrGraphModel>();
+        private readonly FlrCurveList curves;
         private readonly Dictionary<FlrGraphModel, ObservableCollection<Point>> curvePoints = new Dictionary<FlrGraphModel, ObservableCollection<Point>>();
         private readonly ObservableCollection<Point> adjustPoints = new ObservableCollection<Point>();
         private readonly MenuItem rawDataMenuItem;
@@ -31,11 +31,11 @@ namespace Qualero.LineGene.View.UI.Controls
         private MenuPlotMinIntensityHelper menuHelper;
         private ObservableCollection<RawFlrData> rawFlrDataList = new ObservableCollection<RawFlrData>();
         private Func<FlrGraphModel, bool> currentFilter;
-        private GraphColorDisplayType graphColorDisplayType = GraphColorDisplayType.WellColor;
 
         public RunningFlrControl()
         {
             this.InitializeComponent();
+            this.curves = new FlrCurveList(this.plotter, this.toolTip);
             this.plotter.Legend.ManageEventsOnPlotterChildrenChanged = false;
             this.plotter.LegendVisible = false;
             this.plotter.OnZoomIn += (s, e) => this.Raise(this.OnZoomIn);
@@ -86,13 +86,8 @@ namespace Qualero.LineGene.View.UI.Controls
 
         public GraphColorDisplayType GraphColorDisplayType
         {
-            get { return this.graphColorDisplayType; }
-            set
-            {
-                this.graphColorDisplayType = value;
-                foreach (FlrGraphModel model in this.graphModels)
-                    model.GraphColorDisplayType = value;
-            }
+            get { return this.curves.GraphColorDisplayType; }
+            set { this.curves.GraphColorDisplayType = value; }
         }
 
         /// <summary>
@@ -120,12 +115,7 @@ namespace Qualero.LineGene.View.UI.Controls
 
         private void removeCurves()
         {
-            foreach (FlrGraphModel model in this.graphModels)
-            {
-                model.LineGraph.MouseEnter -= this.graph_MouseEnter;
-                this.plotter.Children.Remove(model.LineGraph);
-            }
-            this.graphModels.Clear();
+            this.curves.Clear();
             this.curvePoints.Clear();
         }
 
@@ -136,7 +126,7 @@ namespace Qualero.LineGene.View.UI.Controls
         {
             if (this.experimentViewModel == null)
                 return;
-            if (this.graphModels.Count == 0)
+            if (this.curves.Models.Count == 0)
             {
                 this.createCurves();
                 startIndex = 0;
@@ -188,11 +178,7 @@ namespace Qualero.LineGene.View.UI.Controls
                     foreach (TargetSelectViewModel target in well.Targets)
                     {
                         ObservableCollection<Point> points = new ObservableCollection<Point>();
-                        LineGraph graph = this.plotter.AddLineGraph(new EnumerableDataSource<Point>(points), well.WellColor, 1);
-                        graph.MouseEnter += this.graph_MouseEnter;
-                        FlrGraphModel model = new FlrGraphModel { LineGraph = graph, WellInfo = well, Assay = target.Assay, Tag = 0 };
-                        model.GraphColorDisplayType = this.graphColorDisplayType;
-                        this.graphModels.Add(model);
+                        FlrGraphModel model = this.curves.Add(new EnumerableDataSource<Point>(points), well, target.Assay);
                         this.curvePoints.Add(model, points);
                     }
                 }
@@ -201,9 +187,7 @@ namespace Qualero.LineGene.View.UI.Controls
 
         private void applyFilter()
         {
-            Func<FlrGraphModel, bool> filter = this.currentFilter ?? this.DefalutGrahpFilter ?? FlrGraphFilterHelper.GetWellSelectFilter(this.SelectedWell);
-            foreach (FlrGraphModel model in this.graphModels)
-                model.LineGraph.Visibility = filter(model) ? Visibility.Visible : Visibility.Collapsed;
+            this.curves.ApplyFilter(this.currentFilter ?? this.DefalutGrahpFilter ?? FlrGraphFilterHelper.GetWellSelectFilter(this.SelectedWell));
         }
 
         private void setAdjustPoint()
@@ -217,18 +201,15 @@ namespace Qualero.LineGene.View.UI.Controls
                 this.adjustGraph = this.plotter.AddLineGraph(new EnumerableDataSource<Point>(this.adjustPoints), Colors.Transparent);
         }
 
-        private void graph_MouseEnter(object sender, MouseEventArgs e)
+        /// <summary>
+        /// The curve's well and target and the reading under the mouse; none unless ShowTooltip.
+        /// </summary>
+        private string toolTip(FlrGraphModel model, MouseEventArgs e)
         {
-            LineGraph graph = (LineGraph)sender;
-            FlrGraphModel model = this.graphModels.FirstOrDefault(m => m.LineGraph == graph);
-            if (model == null)
-                return;
-            foreach (FlrGraphModel other in this.graphModels)
-                other.LineGraph.StrokeThickness = other == model ? 3 : 1;
             if (!this.ShowTooltip)
-                return;
+                return null;
             Point data = e.GetPosition(this.plotter.Viewport).ScreenToData(this.plotter.Viewport.Transform);
-            graph.ToolTip = string.Format("{0}{1}{2}: {3:0}", CurveAnalysisControl.CreateToolTip(model), Environment.NewLine,
+            return string.Format("{0}{1}{2}: {3:0}", CurveAnalysisControl.CreateToolTip(model), Environment.NewLine,
                 Math.Max(1, (int)Math.Round(data.X)), data.Y);
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Windows.Controls;
 using Qualero.LineGene.Models;
@@ -16,12 +15,12 @@ namespace Qualero.LineGene.View.UI.Controls
     /// </summary>
     public partial class TargetSelect4AbsoluteAndRelative : UserControl
     {
-        private DetectorViewModels detectors;
-        private int silent;
+        private readonly TargetListBinding binding;
 
         public TargetSelect4AbsoluteAndRelative()
         {
             InitializeComponent();
+            binding = new TargetListBinding(reload);
             DetectorList = new ObservableCollection<TargetSelectViewModel>();
             TaskTypes = new List<KeyValuePair<AssayTaskType, string>>();
             dgTargets.ItemsSource = DetectorList;
@@ -45,14 +44,8 @@ namespace Qualero.LineGene.View.UI.Controls
         /// </summary>
         public void InitDataBind(DetectorViewModels detectors)
         {
-            if (this.detectors != null)
-            {
-                this.detectors.CollectionChanged -= Detectors_CollectionChanged;
-            }
-            this.detectors = detectors;
             TaskTypes = TargetSelectControl.CreateTaskTypes(detectors.Experiment);
-            detectors.CollectionChanged += Detectors_CollectionChanged;
-            reload();
+            binding.Bind(detectors);
         }
 
         /// <summary>
@@ -66,49 +59,20 @@ namespace Qualero.LineGene.View.UI.Controls
 
         public void setItemCheckStatus(TargetSelectViewModel target, bool isChecked)
         {
-            silent++;
-            try
-            {
-                target.IsChecked = isChecked;
-            }
-            finally
-            {
-                silent--;
-            }
+            binding.Silently(() => target.IsChecked = isChecked);
         }
 
         public void setItemTaskType(TargetSelectViewModel target, AssayTaskType taskType)
         {
-            silent++;
-            try
-            {
-                target.TaskType = taskType;
-            }
-            finally
-            {
-                silent--;
-            }
+            binding.Silently(() => target.TaskType = taskType);
         }
 
         public void setItemQuantity(TargetSelectViewModel target, double quantity)
         {
-            silent++;
-            try
-            {
-                target.Quantity = quantity;
-            }
-            finally
-            {
-                silent--;
-            }
+            binding.Silently(() => target.Quantity = quantity);
         }
 
-        private void Detectors_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
-        {
-            reload();
-        }
-
-        private void reload()
+        private void reload(DetectorViewModels detectors)
         {
             foreach (TargetSelectViewModel item in DetectorList)
             {
@@ -127,7 +91,7 @@ namespace Qualero.LineGene.View.UI.Controls
         {
             // Changes made by the set methods, or by a handler while an event is being raised,
             // raise nothing.
-            if (silent > 0)
+            if (binding.IsSilent)
                 return;
             TargetSelectViewModel target = (TargetSelectViewModel)sender;
             Action<TargetSelectViewModel> handler = null;
@@ -137,17 +101,7 @@ namespace Qualero.LineGene.View.UI.Controls
                 handler = OnTargetTaskChanged;
             else if (e.PropertyName == "Quantity")
                 handler = OnTargetQuantityChanged;
-            if (handler == null)
-                return;
-            silent++;
-            try
-            {
-                handler(target);
-            }
-            finally
-            {
-                silent--;
-            }
+            binding.Raise(handler, target);
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
@@ -20,12 +19,12 @@ namespace Qualero.LineGene.View.UI.Controls
     /// </summary>
     public partial class TargetSelectControl : UserControl
     {
-        private DetectorViewModels detectors;
-        private int silent;
+        private readonly TargetListBinding binding;
 
         public TargetSelectControl()
         {
             InitializeComponent();
+            binding = new TargetListBinding(reload);
             DetectorList = new ObservableCollection<DetectorSelectViewModel>();
             TaskTypes = new List<KeyValuePair<AssayTaskType, string>>();
             dgTargets.ItemsSource = DetectorList;
@@ -49,14 +48,8 @@ namespace Qualero.LineGene.View.UI.Controls
         /// </summary>
         public void InitDataBind(DetectorViewModels detectors)
         {
-            if (this.detectors != null)
-            {
-                this.detectors.CollectionChanged -= Detectors_CollectionChanged;
-            }
-            this.detectors = detectors;
             TaskTypes = CreateTaskTypes(detectors.Experiment);
-            detectors.CollectionChanged += Detectors_CollectionChanged;
-            reload();
+            binding.Bind(detectors);
         }
 
         /// <summary>
@@ -70,8 +63,7 @@ namespace Qualero.LineGene.View.UI.Controls
 
         public void SetItemCheckStatus(DetectorSelectViewModel detector, bool? isChecked)
         {
-            silent++;
-            try
+            binding.Silently(() =>
             {
                 detector.IsChecked = isChecked;
                 if (isChecked.HasValue)
@@ -79,24 +71,12 @@ namespace Qualero.LineGene.View.UI.Controls
                     foreach (AssaySelectViewModel assay in detector.AssayList)
                         assay.IsChecked = isChecked.Value;
                 }
-            }
-            finally
-            {
-                silent--;
-            }
+            });
         }
 
         public void SetTaskType(DetectorSelectViewModel detector, AssayTaskType taskType)
         {
-            silent++;
-            try
-            {
-                detector.TaskType = taskType;
-            }
-            finally
-            {
-                silent--;
-            }
+            binding.Silently(() => detector.TaskType = taskType);
         }
 
         /// <summary>
@@ -109,15 +89,7 @@ namespace Qualero.LineGene.View.UI.Controls
 
         public void SetItemQuantity(DetectorSelectViewModel detector, double quantity)
         {
-            silent++;
-            try
-            {
-                detector.Quantity = quantity;
-            }
-            finally
-            {
-                silent--;
-            }
+            binding.Silently(() => detector.Quantity = quantity);
         }
 
         /// <summary>
@@ -146,12 +118,7 @@ namespace Qualero.LineGene.View.UI.Controls
                 expression.UpdateSource();
         }
 
-        private void Detectors_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
-        {
-            reload();
-        }
-
-        private void reload()
+        private void reload(DetectorViewModels detectors)
         {
             foreach (DetectorSelectViewModel item in DetectorList)
             {
@@ -172,60 +139,36 @@ namespace Qualero.LineGene.View.UI.Controls
 
         private void Detector_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (silent > 0)
+            if (binding.IsSilent)
                 return;
             DetectorSelectViewModel detector = (DetectorSelectViewModel)sender;
             if (e.PropertyName == "IsChecked")
             {
                 // The detector's check is passed on to all of its assays.
                 SetItemCheckStatus(detector, detector.IsChecked);
-                raise(OnTargetCheckChanged, detector);
+                binding.Raise(OnTargetCheckChanged, detector);
             }
             else if (e.PropertyName == "TaskType")
             {
-                raise(OnTargetTaskChanged, detector);
+                binding.Raise(OnTargetTaskChanged, detector);
             }
             else if (e.PropertyName == "Quantity")
             {
-                raise(OnTargetQuantityChanged, detector);
+                binding.Raise(OnTargetQuantityChanged, detector);
             }
         }
 
         private void Assay_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (silent > 0 || e.PropertyName != "IsChecked")
+            if (binding.IsSilent || e.PropertyName != "IsChecked")
                 return;
             DetectorSelectViewModel detector = ((AssaySelectViewModel)sender).DetectorSelectViewModel;
             // All assays checked checks the detector, none unchecks it, some leave it partly
             // checked.
             int count = detector.AssayList.Count(x => x.IsChecked);
             bool? isChecked = count == 0 ? false : count == detector.AssayList.Count ? true : (bool?)null;
-            silent++;
-            try
-            {
-                detector.IsChecked = isChecked;
-            }
-            finally
-            {
-                silent--;
-            }
-            raise(OnTargetCheckChanged, detector);
-        }
-
-        private void raise(Action<DetectorSelectViewModel> handler, DetectorSelectViewModel detector)
-        {
-            if (handler == null)
-                return;
-            // Changes that the handler makes raise nothing.
-            silent++;
-            try
-            {
-                handler(detector);
-            }
-            finally
-            {
-                silent--;
-            }
+            binding.Silently(() => detector.IsChecked = isChecked);
+            binding.Raise(OnTargetCheckChanged, detector);
         }
     }
 }

@@ -162,6 +162,18 @@ namespace Qualero.LineGene.View.UI.Views
             AnalyzeStudy();
         }
 
+        /// <summary>
+        /// Edits the study's relative quantification setting; a saved setting re-analyses the study.
+        /// </summary>
+        private void btnSetting_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new Qualero.LineGene.View.UI.Windows.GeneStudyAnalysisSettingWindow();
+            dialog.Owner = Window.GetWindow(this);
+            dialog.StudyInfoViewModel = _studyInfo;
+            if (dialog.ShowDialog() == true)
+                AnalyzeStudy();
+        }
+
         private void AnalyzeStudy()
         {
             // Set before analysing, so it stays true even if Analyze throws.

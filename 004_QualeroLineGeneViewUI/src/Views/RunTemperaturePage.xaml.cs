@@ -1,8 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Research.DynamicDataDisplay;
@@ -18,10 +16,8 @@ namespace Qualero.LineGene.View.UI.Views
     /// during the run (RunInfo.Temps, in 0.1 °C), and the column temperatures of a running
     /// gradient step.
     /// </summary>
-    public partial class RunTemperaturePage : UserControl, IPcrSubPage, IDisposable
+    public partial class RunTemperaturePage : PcrSubPageBase, IDisposable
     {
-        private IPcrMainPage _MainPage;
-
         private RunMonitorViewModel source = null;
 
         private readonly DispatcherTimer dt;
@@ -50,51 +46,26 @@ namespace Qualero.LineGene.View.UI.Views
             plotterTemp.AddLineGraph(new EnumerableDataSource<Point>(coverTemps), Colors.Blue, 1, "Lid");
         }
 
-        #region IPcrSubPage 成员
-
-        public IPcrMainPage MainPage
-        {
-            get { return _MainPage; }
-            set
-            {
-                _MainPage = value;
-                if (_MainPage == null)
-                {
-                    return;
-                }
-                _MainPage.BaseDocument.PropertyChanged += BaseDocument_PropertyChanged;
-                ctrlRunSetting.Document = _MainPage.BaseDocument;
-                ctrlGradTemp.SetPlateType(_MainPage.BaseDocument.Experiment.Plate.PlateType);
-                source = _MainPage.BaseDocument.ExperimentViewModel.RunMonitorViewModel;
-                dt.IsEnabled = _MainPage.BaseDocument.IsRunning;
-            }
-        }
-
-        /// <summary>
-        /// The page takes no data context of its own.
-        /// </summary>
-        public object Data_Context
-        {
-            get { return DataContext; }
-            set { DataContext = value; }
-        }
-
-        public void PageNavigated()
+        public override void PageNavigated()
         {
             showTemps();
         }
 
-        public bool RequireNavigateOut()
+        /// <summary>
+        /// The page edits nothing.
+        /// </summary>
+        public override bool RequireNavigateOut()
         {
             return true;
         }
 
-        public bool RequireNavigateIn()
+        protected override void OnMainPageSet(PcrDocument doc)
         {
-            return true;
+            ctrlRunSetting.Document = doc;
+            ctrlGradTemp.SetPlateType(doc.Experiment.Plate.PlateType);
+            source = doc.ExperimentViewModel.RunMonitorViewModel;
+            dt.IsEnabled = doc.IsRunning;
         }
-
-        #endregion
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
@@ -104,17 +75,14 @@ namespace Qualero.LineGene.View.UI.Views
             }
         }
 
-        private void BaseDocument_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        protected override void OnRunningChanged(PcrDocument doc)
         {
-            if (e.PropertyName == "IsRunning")
+            bool running = doc.IsRunning;
+            dt.IsEnabled = running;
+            if (!running)
             {
-                bool running = (sender as PcrDocument).IsRunning;
-                dt.IsEnabled = running;
-                if (!running)
-                {
-                    spGrad.Visibility = Visibility.Collapsed;
-                    showTemps();
-                }
+                spGrad.Visibility = Visibility.Collapsed;
+                showTemps();
             }
         }
 

@@ -1,7 +1,5 @@
-using System.ComponentModel;
 using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
 using Qualero.LineGene.Models;
 using Qualero.LineGene.Services.ExperimentEditHelpers;
 using Qualero.LineGene.View.Models.Models;
@@ -14,59 +12,12 @@ namespace Qualero.LineGene.View.UI.Views
     /// The target page of the setup group: experiment name, user, comment and the experiment's
     /// targets (detectors), with a new target made through the target editor.
     /// </summary>
-    public partial class SetupBaseInfoPage : UserControl, IPcrSubPage
+    public partial class SetupBaseInfoPage : PcrSubPageBase
     {
-        private IPcrMainPage _MainPage;
-
         public SetupBaseInfoPage()
         {
             InitializeComponent();
         }
-
-        #region IPcrSubPage 成员
-
-        public IPcrMainPage MainPage
-        {
-            get { return _MainPage; }
-            set
-            {
-                _MainPage = value;
-                if (_MainPage == null)
-                {
-                    return;
-                }
-                _MainPage.BaseDocument.PropertyChanged += BaseDocument_PropertyChanged;
-                setEnable(_MainPage.BaseDocument);
-            }
-        }
-
-        /// <summary>
-        /// The document's BaseInfoViewModel.
-        /// </summary>
-        public object Data_Context
-        {
-            get { return this.DataContext; }
-            set { this.DataContext = value; }
-        }
-
-        public void PageNavigated()
-        {
-            setEnable(MainPage.BaseDocument);
-        }
-
-        public bool RequireNavigateOut()
-        {
-            // Edits reach the experiment before another page reads it.
-            MainPage.BaseDocument.ExperimentViewModel.OnContentChanged();
-            return true;
-        }
-
-        public bool RequireNavigateIn()
-        {
-            return true;
-        }
-
-        #endregion
 
         private BaseInfoViewModel BaseInfo
         {
@@ -76,18 +27,10 @@ namespace Qualero.LineGene.View.UI.Views
         /// <summary>
         /// Targets are fixed while the experiment runs or once it has results.
         /// </summary>
-        private void setEnable(PcrDocument doc)
+        protected override void setEnable(PcrDocument doc)
         {
-            this.IsEnabled = doc.IsDocumentEditAble;
+            base.setEnable(doc);
             btnNewTarget.IsEnabled = !doc.IsRunning && !doc.Experiment.HasResult();
-        }
-
-        private void BaseDocument_PropertyChanged(object sender, PropertyChangedEventArgs e)
-        {
-            if (e.PropertyName == "IsRunning")
-            {
-                setEnable(sender as PcrDocument);
-            }
         }
 
         /// <summary>

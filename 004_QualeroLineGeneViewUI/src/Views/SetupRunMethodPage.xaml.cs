@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Windows.Controls;
 using Qualero.LineGene.View.Models.Models;
 using Qualero.LineGene.View.Models.ViewModels;
 
@@ -9,86 +7,42 @@ namespace Qualero.LineGene.View.UI.Views
     /// The run program page of the setup group: cover temperature, reaction volume and the stages
     /// and steps of the program, edited in place.
     /// </summary>
-    public partial class SetupRunMethodPage : UserControl, IPcrSubPage
+    public partial class SetupRunMethodPage : PcrSubPageBase
     {
-        private IPcrMainPage _MainPage;
-
         public SetupRunMethodPage()
         {
             InitializeComponent();
         }
 
-        #region IPcrSubPage 成员
-
-        public IPcrMainPage MainPage
-        {
-            get { return _MainPage; }
-            set
-            {
-                _MainPage = value;
-                if (_MainPage == null)
-                {
-                    return;
-                }
-                ExperimentViewModel evm = _MainPage.BaseDocument.ExperimentViewModel;
-                // The control makes new stages and steps from the experiment, so it is set before
-                // the stage list.
-                ctrlRunStages.Experiment = evm.Experiment;
-                ctrlRunStages.StageList = evm.RunMethodViewModel.RunStages;
-                spRunInit.DataContext = evm.RunInitViewModel;
-                _MainPage.BaseDocument.PropertyChanged += BaseDocument_PropertyChanged;
-                evm.OnViewUpdated += ExperimentViewModel_OnViewUpdated;
-                setEnable(_MainPage.BaseDocument);
-            }
-        }
-
-        /// <summary>
-        /// The document's RunMethodViewModel.
-        /// </summary>
-        public object Data_Context
-        {
-            get { return this.DataContext; }
-            set { this.DataContext = value; }
-        }
-
-        public void PageNavigated()
-        {
-            setEnable(MainPage.BaseDocument);
-        }
-
-        public bool RequireNavigateOut()
+        public override bool RequireNavigateOut()
         {
             // Pending edits of the up-down boxes reach the steps before the program is written.
             Qualero.LineGene.View.UI.DispatcherHelper.DoEvents();
-            MainPage.BaseDocument.ExperimentViewModel.OnContentChanged();
-            return true;
+            return base.RequireNavigateOut();
         }
 
-        public bool RequireNavigateIn()
+        protected override void OnMainPageSet(PcrDocument doc)
         {
-            return true;
+            ExperimentViewModel evm = doc.ExperimentViewModel;
+            // The control makes new stages and steps from the experiment, so it is set before
+            // the stage list.
+            ctrlRunStages.Experiment = evm.Experiment;
+            ctrlRunStages.StageList = evm.RunMethodViewModel.RunStages;
+            spRunInit.DataContext = evm.RunInitViewModel;
+            evm.OnViewUpdated += ExperimentViewModel_OnViewUpdated;
+            base.OnMainPageSet(doc);
         }
-
-        #endregion
 
         /// <summary>
         /// The program is fixed while the experiment runs and once it has run.
         /// </summary>
-        private void setEnable(PcrDocument doc)
+        protected override void setEnable(PcrDocument doc)
         {
-            this.IsEnabled = doc.IsDocumentEditAble;
+            base.setEnable(doc);
             bool editable = !doc.IsRunning && !doc.Experiment.HasResult();
             ctrlRunStages.IsEditable = editable;
             ctrlRunStages.IsEnabled = editable;
             spRunInit.IsEnabled = editable;
-        }
-
-        private void BaseDocument_PropertyChanged(object sender, PropertyChangedEventArgs e)
-        {
-            if (e.PropertyName == "IsRunning")
-            {
-                setEnable(sender as PcrDocument);
-            }
         }
 
         /// <summary>

@@ -1,7 +1,5 @@
-using System.ComponentModel;
 using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
 using Qualero.LineGene.Models;
 using Qualero.LineGene.Services;
 using Qualero.LineGene.Services.ExperimentEditHelpers;
@@ -13,76 +11,22 @@ namespace Qualero.LineGene.View.UI.Views
     /// <summary>
     /// The sample page of the setup group: the experiment's samples, added by ID and deleted.
     /// </summary>
-    public partial class SetupSampleInfoPage : UserControl, IPcrSubPage
+    public partial class SetupSampleInfoPage : PcrSubPageBase
     {
-        private IPcrMainPage _MainPage;
-
         public SetupSampleInfoPage()
         {
             InitializeComponent();
         }
-
-        #region IPcrSubPage 成员
-
-        public IPcrMainPage MainPage
-        {
-            get { return _MainPage; }
-            set
-            {
-                _MainPage = value;
-                if (_MainPage == null)
-                {
-                    return;
-                }
-                _MainPage.BaseDocument.PropertyChanged += BaseDocument_PropertyChanged;
-                setEnable(_MainPage.BaseDocument);
-            }
-        }
-
-        /// <summary>
-        /// The document's SampleInfoViewModel.
-        /// </summary>
-        public object Data_Context
-        {
-            get { return this.DataContext; }
-            set { this.DataContext = value; }
-        }
-
-        public void PageNavigated()
-        {
-            setEnable(MainPage.BaseDocument);
-        }
-
-        public bool RequireNavigateOut()
-        {
-            MainPage.BaseDocument.ExperimentViewModel.OnContentChanged();
-            return true;
-        }
-
-        public bool RequireNavigateIn()
-        {
-            return true;
-        }
-
-        #endregion
 
         private ExperimentViewModel ExperimentViewModel
         {
             get { return MainPage.BaseDocument.ExperimentViewModel; }
         }
 
-        private void setEnable(PcrDocument doc)
+        protected override void setEnable(PcrDocument doc)
         {
-            this.IsEnabled = doc.IsDocumentEditAble;
+            base.setEnable(doc);
             spButtons.IsEnabled = !doc.IsRunning;
-        }
-
-        private void BaseDocument_PropertyChanged(object sender, PropertyChangedEventArgs e)
-        {
-            if (e.PropertyName == "IsRunning")
-            {
-                setEnable(sender as PcrDocument);
-            }
         }
 
         /// <summary>

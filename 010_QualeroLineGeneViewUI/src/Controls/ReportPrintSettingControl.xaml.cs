@@ -14,7 +14,9 @@ namespace Qualero.LineGene.View.UI.Controls
     /// </summary>
     public partial class ReportPrintSettingControl : UserControl
     {
+        private ReportType reportType;
         private ReportPrintSetting setting;
+        private bool isSavedSetting;
         private List<ColumnValue> columnValues = new List<ColumnValue>();
 
         public ReportPrintSettingControl()
@@ -38,12 +40,18 @@ namespace Qualero.LineGene.View.UI.Controls
         public bool IsReferenceConcentrationChanged { get; private set; }
 
         /// <summary>
-        /// Shows the setting, the templates of the report type and the given report setting columns;
-        /// the curve choice only where the report draws amplification curves.
+        /// Shows the experiment's own setting, or with none the saved setting of the report type, the
+        /// templates of the report type and the SNP or the quantification report setting columns; the
+        /// curve choice only where the report draws amplification curves.
         /// </summary>
-        public void Load(ReportType reportType, ReportPrintSetting setting, IEnumerable<ColumnDef> columns, bool showCurveDiscrimination)
+        public void Load(ReportType reportType, ReportPrintSetting experimentSetting, bool snpColumns, bool showCurveDiscrimination)
         {
-            this.setting = setting;
+            this.reportType = reportType;
+            this.isSavedSetting = experimentSetting == null;
+            this.setting = experimentSetting ?? ReportConfigHelper.LoadSetting(reportType, true);
+            IEnumerable<ColumnDef> columns = snpColumns
+                ? ColumnHelper.ColumnSetting.GetSnpReportSettingColumns()
+                : ColumnHelper.ColumnSetting.GetAbsoluteReportSettingColumns();
             string defaultTemplate = setting.DefaultTemplateName;
             cmbTemplate.ItemsSource = ReportConfigHelper.GetTemplateNames(reportType, ref defaultTemplate);
             cmbTemplate.SelectedItem = defaultTemplate;
@@ -64,7 +72,7 @@ namespace Qualero.LineGene.View.UI.Controls
         }
 
         /// <summary>
-        /// Writes the fields into the setting.
+        /// Writes the fields into the setting; the saved setting of the report type is saved again.
         /// </summary>
         public void Save()
         {
@@ -81,6 +89,10 @@ namespace Qualero.LineGene.View.UI.Controls
                 setting.Properties.Set(item.Column.Name, string.IsNullOrEmpty(item.Value) ? null : item.Value);
             }
             IsReferenceConcentrationChanged = oldReference != setting.Properties.Get(KnownColumns.ReferenceConcentration);
+            if (isSavedSetting)
+            {
+                ReportConfigHelper.SaveSettting(reportType, setting);
+            }
         }
 
         private void chkDefaultPrinter_Changed(object sender, RoutedEventArgs e)

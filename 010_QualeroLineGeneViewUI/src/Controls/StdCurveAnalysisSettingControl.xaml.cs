@@ -31,7 +31,7 @@ namespace Qualero.LineGene.View.UI.Controls
             get { return AnalysisSettingCategory.CT; }
         }
 
-        private StdCurveSetting Setting
+        private StandardCurveSetting Setting
         {
             get { return this.Experiment.Analysis.Setting.StdCurveSetting; }
         }

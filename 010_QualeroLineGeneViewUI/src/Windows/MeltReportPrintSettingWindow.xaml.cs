@@ -1,6 +1,5 @@
 using System.Windows;
 using Qualero.LineGene.Models;
-using Qualero.LineGene.Services;
 
 namespace Qualero.LineGene.View.UI.Windows
 {
@@ -10,8 +9,6 @@ namespace Qualero.LineGene.View.UI.Windows
     /// </summary>
     public partial class MeltReportPrintSettingWindow : Window
     {
-        private ReportPrintSetting setting;
-
         public MeltReportPrintSettingWindow()
         {
             InitializeComponent();
@@ -35,20 +32,12 @@ namespace Qualero.LineGene.View.UI.Windows
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            setting = ExpReportPrintSetting ?? ReportConfigHelper.LoadSetting(ReportType.Melt, true);
-            ColumnDef[] columns = ExperimentType == ExperimentType.Snp
-                ? ColumnHelper.ColumnSetting.GetSnpReportSettingColumns()
-                : ColumnHelper.ColumnSetting.GetAbsoluteReportSettingColumns();
-            ctrlSetting.Load(ReportType.Melt, setting, columns, false);
+            ctrlSetting.Load(ReportType.Melt, ExpReportPrintSetting, ExperimentType == ExperimentType.Snp, false);
         }
 
         private void btnOk_Click(object sender, RoutedEventArgs e)
         {
             ctrlSetting.Save();
-            if (ExpReportPrintSetting == null)
-            {
-                ReportConfigHelper.SaveSettting(ReportType.Melt, setting);
-            }
             DialogResult = true;
         }
     }

@@ -1,6 +1,5 @@
 using System.Windows;
 using Qualero.LineGene.Models;
-using Qualero.LineGene.Services;
 
 namespace Qualero.LineGene.View.UI.Windows
 {
@@ -10,8 +9,6 @@ namespace Qualero.LineGene.View.UI.Windows
     /// </summary>
     public partial class ReportPrintSettingWindow : Window
     {
-        private ReportPrintSetting setting;
-
         public ReportPrintSettingWindow()
         {
             InitializeComponent();
@@ -31,20 +28,12 @@ namespace Qualero.LineGene.View.UI.Windows
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            setting = ExpReportPrintSetting ?? ReportConfigHelper.LoadSetting(ReportType, true);
-            ColumnDef[] columns = ReportType == ReportType.Snp
-                ? ColumnHelper.ColumnSetting.GetSnpReportSettingColumns()
-                : ColumnHelper.ColumnSetting.GetAbsoluteReportSettingColumns();
-            ctrlSetting.Load(ReportType, setting, columns, ReportType == ReportType.Absolute);
+            ctrlSetting.Load(ReportType, ExpReportPrintSetting, ReportType == ReportType.Snp, ReportType == ReportType.Absolute);
         }
 
         private void btnOk_Click(object sender, RoutedEventArgs e)
         {
             ctrlSetting.Save();
-            if (ExpReportPrintSetting == null)
-            {
-                ReportConfigHelper.SaveSettting(ReportType, setting);
-            }
             DialogResult = true;
         }
     }

@@ -8,6 +8,7 @@ namespace Qualero.LineGene.Stubs.UpperServer
     using System.IO;
     using System.Linq;
     using Qualero.LineGene.Models;
+    using Qualero.LineGene;
 
     /// <summary>
     /// Users, permissions, templates and experiments. Every member locks the store, so sessions and
@@ -485,7 +486,7 @@ namespace Qualero.LineGene.Stubs.UpperServer
         private static void Describe(ExperFileInfo info, Experiment exper)
         {
             info.Purpose = string.IsNullOrEmpty(exper.Properties.Purpose) ? ExperimentPurpose.Normal : exper.Properties.Purpose;
-            info.ExperType = exper.Properties.ExperimentType.ToString();
+            info.ExperType = I18nHelper.GetEnumName(exper.Properties.ExperimentType);
             info.ExperName = exper.Properties.Name;
             if (!string.IsNullOrEmpty(exper.Properties.UserName))
                 info.ExecutorName = exper.Properties.UserName;

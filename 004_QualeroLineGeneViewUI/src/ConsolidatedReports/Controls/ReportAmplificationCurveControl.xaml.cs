@@ -5,10 +5,12 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Research.DynamicDataDisplay;
 using Microsoft.Research.DynamicDataDisplay.DataSources;
+using Qualero.LineGene.Algorithms;
 using Qualero.LineGene.Models;
 using Qualero.LineGene.View.Commons.Util;
 using Qualero.LineGene.View.Models;
 using Qualero.LineGene.View.Models.Models;
+using Qualero.LineGene.View.UI.Controls;
 
 namespace Qualero.LineGene.View.UI.ConsolidatedReports.Controls
 {
@@ -42,24 +44,19 @@ namespace Qualero.LineGene.View.UI.ConsolidatedReports.Controls
                     if (data == null)
                         continue;
                     cycles = Math.Max(cycles, data.Length);
-                    Point[] points = data.Select((y, i) => new Point(i + 1, Display(y, log))).ToArray();
+                    Point[] points = data.Select((y, i) => new Point(i + 1, CurveAnalysisControl.ToDisplay(y, log))).ToArray();
                     Color color = Helper.GetWellsFromWellViewModel(this.ExperimentViewModel, well.WellIndex).WellColor;
                     this.plotter.AddLineGraph(new RawDataSource(points), color, 1);
                 }
-                CtAssayAnalysisSetting ct = exp.Analysis.Setting.CtSetting.AssaySettings.FirstOrDefault(x => x.Assay == assay
-                    || (x.DetectorName == assay.Detector.Name && x.ChannelIndex == assay.ChannelIndex && (x.AssayName == null || x.AssayName == assay.Name)));
+                CtAssayAnalysisSetting ct = exp.Analysis.Setting.CtSetting.AssaySettings.Find(assay, exp.Properties.ExperimentType);
                 if (ct != null && ct.Threshold > 0 && cycles > 0)
                 {
                     Color color = assay.RenderSetting != null ? assay.RenderSetting.BackColor.DrawingColor2MediaColor() : Colors.Red;
-                    this.plotter.AddLineGraph(new RawDataSource(new Point(1, Display(ct.Threshold, log)), new Point(cycles, Display(ct.Threshold, log))), color, 1);
+                    double threshold = CurveAnalysisControl.ToDisplay(ct.Threshold, log);
+                    this.plotter.AddLineGraph(new RawDataSource(new Point(1, threshold), new Point(cycles, threshold)), color, 1);
                 }
             }
             this.plotter.FitToView();
-        }
-
-        private static double Display(double value, bool log)
-        {
-            return log ? Math.Log10(Math.Max(value, 1)) : value;
         }
     }
 }

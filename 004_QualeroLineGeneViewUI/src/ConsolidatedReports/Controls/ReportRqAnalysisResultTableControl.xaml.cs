@@ -1,5 +1,4 @@
-using System.Collections.ObjectModel;
-using System.Windows.Controls;
+using System.Collections.Generic;
 using Qualero.LineGene.View.Models.Models;
 using Qualero.LineGene.View.Models.ViewModels;
 using Qualero.LineGene.View.UI.Controls;
@@ -9,51 +8,19 @@ namespace Qualero.LineGene.View.UI.ConsolidatedReports.Controls
     /// <summary>
     /// The relative quantification results of the report, split over pages as needed.
     /// </summary>
-    public partial class ReportRqAnalysisResultTableControl : UserControl, IReportPagingControl
+    public partial class ReportRqAnalysisResultTableControl : ReportPagedTableControl
     {
-        private readonly ObservableCollection<RqAnalysisResultTableViewModel> shownRows = new ObservableCollection<RqAnalysisResultTableViewModel>();
-        private RqAnalysisResultTableViewModel[] allRows = new RqAnalysisResultTableViewModel[0];
-        private ExperimentViewModel experimentViewModel;
-
         public ReportRqAnalysisResultTableControl()
         {
             this.InitializeComponent();
-            this.dgRqResult.ItemsSource = this.shownRows;
+            this.ShowRowsIn(this.dgRqResult);
         }
 
-        public ExperimentViewModel ExperimentViewModel
+        protected override IEnumerable<object> CreateRows(ExperimentViewModel experimentViewModel)
         {
-            get { return this.experimentViewModel; }
-            set
-            {
-                this.experimentViewModel = value;
-                RqResultViewModel result = new RqResultViewModel(value.Experiment);
-                RqAnalysisResultTableControl.ShowAlgorithmColumns(result, this.colDeltaCtMean, this.colDeltaCtSD, this.colDeltaDeltaCt);
-                this.allRows = result.Results.ToArray();
-                this.UpdateView(0, this.allRows.Length);
-            }
-        }
-
-        public void SetDataGridMinWidth(int minWidth)
-        {
-            this.dgRqResult.MinWidth = minWidth;
-        }
-
-        public void UpdateView(int index, int count)
-        {
-            this.shownRows.Clear();
-            for (int i = 0; i < count; i++)
-                this.shownRows.Add(this.allRows[index + i]);
-        }
-
-        public int GetTotalCount()
-        {
-            return this.allRows.Length;
-        }
-
-        public double GetHeaderHeight()
-        {
-            return 20;
+            RqResultViewModel result = new RqResultViewModel(experimentViewModel.Experiment);
+            RqAnalysisResultTableControl.ShowAlgorithmColumns(result, this.colDeltaCtMean, this.colDeltaCtSD, this.colDeltaDeltaCt);
+            return result.Results;
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Windows.Media;
 using Microsoft.Research.DynamicDataDisplay;
 using Microsoft.Research.DynamicDataDisplay.PointMarkers;
 using Qualero.LineGene.Models;
+using Qualero.LineGene.View.Commons.Util;
 using Qualero.LineGene.View.Models.Enums;
 using Qualero.LineGene.View.Models.ViewModels;
 using Qualero.LineGene.View.UI.Common;
@@ -109,8 +110,7 @@ namespace Qualero.LineGene.View.Models.Models
                 case GraphColorDisplayType.DetectorColor:
                     if (this.Assay != null && this.Assay.RenderSetting != null)
                     {
-                        System.Drawing.Color c = this.Assay.RenderSetting.BackColor;
-                        return Color.FromArgb(c.A, c.R, c.G, c.B);
+                        return ColorHelper.DrawingColor2MediaColor(this.Assay.RenderSetting.BackColor);
                     }
                     break;
                 case GraphColorDisplayType.GenotypeColor:

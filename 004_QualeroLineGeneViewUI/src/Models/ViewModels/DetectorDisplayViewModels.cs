@@ -4,6 +4,7 @@ namespace Qualero.LineGene.View.Models.ViewModels
     using System.Windows.Media;
     using Qualero.LineGene.Models;
     using Qualero.LineGene.Services;
+    using Qualero.LineGene.View.Commons.Util;
 
     /// <summary>
     /// 检测器的一个检测 (一个通道) 的显示项: 检测器、检测、序号与颜色.
@@ -59,7 +60,7 @@ namespace Qualero.LineGene.View.Models.ViewModels
                     int n = position >= 0 ? position : this.index;
                     color = ColorTables.AssayColors[n % ColorTables.AssayColors.Length];
                 }
-                return Color.FromArgb(color.A, color.R, color.G, color.B);
+                return ColorHelper.DrawingColor2MediaColor(color);
             }
         }
     }

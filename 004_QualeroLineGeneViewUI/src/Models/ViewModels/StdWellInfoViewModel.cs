@@ -22,13 +22,19 @@ namespace Qualero.LineGene.View.Models.ViewModels
 
         private string concentrationSD;
 
-        public StdWellInfoViewModel(ImportedStdCurveItem curve, Assay assay)
+        public StdWellInfoViewModel(ImportedStdCurveItem curve, ImportedStdCurveUsedAssay usedAssay, Assay assay)
         {
             this.Curve = curve;
+            this.UsedAssay = usedAssay;
             this.Assay = assay;
         }
 
         public ImportedStdCurveItem Curve { get; private set; }
+
+        /// <summary>
+        /// 本实验的检测所用的导入检测.
+        /// </summary>
+        public ImportedStdCurveUsedAssay UsedAssay { get; private set; }
 
         public Assay Assay { get; private set; }
 
@@ -49,7 +55,7 @@ namespace Qualero.LineGene.View.Models.ViewModels
 
         public string KnownConcentration
         {
-            get { return ConcentrationHelper.Format(this.Curve.KnownConcentration); }
+            get { return ConcentrationHelper.Format(this.Curve.Concentration); }
         }
 
         /// <summary>

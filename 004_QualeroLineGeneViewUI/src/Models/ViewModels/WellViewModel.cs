@@ -8,6 +8,7 @@ namespace Qualero.LineGene.View.Models.ViewModels
     using System.Windows.Media;
     using Qualero.LineGene.Models;
     using Qualero.LineGene.Services;
+    using Qualero.LineGene.View.Commons.Util;
     using Qualero.LineGene.View.Models.Models;
 
     /// <summary>
@@ -142,7 +143,7 @@ namespace Qualero.LineGene.View.Models.ViewModels
                 {
                     color = ColorTables.WellColors[this.WellIndex % ColorTables.WellColors.Length];
                 }
-                return Color.FromArgb(color.A, color.R, color.G, color.B);
+                return ColorHelper.DrawingColor2MediaColor(color);
             }
         }
 

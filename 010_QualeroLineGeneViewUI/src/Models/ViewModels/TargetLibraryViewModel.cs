@@ -3,6 +3,7 @@ namespace Qualero.LineGene.View.Models.ViewModels
     using System.Collections.Generic;
     using System.Linq;
     using Qualero.LineGene.Models;
+    using Qualero.LineGene.View.Commons.Util;
 
     /// <summary>
     /// 靶标库中检测器的一个检测 (一行). 检测名称与染料的修改直接写入检测.
@@ -65,7 +66,7 @@ namespace Qualero.LineGene.View.Models.ViewModels
             get
             {
                 System.Drawing.Color color = this.Assay.RenderSetting == null ? System.Drawing.Color.Empty : this.Assay.RenderSetting.BackColor;
-                return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B));
+                return new System.Windows.Media.SolidColorBrush(ColorHelper.DrawingColor2MediaColor(color));
             }
             set
             {
