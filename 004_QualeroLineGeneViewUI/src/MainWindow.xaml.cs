@@ -1644,6 +1644,8 @@ namespace Qualero.LineGene.View.UI
                 NegativeJudgementSettingWindow dlg = new NegativeJudgementSettingWindow(PcrDocuments.Current.Experiment.Detectors);
                 dlg.Owner = this;
                 dlg.Detectors = exp.Detectors;
+                if (exp.AnalysisSetting2.DefaultNegativeJudgementSetting == null)
+                    exp.AnalysisSetting2.DefaultNegativeJudgementSetting = NegativeJudgementHelper.GetDefaultSetting();
                 dlg.DefaultJudgementSetting = exp.AnalysisSetting2.DefaultNegativeJudgementSetting;
                 if (dlg.ShowDialog() == true)
                 {

@@ -283,10 +283,14 @@ namespace Qualero.LineGene.View.UI.Controls
         {
             if (this.isUpdating || this.cmbCycle.SelectedValue == null || this.Experiment == null)
                 return;
+            // The cycle is part of the analysis setting: a result that was up to date stays so.
+            bool settingChanged = this.experimentVM.AnalysisSettingInfoModel.IsSettingChanged();
             using (ProcessWaiting.Start(this))
             {
                 ServiceHelper.GetAnalysisService().ExcuteForSnpCycleChanged(this.Experiment, (int)this.cmbCycle.SelectedValue);
             }
+            if (!settingChanged)
+                this.experimentVM.AnalysisSettingInfoModel.AcceptAnalysis();
             this.updateGraph();
             this.Raise(this.OnCycleChangedReAnalysised);
         }

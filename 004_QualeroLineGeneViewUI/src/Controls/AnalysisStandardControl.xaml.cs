@@ -125,7 +125,7 @@ namespace Qualero.LineGene.View.UI.Controls
             {
                 Assay assay = assays.FirstOrDefault(a => a.Detector.Name == std.DetectorName && a.ChannelIndex == std.ChannelIndex);
                 Color color = assay != null && assay.RenderSetting != null ? assay.RenderSetting.BackColor.DrawingColor2MediaColor() : Colors.Blue;
-                CtWcResult[] wells = result.WcResults.Where(x => x.DetectorName == std.DetectorName && x.ChannelIndex == std.ChannelIndex && x.Ct > 0).ToArray();
+                CtWcResult[] wells = result.WcResults.Concat(result.ExWcResults).Where(x => x.DetectorName == std.DetectorName && x.ChannelIndex == std.ChannelIndex && x.Ct > 0).ToArray();
                 StdPointSet standards = new StdPointSet(wells.Where(x => x.TaskType == AssayTaskType.Standard && x.KnownConcentration > 0)
                     .Select(x => new KeyValuePair<int, Point>(x.WellIndex, new Point(Math.Log10(x.KnownConcentration), x.Ct))));
                 StdPointSet unknowns = new StdPointSet(wells.Where(x => x.TaskType == AssayTaskType.Unknown && x.Concentration > 0)

@@ -176,12 +176,22 @@ namespace Qualero.LineGene.View.UI.Controls
                         continue;
                     WellViewModel well = this.wellList.GetWellByIndex(w);
                     TargetSelectViewModel target = well == null ? null : well.GetTargetWithChannel(c + 1);
-                    if (target == null)
+                    Assay assay = target == null ? null : target.Assay;
+                    if (well == null)
+                    {
+                        // An imported standard curve: its well is numbered after the plate's wells.
+                        Experiment exp = this.wellList.Experiment;
+                        CtWcResult ex = exp.Analysis.Result.ExWcResults.FirstOrDefault(x => x.WellIndex == w && x.ChannelIndex == c);
+                        assay = ex == null ? null : exp.GetPlateUsedAssays().FirstOrDefault(a => a.Detector.Name == ex.DetectorName && a.ChannelIndex == c);
+                        well = new WellViewModel(this.wellList.ExperimentViewModel, new Well((short)w) { Plate = exp.Plate });
+                    }
+                    if (assay == null)
                         continue;
                     EnumerableDataSource<SingleFlrLine> source = new EnumerableDataSource<SingleFlrLine>(lines[c, w]);
-                    source.SetXMapping(x => x.CycleIndex);
+                    // CycleIndex counts from 0; the plot shows the cycle number, as Ct does.
+                    source.SetXMapping(x => x.CycleIndex + 1);
                     source.SetYMapping(x => ToDisplay(x.Intensity, log));
-                    this.curves.Add(source, well, target.Assay);
+                    this.curves.Add(source, well, assay);
                 }
             }
             this.setAdjustPoint();

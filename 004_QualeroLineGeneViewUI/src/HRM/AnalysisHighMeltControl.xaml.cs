@@ -407,6 +407,8 @@ namespace Qualero.LineGene.View.UI.HRM
                     {
                         // The stored settings are rounded in place to 3 decimals, the same
                         // precision the drag handlers use. For example, 72.34567 becomes 72.346.
+                        // A result that was up to date stays so.
+                        bool settingChanged = experimentViewModel.AnalysisSettingInfoModel.IsSettingChanged();
                         foreach(HRMAssayAnalysisSetting hs in result)
                         {
                             hs.PreMeltStart = Math.Round(hs.PreMeltStart, 3);
@@ -414,6 +416,7 @@ namespace Qualero.LineGene.View.UI.HRM
                             hs.PostMeltStart = Math.Round(hs.PostMeltStart, 3);
                             hs.PostMeltStop = Math.Round(hs.PostMeltStop, 3);
                         }
+                        if (!settingChanged) experimentViewModel.AnalysisSettingInfoModel.AcceptAnalysis();
                     }
                     makePosition(result);
                 }
@@ -1405,8 +1408,11 @@ namespace Qualero.LineGene.View.UI.HRM
         {
             if (cmbDif.SelectedValue != null)
             {
+                // The reference well is part of the analysis setting: a result that was up to date stays so.
+                bool settingChanged = experimentViewModel.AnalysisSettingInfoModel.IsSettingChanged();
                 experimentViewModel.Experiment.Analysis.Setting.HRMSetting.ReferenceWellIndex = ((Qualero.LineGene.Models.Well)cmbDif.SelectedValue).WellIndex;
                 ServiceHelper.GetAnalysisService().ExcuteForPrePostMeltRegionChanged(ExperimentViewModel.Experiment);
+                if (!settingChanged) experimentViewModel.AnalysisSettingInfoModel.AcceptAnalysis();
                 clearDiffChildrenLine();
                 createDifferenceGraph();
             }

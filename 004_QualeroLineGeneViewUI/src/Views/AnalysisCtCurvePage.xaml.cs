@@ -583,6 +583,8 @@ namespace Qualero.LineGene.View.UI.Views
             // keeps null entries because GetIntensities returned null for it.
             int channelCount = 8;
             int wellCount = exp.Plate.PlateType.WellCount;//孔数均以电脑版为基础上建立;
+            // Imported standard curves are numbered after the plate's wells.
+            wellCount = Math.Max(wellCount, exp.Analysis.Result.ExWcResults.Select(x => x.WellIndex + 1).DefaultIfEmpty(0).Max());
             ObservableCollection<SingleFlrLine>[,] singleFlrLineArray2 = new ObservableCollection<SingleFlrLine>[channelCount, wellCount];
 
             for (int c = 0; c < channelCount; c++)
@@ -593,7 +595,7 @@ namespace Qualero.LineGene.View.UI.Views
                     var data = exp.Analysis.CtData.GetIntensities(c, w);
                     // Omitted wells and wells without data keep a null entry in the array; the
                     // curve control must tolerate nulls at any [channel, well] slot.
-                    if (data != null && !exp.Plate.Wells[w].Omit)
+                    if (data != null && (w >= exp.Plate.Wells.Count || !exp.Plate.Wells[w].Omit))
                     {
                         var data2 = NumericsMethods.QuanBeautify(data, true);
                         singleFlrLineArray2[c, w] = createSingleFlrLine(c, w, data2);
@@ -614,8 +616,8 @@ namespace Qualero.LineGene.View.UI.Views
                 var sflrLine = new SingleFlrLine();
                 sflrLine.ChannelIndex = c;
                 sflrLine.Intensity = intensity;
-                // Each point is placed at a tenth of a cycle, so the x axis is in cycles: a
-                // 400-point beautified curve spans cycles 0 to 39.9.
+                // Each point is placed at a tenth of a cycle, counted from 0: a 400-point
+                // beautified curve spans indexes 0 to 39.9, which the plot shows as cycles 1 to 40.9.
                 sflrLine.CycleIndex = i * 0.1;
                 cdl.Add(sflrLine);
             }

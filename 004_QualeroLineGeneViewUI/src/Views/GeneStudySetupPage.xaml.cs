@@ -167,6 +167,12 @@ namespace Qualero.LineGene.View.UI.Views
         /// </summary>
         private void btnSetting_Click(object sender, RoutedEventArgs e)
         {
+            // A study not analysed yet takes its setting as the analysis would: from its first
+            // experiment, or the default of a new experiment when it has none.
+            if (_studyInfo.StudyInfo.RqSetting == null)
+                _studyInfo.StudyInfo.RqSetting = _studyInfo.StudyInfo.Experiments.Select(x => x.RqSetting.DeepClone()).FirstOrDefault() ?? new RqAnalysisSetting();
+            if (_studyInfo.StudyInfo.MergedExperiment == null)
+                GeneStudyAnalyzer.MergeExperiments(_studyInfo.StudyInfo);
             var dialog = new Qualero.LineGene.View.UI.Windows.GeneStudyAnalysisSettingWindow();
             dialog.Owner = Window.GetWindow(this);
             dialog.StudyInfoViewModel = _studyInfo;

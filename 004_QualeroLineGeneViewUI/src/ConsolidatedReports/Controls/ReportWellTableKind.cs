@@ -11,7 +11,7 @@ namespace Qualero.LineGene.View.UI.ConsolidatedReports.Controls
         CtResult,
         /// <summary>The melt peaks.</summary>
         MeltResult,
-        /// <summary>The plate as read, without analysis results.</summary>
-        PlateReadResult,
+        /// <summary>The plate as read, without analysis results: the same table as Plate.</summary>
+        PlateReadResult = Plate,
     }
 }

@@ -33,6 +33,14 @@ namespace Qualero.LineGene.View.Models.ViewModels
         public Assay Assay { get; private set; }
 
         /// <summary>
+        /// 靶标名称与染料, 报告的孔表显示.
+        /// </summary>
+        public DetectorNameAssayViewModel DetectorNameAssayViewModel
+        {
+            get { return new DetectorNameAssayViewModel(this.Detector, this.Assay); }
+        }
+
+        /// <summary>
         /// 检测在检测器中的序号 (从 0 开始).
         /// </summary>
         public int Index

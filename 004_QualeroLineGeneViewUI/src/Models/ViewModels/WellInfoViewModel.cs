@@ -42,6 +42,22 @@ namespace Qualero.LineGene.View.Models.ViewModels
         public TargetSelectViewModel Target { get; private set; }
 
         /// <summary>
+        /// 孔名 (如 A1), 报告的孔表显示.
+        /// </summary>
+        public string WellInd
+        {
+            get { return this.Well.WellName; }
+        }
+
+        /// <summary>
+        /// 靶标的检测; 孔内没有靶标时为 null.
+        /// </summary>
+        public DetectorDisplayViewModels DetectorViewModel
+        {
+            get { return this.Target == null ? null : this.Target.DetectorViewModel; }
+        }
+
+        /// <summary>
         /// 孔号 (从 1 开始).
         /// </summary>
         public int WellNum
