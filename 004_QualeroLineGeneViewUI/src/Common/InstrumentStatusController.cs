@@ -8,8 +8,9 @@ namespace Qualero.LineGene.View.UI.Common
 {
     /// <summary>
     /// The instrument status in the status bar of the main window: an icon whose tooltip tells
-    /// whether an instrument is connected, checked every second; a double click shows the
-    /// instrument's information.
+    /// whether an instrument is connected, checked every second with the server connection (the
+    /// window clears the user name when that drops); a double click shows the instrument's
+    /// information.
     /// </summary>
     public class InstrumentStatusController
     {
@@ -19,6 +20,7 @@ namespace Qualero.LineGene.View.UI.Common
         private readonly IMainWindow _window;
         private readonly DispatcherTimer _timer;
         private bool? _shownConnected;
+        private bool? _shownUpperConnected;
 
         public InstrumentStatusController(IMainWindow window)
         {
@@ -33,9 +35,11 @@ namespace Qualero.LineGene.View.UI.Common
         private void Refresh()
         {
             bool connected = PcrInstrument.Current.IsConnected;
-            if (_shownConnected == connected)
+            bool upperConnected = UpperService.Current.IsConnected;
+            if (_shownConnected == connected && _shownUpperConnected == upperConnected)
                 return;
             _shownConnected = connected;
+            _shownUpperConnected = upperConnected;
             _window.setImgStatusInfo(
                 I18nHelper.GetMessage(connected ? "MainWindow.ConnectedInstrument" : "MainWindow.DisconnectedInstrument"),
                 connected ? ConnectedImage : DisconnectedImage);

@@ -29,7 +29,10 @@ namespace Qualero.LineGene.View.UI.Common
                 return;
 
             _shownFalt = falt;
-            MessageManager.Instance.Message = new MessageButtonContext(_document, falt.GetEnumText());
+            MessageManager.Instance.Message = new MessageButtonContext(_document, falt.GetEnumText())
+            {
+                DefaultButtons = new DefaultButtonModel { DefaultButtons = Controls.DefaultPopupButtonType.OK }
+            };
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using Qualero.LineGene.Models;
 using Qualero.LineGene.Services;
 
@@ -48,12 +49,16 @@ namespace Qualero.LineGene.View.Controllers
         }
 
         /// <summary>
-        /// Connects the instrument again at the address it was last connected to; false when it
-        /// never was connected or does not answer.
+        /// Connects the instrument again at the address it was last connected to, or offline when it
+        /// never was connected, to the first instrument that the search finds; false when there is
+        /// none or it does not answer.
         /// </summary>
         public bool Connect()
         {
             var address = _instrument.ConnectedAddress;
+            var cancel = new CancelEventArgs();
+            if (address == null && !AppHelper.IsOnlineMode)
+                PcrInstrument.EnumInstrument((serialNo, port) => { address = InstrumentAddress.CreateSerialAddress(port); cancel.Cancel = true; }, cancel);
             return address != null && _instrument.Connect(address);
         }
 
@@ -71,6 +76,23 @@ namespace Qualero.LineGene.View.Controllers
             try
             {
                 ExpService.Run();
+            }
+            finally
+            {
+                OnRunStopped();
+            }
+        }
+
+        /// <summary>
+        /// Watches the experiment running on the server as a run of its own; returns when the run
+        /// has ended.
+        /// </summary>
+        public void SeeRunningExper()
+        {
+            OnRunStarted();
+            try
+            {
+                ExpService.SeeRunningExper();
             }
             finally
             {

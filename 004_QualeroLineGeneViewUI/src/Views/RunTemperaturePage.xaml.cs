@@ -99,7 +99,9 @@ namespace Qualero.LineGene.View.UI.Views
         }
 
         /// <summary>
-        /// Adds the records not drawn yet; a new run record is drawn from its start.
+        /// Adds the records not drawn yet and draws the last drawn one again, since the run context
+        /// merges equal readings by moving or rewriting its last record; a new run record is drawn
+        /// from its start.
         /// </summary>
         private void showTemps()
         {
@@ -111,9 +113,15 @@ namespace Qualero.LineGene.View.UI.Views
                 coverTemps.Clear();
                 shownRunInfo = runInfo;
             }
-            if (runInfo == null || runInfo.Temps.Count == realTemps.Count)
+            if (runInfo == null)
             {
                 return;
+            }
+            if (realTemps.Count > 0)
+            {
+                realTemps.RemoveAt(realTemps.Count - 1);
+                targetTemps.RemoveAt(targetTemps.Count - 1);
+                coverTemps.RemoveAt(coverTemps.Count - 1);
             }
             for (int i = realTemps.Count; i < runInfo.Temps.Count; i++)
             {

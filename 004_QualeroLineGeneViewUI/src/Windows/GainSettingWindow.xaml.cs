@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using Qualero.LineGene.Models;
+using Qualero.LineGene.View.UI.Common;
 
 namespace Qualero.LineGene.View.UI.Windows
 {
     /// <summary>
     /// The gain of each valid channel of an experiment and its gain type. The gains are written into
-    /// Gain on OK when CanEditGain; otherwise they are only shown.
+    /// Gain on OK when CanEditGain; otherwise they are only shown. With the automatic type, OK first
+    /// asks for the reference well of the automatic gain.
     /// </summary>
     public partial class GainSettingWindow : Window
     {
@@ -50,6 +52,20 @@ namespace Qualero.LineGene.View.UI.Windows
 
         private void btnOk_Click(object sender, RoutedEventArgs e)
         {
+            // The automatic gain follows the reference well chosen here in every channel; the
+            // automatic choice (-1) follows the brightest well.
+            if (Equals(cmbGainType.SelectedValue, GainType.Automatic))
+            {
+                string autoText = I18nHelper.GetMessage("Setup.AutoGain.AutoSelectWell");
+                ISelectAutoGainWellWindow dlg = ControlCreator.CreateWindow<ISelectAutoGainWellWindow>();
+                dlg.Owner = this;
+                dlg.Exper = exper;
+                dlg.SelectedWellName = exper.AutoGainWellIndexes != null && exper.AutoGainWellIndexes[0] >= 0 ? exper.Plate.GetWellName(exper.AutoGainWellIndexes[0]) : autoText;
+                if (dlg.ShowDialog() != true)
+                    return;
+                short wellIndex = dlg.SelectedWellName == autoText ? (short)-1 : exper.Plate.Wells.First(w => w.Name == dlg.SelectedWellName).WellIndex;
+                exper.AutoGainWellIndexes = Enumerable.Repeat(wellIndex, 8).ToArray();
+            }
             dgGains.CommitEdit();
             foreach (ChannelGainRow row in rows)
             {

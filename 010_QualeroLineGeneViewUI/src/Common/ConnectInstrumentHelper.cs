@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using Qualero.LineGene.Models;
 using Qualero.LineGene.MsgBoxHelper;
 using Qualero.LineGene.Services;
@@ -19,6 +20,9 @@ namespace Qualero.LineGene.View.UI.Common
             {
                 WaitBox.Process(w =>
                 {
+                    // No port name: the first instrument that the search finds is connected.
+                    var cancel = new CancelEventArgs();
+                    if (portName == null) PcrInstrument.EnumInstrument((serialNo, port) => { portName = port; cancel.Cancel = true; }, cancel);
                     PcrInstrument.Current.Connect(InstrumentAddress.CreateSerialAddress(portName));
                 }, I18nHelper.GetMessage("WaitBox.ConnectInstrument"));
             }

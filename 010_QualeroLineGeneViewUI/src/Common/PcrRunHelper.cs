@@ -102,7 +102,7 @@ namespace Qualero.LineGene.View.UI.Common
         }
         private void bw_SeeRunningExper(object sender, DoWorkEventArgs e)
         {
-            RunExperimentManager.Instance.RunExperimentController.ExpService.SeeRunningExper();
+            RunExperimentManager.Instance.RunExperimentController.SeeRunningExper();
         }
 
         /// <summary>

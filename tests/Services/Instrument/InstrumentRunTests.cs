@@ -11,6 +11,8 @@ namespace Qualero.LineGene.Tests.Services
     using Qualero.LineGene.Services;
     using Qualero.LineGene.Services.Impl;
     using Qualero.LineGene.Stubs.Instrument;
+    using Qualero.LineGene.View.Controllers;
+    using Qualero.LineGene.View.UI.Common;
     using Xunit;
 
     /// <summary>
@@ -69,11 +71,73 @@ namespace Qualero.LineGene.Tests.Services
         }
 
         [Fact]
+        public void ConnectAutomaticallyConnectsTheFirstInstrumentFound()
+        {
+            // the menu's "Connect automatically" passes no port name
+            WaitBoxHelper.WaitBoxProvider = () => new InlineWaitBox();
+            PcrInstrument.Current = new GenericInstrument();
+            string old = Environment.GetEnvironmentVariable(SerialConnection.ExtraPortsVariable);
+            Environment.SetEnvironmentVariable(SerialConnection.ExtraPortsVariable, string.Join(";", _silent.PortA, _standIn.Pty.PortA));
+            try
+            {
+                ConnectInstrumentHelper.ConnectInstrument(null);
+                Assert.True(PcrInstrument.Current.IsConnected);
+                Assert.Equal("600123", PcrInstrument.Current.SerialNo);
+                Assert.Equal(_standIn.Pty.PortA, PcrInstrument.Current.ConnectedAddress.Address);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(SerialConnection.ExtraPortsVariable, old);
+                PcrInstrument.Current.Close();
+                PcrInstrument.Current = null;
+            }
+        }
+
+        [Fact]
+        public void StartWithNoEarlierConnectionConnectsTheFirstInstrumentFound()
+        {
+            PcrInstrument.Current = new GenericInstrument();
+            string old = Environment.GetEnvironmentVariable(SerialConnection.ExtraPortsVariable);
+            Environment.SetEnvironmentVariable(SerialConnection.ExtraPortsVariable, string.Join(";", _silent.PortA, _standIn.Pty.PortA));
+            try
+            {
+                // as the run page's Start: a new controller, then Connect when it is not connected
+                var controller = new RunExperimentController(StandInInstrument.CreateRunExperiment(3));
+                Assert.False(controller.IsConnected);
+                Assert.True(controller.Connect());
+                Assert.True(controller.IsConnected);
+                Assert.Equal("600123", controller.RunExperimentContext.Instrument.SerialNo);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(SerialConnection.ExtraPortsVariable, old);
+                PcrInstrument.Current.Close();
+                PcrInstrument.Current = null;
+            }
+        }
+
+        [Fact]
         public void ConnectToAPortWithNothingBehindItFails()
         {
             var instrument = new GenericInstrument();
             Assert.False(instrument.Connect(InstrumentAddress.CreateSerialAddress(_silent.PortA)));
             Assert.False(instrument.IsConnected);
+        }
+
+        /// <summary>
+        /// The program's wait box without its window: the work runs at once.
+        /// </summary>
+        private class InlineWaitBox : IWaitBox
+        {
+            public void Process(Action<IWaitBoxProcessing> processer, Action<IWaitBoxInitializer> initializer)
+            {
+                processer(null);
+            }
+
+            public void Process(Action<IWaitBoxProcessing> processer, string title)
+            {
+                processer(null);
+            }
         }
     }
 
