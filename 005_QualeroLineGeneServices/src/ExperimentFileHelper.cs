@@ -22,6 +22,7 @@ namespace Qualero.LineGene.Services
             if (file.Exists())
             {
                 var exper = file.Load();
+                exper.FileName = filePath;
                 // When the user setting is "true", it wins over the column settings stored in the
                 // file.
                 if (AppHelper.UserConfig.GetValue("use_lastest_column_settings") == "true"
@@ -47,6 +48,7 @@ namespace Qualero.LineGene.Services
             // marked as archived.
             exper.Properties.Properties.Set("IsArchived", null);
             GetFile(filePath).Save(exper);
+            exper.FileName = filePath;
         }
 
         /// <summary>

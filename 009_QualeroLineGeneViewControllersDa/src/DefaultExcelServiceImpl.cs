@@ -501,9 +501,10 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                     logger.Debug("Derivative count is wrong, actual={0}, accepted={1}", mwr0.Derivatives.Length, (list.Count - 1) * step + 1);
             }
             // One temperature per raw point, read from the first channel temperature of each
-            // record. These are passed to CalcuDerivativesForExport to match derivatives to raw
-            // temperatures.
-            double[] temps = _exper.RawData.Where(x => x.StageIndex == meltStageIndex).Select(x => x.ChannelTemp.FirstOrDefault()).ToArray();
+            // record, or the block temperature where it has none (converted legacy files), as the
+            // melt analysis does. These are passed to CalcuDerivativesForExport to match
+            // derivatives to raw temperatures.
+            double[] temps = _exper.RawData.Where(x => x.StageIndex == meltStageIndex).Select(x => x.ChannelTemp != null && x.ChannelTemp.FirstOrDefault() > 0 ? x.ChannelTemp[0] : x.Temp).ToArray();
 
             foreach (var well in wells)
             {

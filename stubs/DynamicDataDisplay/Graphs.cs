@@ -143,10 +143,6 @@ namespace Microsoft.Research.DynamicDataDisplay
         public static readonly DependencyProperty StrokeThicknessProperty = DependencyProperty.Register(
             "StrokeThickness", typeof(double), typeof(LineGraph), new FrameworkPropertyMetadata(1d, FrameworkPropertyMetadataOptions.AffectsRender));
 
-        public LineGraph()
-        {
-        }
-
         public LineGraph(IPointDataSource dataSource)
         {
             DataSource = dataSource;

@@ -132,9 +132,8 @@ namespace Microsoft.Research.DynamicDataDisplay
 
         public ChartPlotter()
         {
-            AxisGrid = new AxisGrid();
             Legend = new Legend();
-            Children.Add(AxisGrid);
+            Children.Add(new AxisGrid());
             HorizontalAxis = new HorizontalAxis();
             VerticalAxis = new VerticalAxis();
             Children.Add(Legend);
@@ -155,8 +154,6 @@ namespace Microsoft.Research.DynamicDataDisplay
             get { return _verticalAxis; }
             set { ReplaceAxis(ref _verticalAxis, value, AxisPlacement.Left); }
         }
-
-        public AxisGrid AxisGrid { get; private set; }
 
         public Legend Legend { get; private set; }
 

@@ -13,11 +13,8 @@ namespace Microsoft.Research.DynamicDataDisplay.ViewportRestrictions
 
 namespace Microsoft.Research.DynamicDataDisplay.Common.Auxiliary
 {
+    /// <summary>Holds the namespace that the user interface's files name; none of them calls it.</summary>
     public static class MathHelper
     {
-        public static double Clamp(double value, double min, double max)
-        {
-            return value < min ? min : value > max ? max : value;
-        }
     }
 }

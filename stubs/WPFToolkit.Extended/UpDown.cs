@@ -1,6 +1,6 @@
 // Stand-in for the outside Extended WPF Toolkit 1.x: the up/down boxes (DoubleUpDown, IntegerUpDown,
 // DateTimeUpDown). Each is a text box with two repeat buttons: the text is parsed into Value, Value is
-// shown with FormatString, the buttons step Value by Increment, and Value stays within Minimum..Maximum.
+// shown with FormatString, the buttons step Value by one, and Value stays within Minimum..Maximum.
 using System;
 using System.Globalization;
 using System.Windows;
@@ -257,15 +257,6 @@ namespace Microsoft.Windows.Controls
 
     public class DoubleUpDown : UpDownBase<double>
     {
-        public static readonly DependencyProperty IncrementProperty = DependencyProperty.Register(
-            "Increment", typeof(double), typeof(DoubleUpDown), new PropertyMetadata(1d));
-
-        public double Increment
-        {
-            get { return (double)GetValue(IncrementProperty); }
-            set { SetValue(IncrementProperty, value); }
-        }
-
         protected override bool TryParse(string text, out double value)
         {
             return double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out value);
@@ -273,7 +264,7 @@ namespace Microsoft.Windows.Controls
 
         protected override double Step(double value, int direction)
         {
-            return value + direction * Increment;
+            return value + direction;
         }
 
         protected override double StartValue { get { return 0d; } }
@@ -281,15 +272,6 @@ namespace Microsoft.Windows.Controls
 
     public class IntegerUpDown : UpDownBase<int>
     {
-        public static readonly DependencyProperty IncrementProperty = DependencyProperty.Register(
-            "Increment", typeof(int), typeof(IntegerUpDown), new PropertyMetadata(1));
-
-        public int Increment
-        {
-            get { return (int)GetValue(IncrementProperty); }
-            set { SetValue(IncrementProperty, value); }
-        }
-
         protected override bool TryParse(string text, out int value)
         {
             return int.TryParse(text, NumberStyles.Integer, CultureInfo.CurrentCulture, out value);
@@ -297,7 +279,7 @@ namespace Microsoft.Windows.Controls
 
         protected override int Step(int value, int direction)
         {
-            return value + direction * Increment;
+            return value + direction;
         }
 
         protected override int StartValue { get { return 0; } }

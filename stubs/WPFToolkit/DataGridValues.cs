@@ -32,10 +32,6 @@ namespace Microsoft.Windows.Controls
 
         public static implicit operator DataGridCellInfo(Sys.DataGridCellInfo info) { return new DataGridCellInfo(info); }
 
-        public static bool operator ==(DataGridCellInfo a, DataGridCellInfo b) { return a._info == b._info; }
-
-        public static bool operator !=(DataGridCellInfo a, DataGridCellInfo b) { return a._info != b._info; }
-
         public override bool Equals(object obj)
         {
             return obj is DataGridCellInfo ? _info.Equals(((DataGridCellInfo)obj)._info) : _info.Equals(obj);

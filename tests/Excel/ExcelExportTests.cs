@@ -5,6 +5,8 @@ namespace Qualero.LineGene.Tests.Excel
     using System.Linq;
     using Qualero.LineGene.Models;
     using Qualero.LineGene.Services;
+    using Qualero.LineGene.Services.FileUpgrade;
+    using Qualero.LineGene.Tests.Services;
     using Qualero.LineGene.View.Controllers.DataProvider;
     using Xunit;
     using static ExcelExperiments;
@@ -141,6 +143,22 @@ namespace Qualero.LineGene.Tests.Excel
             var details = Table(Rows(wb, Text(ExperExportItems.MeltDetailResult)));
             Assert.Equal(4 * 71, details.Count);
             Assert.Equal(Enumerable.Range(1, 71).Select(i => i.ToString()), details.Where(r => r["Well"] == "A2").Select(r => r["Point"]));
+        }
+
+        [Fact]
+        public void OneWorkbook_ConvertedLegacyMelt_DerivativesAtTheBlockTemperatures()
+        {
+            string dir = NewDir();
+            var file = new UpgradingFile { OldFileName = Path.Combine(dir, "legacy.fqs"), NewFileName = Path.Combine(dir, "legacy.fqd") };
+            File.WriteAllText(file.OldFileName, FileUpgradeTests.CreateLegacyCsv(new[] { "1,1,1,FAM,Std. Allele1,0" }, true));
+            FileUpgrader.Upgrade(file);
+            Experiment exper = ExperimentFileHelper.Load(file.NewFileName);
+
+            var details = Table(Rows(Open(ExportAll(exper, items: ExperExportItems.MeltDetailResult)), Text(ExperExportItems.MeltDetailResult)));
+
+            var a1 = details.Where(r => r["Well"] == "A1").ToList();
+            Assert.Equal(71, a1.Count);
+            Assert.Equal("80", a1.OrderByDescending(r => double.Parse(r["F1"], System.Globalization.CultureInfo.InvariantCulture)).First()["Temperature"]);
         }
 
         [Fact]

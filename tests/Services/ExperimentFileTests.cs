@@ -74,6 +74,23 @@ namespace Qualero.LineGene.Tests.Services
         }
 
         [Fact]
+        public void SaveAndLoad_SetTheFileName()
+        {
+            string path = NewPath(".fqd");
+            Experiment exper = ExperimentEditor.CreateExperiment(ExperimentType.Absolute, PlateType.Pt96);
+            exper.Samples.Add(exper.CreateSample("S1"));
+
+            ExperimentFileHelper.Save(path, exper);
+            Experiment loaded = ExperimentFileHelper.Load(path);
+
+            Assert.Equal(path, exper.FileName);
+            Assert.Equal(path, loaded.FileName);
+            var provider = new Qualero.LineGene.Services.Impl.SampleAssayValueProvider(loaded);
+            provider.SetSampleAssay(loaded.Samples[0], loaded.Detectors[0].Assays[0]);
+            Assert.Equal(Path.GetFileName(path), provider.GetColumnValue(new ColumnDef { Name = KnownColumns.FileName }));
+        }
+
+        [Fact]
         public void Load_RunsTheUpgradeChainOnAnOlderFile()
         {
             Experiment exper = CreateAnalysedExperiment();

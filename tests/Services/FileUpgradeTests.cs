@@ -22,7 +22,7 @@ namespace Qualero.LineGene.Tests.Services
         /// <paramref name="melt"/> a melt stage from 60 to 95 °C in 0.5 °C steps where A1 melts at
         /// 80 °C and A2 at 86 °C.
         /// </summary>
-        private static string CreateLegacyCsv(string[] plateRows = null, bool melt = false)
+        internal static string CreateLegacyCsv(string[] plateRows = null, bool melt = false)
         {
             var csv = new StringBuilder();
             csv.AppendLine("#id=reaction_info#").AppendLine(melt ? "programs,3" : "programs,2").AppendLine("current,0").AppendLine("#id=reaction_data#");

@@ -124,6 +124,8 @@ namespace Qualero.LineGene.Services.Impl
         {
             var path = GetTemplateFullPath(category, name);
             var exper = ExperimentFileHelper.Load(path);
+            // A new experiment: it has no file yet.
+            exper.FileName = null;
             exper.Properties.Name = ExperimentEditHelpers.ExperimentEditor.CreateExperimentName(name);
             exper.TemplateSetting = new ExperTemplateSettingContent();
             exper.TemplateSetting.TemplateCategory = category;

@@ -79,7 +79,7 @@ namespace Qualero.LineGene.View.UI.Windows
             }
             else
             {
-                MessageBox.Show("ChangePasswordWindow.ChangeFail");
+                MessageBox.Show(I18nHelper.GetMessage("ChangePasswordWindow.ChangeFail"));
                 this.DialogResult = false;
             }
         }
