@@ -225,8 +225,8 @@ namespace Qualero.LineGene.View.UI.Controls
         {
             get
             {
-                // Built on the first access once plateViewModel is set, then reused.
-                // AnalysisWellViewModelList rebuilds its list on every access.
+                // Built on the first access once plateViewModel is set, then reused until the next
+                // InitDataBind. AnalysisWellViewModelList rebuilds its list on every access.
                 if (plateViewModel != null && cachedWellViewModelList == null)
                 {
                     cachedWellViewModelList = new List<WellViewModel>();
@@ -759,8 +759,9 @@ namespace Qualero.LineGene.View.UI.Controls
 
         public void InitDataBind(PlateViewModel wells)
         {
-            // Cached cells belong to the previous rows, so they are dropped first.
+            // Cached cells and wells belong to the previous rows, so they are dropped first.
             cachedCell.Clear();
+            cachedWellViewModelList = null;
             initMyPlateViewModel(wells);
             colcount = wells.ColumnCount;
             rowcount = wells.RowCount;

@@ -42,7 +42,8 @@ namespace Qualero.LineGene.View.UI.Controls
         public ObservableCollection<SampleSelectViewModel> SampleList { get; private set; }
 
         /// <summary>
-        /// The sample column shown for each sample (the sample name when empty).
+        /// The sample column shown for each sample (the sample name when empty); a sample without
+        /// that value is shown by its ID.
         /// </summary>
         public string DisplayCol
         {
@@ -103,11 +104,7 @@ namespace Qualero.LineGene.View.UI.Controls
 
         private string getDisplayName(SampleViewModel sample)
         {
-            if (string.IsNullOrEmpty(displayCol) || displayCol == KnownColumns.SampleName)
-            {
-                return sample.SampleName;
-            }
-            string value = sample.Sample.Get(displayCol);
+            string value = string.IsNullOrEmpty(displayCol) ? sample.SampleName : sample.Sample.Get(displayCol);
             return string.IsNullOrEmpty(value) ? sample.SampleId : value;
         }
 

@@ -1101,7 +1101,7 @@ namespace Qualero.LineGene.View.UI.Controls
             {
                 return;
             }
-            MyIntegerUpDown mine = sender as MyIntegerUpDown;
+            DoubleUpDown mine = sender as DoubleUpDown;
             if (mine == null || mine.Tag == null ||
                 !(mine.Tag is RunStepViewModel))
             {
@@ -1114,7 +1114,7 @@ namespace Qualero.LineGene.View.UI.Controls
             }
             else
             {
-                int tmp = int.Parse(e.NewValue.ToString());
+                double tmp = (double)e.NewValue;
                 // Same clamp, but the ladder value is added on top of target plus gradient.
                 if (tmp + vm.TargetTemp + vm.GradTemp > MaxMinValueConsts.MaxTempValue)
                 {
@@ -1124,7 +1124,7 @@ namespace Qualero.LineGene.View.UI.Controls
                 {
                     mine.Value = (int)(MaxMinValueConsts.MinTempValue - vm.TargetTemp - vm.GradTemp);
                 }
-                mine.CoerceValue(MyIntegerUpDown.ValueProperty);
+                mine.CoerceValue(DoubleUpDown.ValueProperty);
             }
         }
 

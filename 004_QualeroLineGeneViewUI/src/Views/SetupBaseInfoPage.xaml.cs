@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using Qualero.LineGene.Models;
 using Qualero.LineGene.Services.ExperimentEditHelpers;
 using Qualero.LineGene.View.Models.Models;
@@ -9,8 +10,9 @@ using Qualero.LineGene.View.UI.Windows;
 namespace Qualero.LineGene.View.UI.Views
 {
     /// <summary>
-    /// The target page of the setup group: experiment name, user, comment and the experiment's
-    /// targets (detectors), with a new target made through the target editor.
+    /// The target page of the setup group: experiment name, user, comment, the passive reference dye
+    /// and the experiment's targets (detectors): a new or a selected target edited in the target
+    /// editor, targets deleted, and targets taken from the target library.
     /// </summary>
     public partial class SetupBaseInfoPage : PcrSubPageBase
     {
@@ -31,6 +33,31 @@ namespace Qualero.LineGene.View.UI.Views
         {
             base.setEnable(doc);
             btnNewTarget.IsEnabled = !doc.IsRunning && !doc.Experiment.HasResult();
+            btnEditTarget.IsEnabled = btnDeleteTarget.IsEnabled = btnTargetLibrary.IsEnabled = btnNewTarget.IsEnabled;
+        }
+
+        /// <summary>
+        /// The passive reference dyes offered follow the experiment's run state.
+        /// </summary>
+        public override void PageNavigated()
+        {
+            cmbPassiveReferenceDye.GetBindingExpression(ItemsControl.ItemsSourceProperty).UpdateTarget();
+            base.PageNavigated();
+        }
+
+        /// <summary>
+        /// A target editor over the experiment's targets.
+        /// </summary>
+        private TargetLibraryEditor createTargetEditor()
+        {
+            Experiment experiment = MainPage.BaseDocument.Experiment;
+            TargetLibraryEditor editor = new TargetLibraryEditor(experiment.Properties.ExperimentType, experiment.Plate.PlateType);
+            editor.Detectors.Clear();
+            foreach (Detector detector in experiment.Detectors)
+            {
+                editor.Detectors.Add(detector);
+            }
+            return editor;
         }
 
         /// <summary>
@@ -40,12 +67,7 @@ namespace Qualero.LineGene.View.UI.Views
         private void btnNewTarget_Click(object sender, RoutedEventArgs e)
         {
             Experiment experiment = MainPage.BaseDocument.Experiment;
-            TargetLibraryEditor editor = new TargetLibraryEditor(experiment.Properties.ExperimentType, experiment.Plate.PlateType);
-            editor.Detectors.Clear();
-            foreach (Detector detector in experiment.Detectors)
-            {
-                editor.Detectors.Add(detector);
-            }
+            TargetLibraryEditor editor = createTargetEditor();
             editor.CurrentDetector = editor.CreateDetector();
             editor.Detectors.Add(editor.CurrentDetector);
             var window = new TargetEditWindow();
@@ -61,6 +83,71 @@ namespace Qualero.LineGene.View.UI.Views
                     dvm.Index = index++;
                     BaseInfo.Detectors.Add(dvm);
                 }
+                MainPage.BaseDocument.ExperimentViewModel.OnContentChanged();
+            }
+        }
+
+        /// <summary>
+        /// The target of the selected row is edited in place (the wells keep it); its rows are
+        /// shown again on OK.
+        /// </summary>
+        private void btnEditTarget_Click(object sender, RoutedEventArgs e)
+        {
+            DetectorDisplayViewModels selected = dgDetectors.SelectedItem as DetectorDisplayViewModels;
+            if (selected == null)
+            {
+                return;
+            }
+            TargetLibraryEditor editor = createTargetEditor();
+            editor.CurrentDetector = selected.Detector;
+            var window = new TargetEditWindow();
+            window.Owner = Application.Current.MainWindow;
+            window.TargetLibraryEditor = editor;
+            if (window.ShowDialog() == true)
+            {
+                BaseInfo.Detectors.Reload();
+                MainPage.BaseDocument.ExperimentViewModel.OnContentChanged();
+            }
+        }
+
+        /// <summary>
+        /// Deletes the targets of the selected rows from the experiment and from the wells.
+        /// </summary>
+        private void btnDeleteTarget_Click(object sender, RoutedEventArgs e)
+        {
+            var detectors = dgDetectors.SelectedItems.OfType<DetectorDisplayViewModels>().Select(x => x.Detector).Distinct().ToList();
+            ExperimentViewModel evm = MainPage.BaseDocument.ExperimentViewModel;
+            foreach (WellViewModel well in evm.PlateSettingViewModel.Wells.SelectMany(x => x.RowWells))
+            {
+                foreach (TargetSelectViewModel target in well.Targets.Where(x => detectors.Contains(x.Assay.Detector)).ToList())
+                {
+                    well.Targets.Remove(target);
+                }
+            }
+            foreach (Detector detector in detectors)
+            {
+                evm.Experiment.Detectors.Remove(detector);
+            }
+            BaseInfo.Detectors.Reload();
+            evm.OnContentChanged();
+        }
+
+        /// <summary>
+        /// The targets selected in the target library of the experiment's type join the experiment
+        /// as copies; a name the experiment already has is not taken again.
+        /// </summary>
+        private void btnTargetLibrary_Click(object sender, RoutedEventArgs e)
+        {
+            Experiment experiment = MainPage.BaseDocument.Experiment;
+            TargetLibraryWindow window = new TargetLibraryWindow();
+            window.TargetLibraryEditor = new TargetLibraryEditor(experiment.Properties.ExperimentType, experiment.Plate.PlateType);
+            if (window.ShowDialog() == true)
+            {
+                foreach (Detector detector in window.SelectedDetectors.Distinct().Where(x => !experiment.Detectors.Any(d => d.Name == x.Name)))
+                {
+                    experiment.Detectors.Add(detector.DeepClone());
+                }
+                BaseInfo.Detectors.Reload();
                 MainPage.BaseDocument.ExperimentViewModel.OnContentChanged();
             }
         }

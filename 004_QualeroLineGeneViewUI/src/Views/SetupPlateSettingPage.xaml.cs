@@ -762,7 +762,7 @@ namespace Qualero.LineGene.View.UI.Views
 
         /// <summary>
         /// Filled on first read from PlateCtrl.WellViewModelList. Later reads return the same list
-        /// reference and never ask PlateCtrl again.
+        /// reference until an import rebuilds the wells.
         /// </summary>
         private List<WellViewModel> _allWells;
         private List<WellViewModel> allWells
@@ -1116,6 +1116,7 @@ namespace Qualero.LineGene.View.UI.Views
             // After an import, the data sources are rebuilt first, and then the wells are bound to
             // the new data.
             initPlateWells();
+            _allWells = null;
 
             PlateCtrl.SetPlateAsRenderSize();
         }

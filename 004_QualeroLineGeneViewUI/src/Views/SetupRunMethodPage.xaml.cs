@@ -4,7 +4,7 @@ using Qualero.LineGene.View.Models.ViewModels;
 namespace Qualero.LineGene.View.UI.Views
 {
     /// <summary>
-    /// The run program page of the setup group: cover temperature, reaction volume and the stages
+    /// The run program page of the setup group: cover temperature and heating, reaction volume and the stages
     /// and steps of the program, edited in place.
     /// </summary>
     public partial class SetupRunMethodPage : PcrSubPageBase

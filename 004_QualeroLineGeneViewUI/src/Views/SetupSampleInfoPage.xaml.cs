@@ -1,5 +1,7 @@
 using System.Linq;
 using System.Windows;
+using System.Windows.Data;
+using Microsoft.Windows.Controls;
 using Qualero.LineGene.Models;
 using Qualero.LineGene.Services;
 using Qualero.LineGene.Services.ExperimentEditHelpers;
@@ -9,7 +11,8 @@ using Qualero.LineGene.View.Models.ViewModels;
 namespace Qualero.LineGene.View.UI.Views
 {
     /// <summary>
-    /// The sample page of the setup group: the experiment's samples, added by ID and deleted.
+    /// The sample page of the setup group: the experiment's samples, added by ID and deleted, their
+    /// name and the other sample columns of the column setting edited in the grid.
     /// </summary>
     public partial class SetupSampleInfoPage : PcrSubPageBase
     {
@@ -27,6 +30,48 @@ namespace Qualero.LineGene.View.UI.Views
         {
             base.setEnable(doc);
             spButtons.IsEnabled = !doc.IsRunning;
+        }
+
+        /// <summary>
+        /// A column for each sample column after the ID and the name (the colour is the sample's
+        /// mark, not edited here), as PadSampleInfoWindow edits them; the sex is chosen among
+        /// SampleHelper.GetSexSelectItems.
+        /// </summary>
+        public override void PageNavigated()
+        {
+            while (dgSamples.Columns.Count > 2)
+            {
+                dgSamples.Columns.RemoveAt(2);
+            }
+            string[] shown = { KnownColumns.SampleId, KnownColumns.SampleName, KnownColumns.Color };
+            foreach (ColumnDef column in MainPage.BaseDocument.Experiment.ColumnSetting.GetSampleColumns().Where(x => !shown.Contains(x.Name)))
+            {
+                Binding binding = new Binding("Sample.Properties[" + column.Name + "]");
+                if (column.Name == KnownColumns.Sex)
+                {
+                    dgSamples.Columns.Add(new DataGridComboBoxColumn { Header = column.GetLocalizedName(), ItemsSource = SampleHelper.GetSexSelectItems(), SelectedItemBinding = binding });
+                }
+                else
+                {
+                    dgSamples.Columns.Add(new DataGridTextColumn { Header = column.GetLocalizedName(), Binding = binding });
+                }
+            }
+            base.PageNavigated();
+        }
+
+        /// <summary>
+        /// The plate shows the samples as edited here: the sample list is read again and the wells
+        /// show their samples again.
+        /// </summary>
+        public override bool RequireNavigateOut()
+        {
+            dgSamples.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Row, true);
+            ExperimentViewModel.SampleInfoViewModel.Reload();
+            foreach (WellViewModel well in ExperimentViewModel.PlateSettingViewModel.Wells.SelectMany(x => x.RowWells).Where(x => x.Sample != null))
+            {
+                well.Sample = ExperimentViewModel.SampleInfoViewModel.Samples.FirstOrDefault(x => x.Sample == well.Sample.Sample) ?? well.Sample;
+            }
+            return base.RequireNavigateOut();
         }
 
         /// <summary>

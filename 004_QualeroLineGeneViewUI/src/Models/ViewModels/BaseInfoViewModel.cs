@@ -3,9 +3,10 @@ namespace Qualero.LineGene.View.Models.ViewModels
     using System.Collections.Specialized;
     using System.Linq;
     using Qualero.LineGene.Models;
+    using Qualero.LineGene.Services.ExperimentEditHelpers;
 
     /// <summary>
-    /// 实验的基本信息: 名称、备注、用户与检测器 (每个检测一项). 修改直接写入实验.
+    /// 实验的基本信息: 名称、备注、用户、被动参考染料与检测器 (每个检测一项). 修改直接写入实验.
     /// </summary>
     public class BaseInfoViewModel : ViewModelBase
     {
@@ -45,6 +46,24 @@ namespace Qualero.LineGene.View.Models.ViewModels
             {
                 this.experiment.Properties.UserName = value;
                 this.OnPropertyChanged("UserName");
+            }
+        }
+
+        /// <summary>
+        /// 可选的被动参考染料 (按实验的运行状态).
+        /// </summary>
+        public string[] AvailablePassiveReferenceDyes
+        {
+            get { return this.experiment.GetAvailablePassiveReferenceDyes(); }
+        }
+
+        public string PassiveReferenceDyeName
+        {
+            get { return this.experiment.Properties.PassiveReferenceDyeName; }
+            set
+            {
+                this.experiment.Properties.PassiveReferenceDyeName = value;
+                this.OnPropertyChanged("PassiveReferenceDyeName");
             }
         }
 

@@ -19,6 +19,14 @@ namespace Qualero.LineGene.View.Models.ViewModels
         /// </summary>
         public int RowNumber { get; private set; }
 
+        /// <summary>
+        /// 行名 (A, B, ...), 与孔名的行字母相同.
+        /// </summary>
+        public string RowName
+        {
+            get { return ((char)('A' + this.RowNumber)).ToString(); }
+        }
+
         public ObservableCollection<WellViewModel> RowWells { get; private set; }
     }
 }

@@ -4,7 +4,7 @@ namespace Qualero.LineGene.View.Models.ViewModels
     using Qualero.LineGene.Models;
 
     /// <summary>
-    /// 运行前的设置: 热盖温度、反应体积与程序的阶段 (与 RunMethodViewModel 是同一列表).
+    /// 运行前的设置: 热盖温度与是否加热、反应体积与程序的阶段 (与 RunMethodViewModel 是同一列表).
     /// </summary>
     public class RunInitViewModel : ViewModelBase
     {
@@ -23,6 +23,19 @@ namespace Qualero.LineGene.View.Models.ViewModels
             {
                 this.experiment.Program.CoverTemp = value;
                 this.OnPropertyChanged("CoverTemp");
+            }
+        }
+
+        /// <summary>
+        /// 热盖加热.
+        /// </summary>
+        public bool IsCoverEnabled
+        {
+            get { return this.experiment.Program.IsCoverEnabled; }
+            set
+            {
+                this.experiment.Program.IsCoverEnabled = value;
+                this.OnPropertyChanged("IsCoverEnabled");
             }
         }
 

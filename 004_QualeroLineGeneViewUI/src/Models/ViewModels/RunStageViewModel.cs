@@ -29,6 +29,14 @@ namespace Qualero.LineGene.View.Models.ViewModels
             get { return this.RunStage.StageType; }
         }
 
+        /// <summary>
+        /// 阶段类型的显示文本.
+        /// </summary>
+        public string StageName
+        {
+            get { return this.StageType.GetEnumText(); }
+        }
+
         public int CycleCount
         {
             get { return this.RunStage.CycleCount; }

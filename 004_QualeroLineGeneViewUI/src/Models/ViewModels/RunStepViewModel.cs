@@ -69,14 +69,19 @@ namespace Qualero.LineGene.View.Models.ViewModels
         }
 
         /// <summary>
-        /// 保持时间: 时间部分为步骤的保持秒数 (日期为 DateTime.MinValue 的日期).
+        /// 保持时间: 时间部分为步骤的保持秒数 (日期为 DateTime.MinValue 的日期). 一小时及以上的保持
+        /// (如降温阶段的无限保持 int.MaxValue) 在 mm:ss 框中没有值, 保持秒数不变.
         /// </summary>
-        public System.DateTime HoldingTime
+        public System.DateTime? HoldingTime
         {
-            get { return System.DateTime.MinValue.AddSeconds(this.RunStep.HoldingSeconds); }
+            get { return this.RunStep.HoldingSeconds >= 3600 ? (System.DateTime?)null : System.DateTime.MinValue.AddSeconds(this.RunStep.HoldingSeconds); }
             set
             {
-                this.RunStep.HoldingSeconds = (int)value.TimeOfDay.TotalSeconds;
+                if (value == null)
+                {
+                    return;
+                }
+                this.RunStep.HoldingSeconds = (int)value.Value.TimeOfDay.TotalSeconds;
                 this.OnPropertyChanged("HoldingTime");
             }
         }

@@ -108,6 +108,7 @@ namespace Qualero.LineGene.View.Models.ViewModels
                 this.OnPropertyChanged("Sample");
                 this.OnPropertyChanged("SampleId");
                 this.OnPropertyChanged("SampleName");
+                this.OnPropertyChanged("SampleDisplayName");
                 this.OnPropertyChanged("WellColor");
             }
         }
@@ -120,6 +121,14 @@ namespace Qualero.LineGene.View.Models.ViewModels
         public string SampleName
         {
             get { return this.sample == null ? null : this.sample.SampleName; }
+        }
+
+        /// <summary>
+        /// 板上显示的样本: 名称, 没有名称时为样本 ID.
+        /// </summary>
+        public string SampleDisplayName
+        {
+            get { return string.IsNullOrEmpty(this.SampleName) ? this.SampleId : this.SampleName; }
         }
 
         /// <summary>
