@@ -11,7 +11,6 @@ namespace Qualero.LineGene.Models
     {
         /// <summary>未运行.</summary>
         None = 0,
-        NotStarted = None,
         CreatedExpriement = None,
 
         Running = 1,
@@ -24,6 +23,11 @@ namespace Qualero.LineGene.Models
 
         /// <summary>热盖控温中.</summary>
         CoverTempControling = 3,
+
+        /// <summary>
+        /// 未开始: 不同于新建实验的 None (ExperimentEditor 的被动参考染料按二者区分, 新建实验可选所有染料).
+        /// </summary>
+        NotStarted = 4,
     }
 
     /// <summary>

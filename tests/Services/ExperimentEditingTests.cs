@@ -48,6 +48,7 @@ namespace Qualero.LineGene.Tests.Services
             keys.AddRange(enumKeys("SnpGenotype.", typeof(SnpGenotype)));
             keys.AddRange(enumKeys("AqResultConclusion.", typeof(AqResultConclusion)));
             keys.AddRange(enumKeys("Report.Ct.", typeof(AqResultConclusion)));
+            keys.AddRange(enumKeys("GainType.", typeof(GainType)));
 
             Assert.Empty(keys.Where(x => I18nHelper.GetMessage(x) == x));
             Assert.Equal(".fqj", I18nHelper.GetMessage("PcrFileExt.Old.Absolute"));
@@ -161,6 +162,22 @@ namespace Qualero.LineGene.Tests.Services
             Assert.True(result.Anneling < Math.Min(result.Forward, result.Reverse));
             var error = Assert.Throws<ApplicationException>(() => TaCalculator.Calculate("AGCTXX", null));
             Assert.Equal(I18nHelper.GetMessage("TaCalculator.InvalidDNAString"), error.Message);
+        }
+
+        /// <summary>
+        /// The base-info page offers the passive reference dyes of this method: every dye of a new
+        /// experiment, only the chosen one once it has data.
+        /// </summary>
+        [Fact]
+        public void PassiveReferenceDyes_AllDyesBeforeTheRun_OnlyTheChosenOneWithData()
+        {
+            Experiment exper = ExperimentEditor.CreateExperiment(ExperimentType.Absolute, PlateType.Pt96);
+            string dye = exper.Dyes.First().Name;
+            Assert.Equal(new[] { string.Empty }.Concat(exper.Dyes.Select(x => x.Name)).ToArray(), exper.GetAvailablePassiveReferenceDyes());
+
+            exper.Properties.PassiveReferenceDyeName = dye;
+            exper.RawData.Add(new RawFlrData(AppConsts.ChannelCount, exper.GetWellCount()));
+            Assert.Equal(new[] { string.Empty, dye }, exper.GetAvailablePassiveReferenceDyes());
         }
     }
 }
