@@ -504,7 +504,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
             // record, or the block temperature where it has none (converted legacy files), as the
             // melt analysis does. These are passed to CalcuDerivativesForExport to match
             // derivatives to raw temperatures.
-            double[] temps = _exper.RawData.Where(x => x.StageIndex == meltStageIndex).Select(x => x.ChannelTemp != null && x.ChannelTemp.FirstOrDefault() > 0 ? x.ChannelTemp[0] : x.Temp).ToArray();
+            double[] temps = _exper.RawData.Where(x => x.StageIndex == meltStageIndex).Select(x => x.GetTemp(0)).ToArray();
 
             foreach (var well in wells)
             {

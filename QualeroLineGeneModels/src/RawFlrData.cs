@@ -39,6 +39,16 @@ namespace Qualero.LineGene.Models
         public double[] ChannelTemp { get; set; }
 
         /// <summary>
+        /// 采样时该通道的温度; 没有通道温度时 (如转换的旧文件) 用 <see cref="Temp"/>.
+        /// </summary>
+        public double GetTemp(int channelIndex)
+        {
+            if (ChannelTemp != null && channelIndex < ChannelTemp.Length && ChannelTemp[channelIndex] > 0)
+                return ChannelTemp[channelIndex];
+            return Temp;
+        }
+
+        /// <summary>
         /// 荧光值 [通道][孔].
         /// </summary>
         public double[][] Intensities { get; set; }

@@ -77,22 +77,12 @@ namespace Qualero.LineGene.Algorithms.HRM
         }
 
         /// <summary>
-        /// 采样时该通道的温度; 没有通道温度时用 <see cref="RawFlrData.Temp"/>.
-        /// </summary>
-        public static double GetTemp(RawFlrData flr, int channelIndex)
-        {
-            if (flr.ChannelTemp != null && channelIndex < flr.ChannelTemp.Length && flr.ChannelTemp[channelIndex] > 0)
-                return flr.ChannelTemp[channelIndex];
-            return flr.Temp;
-        }
-
-        /// <summary>
         /// 一个通道上若干孔的曲线, 按温度升序.
         /// </summary>
         public static HRMAssayCurves ReadCurves(RawFlrData[] stageData, int channelIndex, IEnumerable<int> wellIndexes)
         {
-            RawFlrData[] sorted = stageData.OrderBy(x => GetTemp(x, channelIndex)).ToArray();
-            HRMAssayCurves curves = new HRMAssayCurves(sorted.Select(x => GetTemp(x, channelIndex)).ToArray());
+            RawFlrData[] sorted = stageData.OrderBy(x => x.GetTemp(channelIndex)).ToArray();
+            HRMAssayCurves curves = new HRMAssayCurves(sorted.Select(x => x.GetTemp(channelIndex)).ToArray());
             foreach (int well in wellIndexes)
             {
                 curves.Intensities[well] = sorted.Select(x => x.Intensities[channelIndex][well]).ToArray();

@@ -37,7 +37,7 @@ namespace Qualero.LineGene.Algorithms.Melt
                 MeltAssayAnalysisSetting assaySetting = meltSetting.AssaySettings.Find(assay, exper.Properties.ExperimentType);
                 if (assaySetting == null)
                 {
-                    double[] temps = meltData.Select(x => GetTemp(x, assay.ChannelIndex)).ToArray();
+                    double[] temps = meltData.Select(x => x.GetTemp(assay.ChannelIndex)).ToArray();
                     assaySetting = new MeltAssayAnalysisSetting
                     {
                         DetectorName = assay.Detector.Name,
@@ -78,11 +78,6 @@ namespace Qualero.LineGene.Algorithms.Melt
                     return i;
             }
             return -1;
-        }
-
-        private static double GetTemp(RawFlrData flr, int channelIndex)
-        {
-            return flr.ChannelTemp != null && flr.ChannelTemp[channelIndex] > 0 ? flr.ChannelTemp[channelIndex] : flr.Temp;
         }
 
         /// <summary>
