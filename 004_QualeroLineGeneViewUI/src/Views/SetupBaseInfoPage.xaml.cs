@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -88,8 +89,9 @@ namespace Qualero.LineGene.View.UI.Views
         }
 
         /// <summary>
-        /// The target of the selected row is edited in place (the wells keep it); its rows are
-        /// shown again on OK.
+        /// The target of the selected row is edited in place (the wells keep it); on OK a channel
+        /// taken off it leaves the wells and its rows are shown again. Any other close restores its
+        /// assays as copies, in their order, and the wells' tasks are moved onto them.
         /// </summary>
         private void btnEditTarget_Click(object sender, RoutedEventArgs e)
         {
@@ -98,15 +100,33 @@ namespace Qualero.LineGene.View.UI.Views
             {
                 return;
             }
+            Detector detector = selected.Detector;
+            List<Assay> assays = detector.Assays.ToList();
+            ExperimentViewModel evm = MainPage.BaseDocument.ExperimentViewModel;
             TargetLibraryEditor editor = createTargetEditor();
-            editor.CurrentDetector = selected.Detector;
+            editor.CurrentDetector = detector;
             var window = new TargetEditWindow();
             window.Owner = Application.Current.MainWindow;
             window.TargetLibraryEditor = editor;
             if (window.ShowDialog() == true)
             {
+                foreach (WellViewModel well in evm.PlateSettingViewModel.Wells.SelectMany(x => x.RowWells))
+                {
+                    foreach (TargetSelectViewModel target in well.Targets.Where(x => assays.Contains(x.Assay) && !detector.Assays.Contains(x.Assay)).ToList())
+                    {
+                        well.Targets.Remove(target);
+                    }
+                }
                 BaseInfo.Detectors.Reload();
-                MainPage.BaseDocument.ExperimentViewModel.OnContentChanged();
+                evm.OnContentChanged();
+            }
+            else
+            {
+                foreach (AssayTask task in evm.Experiment.Plate.Wells.SelectMany(x => x.FindAssayTasks(t => assays.Contains(t.Assay))))
+                {
+                    task.Assay = detector.Assays[assays.IndexOf(task.Assay)];
+                }
+                evm.UpdateView();
             }
         }
 
