@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
@@ -110,13 +111,7 @@ namespace Qualero.LineGene.View.UI.Views
             window.TargetLibraryEditor = editor;
             if (window.ShowDialog() == true)
             {
-                foreach (WellViewModel well in evm.PlateSettingViewModel.Wells.SelectMany(x => x.RowWells))
-                {
-                    foreach (TargetSelectViewModel target in well.Targets.Where(x => assays.Contains(x.Assay) && !detector.Assays.Contains(x.Assay)).ToList())
-                    {
-                        well.Targets.Remove(target);
-                    }
-                }
+                removeWellTargets(evm, x => assays.Contains(x.Assay) && !detector.Assays.Contains(x.Assay));
                 BaseInfo.Detectors.Reload();
                 evm.OnContentChanged();
             }
@@ -137,19 +132,27 @@ namespace Qualero.LineGene.View.UI.Views
         {
             var detectors = dgDetectors.SelectedItems.OfType<DetectorDisplayViewModels>().Select(x => x.Detector).Distinct().ToList();
             ExperimentViewModel evm = MainPage.BaseDocument.ExperimentViewModel;
-            foreach (WellViewModel well in evm.PlateSettingViewModel.Wells.SelectMany(x => x.RowWells))
-            {
-                foreach (TargetSelectViewModel target in well.Targets.Where(x => detectors.Contains(x.Assay.Detector)).ToList())
-                {
-                    well.Targets.Remove(target);
-                }
-            }
+            removeWellTargets(evm, x => detectors.Contains(x.Assay.Detector));
             foreach (Detector detector in detectors)
             {
                 evm.Experiment.Detectors.Remove(detector);
             }
             BaseInfo.Detectors.Reload();
             evm.OnContentChanged();
+        }
+
+        /// <summary>
+        /// Takes the matching targets off the wells (the wells' tasks follow them).
+        /// </summary>
+        private static void removeWellTargets(ExperimentViewModel evm, Func<TargetSelectViewModel, bool> predicate)
+        {
+            foreach (WellViewModel well in evm.PlateSettingViewModel.Wells.SelectMany(x => x.RowWells))
+            {
+                foreach (TargetSelectViewModel target in well.Targets.Where(predicate).ToList())
+                {
+                    well.Targets.Remove(target);
+                }
+            }
         }
 
         /// <summary>
