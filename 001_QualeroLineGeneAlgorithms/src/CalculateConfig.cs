@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Xml;
 
 using System.Reflection;
@@ -547,7 +548,7 @@ namespace Qualero.LineGene.Algorithms
                         // "properties" returns an array, so writing it would store a type name as
                         // if it were a setting.
                         if (property.Name != "properties")
-                            XMLConfigHelper.addNode(xml, property.Name, property.GetValue(null, null).ToString());
+                            XMLConfigHelper.addNode(xml, property.Name, Convert.ToString(property.GetValue(null, null), CultureInfo.InvariantCulture));
                     }
 
                     // A save failure is only logged. The in-memory defaults stay in effect either
@@ -574,6 +575,7 @@ namespace Qualero.LineGene.Algorithms
                 {
                     XmlNodeList xnList = XMLConfigHelper.getNodeList(xml);
                     bool isWrite = false;
+                    List<string> foundKeys = new List<string>();
 
                     if (xnList != null)
                     {
@@ -588,12 +590,13 @@ namespace Qualero.LineGene.Algorithms
                                 if (xe.HasAttribute("value"))
                                 {
                                     string name = xe.GetAttribute("key");//目前的赋值
+                                    foundKeys.Add(name);
                                     string value = xe.GetAttribute("value");
 
                                     foreach (PropertyInfo property in properties)
                                     {
                                         string key = property.Name;//将将要赋值
-                                        string newValue = property.GetValue(null, null).ToString();//将要赋的新值
+                                        string newValue = Convert.ToString(property.GetValue(null, null), CultureInfo.InvariantCulture);//将要赋的新值
                                         // The comparison is on ToString text, so a value whose
                                         // text form differs from the stored text counts as
                                         // changed, even when both mean the same number.
@@ -609,6 +612,15 @@ namespace Qualero.LineGene.Algorithms
                                         }
                                     }
                                 }
+                            }
+                        }
+
+                        foreach (PropertyInfo property in properties)
+                        {
+                            if (property.Name != "properties" && !foundKeys.Contains(property.Name))
+                            {
+                                XMLConfigHelper.addNode(xml, property.Name, Convert.ToString(property.GetValue(null, null), CultureInfo.InvariantCulture));
+                                isWrite = true;
                             }
                         }
 

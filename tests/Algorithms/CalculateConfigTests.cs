@@ -1,8 +1,10 @@
 namespace Qualero.LineGene.Tests.Algorithms
 {
     using System;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
+    using System.Threading;
     using System.Xml.Linq;
     using Qualero.LineGene.Algorithms;
     using Xunit;
@@ -51,6 +53,33 @@ namespace Qualero.LineGene.Tests.Algorithms
             Assert.Equal("4", ValueOf(path, "MaxTmCount"));
             CalculateConfig.SetThreshold(path);
             Assert.Equal(4, CalculateConfig.MaxTmCount);
+        }
+
+        [Fact]
+        public void SetThreshold_UnderACommaCultureWritesPoints_WriteThresholdAddsAKeyMissingFromTheFile()
+        {
+            string path = NewConfigPath();
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                CalculateConfig.SetThreshold(path);
+                Assert.Equal("0.55", ValueOf(path, "HighConDeltaQProb"));
+                CalculateConfig.SetThreshold(path);
+                Assert.Equal(0.55, CalculateConfig.HighConDeltaQProb);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            var doc = XDocument.Load(path);
+            doc.Descendants("add").Single(x => (string)x.Attribute("key") == "MaxTmCount").Remove();
+            doc.Save(path);
+            CalculateConfig.SetThreshold(path);
+            CalculateConfig.MaxTmCount = 5;
+            CalculateConfig.WriteThreshold(path);
+            Assert.Equal("5", ValueOf(path, "MaxTmCount"));
         }
 
         [Fact]
