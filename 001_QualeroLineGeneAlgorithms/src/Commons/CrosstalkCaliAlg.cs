@@ -52,6 +52,7 @@ namespace Qualero.LineGene.Algorithms.Commons
         {
             // The cache is reset on each call, because it depends on the experiment passed in.
             _crosstalkDyes = new Dictionary<string, DyeCrosstalkInfo>();
+            _crosstalkGains = null;
             this.exper = exper;
             // This is a snapshot of the raw readings. Source intensities are always read from it,
             // so a correction already written to one channel never feeds into the correction of
