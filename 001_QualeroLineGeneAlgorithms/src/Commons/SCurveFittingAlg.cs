@@ -1188,7 +1188,7 @@ namespace Qualero.LineGene.Algorithms.Commons
                         double a = 2;
                         if (intensities.Min() < a)
                         {
-                            a -= intensities[0];
+                            a -= intensities.Min();
                             for (int i = 0; i < Len; i++)
                                 intensities[i] = intensities[i] + a;
                         }
