@@ -174,8 +174,10 @@ namespace Qualero.LineGene.Algorithms
                 }
             }
 
-            // If a cluster has no points, count is 0 and the float division gives NaN for that
-            // mean.
+            // If a cluster has no points, it keeps its previous mean.
+            if (count == 0)
+                return this.Means[clusterIndex];
+
             means.X /= count;
             means.Y /= count;
 
