@@ -31,7 +31,7 @@ namespace Qualero.LineGene.View.UI.Controls
 
                 // Parses the edited text and rewrites it with dots, returning a string, not a
                 // double.
-                return Double.Parse(v).ToString("0.00e+00").Replace(",", ".");
+                return Double.Parse(v.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture).ToString("0.00e+00").Replace(",", ".");
             }
             return value;
         }
