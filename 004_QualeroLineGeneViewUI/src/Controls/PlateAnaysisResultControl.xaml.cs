@@ -191,12 +191,12 @@ namespace Qualero.LineGene.View.UI.Controls
 
         MeltPeakInfo[] getMeltReslut(int wellIndex,int channelIndex)
         {
-            // Throws if no task in the well has an assay on this channel, or if no melt result
-            // exists for the well.
+            // Throws if no task in the well has an assay on this channel. A well with no melt
+            // result gives an empty array.
             DetectorTask dt = Experiment.Plate.Wells[wellIndex].Tasks.First(x => x.Assays.Any(y=>y.ChannelIndex==channelIndex));
-            MeltWcResult result = Experiment.Analysis.Result.MeltResult.AssayResults.Find(dt.DetectorName, channelIndex).WcResults.First(x => x.WellIndex == wellIndex);
+            MeltWcResult result = Experiment.Analysis.Result.MeltResult.AssayResults.Find(dt.DetectorName, channelIndex).WcResults.FirstOrDefault(x => x.WellIndex == wellIndex);
             // Only the first ValidPeakCount entries of Peaks are shown; zero gives an empty array.
-            if(result.ValidPeakCount==0)return new MeltPeakInfo[0];
+            if(result == null || result.ValidPeakCount==0)return new MeltPeakInfo[0];
             return result.Peaks.Take((int)result.ValidPeakCount).ToArray();
         }
 

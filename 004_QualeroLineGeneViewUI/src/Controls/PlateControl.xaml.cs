@@ -1758,7 +1758,7 @@ namespace Qualero.LineGene.View.UI.Controls
                 MeltAssayResult assayResult = AnalysisResult.MeltResult.AssayResults.FirstOrDefault(r => r.ChannelIndex == channelIdx && r.DetectorName == targetName);
                 if (assayResult != null)
                 {
-                    MeltWcResult wcResult = assayResult.WcResults.First(w => w.ChannelIndex == channelIdx && w.WellIndex == item.Well.WellIndex);
+                    MeltWcResult wcResult = assayResult.WcResults.FirstOrDefault(w => w.ChannelIndex == channelIdx && w.WellIndex == item.Well.WellIndex);
                     if (wcResult != null)
                     {
                         for (int i = 0; i < wcResult.ValidPeakCount; i++)
@@ -1992,7 +1992,7 @@ namespace Qualero.LineGene.View.UI.Controls
             int remain = SelectCell.Count - 1;
             while ((current = getNextSelectedItem(ssc, SelectCell, current)) != null && --remain >= 0)
             {
-                if (sampleIdx >= SampleList.Count)
+                if (sampleIdx >= sampleIds.Count)
                     return;
                 sampleId = sampleIds[sampleIdx++];
                 current.Sample = SampleList.First(s => s.SampleId == sampleId);
