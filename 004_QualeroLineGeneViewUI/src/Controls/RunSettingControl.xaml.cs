@@ -296,9 +296,14 @@ namespace Qualero.LineGene.View.UI.Controls
             //保存文件
             if (string.IsNullOrEmpty(this.Document.FilePath))
             {
-                // Saving an unsaved document is optional. Yes, No and Cancel all go on to start
-                // the run, and only Yes saves first.
-                if (MsgBox.ShowYesNoCancel(I18nHelper.GetMessage("WhetherToSaveExperiment")) == MsgBoxResult.Yes)
+                // Saving an unsaved document is optional. Yes and No go on to start the run,
+                // Cancel aborts it, and only Yes saves first.
+                MsgBoxResult saveChoice = MsgBox.ShowYesNoCancel(I18nHelper.GetMessage("WhetherToSaveExperiment"));
+                if (saveChoice == MsgBoxResult.Cancel)
+                {
+                    return;
+                }
+                if (saveChoice == MsgBoxResult.Yes)
                 {
                     Document.Save(true);
                 }
