@@ -108,7 +108,7 @@ namespace Qualero.LineGene.View.UI.Controls
             if (ctrl != null)
             {
                 int currentStep = 0;
-                if (ctrl.StageList.Count > ctrl.CurrentStage
+                if (ctrl.CurrentStage >= 0 && ctrl.StageList.Count > ctrl.CurrentStage
                     && ctrl.StageList.ElementAt(ctrl.CurrentStage).Steps.Count > currentStep)
                 {
                     ctrl.StageList.ElementAt(ctrl.CurrentStage).SelectedIdx = currentStep;
@@ -203,8 +203,6 @@ namespace Qualero.LineGene.View.UI.Controls
                 e.CanExecute = false;
                 return;
             }
-            // Caches the stage index so the later firstMeltStageIdx adjustment in btnDelete_Click
-            // and RemoveTempClasses compares against it.
             currentSelectedIdx = lv.SelectedIndex;
             if (Experiment != null)
             {
@@ -304,11 +302,6 @@ namespace Qualero.LineGene.View.UI.Controls
             if (selectedvm.SelectedIdx > -1)
             {
                 RemoveTempClasses(selectedvm);
-                // The same shift is applied here whenever a step is deleted from a stage before
-                // the first melt stage. RemoveTempClasses applies it again if that deletion also
-                // removed the stage.
-                if (currentSelectedIdx < firstMeltStageIdx)
-                    firstMeltStageIdx--;
             }
             else
             {
@@ -809,7 +802,10 @@ namespace Qualero.LineGene.View.UI.Controls
                     }
                     else
                     {
-                        tem.FromTemp = 25;
+                        if (tem.FromTemp != 25)
+                        {
+                            tem.FromTemp = 25;
+                        }
                     }
                     prevsamp = tem.TargetTemp;
                 }
@@ -827,16 +823,17 @@ namespace Qualero.LineGene.View.UI.Controls
             if (selectedvm.Steps.Count == 0)
             {
                 RemoveTemperatureClassViewModel(selectedvm);
-                // Removing a stage that sits before the protected first melt stage shifts that
-                // stage one place left, so the tracked index must follow it.
-                if (currentSelectedIdx < firstMeltStageIdx)
-                    firstMeltStageIdx--;
             }
         }
 
         private void RemoveTemperatureClassViewModel(RunStageViewModel selectedvm)
         {
-            StageList.RemoveAt(StageList.IndexOf(selectedvm));
+            int stageIdx = StageList.IndexOf(selectedvm);
+            StageList.RemoveAt(stageIdx);
+            // Removing a stage that sits before the protected first melt stage shifts that
+            // stage one place left, so the tracked index must follow it.
+            if (stageIdx < firstMeltStageIdx)
+                firstMeltStageIdx--;
             ResetviewModeList();
         }
         #endregion
