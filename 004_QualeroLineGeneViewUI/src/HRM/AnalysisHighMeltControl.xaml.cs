@@ -341,7 +341,7 @@ namespace Qualero.LineGene.View.UI.HRM
         /// <summary>
         /// Places all eight bounds from the first matching setting, so both plots show the same
         /// region edges. It also resets the shared xValue fields so the drag limits start from
-        /// these positions. The caller may pass an empty list, and result[0] would then throw.
+        /// these positions. The caller passes only a non-empty list.
         /// </summary>
         private void makePosition(List<HRMAssayAnalysisSetting> result)
         {
@@ -418,7 +418,7 @@ namespace Qualero.LineGene.View.UI.HRM
                         }
                         if (!settingChanged) experimentViewModel.AnalysisSettingInfoModel.AcceptAnalysis();
                     }
-                    makePosition(result);
+                    if (result.Count > 0) makePosition(result);
                 }
             }
         }        
@@ -1107,14 +1107,14 @@ namespace Qualero.LineGene.View.UI.HRM
             this.plotterFlr.Children.Remove(PreMeltFlrSix);
             this.plotterFlr.Children.Remove(PreMeltFlrSeven);
             this.plotterFlr.Children.Remove(PreMeltFlrEight);
-            this.plotterFlr.Children.Remove(PreMeltDerOne);
-            this.plotterFlr.Children.Remove(PreMeltDerTwo);
-            this.plotterFlr.Children.Remove(PreMeltDerThree);
-            this.plotterFlr.Children.Remove(PreMeltDerFour);
-            this.plotterFlr.Children.Remove(PreMeltDerFive);
-            this.plotterFlr.Children.Remove(PreMeltDerSix);
-            this.plotterFlr.Children.Remove(PreMeltDerSeven);
-            this.plotterFlr.Children.Remove(PreMeltDerEight);
+            this.plotterDer.Children.Remove(PreMeltDerOne);
+            this.plotterDer.Children.Remove(PreMeltDerTwo);
+            this.plotterDer.Children.Remove(PreMeltDerThree);
+            this.plotterDer.Children.Remove(PreMeltDerFour);
+            this.plotterDer.Children.Remove(PreMeltDerFive);
+            this.plotterDer.Children.Remove(PreMeltDerSix);
+            this.plotterDer.Children.Remove(PreMeltDerSeven);
+            this.plotterDer.Children.Remove(PreMeltDerEight);
             FitToView();
             CreatePreMeltFlrCover();
             CreatePostMeltFlrCover();
