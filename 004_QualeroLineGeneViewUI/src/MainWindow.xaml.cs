@@ -3404,7 +3404,8 @@ namespace Qualero.LineGene.View.UI
                 }
                 // A match by name only brings this window to front; anything else closes the open
                 // documents and then loads the running experiment.
-                if (!string.IsNullOrEmpty(runningName) && runningName.Equals(AppCommon.PcrDocuments.Current.Experiment.Properties.Name))
+                if (!string.IsNullOrEmpty(runningName) && AppCommon.PcrDocuments.Current.Experiment != null
+                    && runningName.Equals(AppCommon.PcrDocuments.Current.Experiment.Properties.Name))
                 {
                     if (!AppCommon.PcrDocuments.Current.IsRunning)
                     {
