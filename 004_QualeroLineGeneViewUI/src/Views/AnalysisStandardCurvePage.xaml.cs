@@ -150,6 +150,12 @@ namespace Qualero.LineGene.View.UI.Views
             get { return _MainPage; }
             set
             {
+                if (_MainPage != null)
+                {
+                    _MainPage.BaseDocument.ExperimentViewModel.OnAnalysisSuccessEvent
+                        -= ExperimentViewModel_OnAnalysisSuccessEvent;
+                    _MainPage.BaseDocument.ExperimentViewModel.OnViewUpdated -= ExperimentViewModel_OnViewUpdated;
+                }
                 _MainPage = value;
                 if (_MainPage == null)
                     return;
@@ -189,6 +195,7 @@ namespace Qualero.LineGene.View.UI.Views
 
         public void Dispose()
         {
+            MainPage = null;
             ctrlStandard.OnZoomIn -= ctrlCtCurveAnalysis_OnZoomIn;
             ctrlStandard.OnZoomOut -= ctrlCtCurveAnalysis_OnZoomOut;
             ctrlStandard.Dispose();
