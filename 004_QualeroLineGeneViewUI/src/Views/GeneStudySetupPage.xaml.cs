@@ -148,9 +148,9 @@ namespace Qualero.LineGene.View.UI.Views
                 I18nHelper.GetMessage("GeneStudySetupPage.ConfirmRemoveSelectedExperiments")) != 
                   MsgBoxResult.Yes)
                 return;
-            // Compares against the first item returned by SelectedItems. That item follows the
-            // grid's selection order, not row order.
-            if (_studyExpers.First() == selectedExpers.First())
+            // Checks whether the first experiment in row order is among the selected items,
+            // whatever the grid's selection order.
+            if (selectedExpers.Contains(_studyExpers.First()))
                 _studyInfo.StudyInfo.RqSetting = null;
 
             foreach (var selectedExper in selectedExpers)
