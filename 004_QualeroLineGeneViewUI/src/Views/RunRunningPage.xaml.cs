@@ -113,10 +113,11 @@ namespace Qualero.LineGene.View.UI.Views
                 // Stages are rebuilt only when the running program differs from the copy taken
                 // last time. A deep copy is kept so that later changes to the live program are
                 // still noticed.
-                if (lastRunProgram == null || !runMonitorViewModel.RunInfoViewModel.Program.AreEqual(lastRunProgram))
+                RunProgram runProgram = runMonitorViewModel.RunInfoViewModel.Program;
+                if (lastRunProgram == null || runProgram == null || !runProgram.AreEqual(lastRunProgram))
                 {
                     createRunStages(runMonitorViewModel);
-                    lastRunProgram = runMonitorViewModel.RunInfoViewModel.Program.DeepClone();
+                    lastRunProgram = runProgram == null ? null : runProgram.DeepClone();
                 }
                 ctrlShowRunStages.CurrentStage = source.RuntimeInfoViewModel.RunStage;
                 ctrlShowRunStages.CurrentStep = source.RuntimeInfoViewModel.RunStep;
