@@ -862,12 +862,10 @@ namespace Qualero.LineGene.View.UI.Views
                 SampleSelectCtrl.IsSampleEnabled = true;
             }
 
-            // Handlers stay muted from here until the end of this method. Any early return between
-            // here and the final line leaves targetChangeTrigger false, so every later edit is
-            // ignored.
-            targetChangeTrigger = false;
-            var wvm = PlateCtrl.SelectCell.FirstOrDefault();
+            var wvm = PlateCtrl.SelectCell == null ? null : PlateCtrl.SelectCell.FirstOrDefault();
             if (wvm == null) return;
+            // Handlers stay muted from here until the end of this method.
+            targetChangeTrigger = false;
 
             //获得新选中的小孔信息
             if (!IsAbsoluteOrRelative)

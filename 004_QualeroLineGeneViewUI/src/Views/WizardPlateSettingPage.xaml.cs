@@ -469,12 +469,12 @@ namespace Qualero.LineGene.View.UI.Views
             // Turns the check, task and quantity handlers off while the detector controls are
             // synced to the first selected well. Without this, the sync would write back into
             // every selected well.
-            this.targetChangeTrigger = false;
-            WellViewModel firstWell = this.ctrlPlate.SelectCell.FirstOrDefault();
+            WellViewModel firstWell = this.ctrlPlate.SelectCell == null ? null : this.ctrlPlate.SelectCell.FirstOrDefault();
             if (firstWell == null)
             {
                 return;
             }
+            this.targetChangeTrigger = false;
 
             if (!this.IsAbsoluteOrRelative)
             {
@@ -484,8 +484,7 @@ namespace Qualero.LineGene.View.UI.Views
             {
                 this.onWellSelectedWhenAbsAndRq();
             }
-            // Handlers run again only after the sync, including when the early return above skips
-            // the sync.
+            // Handlers run again only after the sync.
             this.targetChangeTrigger = true;
         }
 
