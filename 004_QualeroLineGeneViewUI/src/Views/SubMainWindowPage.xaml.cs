@@ -259,8 +259,10 @@ namespace Qualero.LineGene.View.UI.Views
                     break;
                 }
             }
-            // Restores the selection of the page still shown after a refused navigation. This
-            // relies on CurrentUri matching a page in PageGroups.
+            // Restores the selection of the page still shown after a refused navigation. Nothing
+            // is restored when CurrentUri matches no page in PageGroups.
+            if (currentPi == null)
+                return;
             currentPi.OwnerPageGroup.IsSelected = true;
             currentPi.IsChecked = true;
         }
