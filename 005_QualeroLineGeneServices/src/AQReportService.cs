@@ -468,6 +468,8 @@ namespace Qualero.LineGene.Services
             // This leaves the highest gain whose reference is still below the target. For example,
             // with references 100, 200, 400, 800 and target 350, this gives gain 2.
             newGain--;//回退一个增益
+            if (newGain < 1)
+                newGain = 1;
 
             if (newGain > 1 && newGain < _context.Experiment.GainSetting.MaxGainNum)
             {
@@ -503,9 +505,9 @@ namespace Qualero.LineGene.Services
             byte newGain = oldGain;
             if (intentensity > targetInt)
             {
-                // The same threshold is used for both directions. Each step scales the intensity
-                // by GainZoom converted to an integer.
-                var dInt = targetInt * (1.0 - (_context.Experiment.GainSetting.GainZoom - 1) / 2);
+                // The threshold mirrors the one used for raising the gain. Each step scales the
+                // intensity by GainZoom converted to an integer.
+                var dInt = targetInt * (1.0 + (_context.Experiment.GainSetting.GainZoom - 1) / 2);
                 //增益倍数降低。仪器增益最小值为1。
                 while (newGain > 1
                     && intentensity >= dInt)

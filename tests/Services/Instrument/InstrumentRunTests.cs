@@ -234,14 +234,17 @@ namespace Qualero.LineGene.Tests.Services
             _standIn.Dispose();
         }
 
-        [Fact]
-        public void AutoGainRaisesTheGainOfADimChannel()
+        // empty wells read about 850 at gain 4: a target of 3000 asks for one gain step more, one of
+        // 400 for one step less (zoom 2)
+        [Theory]
+        [InlineData(3000, 5)]
+        [InlineData(400, 3)]
+        public void AutoGainMovesTheGainOfAChannelTowardsItsTarget(double target, int gain)
         {
             GenericInstrument instrument = _standIn.Connect();
             Experiment exper = StandInInstrument.CreateRunExperiment(6);
             Assert.Equal(GainType.AutoDetermine, exper.Calibration.Gain.GainType);
-            // empty wells read about 850 at gain 4: a target of 3000 asks for one gain step more (zoom 2)
-            exper.AutoGainTargetIntensities = new double[] { 3000, 3000, 3000, 3000, 3000, 3000, 3000, 3000 };
+            exper.AutoGainTargetIntensities = Enumerable.Repeat(target, 8).ToArray();
             var errors = new List<Exception>();
             Thread runner;
             IExperimentRunController controller = StandInInstrument.StartRun(instrument, exper, out runner, errors);
@@ -251,10 +254,11 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Empty(errors);
             Assert.Equal(ExperimentStopReason.Completed, controller.Context.StopReason);
             Assert.False(exper.RuntimeInfo.IsAutoGaining);
-            Assert.Equal(5, exper.Calibration.Gain.Gains[0]);
+            Assert.Equal(gain, exper.Calibration.Gain.Gains[0]);
             Assert.Equal(6, exper.RawData.Count);
-            // every cycle now reads at the doubled gain
-            Assert.True(exper.RawData.All(x => x.Intensities[0][50] > 1400), string.Join(",", exper.RawData.Select(x => x.Intensities[0][50])));
+            // every cycle now reads at the new gain
+            double reading = 850 * Math.Pow(2, gain - 4);
+            Assert.True(exper.RawData.All(x => Math.Abs(x.Intensities[0][50] - reading) < reading / 5), string.Join(",", exper.RawData.Select(x => x.Intensities[0][50])));
         }
     }
 }
