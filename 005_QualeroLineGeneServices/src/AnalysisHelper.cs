@@ -136,8 +136,8 @@ namespace Qualero.LineGene.Services
                             foreach (var wellBaseline in assaySetting.WellSettings)
                             {
                                 wellBaseline.AutomaticBaseline = false;
-                                assaySetting.BaselineStart = tplAssaySetting.BaselineStart;
-                                assaySetting.BaselineEnd = tplAssaySetting.BaselineEnd;
+                                wellBaseline.BaselineStart = tplAssaySetting.BaselineStart;
+                                wellBaseline.BaselineEnd = tplAssaySetting.BaselineEnd;
                             }
                         }
 
@@ -350,9 +350,8 @@ namespace Qualero.LineGene.Services
             if (exper.HasMeltResult() && exper.Properties.ExperimentType != ExperimentType.HRM)
                 AnalysisSettingHelper.PrepareMeltDetectorSettings(exper.Analysis.Setting.MeltSetting.AssaySettings, exper); //准备MeltDetectorSettings
 
-            // HRM preparation is gated on quantification results, unlike melt preparation, which
-            // is gated on melt results.
-            if (exper.HasQuanResult() && exper.Properties.ExperimentType == ExperimentType.HRM)
+            // HRM preparation is gated on melt results, like melt preparation.
+            if (exper.HasMeltResult() && exper.Properties.ExperimentType == ExperimentType.HRM)
                 AnalysisSettingHelper.PrepareHrmDetectorSettings(exper.Analysis.Setting.HRMSetting.HRMAssaySettings, exper); //准备HrmDetectorSettings
         }
         #endregion
