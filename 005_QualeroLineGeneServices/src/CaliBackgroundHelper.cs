@@ -56,7 +56,7 @@ namespace Qualero.LineGene.Services
                             {
                                 value += exper.RawData[i].Intensities[channelIndex][wellNo];
                             }
-                            value = value / 5;
+                            if (exper.RawData.Count > 0) value = value / exper.RawData.Count;
                             baseline.SetIntensity(wellNo, channelIndex, gainIndex, value);
                         }
                     }
