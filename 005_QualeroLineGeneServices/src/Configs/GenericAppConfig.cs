@@ -39,7 +39,7 @@ namespace Qualero.LineGene.Services.Configs
             {
                 return CommunicationPathHelper.GetTemplatePath();
             }
-            return Path.Combine(Path.Combine(GetConfigDir(), "PCR"), "template");
+            return EnsureDirExists(Path.Combine(Path.Combine(GetConfigDir(), "PCR"), "template"));
         }
 
         public string GetRecentOpenExperDir()
