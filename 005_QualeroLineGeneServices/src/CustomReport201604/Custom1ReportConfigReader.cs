@@ -133,15 +133,15 @@ namespace Qualero.LineGene.Services.CustomReport201604
         {
             if (reader.Name == "geneType")
             {
-                result.GeneType = reader.ReadElementContentAsString();
+                result.GeneType = reader.ReadString();
             }
             else if (reader.Name == "medication")
             {
-                result.Medication = reader.ReadElementContentAsString();
+                result.Medication = reader.ReadString();
             }
             else if (reader.Name == "metabolismVelocity")
             {
-                result.MetabolismVelocity = reader.ReadElementContentAsString();
+                result.MetabolismVelocity = reader.ReadString();
             }
             else
             {
