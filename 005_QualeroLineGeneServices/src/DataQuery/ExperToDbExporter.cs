@@ -37,9 +37,9 @@ namespace Qualero.LineGene.Services.DataQuery
         public void Execute()
         {
             var dataRows = PrepareExportData();
-            // Rows with no sample id value would throw here on the dictionary lookup, since empty
-            // values are never added to a row.
-            var sampleIdsInData = dataRows.Select(x => x[KnownColumns.SampleId]).Distinct().ToArray();
+            // Rows with no sample id value are skipped here, since empty values are never added
+            // to a row.
+            var sampleIdsInData = dataRows.Where(x => x.ContainsKey(KnownColumns.SampleId)).Select(x => x[KnownColumns.SampleId]).Distinct().ToArray();
             var existIds = accessor.GetIDsBySampleIds(sampleIdsInData);
             if (existIds.Length > 0)
             {
