@@ -80,7 +80,8 @@ namespace Qualero.LineGene.Services
                 // the version at 0.
                 int.TryParse(exper.Properties.Properties.Get("FileVersion") ?? "20110101", out fileVersion);
 
-                if (exper.RunState != RunStatus.AnalysisCompleted && exper.HasResult())
+                if (exper.RunState != RunStatus.AnalysisCompleted && exper.RunState != RunStatus.Running
+                    && exper.HasResult())
                     exper.RunState = RunStatus.AnalysisCompleted;
 
                 // This runs after the state fix. It gets the version stored in the file, before

@@ -71,6 +71,14 @@ namespace Qualero.LineGene.Tests.Services
             Assert.True(loaded.Analysis.Result.GetWcResult(1, 0).Ct > 0);
             Assert.Same(loaded.Detectors[0], loaded.Plate.Wells[1].Tasks[0].Detector);
             Assert.Equal(RunStatus.AnalysisCompleted, loaded.RunState);
+
+            // A file saved while the run was going is analysed again when it is opened.
+            exper.Analysis.Result.GetWcResult(1, 0).Ct = 0;
+            exper.RunState = RunStatus.Running;
+            ExperimentFileHelper.Save(path, exper);
+            loaded = ExperimentFileHelper.Load(path);
+            Assert.Equal(RunStatus.AnalysisCompleted, loaded.RunState);
+            Assert.True(loaded.Analysis.Result.GetWcResult(1, 0).Ct > 0);
         }
 
         [Fact]
