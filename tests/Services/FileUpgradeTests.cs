@@ -20,12 +20,13 @@ namespace Qualero.LineGene.Tests.Services
         /// The CSV export of a legacy file: one FAM target, by default a standard in A1 and an
         /// unknown in A2, a hold and 40 scanned cycles of amplification data; with
         /// <paramref name="melt"/> a melt stage from 60 to 95 °C in 0.5 °C steps where A1 melts at
-        /// 80 °C and A2 at 86 °C.
+        /// 80 °C and A2 at 86 °C; with <paramref name="calibrationStage"/> a fluorescence-calibration
+        /// stage (type 2) first, which the conversion skips.
         /// </summary>
-        internal static string CreateLegacyCsv(string[] plateRows = null, bool melt = false)
+        internal static string CreateLegacyCsv(string[] plateRows = null, bool melt = false, bool calibrationStage = false)
         {
             var csv = new StringBuilder();
-            csv.AppendLine("#id=reaction_info#").AppendLine(melt ? "programs,3" : "programs,2").AppendLine("current,0").AppendLine("#id=reaction_data#");
+            csv.AppendLine("#id=reaction_info#").AppendLine("programs," + (2 + (melt ? 1 : 0) + (calibrationStage ? 1 : 0))).AppendLine("current,0").AppendLine("#id=reaction_data#");
             csv.AppendLine("cover,105").AppendLine("volume,25").AppendLine("coveron,1").AppendLine("user,lab").AppendLine("name,Legacy run");
             csv.AppendLine("#id=par_set#").AppendLine("gains,4,4,4,4,4,4,4,4");
             csv.AppendLine("#id=plate_start#").AppendLine("well,detector,dye,dyename,task,value");
@@ -36,6 +37,8 @@ namespace Qualero.LineGene.Tests.Services
             for (int w = 0; w < 96; w++)
                 csv.AppendLine((w + 1) + ",,,");
             csv.AppendLine("#id=program#");
+            if (calibrationStage)
+                AppendStage(csv, "2", 1, new[] { 600 }, new[] { 30 }, new[] { "1" });
             AppendStage(csv, "0", 1, new[] { 950 }, new[] { 120 }, new[] { "0" });
             AppendStage(csv, "0", 40, new[] { 950, 600 }, new[] { 10, 30 }, new[] { "0", "1" });
             if (melt)
@@ -83,15 +86,17 @@ namespace Qualero.LineGene.Tests.Services
             csv.AppendLine("extbegin," + row(i => "0")).AppendLine("scan," + row(i => scans[i]));
         }
 
-        [Fact]
-        public void Upgrade_ConvertsALegacyStandardCurveFileIntoAnAnalysedExperiment()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Upgrade_ConvertsALegacyStandardCurveFileIntoAnAnalysedExperiment(bool calibrationStage)
         {
             ServicesFixture.EnsureStarted();
             string dir = Path.Combine(ServicesFixture.WorkRoot, "temp");
             Directory.CreateDirectory(dir);
             string oldFile = Path.Combine(dir, "legacy.fqj");
             string newFile = Path.Combine(dir, "legacy.fqd");
-            File.WriteAllText(oldFile, CreateLegacyCsv(), Encoding.ASCII);
+            File.WriteAllText(oldFile, CreateLegacyCsv(calibrationStage: calibrationStage), Encoding.ASCII);
             var file = new UpgradingFile { OldFileName = oldFile, NewFileName = newFile };
 
             FileUpgrader.Upgrade(file);
@@ -99,6 +104,7 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Equal("successed", file.State);
             Experiment exper = ExperimentFileHelper.Load(newFile);
             Assert.Equal("Legacy run", exper.Properties.Name);
+            Assert.Equal(new[] { 1, 40 }, exper.Program.Stages.Select(x => x.CycleCount).ToArray());
             Assert.Equal(ExperimentType.Absolute, exper.Properties.ExperimentType);
             Assert.Equal(AssayTaskType.Standard, exper.Plate.Wells[0].FindAssayTasks(x => true).Single().TaskType);
             Assert.Equal(40, exper.RawData.Count);

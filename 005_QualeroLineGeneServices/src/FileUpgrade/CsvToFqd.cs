@@ -207,9 +207,14 @@ namespace Qualero.LineGene.Services.FileUpgrade
             for (int i = 0; i < _programCount; i++)
             {
                 var stageType = csvReader.ReadLine()[1];
-                // Type "2" stages are skipped before their step rows are read. The stream is not
-                // advanced past their remaining lines here.
-                if (stageType == "2") continue;
+                // Type "2" stages are skipped. Their step-count row, cycle row and eight step rows
+                // are consumed first, so the next stage starts on its own rows.
+                if (stageType == "2")
+                {
+                    for (int k = 0; k < 10; k++)
+                        csvReader.ReadLine();
+                    continue;
+                }
                 var type = (stageType == "1") ? RunStageType.MeltCurve : RunStageType.Cycling;
 				// Every Helper call below reads one line and takes one column per step, starting
 				// at column 1. So the rows must come in this exact order, each with stepCount

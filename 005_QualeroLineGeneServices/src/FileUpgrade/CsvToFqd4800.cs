@@ -257,10 +257,12 @@ namespace Qualero.LineGene.Services.FileUpgrade
 
                 string stageType = csvReader.ReadLine()[1];
 
-                // Fluorescence-calibration stages are skipped before any further row is read. The
-                // file is assumed to hold only the type line for such a stage.
+                // Fluorescence-calibration stages are skipped. Their step-count row, cycle row and
+                // eight step rows are consumed first, so the next stage starts on its own rows.
                 if (stageType == "2") //是荧光校正,不需要
                 {
+                    for (int k = 0; k < 10; k++)
+                        csvReader.ReadLine();
                     continue;
                 }
                 RunStageType myStageType = (stageType == "1"
