@@ -452,7 +452,7 @@ namespace Qualero.LineGene.Services.FileUpgrade
             // none.
             RunStage hrmStage = exper.RunInfo.Program.Stages.Where(x => x.StageType == RunStageType.Holding).First();
             int hrmStageIndex = exper.RunInfo.Program.Stages.IndexOf(hrmStage);
-            for (byte cycleIndex = 0; cycleIndex < hrmCycleCount; cycleIndex++)
+            for (int cycleIndex = 0; cycleIndex < hrmCycleCount; cycleIndex++)
             {
                 RawFlrData data = new RawFlrData()
                 {
