@@ -121,12 +121,18 @@ namespace Qualero.LineGene.Services.Impl
             }
           }
         }
-        var algorithm = AlgorithmManager.Analysis.GetAlgorithm(reason);
-        algorithm.Execute(exper);
-        // This flag is reset only when the algorithm finishes without throwing.
-        exper.Analysis.IsNeedAnalyzeAgain = false;
-        //算法执行完后将掩蔽数据还原
-        exper.RawData = raw;
+        try
+        {
+          var algorithm = AlgorithmManager.Analysis.GetAlgorithm(reason);
+          algorithm.Execute(exper);
+          // This flag is reset only when the algorithm finishes without throwing.
+          exper.Analysis.IsNeedAnalyzeAgain = false;
+        }
+        finally
+        {
+          //算法执行完后将掩蔽数据还原
+          exper.RawData = raw;
+        }
       }
       catch (Exception ex)
       {
