@@ -133,7 +133,7 @@ namespace Qualero.LineGene.Services.Impl
             if (_guardTask != null)
                 throw new Exception("Guard task is running. Cannot start anthoer guard task.");
 
-            _guardActions.Clear();
+            lock (_guardActions) _guardActions.Clear();
             _guardTask = new Task(GuardTask);
             _guardTask.Start();
         }
@@ -213,17 +213,18 @@ namespace Qualero.LineGene.Services.Impl
             {
                 // Iterates over a copy because finished or throwing actions are removed from the
                 // list during the loop.
-                var actions = _guardActions.ToArray();
+                Func<bool>[] actions;
+                lock (_guardActions) actions = _guardActions.ToArray();
                 foreach (var action in actions)
                 {
                     try
                     {
                         if (action())
-                            _guardActions.Remove(action);
+                            lock (_guardActions) _guardActions.Remove(action);
                     }
                     catch (Exception ex)
                     {
-                        _guardActions.Remove(action);
+                        lock (_guardActions) _guardActions.Remove(action);
                         logger.Error(ex);
                     }
                 }
@@ -477,7 +478,7 @@ namespace Qualero.LineGene.Services.Impl
         private void AddResponeTimeout(int timeoutSeconds, Action timeoutCallback, Func<bool> cancelPredicate = null)
         {
             var timeoutTicks = Environment.TickCount + timeoutSeconds * 1000;
-            _guardActions.Add(() =>
+            lock (_guardActions) _guardActions.Add(() =>
             {
                 if (_guardTask == null || Environment.TickCount > timeoutTicks)
                 {
