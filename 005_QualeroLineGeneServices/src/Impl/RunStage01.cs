@@ -193,6 +193,8 @@ namespace Qualero.LineGene.Services.Impl
                         }
                     }
                     //插入当前融解阶段
+                    if (newStage.Steps == null)
+                        stage01s.Remove(newStage);
                     newStage = new RunStage01
                     {
                         RunStage = newStage.RunStage,
