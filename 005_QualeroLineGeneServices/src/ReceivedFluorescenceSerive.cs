@@ -223,9 +223,9 @@ namespace Qualero.LineGene.Services
             var index = rawFlrData.Count - 1;
             foreach (var channelId in channel)
             {
-                // Returns at the first used channel with a positive first well, so only channels
-                // before it are patched.
-                if (rawFlrData[index].Intensities[channelId][0] > 0) return;
+                // Skips any used channel with a positive first well, so only zeroed channels are
+                // patched.
+                if (rawFlrData[index].Intensities[channelId][0] > 0) continue;
                 if(logger.IsDebugEnabled)logger.Debug("PatchLastCycleIntensities channelIndex={0}",channelId);
                 for (int i = 0; i < _context.Experiment.GetWellCount(); i++)
                 {
