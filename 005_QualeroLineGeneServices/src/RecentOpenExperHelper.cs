@@ -127,9 +127,9 @@ namespace Qualero.LineGene.Services
                
                 for (int index = 0; index < lines.Count(); index++)
                 {
-                    string[] texts = lines[index].Split(',');
-                    // Convert.ToInt32 accepts the space the saver writes before the well count. A
-                    // non-numeric last field throws and aborts the whole clear.
+                    string[] texts = SplitRecord(lines[index]);
+                    // Convert.ToInt32 accepts the space the saver writes before the well count.
+                    // SplitRecord gives five fields only when the last is numeric.
                     if (texts.Length == 5 && Convert.ToInt32(texts.Last()) == well)
                     {
                         removeInex.Add(index);
@@ -158,6 +158,21 @@ namespace Qualero.LineGene.Services
             return Path.Combine(AppHelper.Config.GetRecentOpenExperDir(), "recently_opened_experiments.cfg");
         }
         /// <summary>
+        /// Splits a record into its fields. The path may contain commas, so only a trailing
+        /// numeric field is taken as the well count.
+        /// </summary>
+        private static string[] SplitRecord(string line)
+        {
+            string[] parts = line.Split(new[] { ',' }, 4);
+            if (parts.Length < 4) return parts;
+            string rest = parts[3];
+            int comma = rest.LastIndexOf(',');
+            int well;
+            if (comma >= 0 && int.TryParse(rest.Substring(comma + 1).Trim(), out well))
+                return new[] { parts[0], parts[1], parts[2], rest.Substring(0, comma), rest.Substring(comma + 1) };
+            return parts;
+        }
+        /// <summary>
         /// With isUpdate true, records of every well count are returned, so that saving after an
         /// update does not drop other plates' entries.
         /// </summary>
@@ -173,7 +188,7 @@ namespace Qualero.LineGene.Services
             foreach (string line in lines)
             {
                 //category, name, openDate, filePath
-                string[] texts = line.Split(',');
+                string[] texts = SplitRecord(line);
                 // A four-field record has no well count, and it passes the well filter for every
                 // plate. Lines with any other field count are skipped.
                 if (!(texts.Length == 5 || texts.Length == 4))
@@ -189,7 +204,6 @@ namespace Qualero.LineGene.Services
                 int well = 0;
                 if (texts.Length == 5)
                 {
-                    // A non-numeric well field throws here and stops the whole load.
                     well = Convert.ToInt32(texts[4].Trim());
                     if (!isUpdate)
                     {

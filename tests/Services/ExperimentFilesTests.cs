@@ -74,6 +74,12 @@ namespace Qualero.LineGene.Tests.Services
             RecentOpenExperHelper.Open(path);
 
             Assert.Equal(path, RecentOpenExperHelper.GetRecentOpenExperItems(96).First().FilePath);
+
+            // A comma in the path does not shift the record's well count.
+            string commaPath = Path.Combine(Path.GetDirectoryName(path), "run,1.fqd");
+            ExperimentFileHelper.Save(commaPath, exper);
+            RecentOpenExperHelper.Open(commaPath);
+            Assert.Equal(commaPath, RecentOpenExperHelper.GetRecentOpenExperItems(96).First().FilePath);
         }
 
         [Fact]
