@@ -181,8 +181,9 @@ namespace Qualero.LineGene.Services
 
 
         /// <summary>
-        /// Follows the CSV rules, but rows with an empty sample ID are skipped and an unparseable
-        /// color becomes black.
+        /// Follows the CSV rules, but rows with an empty sample ID are skipped, a column whose title
+        /// is empty or unknown is refused only where it holds a value, and an unparseable color
+        /// becomes black.
         /// </summary>
         public static IEnumerable<Sample> GetSamplesFromXls(IEnumerable<ColumnDef> columns, string csvPath)
         {
@@ -196,7 +197,7 @@ namespace Qualero.LineGene.Services
             }
             var knownColumns = title.Select(x => columns.FirstOrDefault(y => y.GetLocalizedName() == x)).ToArray();
 
-            var sampleIdColumn = knownColumns.FirstOrDefault(x => x.Name == KnownColumns.SampleId);//样品号列名
+            var sampleIdColumn = knownColumns.FirstOrDefault(x => x != null && x.Name == KnownColumns.SampleId);//样品号列名
             if (sampleIdColumn == null)
                 throw new ApplicationException(I18nHelper.GetMessage("Setup.ImportSampleFromCsv.NoSampleId"));
 
@@ -215,6 +216,8 @@ namespace Qualero.LineGene.Services
                 {
                     if(string.IsNullOrEmpty(dt.Rows[i][j].ToString()))
                         continue;
+                    else if (knownColumns[j] == null)
+                        throw new ApplicationException(I18nHelper.GetMessage("Setup.ImportSampleFromCsv.HasUnknowTitleA", title[j]));
                     else if (knownColumns[j].Name == KnownColumns.SampleId)
                         continue;
                     else if (knownColumns[j].Name == KnownColumns.Color)
