@@ -176,6 +176,11 @@ namespace Qualero.LineGene.Services
                 {
                     this.ProcessGuardAction();
                     Thread.Sleep(5000);
+                    if (IsSupersededGuardTask())
+                    {
+                        // 已有新的守护任务接管新的连接
+                        return;
+                    }
                     if (_guardTask == null || !IsConnected)
                     {
                         // 如果守护任务已经被置为空，代表上位机已经主动关闭连接
@@ -248,14 +253,27 @@ namespace Qualero.LineGene.Services
             catch (Exception ex)
             {
                 logger.Error(ex);
+                if (IsSupersededGuardTask())
+                    return;
                 if (_isConnected)
                     this.Close();
             }
 
+            if (IsSupersededGuardTask())
+                return;
             _guardTask = null;
             ProcessGuardAction();
             this.logger.Info("执行 和守护进程相关的需要定时运行方法");
             this.UpperServerDisconnect();
+        }
+
+        /// <summary>
+        /// 判断当前执行的守护任务是否已被新的守护任务取代
+        /// </summary>
+        private bool IsSupersededGuardTask()
+        {
+            var task = _guardTask;
+            return task != null && task.Id != Task.CurrentId;
         }
 
         /// <summary>
