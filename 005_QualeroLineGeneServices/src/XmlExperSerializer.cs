@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 using Qualero.LineGene.Models;
@@ -194,7 +195,7 @@ namespace Qualero.LineGene.Services
 
 				// Temp and Rate are required on every step, and Time on non-Hold stages; a missing
 				// one makes Parse throw.
-				step.TargetTemp = double.Parse(reader.GetAttribute("Temp"));
+				step.TargetTemp = double.Parse(reader.GetAttribute("Temp"), CultureInfo.InvariantCulture);
                 if (stage.StageType == RunStageType.Hold) //如果是Hold阶段无时间
                 {
                     // Hold stages ignore the Time attribute and hold indefinitely.
@@ -204,7 +205,7 @@ namespace Qualero.LineGene.Services
                 {
                     step.HoldingSeconds = (int)(TimeSpan.Parse(reader.GetAttribute("Time")).TotalSeconds); 
                 }
-				step.RampRate = double.Parse(reader.GetAttribute("Rate"));
+				step.RampRate = double.Parse(reader.GetAttribute("Rate"), CultureInfo.InvariantCulture);
                 // A missing Sampling attribute counts as false.
                 step.IsScan=AsBoolean(reader.GetAttribute("Sampling"));
 
@@ -465,7 +466,7 @@ namespace Qualero.LineGene.Services
 				// throws OverflowException.
 				analysisSetting.AutomaticThreshold = Convert.ToBoolean(automatic);
 				analysisSetting.ChannelIndex = Convert.ToByte(channelIndex);
-				analysisSetting.Threshold = Convert.ToDouble(threshold);
+				analysisSetting.Threshold = Convert.ToDouble(threshold, CultureInfo.InvariantCulture);
 				analysisSetting.DetectorName = detectorName;
 
 				if (exper.AnalysisSetting2.AssaySettings == null)
@@ -498,7 +499,7 @@ namespace Qualero.LineGene.Services
 				// Comma-separated, e.g. "1200, 1500,1800" gives 1200, 1500 and 1800 for the first
 				// three channels. Values past the channel count are dropped, missing ones leave
 				// existing entries, and an empty element makes Parse throw.
-				var values = reader.ReadElementContentAsString().Trim().Split(',').Select(x => double.Parse(x.Trim())).ToArray();
+				var values = reader.ReadElementContentAsString().Trim().Split(',').Select(x => double.Parse(x.Trim(), CultureInfo.InvariantCulture)).ToArray();
 
 				if (gain.AutoGainTargetIntensities == null)
 				{
@@ -547,8 +548,10 @@ namespace Qualero.LineGene.Services
             // The first element read is the container itself, which the caller already handled, so
             // it is skipped.
             var isRoot = true;
-            while (reader.Read())
+            var readNext = true;
+            while (!readNext || reader.Read())
             {
+                readNext = true;
                 if (reader.NodeType == XmlNodeType.Element)
                 {
                     if (isRoot)
@@ -558,7 +561,14 @@ namespace Qualero.LineGene.Services
                     }
                     else
                     {
+                        var lineInfo = reader as IXmlLineInfo;
+                        var line = lineInfo != null ? lineInfo.LineNumber : 0;
+                        var pos = lineInfo != null ? lineInfo.LinePosition : 0;
                         handler(reader, arg);
+                        // If the handler moved onto another element, that element is handled next
+                        // without reading past it.
+                        readNext = !(reader.NodeType == XmlNodeType.Element && lineInfo != null
+                            && (lineInfo.LineNumber != line || lineInfo.LinePosition != pos));
                     }
                 }
             }

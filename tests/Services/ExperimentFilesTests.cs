@@ -1,8 +1,11 @@
 namespace Qualero.LineGene.Tests.Services
 {
     using System;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
+    using System.Text.RegularExpressions;
+    using System.Threading;
     using Qualero.LineGene.Algorithms;
     using Qualero.LineGene.Models;
     using Qualero.LineGene.Services;
@@ -161,11 +164,13 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Null(CommunicateWithMetroUIHelper.GetRunningExperInfo());
         }
 
-        [Fact]
-        public void XmlSetup_BuildsProgramTargetsWellsAndThresholds()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void XmlSetup_BuildsProgramTargetsWellsAndThresholds(bool unindentedUnderACommaCulture)
         {
             string path = TempFile(".xml");
-            File.WriteAllText(path, @"<?xml version=""1.0"" encoding=""utf-8""?>
+            string xml = @"<?xml version=""1.0"" encoding=""utf-8""?>
 <Experiment Type=""AbsoluteQuantification"" Name=""Xml run"" Comment=""from LIS"">
   <ConcentrationUnit>copies/ul</ConcentrationUnit>
   <Protocol>
@@ -184,7 +189,7 @@ namespace Qualero.LineGene.Tests.Services
         <Steps>
           <Step Temp=""95"" Time=""00:00:10"" Rate=""4"" Sampling=""false"">
           </Step>
-          <Step Temp=""60"" Time=""00:00:30"" Rate=""4"" Sampling=""true"">
+          <Step Temp=""60.5"" Time=""00:00:30"" Rate=""4"" Sampling=""true"">
           </Step>
         </Steps>
       </Stage>
@@ -217,15 +222,27 @@ namespace Qualero.LineGene.Tests.Services
     </Well>
   </Wells>
   <Thresholds>
-    <Threshold AutomaticThreshold=""false"" ChannelIndex=""0"" DetectorName=""HBV"">1200</Threshold>
+    <Threshold AutomaticThreshold=""false"" ChannelIndex=""0"" DetectorName=""HBV"">1200.5</Threshold>
   </Thresholds>
-</Experiment>");
-
-            Experiment exper = new XmlExperSerializer().Load(path, PlateType.Pt96);
+</Experiment>";
+            File.WriteAllText(path, unindentedUnderACommaCulture ? Regex.Replace(xml, @">\s+<", "><") : xml);
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            if (unindentedUnderACommaCulture)
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            Experiment exper;
+            try
+            {
+                exper = new XmlExperSerializer().Load(path, PlateType.Pt96);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             Assert.Equal("Xml run", exper.Properties.Name);
             Assert.Equal(40, exper.Program.Stages[1].CycleCount);
             Assert.True(exper.Program.Stages[1].Steps[1].IsScan);
+            Assert.Equal(60.5, exper.Program.Stages[1].Steps[1].TargetTemp);
             // A Hold stage has no time: it is the endless last stage, left out of the run time.
             Assert.Equal(120, exper.Program.Stages[0].Steps[0].HoldingSeconds);
             Assert.Equal(RunStageType.CoolDown, exper.Program.Stages[2].StageType);
@@ -234,7 +251,7 @@ namespace Qualero.LineGene.Tests.Services
             Assert.Equal("P2", exper.Plate.Wells[12].SampleId);
             Assert.Equal(1000, exper.Plate.Wells[0].FindAssayTasks(x => true).Single().KnownConcentration);
             Assert.Equal(new[] { "P2", "S1" }, exper.Samples.Select(x => x.SampleId).OrderBy(x => x).ToArray());
-            Assert.Equal(1200, exper.AnalysisSetting2.AssaySettings.Single().Threshold);
+            Assert.Equal(1200.5, exper.AnalysisSetting2.AssaySettings.Single().Threshold);
         }
     }
 }
