@@ -1547,9 +1547,9 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
             foreach (KeyValuePair<int, string> pair in _samplingChannels) dt.Columns.Add(pair.Value);
 
 
-            // Stage types come from the run-time program. A RawData StageIndex outside it would
-            // throw here.
-            var stages = _exper.RunInfo.Program.Stages;
+            // Stage types come from the run-time program, or from the planned program when none
+            // was recorded. A RawData StageIndex outside it would throw here.
+            var stages = _exper.RunInfo.Program != null ? _exper.RunInfo.Program.Stages : _exper.Program.Stages;
             var list = _exper.RawData.Where(x => stages[x.StageIndex].StageType != RunStageType.Melting).ToList();
             
 
@@ -2350,6 +2350,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                         if (harAResult != null)
                         {
                             var harMwr = harAResult.HRMWcResults.FirstOrDefault(x => x.WellIndex == well.WellIndex);
+                            if (harMwr != null)
                             for (int i = 0; i < harMwr.TempData.Count(); i++)  //依次导出荧光数据
                             {
                                 // Points beyond the aligned data length are skipped, so the sheet
@@ -2432,6 +2433,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                         if (harAResult != null)
                         {
                             var harMwr = harAResult.HRMWcResults.FirstOrDefault(x => x.WellIndex == well.WellIndex);
+                            if (harMwr != null)
                             for (int i = 0; i < harMwr.TempData.Count(); i++) //依次导出荧光数据
                             {
                                 // Points beyond the difference data length are skipped, in the
@@ -3220,9 +3222,11 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                 }
             }
 
-            // getAnyData returns null when there are no intensities. Indexing it below then
-            // throws.
+            // getAnyData returns null when there are no intensities. The table then keeps only its
+            // header columns.
             ObservableCollection<SingleFlrLine>[,] anyData = getAnyData(_exper);
+            if (anyData == null)
+                return dataTable;
 
             int count = 0;
             for (int i = 0; i < _exper.Plate.PlateType.WellCount; ++i)
@@ -3679,6 +3683,11 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                 }
 
                 ObservableCollection<SingleFlrLine>[,] anyData = getAnyData(_exper);
+                if (anyData == null)
+                {
+                    this.DataTable.Add(dataTable);
+                    continue;
+                }
                 // stages is read but not used. Every cycle of the analysed Ct data is written.
                 var stages = _exper.Analysis.Setting.CtSetting.UsedStages;
                 int count = 0;

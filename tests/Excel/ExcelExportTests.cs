@@ -176,6 +176,12 @@ namespace Qualero.LineGene.Tests.Excel
             var difference = Table(Rows(wb, Text(ExperExportItems.HRMDifference)));
             Assert.Equal(a1.DifferenceData.First().ToString("f2"), difference[0]["Difference"]);
             Assert.Equal(new[] { "A1", "A8" }, new[] { difference.First()["Well"], difference.Last()["Well"] });
+
+            // A well with a task but no HRM result is left out of the aligned and difference data.
+            exper.Analysis.Result.HRMResult.AssayResults.Find("HRM1", 0).HRMWcResults.RemoveAll(x => x.WellIndex == 7);
+            wb = Open(ExportAll(exper));
+            Assert.Equal("A7", Table(Rows(wb, Text(ExperExportItems.HRMAligned))).Last()["Well"]);
+            Assert.Equal("A7", Table(Rows(wb, Text(ExperExportItems.HRMDifference))).Last()["Well"]);
         }
 
         [Fact]
