@@ -90,7 +90,7 @@ namespace Qualero.LineGene.View.UI.Common
             _border.BorderBrush = new SolidColorBrush(Colors.DeepSkyBlue);
             _border.BorderThickness = new Thickness(1.5, 1.5, 1.5, 1.5);
 
-            AdornedElement.RenderSize = _border.RenderSize;
+            AdornedElement.RenderSize = new Size(width, height);
             this.Cursor = Cursors.SizeAll;
         }
 
