@@ -30,6 +30,7 @@ namespace Qualero.LineGene.View.UI.Common {
                             var initDocumentName = ExperimentFileHelper.GetSaveFileName(doc.Experiment);
                             return doc.SaveAs(initDocumentName);
                         }
+                        return false;
                     } else {
                         var expr = doc.ExperimentViewModel.Experiment;
                         // IsNeedAnalyzeAgain is overridden only for the saved file and restored in
@@ -60,8 +61,7 @@ namespace Qualero.LineGene.View.UI.Common {
                             expr.Analysis.IsNeedAnalyzeAgain = tempIsNeedAnalyzeAgain;
                         }
                     }
-                    // Reached with no save when the path is empty and saveAsIfPathNotExists is
-                    // false, so the experiment branch reports true in that case.
+                    // Reached only after the file at the existing path was written.
                     return true;
                 } else if (doc.StudyViewModel != null) {
                     if (string.IsNullOrEmpty(doc.FilePath)) {
@@ -148,7 +148,8 @@ namespace Qualero.LineGene.View.UI.Common {
                     var result = Qualero.LineGene.MsgBoxHelper.MsgBox.ShowYesNoCancel(
                         I18nHelper.GetMessage("ConfirmSaveBeforeCloseA", fileName));
                     if (result == MsgBoxResult.Yes) {
-                        return doc.Save();
+                        if (!doc.Save())
+                            return false;
                     } else if (result == MsgBoxResult.Cancel) {
                         return false;
                     }
