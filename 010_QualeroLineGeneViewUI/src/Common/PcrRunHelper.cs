@@ -133,6 +133,7 @@ namespace Qualero.LineGene.View.UI.Common
             }
             if (RunExperimentController.IsBusy)
             {
+                RunExperimentManager.Instance.IsRunRequired = false;
                 return;
             }
             this.connect(failedCallback);
@@ -419,6 +420,7 @@ namespace Qualero.LineGene.View.UI.Common
             }
             catch (Exception exp)
             {
+                MainPage.StopBusy();
                 MsgBox.ShowError(exp.Message);
                 return;
             }
@@ -443,6 +445,12 @@ namespace Qualero.LineGene.View.UI.Common
             var exper = Document.Experiment;
 
             RunExperimentManager.Instance.FireOnRunCompleted();
+            if (e.Error != null)
+            {
+                AppCommon.Logger.Error(e.Error);
+                MsgBox.ShowError(e.Error.Message);
+                return;
+            }
             PageGroup pageGroup = Document.PcrPageNavigator.GetPageGroup(UIConsts.GroupName_Analysis);
 
             bool isEnableAnalysis = exper.HasResult();
@@ -619,9 +627,9 @@ namespace Qualero.LineGene.View.UI.Common
 
             if (AppHelper.IsOnlineMode)
             {
-                // Both operands are the same flag, so this branch depends on IsPadSimpleMode
-                // alone.
-                if (AppHelper.IsPadSimpleMode || AppHelper.IsPadSimpleMode)
+                // Auto-login and instrument connect apply when started from the Metro UI or in
+                // pad simple mode.
+                if (AppHelper.IsStartupFromMetroUI || AppHelper.IsPadSimpleMode)
                 {
                     if (!UpperService.Current.IsConnected ||
                         UpperService.CurrentUserSet.UserInfo == null || string.IsNullOrEmpty(UpperService.CurrentUserSet.UserInfo.UserName))
