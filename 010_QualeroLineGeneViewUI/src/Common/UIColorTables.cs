@@ -39,6 +39,11 @@ namespace Qualero.LineGene.View.UI.Common
             /// Selected is readonly and is not taken from the shared table.
             /// </summary>
             public static readonly System.Windows.Media.Color Selected = System.Windows.Media.Colors.Blue;
+
+            static Genotype()
+            {
+                System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(UIColorTables).TypeHandle);
+            }
         }
     }
 }
