@@ -446,9 +446,9 @@ namespace Qualero.LineGene.View.UI.Controls
                 return true;
             }
 
-            // The unboxing cast throws when no stage is selected, which happens when the saved
-            // stages matched none of the analyzable stage lists at Initialize.
-            KeyValuePair<int[], string> usedStage = (KeyValuePair<int[], string>)cmbUsedStages.SelectedItem;
+            // When no stage is selected, which happens when the saved stages matched none of the
+            // analyzable stage lists at Initialize, the saved stages are kept.
+            KeyValuePair<int[], string> usedStage = cmbUsedStages.SelectedItem is KeyValuePair<int[], string> ? (KeyValuePair<int[], string>)cmbUsedStages.SelectedItem : new KeyValuePair<int[], string>(_ctSetting.UsedStages, null);
             if (!ArrayHelper.AreEqual(usedStage.Key, _ctSetting.UsedStages))
             {
                 return true;
@@ -475,7 +475,7 @@ namespace Qualero.LineGene.View.UI.Controls
         public void AcceptChange()
         {
             String name = cmbAlgorithmNames.SelectedValue as string;
-            KeyValuePair<int[], string> usedStage = (KeyValuePair<int[], string>)cmbUsedStages.SelectedItem;
+            KeyValuePair<int[], string> usedStage = cmbUsedStages.SelectedItem is KeyValuePair<int[], string> ? (KeyValuePair<int[], string>)cmbUsedStages.SelectedItem : new KeyValuePair<int[], string>(_ctSetting.UsedStages, null);
             _ctSetting.AlgorithmName = name; 
             _ctSetting.UsedStages = usedStage.Key;
 
