@@ -65,17 +65,13 @@ namespace Qualero.LineGene.View.UI.Controls
             // Fewer than two points draw nothing.
             if (points.Count < 2) { return; }
 
-            if (points[points.Count - 1].Equals(points[0]))
-            {
-                points.Add(points[0]);
-            }
-
-            // WPF fills an open figure as if it were closed, so the area fills even when the last
-            // point is not the first.
+            // The figure is closed, so the edge back to the first point is stroked too, without
+            // adding that point to the list.
             pathLines = new PathGeometry();
             pathLines.Figures.Clear();
             PathFigure pth1 = new PathFigure();
             pth1.StartPoint = points[0];
+            pth1.IsClosed = true;
             for (int i = 1; i < points.Count; i++)
             {
                 pth1.Segments.Add(new LineSegment(points[i], true));
