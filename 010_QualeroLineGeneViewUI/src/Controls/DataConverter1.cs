@@ -28,7 +28,7 @@ namespace Qualero.LineGene.View.UI.Controls
             {
                 // Edited text is reformatted with the same one-place pattern, and any comma
                 // becomes a dot.
-                return double.Parse(value == null ? null : value.ToString()).ToString("0.#").Replace(",", ".");
+                return double.Parse((value == null ? null : value.ToString()).Replace(",", "."), CultureInfo.InvariantCulture).ToString("0.#", CultureInfo.InvariantCulture).Replace(",", ".");
             }
             return value;
         }
