@@ -26,7 +26,7 @@ namespace Qualero.LineGene.View.UI.Controls
             if (!string.IsNullOrEmpty(value == null ? null : value.ToString()) && AppHelper.Config.Setting.LangName == I18nHelper.RU)
             {
                 // Edited text is reformatted to one decimal place with a dot separator.
-                return double.Parse(value == null ? null : value.ToString()).ToString("0.0").Replace(",", ".");
+                return double.Parse(value.ToString().Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture).ToString("0.0").Replace(",", ".");
             }
             return value;
         }
