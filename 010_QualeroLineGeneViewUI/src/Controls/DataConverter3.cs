@@ -27,7 +27,7 @@ namespace Qualero.LineGene.View.UI.Controls
             if (!string.IsNullOrEmpty(value == null ? null : value.ToString()) && AppHelper.Config.Setting.LangName == I18nHelper.RU)
             {
                 // Edited text is reformatted to two decimal places with a dot separator.
-                return double.Parse(value == null ? null : value.ToString()).ToString("0.00").Replace(",", ".");
+                return double.Parse(value.ToString().Replace(",", "."), CultureInfo.InvariantCulture).ToString("0.00").Replace(",", ".");
             }
             return value;
         }
