@@ -25,7 +25,7 @@ namespace Qualero.LineGene.View.UI.Controls
             if (!string.IsNullOrEmpty(value == null ? null : value.ToString()) && AppHelper.Config.Setting.LangName == I18nHelper.RU)
             {
                 // Edited text is reformatted with up to two decimals and a dot separator.
-                return double.Parse(value == null ? null : value.ToString()).ToString("0.##").Replace(",", ".");
+                return double.Parse((value == null ? null : value.ToString()).Replace(",", "."), CultureInfo.InvariantCulture).ToString("0.##", CultureInfo.InvariantCulture).Replace(",", ".");
             }
             return value;
         }
