@@ -102,7 +102,7 @@ namespace Qualero.LineGene.View.UI.Views
                 string template = null;
                 // A null template lets GetTemplateNames pick one and hand it back through the ref
                 // argument, which then becomes the selection.
-                if (Experiment != null && Experiment.Report.Setting.DefaultTemplateName != null) 
+                if (Experiment != null && Experiment.Report.Setting != null && Experiment.Report.Setting.DefaultTemplateName != null) 
                 {
                     template = Experiment.Report.Setting.DefaultTemplateName;
 
@@ -371,7 +371,7 @@ namespace Qualero.LineGene.View.UI.Views
                     }
                     set
                     {
-                        if (Experiment != null)
+                        if (Experiment != null && Experiment.Report.Setting != null)
                         {
                            Experiment.Report.Setting.IsPrintOneAssayPerReport = value;
                         }
