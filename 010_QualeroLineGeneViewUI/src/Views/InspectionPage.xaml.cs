@@ -398,7 +398,7 @@ namespace Qualero.LineGene.View.UI.Views
                         return;
                     
                     DataRow row = getDataRow(ecw.ReportSampleDetectorItem.SampleId, ecw.ReportSampleDetectorItem.DetectorName);
-                    if ( row != null)
+                    if ( row != null && row["Assays"] is AqReportAssayModel[])
                     {
                         //change this row item's assays' isPrinted state.
                         AqReportAssayModel[] assays = (AqReportAssayModel[])row["Assays"];

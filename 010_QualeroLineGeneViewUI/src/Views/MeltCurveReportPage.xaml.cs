@@ -379,7 +379,8 @@ namespace Qualero.LineGene.View.UI.Views
                 }
                 else
                 {
-                    SetRowPrintSelected(rowView, null);
+                    if (rowView != null)
+                        SetRowPrintSelected(rowView, null);
                 }
             }
         }
@@ -403,7 +404,7 @@ namespace Qualero.LineGene.View.UI.Views
                     return;
                 }
                 var rowView = getDataRow(cellWrap.ReportSampleDetectorItem.SampleId, cellWrap.ReportSampleDetectorItem.DetectorName);
-                if (rowView != null)
+                if (rowView != null && rowView["Assays"] is AqReportAssayModel[])
                 {
                     var assays = (AqReportAssayModel[])rowView["Assays"];
                     foreach (var assay in assays)
