@@ -230,8 +230,8 @@ namespace Qualero.LineGene.View.UI.Views
             // strTemp is read as "name-low,high": the text after the last '-' is split on ','. For
             // "HPV-78.5,82" the window is 78.5 to 82; a name containing '-' still works because
             // only the last part is parsed.
-            double LTempRange = Convert.ToDouble(strTemp.Split('-').Last().Split(',').First());
-            double HTempRange = Convert.ToDouble(strTemp.Split('-').Last().Split(',').Last());
+            double LTempRange = Convert.ToDouble(strTemp.Split('-').Last().Split(',').First(), System.Globalization.CultureInfo.InvariantCulture);
+            double HTempRange = Convert.ToDouble(strTemp.Split('-').Last().Split(',').Last(), System.Globalization.CultureInfo.InvariantCulture);
 
             if (mRes != null)
             {

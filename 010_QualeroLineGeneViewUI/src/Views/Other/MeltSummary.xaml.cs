@@ -17,6 +17,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -120,6 +121,10 @@ namespace Qualero.LineGene.View.UI.Views.Other
             }
             foreach (Well well2 in wellsa)
             {
+                if (well2 == null)
+                {
+                    continue;
+                }
                 AssayTask[] assayTasks = well2.Tasks.SelectMany((DetectorTask x) => x.AssayTasks).ToArray();
                 // Wells without assay tasks produce no rows at all.
                 if (assayTasks.Length == 0)
@@ -253,8 +258,8 @@ namespace Qualero.LineGene.View.UI.Views.Other
         /// </summary>
         private string GetMeltPeakTemp(MeltAssayResult mRes, AssayTask task, string strTemp, Well well)
         {
-            double num = Convert.ToDouble(strTemp.Split(new char[] { '-' }).Last<string>().Split(new char[] { ',' }).First<string>());
-            double num1 = Convert.ToDouble(strTemp.Split(new char[] { '-' }).Last<string>().Split(new char[] { ',' }).Last<string>());
+            double num = Convert.ToDouble(strTemp.Split(new char[] { '-' }).Last<string>().Split(new char[] { ',' }).First<string>(), CultureInfo.InvariantCulture);
+            double num1 = Convert.ToDouble(strTemp.Split(new char[] { '-' }).Last<string>().Split(new char[] { ',' }).Last<string>(), CultureInfo.InvariantCulture);
             if (mRes == null)
             {
                 return string.Empty;
