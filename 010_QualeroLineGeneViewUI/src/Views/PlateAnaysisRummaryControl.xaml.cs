@@ -237,6 +237,10 @@ namespace Qualero.LineGene.View.UI.Views
             {
                 bool jugeResult = false;
                 var wellResult = mRes.WcResults.FirstOrDefault(w => w.ChannelIndex == task.Assay.ChannelIndex && w.WellIndex == well.WellIndex);
+                if (wellResult == null)
+                {
+                    return string.Empty;
+                }
 
                 // Only the first ValidPeakCount peaks are considered; the first one inside the
                 // window (bounds inclusive) decides the result, formatted to one decimal, e.g.
