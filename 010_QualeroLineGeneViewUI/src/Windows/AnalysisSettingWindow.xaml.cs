@@ -66,15 +66,15 @@ namespace Qualero.LineGene.View.UI.Windows
             if (IsSettingsChanged())
             {
                 var ret = MsgBoxHelper.MsgBox.ShowYesNo(I18nHelper.GetMessage("AnalysisSettingWindow.SettingHasChangedSureToExitWithOutSave"));
-                if (ret == MsgBoxResult.No)
+                if (ret == MsgBoxResult.Yes)
                 {
-                    // Answering No sets a false result and lets the close continue; Cancel keeps
-                    // the window open; Yes closes without a result being set here.
+                    // Answering Yes sets a false result and lets the close continue; any other
+                    // answer keeps the window open.
                     this.DialogResult = false;
                 }
-                else if(ret== MsgBoxResult.Cancel)
+                else
                 {
-                    // Only Cancel stops the close; the dialog keeps all pending edits.
+                    // Any answer other than Yes stops the close; the dialog keeps all pending edits.
                     e.Cancel = true;
                 }
             }
