@@ -98,13 +98,14 @@ namespace Qualero.LineGene.View.UI.Windows
         }
 
         /// <summary>
-        /// Only digits, Back, Delete, Left, Right, Escape and Return get through, and only with no
-        /// modifier held. Tab, the decimal point and the minus sign are blocked too.
+        /// Only digits, the decimal point, Back, Delete, Left, Right, Escape and Return get through,
+        /// and only with no modifier held. Tab and the minus sign are blocked too.
         /// </summary>
         protected override void OnPreviewKeyDown(KeyEventArgs e)
         {
             if ((e.Key >= Key.D0 && e.Key <= Key.D9) || (e.Key >= Key.NumPad0 && e.Key <= Key.NumPad9) || e.Key == Key.Back || e.Key == Key.Delete || e.Key == Key.Left 
-                || e.Key == Key.Right || e.Key == Key.Escape || e.Key == Key.Return)
+                || e.Key == Key.Right || e.Key == Key.Escape || e.Key == Key.Return
+                || e.Key == Key.OemPeriod || e.Key == Key.Decimal)
             {
                 if (e.KeyboardDevice.Modifiers != 0)
                 {
