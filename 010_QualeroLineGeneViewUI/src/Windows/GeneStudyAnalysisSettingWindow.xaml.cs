@@ -188,8 +188,7 @@ namespace Qualero.LineGene.View.UI.Windows
         #endregion
 
         /// <summary>
-        /// Answering Yes closes without saving; Cancel keeps the window open. A No answer still
-        /// lets the close go ahead.
+        /// Answering Yes closes without saving; any other answer keeps the window open.
         /// </summary>
         private void GeneStudyAnalysisSettingWindow_Closing(object sender, CancelEventArgs e)
         {
@@ -200,7 +199,7 @@ namespace Qualero.LineGene.View.UI.Windows
                 {
                     this.DialogResult = false;
                 }
-                else if (r == MsgBoxResult.Cancel)
+                else
                 {
                     e.Cancel = true;
                     return;
