@@ -45,6 +45,12 @@ namespace Qualero.LineGene.View.UI.Windows
                     I18nHelper.GetMessage("SearchInstrumentWindow.ConfirmStopSearchThenQuit"));
                 if (result == MsgBoxResult.OK)
                 {
+                    var cancel = _cancelSearch;
+                    if (cancel != null)
+                        cancel.Cancel = true;
+                }
+                else
+                {
                     e.Cancel = true;
                 }
             }
@@ -94,6 +100,13 @@ namespace Qualero.LineGene.View.UI.Windows
         {
             spSearchPanel.Visibility = Visibility.Collapsed;
             txbSearchCmp.Visibility = Visibility.Visible;
+            _cancelSearch = null;
+
+            if (e.Error != null)
+            {
+                txbSearchResult.Text = e.Error.Message;
+                return;
+            }
 
             // In online mode the results come in one batch from the server rather than through
             // progress reports, so the list is rebuilt here.
@@ -109,9 +122,8 @@ namespace Qualero.LineGene.View.UI.Windows
                 }
             }
 
-            // Reports zero when no online result exists. This happens in offline mode and after a
-            // stop.
-            if (_onlineInstruments == null)
+            // Reports zero when an online search has no result, for example after a stop.
+            if (AppHelper.IsOnlineMode && _onlineInstruments == null)
                 txbSearchResult.Text = I18nHelper.GetMessage("SearchInstrumentWindow.SearchFinishedA", 0);
             else
                 txbSearchResult.Text = I18nHelper.GetMessage("SearchInstrumentWindow.SearchFinishedA", _availableInstruments.Count);
@@ -135,8 +147,10 @@ namespace Qualero.LineGene.View.UI.Windows
         {
             if (AppHelper.IsOnlineMode)
             {
-                _onlineInstruments = UpperService.Current.RunExperServProvider.GetAvailableInstruments(true);
-                // Reset to null to signal to btnStopSearch_Click that the search has ended.
+                var cancel = _cancelSearch;
+                var found = UpperService.Current.RunExperServProvider.GetAvailableInstruments(true);
+                _onlineInstruments = (cancel != null && cancel.Cancel) ? null : found;
+                // Reset to null to signal that the search has ended.
                 _cancelSearch = null;
             }
             else
@@ -199,11 +213,10 @@ namespace Qualero.LineGene.View.UI.Windows
 
         private void btnStopSearch_Click(object sender, RoutedEventArgs e)
         {
-            // doSearch sets _cancelSearch to null once the enumeration returns. This loop waits
-            // for that before clearing the online results.
-            _cancelSearch.Cancel = true;
-            while(_cancelSearch != null)
-                System.Threading.Thread.Sleep(10);
+            // doSearch discards the online results of a stopped search when the call returns.
+            var cancel = _cancelSearch;
+            if (cancel != null)
+                cancel.Cancel = true;
 
             _onlineInstruments = null;
         }
