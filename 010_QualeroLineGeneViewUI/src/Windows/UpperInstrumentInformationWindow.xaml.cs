@@ -10,7 +10,7 @@ namespace Qualero.LineGene.View.UI.Windows
     /// </summary>
     public partial class UpperInstrumentInformationWindow : Window
     {
-        public UpperInstrumentInformationWindow()
+        public UpperInstrumentInformationWindow() : this(false)
         {//主程序页面不需要传参
         }
 
