@@ -290,7 +290,6 @@ namespace Qualero.LineGene.View.UI.Views
                 foreach (AssayTaskType tasktype in usedTaskType) selectedTaskTypes.Add(tasktype);
             }
 
-            //fix bug 5179
             if (!(keepSelection && uncheckCount == usedDyes.Length)
                 || !(this.spDye.Children.Count == usedDyes.Length))
             {

@@ -226,7 +226,6 @@ namespace Qualero.LineGene.View.UI.Windows
                 cbThresholdAndBaseline.IsChecked = false;
             }
 
-            //Bug #3307
             if (experiment.RunState == RunStatus.Finished
                  && experiment.Properties.ExperimentType== ExperimentType.Lgsnp
                  && experiment.Analysis.Setting.SnpSetting.DetectorSettings[0].DataKind == SnpAnalysisDataKind.ManualTSV)
