@@ -1,12 +1,3 @@
-namespace Qualero.LineGene.View.Excel
-{
-    /// <summary>
-    /// The Excel namespace that the export imports; the writers themselves are in
-    /// <see cref="Qualero.LineGene.View.Commons.Util.NPOIHelper"/> and <see cref="Qualero.LineGene.View.Commons.Util.ExcelHelper"/>.
-    /// </summary>
-    internal static class ExcelFileFormat
-    {
-        /// <summary>Workbooks are written in the Excel 97-2003 format.</summary>
-        public const string Extension = ".xls";
-    }
-}
+// A namespace that the export imports but from which it uses nothing; the writers themselves are
+// in Qualero.LineGene.View.Commons.Util (NPOIHelper, ExcelHelper).
+namespace Qualero.LineGene.View.Excel { }
