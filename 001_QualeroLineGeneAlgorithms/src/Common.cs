@@ -20,17 +20,17 @@ namespace Qualero.LineGene.Algorithms
         /// flat curve of value 10 stays 10 at every index. Curves with fewer than 10 points are
         /// returned unchanged, as the same instance.
         /// </summary>
-        internal static Curve A1018(Curve curve)
+        internal static Curve Smooth5Point(Curve curve)
         {
-            double[] co_A1018_5_0 = new double[5] { 31, 9, -3, -5, 3 };
-            double[] co_A1018_5_1 = new double[5] { 9, 13, 12, 6, -5 };
-            double[] co_A1018_5 = new double[5] { -3, 12, 17, 12, -3 };
-            double[] co_A1018_5_3 = new double[5] { -5, 6, 12, 13, 9 };
-            double[] co_A1018_5_4 = new double[5] { 3, -5, -3, 9, 31 };
+            double[] kernel0 = new double[5] { 31, 9, -3, -5, 3 };
+            double[] kernel1 = new double[5] { 9, 13, 12, 6, -5 };
+            double[] kernel2 = new double[5] { -3, 12, 17, 12, -3 };
+            double[] kernel3 = new double[5] { -5, 6, 12, 13, 9 };
+            double[] kernel4 = new double[5] { 3, -5, -3, 9, 31 };
 
             // The offset is reassigned for every point, so this initial value is only a default;
             // it must match the row chosen, or the window would read outside the list.
-            var A1018_n = 2;//中心方向5点平滑从开始向后数第三个点开始，卷积方向：-2,-1,0,1,2
+            var windowOffset = 2;//中心方向5点平滑从开始向后数第三个点开始，卷积方向：-2,-1,0,1,2
             var N = curve.CurvePoint.Count;
             if (N < 10)
                 return curve;
@@ -47,36 +47,36 @@ namespace Qualero.LineGene.Algorithms
                 switch (i)
                 {
                     case 0:
-                        co = co_A1018_5_0;
-                        A1018_n = 0;
+                        co = kernel0;
+                        windowOffset = 0;
                         break;
                     case 1:
-                        co = co_A1018_5_1;
-                        A1018_n = 1;
+                        co = kernel1;
+                        windowOffset = 1;
                         break;
                     default:
                         if (i == N - 2)
                         {
-                            co = co_A1018_5_3;
-                            A1018_n = 3;
+                            co = kernel3;
+                            windowOffset = 3;
                         }
                         else if (i == N - 1)
                         {
-                            co = co_A1018_5_4;
-                            A1018_n = 4;
+                            co = kernel4;
+                            windowOffset = 4;
                         }
                         else
                         {
-                            co = co_A1018_5;
-                            A1018_n = 2;
+                            co = kernel2;
+                            windowOffset = 2;
                         }
                         break;
                 }
                 for (int j = 0; j < 5; j++)
                 {
-                    // Window start is i - A1018_n, so at i = 0 the offset 0 reads points 0..4, and
+                    // Window start is i - windowOffset, so at i = 0 the offset 0 reads points 0..4, and
                     // at i = N-1 the offset 4 reads N-5..N-1; indexes never leave the list.
-                    dot.Y += curve.CurvePoint[i - A1018_n + j].Y * co[j];
+                    dot.Y += curve.CurvePoint[i - windowOffset + j].Y * co[j];
                 }
                 dot.Y /= 35;
                 normal_curve.CurvePoint.Add(dot);
@@ -127,7 +127,7 @@ namespace Qualero.LineGene.Algorithms
                 Dot dot = new Dot
                 {
                     X = begin,
-                    Y = A1014(x[k], x[k + 1], x[k + 2], y[k], y[k + 1], y[k + 2], begin)
+                    Y = QuadraticInterpolate(x[k], x[k + 1], x[k + 2], y[k], y[k + 1], y[k + 2], begin)
                 };
                 insert_curve.CurvePoint.Add(dot);
                 begin += interval;
@@ -140,7 +140,7 @@ namespace Qualero.LineGene.Algorithms
         /// product times a sum so each term divides by (x - xi); the exact-match checks come first
         /// because that form would divide by zero at a node. The three nodes must be distinct.
         /// </summary>
-        internal static double A1014(double x0, double x1, double x2, double y0, double y1, double y2, double x)
+        internal static double QuadraticInterpolate(double x0, double x1, double x2, double y0, double y1, double y2, double x)
         {
             if (x == x0)
                 return y0;
@@ -155,20 +155,20 @@ namespace Qualero.LineGene.Algorithms
 
         #region 滤波系列方法
         /// <summary>
-        /// Replaces each Y in place with a least-squares quadratic fitted over 2*num+1 neighbours;
+        /// Replaces each Y in place with a least-squares quadratic fitted over 2*halfWidth+1 neighbours;
         /// the windows near the ends are clamped so they keep full width. The input curve is
         /// mutated and also returned. Curves shorter than the window are left untouched.
         /// </summary>
-        public static Curve Filter(Curve curve, int num)
+        public static Curve Filter(Curve curve, int halfWidth)
         {
             // Each point's fit reads the original values copied into x and y, not the
             // already-updated CurvePoint values, so earlier outputs don't feed later fits.
             double[] ret = new double[3];
             int N = curve.CurvePoint.Count;
-            if (N >= (2 * num + 1))
+            if (N >= (2 * halfWidth + 1))
             {
-                double[] m_X = new double[2 * num + 1];
-                double[] m_Y = new double[2 * num + 1];
+                double[] m_X = new double[2 * halfWidth + 1];
+                double[] m_Y = new double[2 * halfWidth + 1];
                 double[] x = new double[N];
                 double[] y = new double[N];
                 for (int i = 0; i < N; i++)
@@ -178,31 +178,31 @@ namespace Qualero.LineGene.Algorithms
                 }
                 for (int i = 0; i < N; i++)
                 {
-                    if (i < num)
+                    if (i < halfWidth)
                     {
-                        for (int j = 0; j < (2 * num + 1); j++)
+                        for (int j = 0; j < (2 * halfWidth + 1); j++)
                         {
                             m_X[j] = x[j];
                             m_Y[j] = y[j];
                         }
                     }
-                    else if (i >= num && i < (N - num))
+                    else if (i >= halfWidth && i < (N - halfWidth))
                     {
-                        for (int j = 0; j < (2 * num + 1); j++)
+                        for (int j = 0; j < (2 * halfWidth + 1); j++)
                         {
-                            m_X[j] = x[i - num + j];
-                            m_Y[j] = y[i - num + j];
+                            m_X[j] = x[i - halfWidth + j];
+                            m_Y[j] = y[i - halfWidth + j];
                         }
                     }
                     else
                     {
-                        for (int j = 0; j < (2 * num + 1); j++)
+                        for (int j = 0; j < (2 * halfWidth + 1); j++)
                         {
-                            m_X[j] = x[N - 2 * num - 1 + j];
-                            m_Y[j] = y[N - 2 * num - 1 + j];
+                            m_X[j] = x[N - 2 * halfWidth - 1 + j];
+                            m_Y[j] = y[N - 2 * halfWidth - 1 + j];
                         }
                     }
-                    ret = A1022(m_X, m_Y, 2 * num + 1);
+                    ret = FitQuadraticLeastSquares(m_X, m_Y, 2 * halfWidth + 1);
                     // The fitted quadratic is evaluated at the point's own X, even at the edges
                     // where the point is not the window centre.
                     curve.CurvePoint[i].Y = ret[0] + ret[1] * x[i] + ret[2] * x[i] * x[i];
@@ -217,7 +217,7 @@ namespace Qualero.LineGene.Algorithms
         /// are the sums of y, x*y and x²*y. If all x are equal, or there are fewer than 3 distinct
         /// x values, the denominators are zero and the result is NaN or infinite.
         /// </summary>
-        internal static double[] A1022(double[] x, double[] y, int count)
+        internal static double[] FitQuadraticLeastSquares(double[] x, double[] y, int count)
         {
             double[] ret = new double[3];
             double R = 0.0;
@@ -264,19 +264,19 @@ namespace Qualero.LineGene.Algorithms
         /// X)/(N-1). Curves with fewer than 10 points are returned unchanged and not
         /// differentiated.
         /// </summary>
-        internal static Curve A1019(Curve curve)
+        internal static Curve NegatedFirstDerivative5Point(Curve curve)
         {
-            double[] co_A1019_5_0 = new double[5] { -25, 48, -36, 16, -3 };
-            double[] co_A1019_5_1 = new double[5] { -3, -10, 18, -6, 1 };
-            double[] co_A1019_5_2 = new double[5] { 1, -8, 0, 8, -1 };
-            double[] co_A1019_5_3 = new double[5] { -1, 6, -18, 10, 3 };
-            double[] co_A1019_5_4 = new double[5] { 3, -16, 36, -48, 25 };
+            double[] kernel0 = new double[5] { -25, 48, -36, 16, -3 };
+            double[] kernel1 = new double[5] { -3, -10, 18, -6, 1 };
+            double[] kernel2 = new double[5] { 1, -8, 0, 8, -1 };
+            double[] kernel3 = new double[5] { -1, 6, -18, 10, 3 };
+            double[] kernel4 = new double[5] { 3, -16, 36, -48, 25 };
 
-            var A1019_center = 2;//中心方向5点平滑从开始向后数第三个点开始，卷积方向：-2,-1,0,1,2
+            var windowOffset = 2;//中心方向5点平滑从开始向后数第三个点开始，卷积方向：-2,-1,0,1,2
 
-            var A1019_N = curve.CurvePoint.Count;
+            var N = curve.CurvePoint.Count;
 
-            if (A1019_N < 10)
+            if (N < 10)
                 return curve;
 
             // For example, 351 points from 60 to 95 give h = 35/350 = 0.1.
@@ -284,7 +284,7 @@ namespace Qualero.LineGene.Algorithms
 
             Curve normal_curve = new Curve();
             double[] co = null;
-            for (int i = 0; i < A1019_N; i++)
+            for (int i = 0; i < N; i++)
             {
                 Dot dot = new Dot
                 {
@@ -295,34 +295,34 @@ namespace Qualero.LineGene.Algorithms
                 switch (i)
                 {
                     case 0:
-                        co = co_A1019_5_0;
-                        A1019_center = 0;
+                        co = kernel0;
+                        windowOffset = 0;
                         break;
                     case 1:
-                        co = co_A1019_5_1;
-                        A1019_center = 1;
+                        co = kernel1;
+                        windowOffset = 1;
                         break;
                     default:
-                        if (i == A1019_N - 2)
+                        if (i == N - 2)
                         {
-                            co = co_A1019_5_3;
-                            A1019_center = 3;
+                            co = kernel3;
+                            windowOffset = 3;
                         }
-                        else if (i == A1019_N - 1)
+                        else if (i == N - 1)
                         {
-                            co =  co_A1019_5_4;
-                            A1019_center = 4;
+                            co =  kernel4;
+                            windowOffset = 4;
                         }
                         else
                         {
-                            co = co_A1019_5_2;
-                            A1019_center = 2;
+                            co = kernel2;
+                            windowOffset = 2;
                         }
                         break;
                 }
                 for (int j = 0; j < 5; j++)
                 {
-                    dot.Y += curve.CurvePoint[i - A1019_center + j].Y * co[j];
+                    dot.Y += curve.CurvePoint[i - windowOffset + j].Y * co[j];
                 }
                 // The central row {1,-8,0,8,-1}/12h is the standard 5-point difference. The
                 // negation is applied to every point, including the edge rows.
@@ -339,16 +339,16 @@ namespace Qualero.LineGene.Algorithms
         /// is above 17, co is read out of range. The output drops m = (dotNum-1)/2 points at each
         /// end, so its index i matches input index i + m.
         /// </summary>
-        internal static Curve A1020(Curve curve, int dotNum)
+        internal static Curve SavitzkyGolaySecondDerivative(Curve curve, int dotNum)
         {
             int m;
-            double[] co_A1020_5 = new double[6] { 2, -1, -2, -1, 2, 7 };
-            double[] co_A1020_7 = new double[8] { 5, 0, -3, -4, -3, 0, 5, 42 };
-            double[] co_A1020_9 = new double[10] { 28, 7, -8, -17, -20, -17, -8, 7, 28, 462 };
-            double[] co_A1020_11 = new double[12] { 15, 6, -1, -6, -9, -10, -9, -6, -1, 6, 15, 429 };
-            double[] co_A1020_13 = new double[14] { 22, 11, 2, -5, -10, -13, -14, -13, -10, -5, 2, 11, 22, 1001 };
-            double[] co_A1020_15 = new double[16] { 91, 52, 19, -8, -29, -48, -53, -56, -53, -48, -29, -8, 19, 52, 91, 6188 };
-            double[] co_A1020_17 = new double[18] { 40, 25, 12, 1, -8, -15, -20, -23, -24, -23, -20, -15, -8, 1, 12, 25, 40, 3976 };
+            double[] kernel5 = new double[6] { 2, -1, -2, -1, 2, 7 };
+            double[] kernel7 = new double[8] { 5, 0, -3, -4, -3, 0, 5, 42 };
+            double[] kernel9 = new double[10] { 28, 7, -8, -17, -20, -17, -8, 7, 28, 462 };
+            double[] kernel11 = new double[12] { 15, 6, -1, -6, -9, -10, -9, -6, -1, 6, 15, 429 };
+            double[] kernel13 = new double[14] { 22, 11, 2, -5, -10, -13, -14, -13, -10, -5, 2, 11, 22, 1001 };
+            double[] kernel15 = new double[16] { 91, 52, 19, -8, -29, -48, -53, -56, -53, -48, -29, -8, 19, 52, 91, 6188 };
+            double[] kernel17 = new double[18] { 40, 25, 12, 1, -8, -15, -20, -23, -24, -23, -20, -15, -8, 1, 12, 25, 40, 3976 };
 
             var N = curve.CurvePoint.Count;
             // Only the count is checked. A curve of exactly dotNum points yields a single output
@@ -363,31 +363,31 @@ namespace Qualero.LineGene.Algorithms
             switch (dotNum)
             {
                 case 5:
-                    co = co_A1020_5;
+                    co = kernel5;
                     m = 2;
                     break;
                 case 7:
-                    co = co_A1020_7;
+                    co = kernel7;
                     m = 3;
                     break;
                 case 9:
-                    co = co_A1020_9;
+                    co = kernel9;
                     m = 4;
                     break;
                 case 11:
-                    co = co_A1020_11;
+                    co = kernel11;
                     m = 5;
                     break;
                 case 13:
-                    co = co_A1020_13;
+                    co = kernel13;
                     m = 6;
                     break;
                 case 15:
-                    co = co_A1020_15;
+                    co = kernel15;
                     m = 7;
                     break;
                 default:
-                    co = co_A1020_17;
+                    co = kernel17;
                     m = 8;
                     break;
             }
@@ -418,7 +418,7 @@ namespace Qualero.LineGene.Algorithms
         /// accepted so a peak right next to the start is not lost. The window is kept at least ±1
         /// point even when range is smaller than the spacing.
         /// </summary>
-        internal static bool A1027(Curve curve, int i, double range)
+        internal static bool IsLocalMaximum(Curve curve, int i, double range)
         {
             if (i == 0 || i == curve.CurvePoint.Count - 1)
                 return false;
@@ -451,7 +451,7 @@ namespace Qualero.LineGene.Algorithms
         /// i+1 every 0.01 in X. If no sample beats point i, it returns point i's X. Needs 0 &lt; i
         /// &lt; Count-1.
         /// </summary>
-        internal static double A1029(Curve curve, int i)
+        internal static double RefineMaximumX(Curve curve, int i)
         {
             double Maxx = curve.CurvePoint[i].X;
             double Maxy = curve.CurvePoint[i].Y;
@@ -461,7 +461,7 @@ namespace Qualero.LineGene.Algorithms
             for (int j = 0; j < N; j++)
             {
                 double x = curve.CurvePoint[i - 1].X + j * (double)0.01;
-                double y = A1014(curve.CurvePoint[i - 1].X, curve.CurvePoint[i].X, curve.CurvePoint[i + 1].X,
+                double y = QuadraticInterpolate(curve.CurvePoint[i - 1].X, curve.CurvePoint[i].X, curve.CurvePoint[i + 1].X,
                      curve.CurvePoint[i - 1].Y, curve.CurvePoint[i].Y, curve.CurvePoint[i + 1].Y, x);
                 if (y > Maxy)
                 {
@@ -475,16 +475,16 @@ namespace Qualero.LineGene.Algorithms
         /// <summary>
         /// Evaluates the quadratic through points i-1, i and i+1 at x; needs 0 &lt; i &lt; Count-1.
         /// </summary>
-        internal static double A1030(Curve curve, int i, double x)
+        internal static double EvaluateQuadraticAt(Curve curve, int i, double x)
         {
-            return A1014(curve.CurvePoint[i - 1].X, curve.CurvePoint[i].X, curve.CurvePoint[i + 1].X,
+            return QuadraticInterpolate(curve.CurvePoint[i - 1].X, curve.CurvePoint[i].X, curve.CurvePoint[i + 1].X,
                         curve.CurvePoint[i - 1].Y, curve.CurvePoint[i].Y, curve.CurvePoint[i + 1].Y, x);
         }
 
         /// <summary>
         /// Same refinement as the maximum search, returning the X of the smallest sampled value.
         /// </summary>
-        internal static double A1028(Curve curve, int i)
+        internal static double RefineMinimumX(Curve curve, int i)
         {
             double Minx = curve.CurvePoint[i].X;
             double Miny = curve.CurvePoint[i].Y;
@@ -492,7 +492,7 @@ namespace Qualero.LineGene.Algorithms
             for (int j = 0; j < N; j++)
             {
                 double x = curve.CurvePoint[i - 1].X + j * (double)0.01;
-                double y = A1014(curve.CurvePoint[i - 1].X, curve.CurvePoint[i].X, curve.CurvePoint[i + 1].X,
+                double y = QuadraticInterpolate(curve.CurvePoint[i - 1].X, curve.CurvePoint[i].X, curve.CurvePoint[i + 1].X,
                      curve.CurvePoint[i - 1].Y, curve.CurvePoint[i].Y, curve.CurvePoint[i + 1].Y, x);
                 if (y < Miny)
                 {
@@ -507,7 +507,7 @@ namespace Qualero.LineGene.Algorithms
         /// True when point i is a local minimum within ±range; equal neighbours still count. Unlike
         /// the maximum test, the window may include the end points.
         /// </summary>
-        internal static bool A1026(Curve curve, int i, double range)
+        internal static bool IsLocalMinimum(Curve curve, int i, double range)
         {
             if (i == 0 || i == curve.CurvePoint.Count - 1)
                 return false;
@@ -537,15 +537,15 @@ namespace Qualero.LineGene.Algorithms
         /// peak curve resampled at 0.1. Filter mutates the intermediate curves, but those are new
         /// curves from CurveInsert, unless a curve was too short and was passed through unchanged.
         /// </summary>
-        internal static (Curve, Curve) A1010(Curve RawMeltingCurve, MeltParamInfo MeltParamInfo)
+        internal static (Curve, Curve) BuildPeakCurves(Curve RawMeltingCurve, MeltParamInfo MeltParamInfo)
         {
-            var PeakCurve = CurveInsert(Filter(CurveInsert(A1018(A1019(CurveInsert(Filter(CurveInsert(A1018(RawMeltingCurve), MeltParamInfo.StartTemp, MeltParamInfo.EndTemp, 0.1), 15),
+            var PeakCurve = CurveInsert(Filter(CurveInsert(Smooth5Point(NegatedFirstDerivative5Point(CurveInsert(Filter(CurveInsert(Smooth5Point(RawMeltingCurve), MeltParamInfo.StartTemp, MeltParamInfo.EndTemp, 0.1), 15),
                 MeltParamInfo.StartTemp, MeltParamInfo.EndTemp, 0.4))), MeltParamInfo.StartTemp, MeltParamInfo.EndTemp, 0.1), 15), MeltParamInfo.StartTemp, MeltParamInfo.EndTemp, 0.5);
             var PeakCurve0pt1 = CurveInsert(PeakCurve, MeltParamInfo.StartTemp, MeltParamInfo.EndTemp, 0.1);
             return (PeakCurve, PeakCurve0pt1);
         }
 
-        internal static Curve A1010_1(Curve PeakCurve0pt1, MeltParamInfo MeltParamInfo)
+        internal static Curve ResamplePeakCurveHalfDegree(Curve PeakCurve0pt1, MeltParamInfo MeltParamInfo)
         {
            return CurveInsert(PeakCurve0pt1, MeltParamInfo.StartTemp, MeltParamInfo.EndTemp, 0.5);
         }
@@ -555,7 +555,7 @@ namespace Qualero.LineGene.Algorithms
         /// 1 so a tiny or negative end value cannot blow the scale up; e.g. a last raw value of
         /// 2000 turns Y = 50 into 2.5. An empty raw curve returns the peak curve unscaled.
         /// </summary>
-        internal static Curve A1011_1(Curve RawCurve, Curve PeakCurve, MeltParamInfo MeltParamInfo)
+        internal static Curve ScaleToLastRawPercent(Curve RawCurve, Curve PeakCurve, MeltParamInfo MeltParamInfo)
         {
             var Raw_cout = RawCurve.CurvePoint.Count();
             if (Raw_cout == 0)
@@ -586,7 +586,7 @@ namespace Qualero.LineGene.Algorithms
         /// window and noise threshold, and 3 reads peak heights from the 0.1-step curve. It also
         /// clamps MaxTemperature to EndTemp on the shared MeltParamInfo.
         /// </summary>
-        internal static (Curve, List<MeltPeak>) A1011_2(Curve PeakCurve, Curve PeakCurve0pt1, MeltParamInfo MeltParamInfo,int th)
+        internal static (Curve, List<MeltPeak>) FindMeltPeaks(Curve PeakCurve, Curve PeakCurve0pt1, MeltParamInfo MeltParamInfo,int th)
         {
             List<MeltPeak> PeakValues = new List<MeltPeak>();
             int range = 9;
@@ -600,20 +600,20 @@ namespace Qualero.LineGene.Algorithms
             {
                 MeltParamInfo.MaxTemperature = MeltParamInfo.EndTemp;
             }
-            var derivativeCurve = A1020(PeakCurve, range);
+            var derivativeCurve = SavitzkyGolaySecondDerivative(PeakCurve, range);
             var parentCurve = PeakCurve;
             double halfDeviation = 0.5;
             List<Dot> dots = new List<Dot>();
 
             for (int i = 0; i < derivativeCurve.CurvePoint.Count; i++)
             {
-                // The derivative index i maps to parent index i + halfRange, because A1020 drops
+                // The derivative index i maps to parent index i + halfRange, because SavitzkyGolaySecondDerivative drops
                 // halfRange points at the start; the bounds check keeps the three-point quadratic
                 // inside the parent curve.
-                if (A1027(derivativeCurve, i, halfDeviation) && i + halfRange - 1 >= 0 && i + halfRange + 1 < parentCurve.CurvePoint.Count)
+                if (IsLocalMaximum(derivativeCurve, i, halfDeviation) && i + halfRange - 1 >= 0 && i + halfRange + 1 < parentCurve.CurvePoint.Count)
                 {
-                    var Marjincx = A1029(derivativeCurve, i);
-                    var Marjincy = A1030(parentCurve, i + halfRange, Marjincx);
+                    var Marjincx = RefineMaximumX(derivativeCurve, i);
+                    var Marjincy = EvaluateQuadraticAt(parentCurve, i + halfRange, Marjincx);
                     if (th == 3)
                     {
                         var temCuvPot = CalcuPoint(PeakCurve0pt1, Marjincx);
@@ -644,9 +644,9 @@ namespace Qualero.LineGene.Algorithms
                 if ((pv_cout > 0) && (derivativeCurve.CurvePoint[i].X < PeakValues[pv_cout - 1].Tm + halfDeviation))
                     continue;
 
-                if (A1026(derivativeCurve, i, halfDeviation))
+                if (IsLocalMinimum(derivativeCurve, i, halfDeviation))
                 {
-                    var convaveValy = A1028(derivativeCurve, i);
+                    var convaveValy = RefineMinimumX(derivativeCurve, i);
                     var nn = -1;
                     var inter = -1.0;
 
@@ -663,7 +663,7 @@ namespace Qualero.LineGene.Algorithms
                     }
                     if (nn != -1)
                     {
-                        var ith_Marjincy = A1030(parentCurve, i + halfRange, convaveValy);
+                        var ith_Marjincy = EvaluateQuadraticAt(parentCurve, i + halfRange, convaveValy);
                         if (th == 3)
                         {
                             var temCuvPot = CalcuPoint(PeakCurve0pt1, convaveValy);
@@ -740,7 +740,7 @@ namespace Qualero.LineGene.Algorithms
                 RawMeltingCurve.CurvePoint.Add(dot);
             }
 
-            (Curve PeakCurve, Curve PeakCurve0pt1) = A1010(RawMeltingCurve, MeltParamInfo);
+            (Curve PeakCurve, Curve PeakCurve0pt1) = BuildPeakCurves(RawMeltingCurve, MeltParamInfo);
 
             
 
@@ -763,7 +763,7 @@ namespace Qualero.LineGene.Algorithms
                     NormalizationPeakCurveInsert.CurvePoint[i].Y = normalYs[i];
                 var PeakCurve_0pt5 = CurveInsert(NormalizationPeakCurveInsert, MeltParamInfo.StartTemp, MeltParamInfo.EndTemp, 0.5);
 
-                (Curve derivativeCurve, List<MeltPeak> ValuesPairs) = A1011_2(PeakCurve_0pt5, NormalizationPeakCurveInsert, MeltParamInfo, 1);
+                (Curve derivativeCurve, List<MeltPeak> ValuesPairs) = FindMeltPeaks(PeakCurve_0pt5, NormalizationPeakCurveInsert, MeltParamInfo, 1);
                 var derivativeMelt = derivativeCurve;
                 var FinalMelt = PeakCurve_0pt5;
                 var FinalMelt0pt1 = NormalizationPeakCurveInsert;
@@ -772,7 +772,7 @@ namespace Qualero.LineGene.Algorithms
             }
             else
             {
-                (Curve derivativeCurve, List<MeltPeak> ValuesPairs) = A1011_2(PeakCurve, PeakCurve0pt1, MeltParamInfo, 2);
+                (Curve derivativeCurve, List<MeltPeak> ValuesPairs) = FindMeltPeaks(PeakCurve, PeakCurve0pt1, MeltParamInfo, 2);
                 {
 
                     bool isNeg = false;
@@ -787,11 +787,11 @@ namespace Qualero.LineGene.Algorithms
                         // curve returned by this method both use the smoothed values.
                         PeakCurve0pt1.CurvePoint[i].Y = smoothed[i];
                     }
-                    PeakCurve = A1010_1(PeakCurve0pt1, MeltParamInfo);
+                    PeakCurve = ResamplePeakCurveHalfDegree(PeakCurve0pt1, MeltParamInfo);
                     ValuesPairs = new List<MeltPeak>();
                     if (!isNeg)
                     {
-                        (derivativeCurve, ValuesPairs) = A1011_2(PeakCurve, PeakCurve0pt1, MeltParamInfo, 3);
+                        (derivativeCurve, ValuesPairs) = FindMeltPeaks(PeakCurve, PeakCurve0pt1, MeltParamInfo, 3);
                         NoisePeakAnalysis1(ValuesPairs, PeakCurve0pt1, MeltParamInfo);
                         ValuesPairs = FilterPeakValuesByHeights(ValuesPairs);
                     }
