@@ -457,10 +457,10 @@ namespace Qualero.LineGene.Algorithms
             double Maxy = curve.CurvePoint[i].Y;
             // Number of samples across the two spacings; e.g. X from 70.0 to 71.0 gives 100 steps
             // plus 1, which is 101 samples.
-            int N = (int)Math.Round((curve.CurvePoint[i + 1].X - curve.CurvePoint[i - 1].X) / (double)0.01 + 1);
+            int N = (int)Math.Round((curve.CurvePoint[i + 1].X - curve.CurvePoint[i - 1].X) / 0.01 + 1);
             for (int j = 0; j < N; j++)
             {
-                double x = curve.CurvePoint[i - 1].X + j * (double)0.01;
+                double x = curve.CurvePoint[i - 1].X + j * 0.01;
                 double y = QuadraticInterpolate(curve.CurvePoint[i - 1].X, curve.CurvePoint[i].X, curve.CurvePoint[i + 1].X,
                      curve.CurvePoint[i - 1].Y, curve.CurvePoint[i].Y, curve.CurvePoint[i + 1].Y, x);
                 if (y > Maxy)
@@ -488,10 +488,10 @@ namespace Qualero.LineGene.Algorithms
         {
             double Minx = curve.CurvePoint[i].X;
             double Miny = curve.CurvePoint[i].Y;
-            int N = (int)Math.Round((curve.CurvePoint[i + 1].X - curve.CurvePoint[i - 1].X) / (double)0.01 + 1);
+            int N = (int)Math.Round((curve.CurvePoint[i + 1].X - curve.CurvePoint[i - 1].X) / 0.01 + 1);
             for (int j = 0; j < N; j++)
             {
-                double x = curve.CurvePoint[i - 1].X + j * (double)0.01;
+                double x = curve.CurvePoint[i - 1].X + j * 0.01;
                 double y = QuadraticInterpolate(curve.CurvePoint[i - 1].X, curve.CurvePoint[i].X, curve.CurvePoint[i + 1].X,
                      curve.CurvePoint[i - 1].Y, curve.CurvePoint[i].Y, curve.CurvePoint[i + 1].Y, x);
                 if (y < Miny)
@@ -594,8 +594,8 @@ namespace Qualero.LineGene.Algorithms
             // curve survives the cropped edges.
             if (PeakCurve.CurvePoint.Count <= 51)
                 range = 7;
-            // (range-1)/2 is integer division, giving 4 or 3; Round has nothing left to change.
-            int halfRange = (int)Math.Round((double)((range - 1) / 2));
+            // (range-1)/2 is integer division, giving 4 or 3.
+            int halfRange = (range - 1) / 2;
             if (MeltParamInfo.MaxTemperature > MeltParamInfo.EndTemp)
             {
                 MeltParamInfo.MaxTemperature = MeltParamInfo.EndTemp;
