@@ -1029,11 +1029,11 @@ namespace Qualero.LineGene.Algorithms.Commons
                     int n = 0;
                     int chazhibeishu = 100;
                     CalcuSDM(n, chazhibeishu, intensities, ref fixed_more_amp_sdm, ref max_value_index);
-                    bool flag12 = fixed_more_amp_sdm <= CalculateConfig.SDMThreshold;
+                    bool kneeTooEarly = fixed_more_amp_sdm <= CalculateConfig.SDMThreshold;
                     // A knee at or before the configured threshold, or a curve that does not end
                     // above its knee value, counts as no amplification, and the knee is cleared.
-                    bool flag13 = intensities[fixed_more_amp_sdm] >= intensities[Len - 1];
-                    if (flag12 | flag13)
+                    bool noRiseAfterKnee = intensities[fixed_more_amp_sdm] >= intensities[Len - 1];
+                    if (kneeTooEarly | noRiseAfterKnee)
                     {
                         fixed_more_amp_sdm = 0;
                         max_value_index = 0;
@@ -1315,7 +1315,7 @@ namespace Qualero.LineGene.Algorithms.Commons
                 }
                 if (searchStart == 0)
                 {
-                    bool flag = false;
+                    bool foundLocalDip = false;
                     int End = 0;
                     int ParameterX = sdm_index - searchFlag - LCount;
 
@@ -1327,13 +1327,13 @@ namespace Qualero.LineGene.Algorithms.Commons
                         {
                             if (intensities[t] < intensities[t + 1] && intensities[t] < intensities[t - 1])
                             {
-                                flag = true;
+                                foundLocalDip = true;
                                 End = t + 3;
                             }
 
                         }
                     }
-                    if (flag)
+                    if (foundLocalDip)
                     {
                         searchStart = Math.Max(sdm_index - searchFlag, End);
                     }
