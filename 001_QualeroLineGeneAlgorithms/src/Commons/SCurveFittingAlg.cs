@@ -1059,7 +1059,6 @@ namespace Qualero.LineGene.Algorithms.Commons
                             // including after_L1_1.
                             baseline_sd_threshold = CalcuSD(rawIntensities.Skip(before_L1_1).Take(after_L1_1 - before_L1_1).ToArray()) * SDTimes;
                             SD_values_for_threshold.Add(baseline_sd_threshold);
-                            bool flag3 = false;
                         }//SD 阈值计算
                 }
 
