@@ -188,16 +188,16 @@ namespace Qualero.LineGene.Algorithms.Core
 
         /// <summary>
         /// 以差分求导, 返回与 y 等长的数组, 第 i 个值对应第 i 个点.
-        /// flag = true: 一阶中心差分 (两端单侧差分);
-        /// flag = false: 二阶差分 y[i−1] − 2y[i] + y[i+1] (两端取相邻值).
+        /// firstOrder = true: 一阶中心差分 (两端单侧差分);
+        /// firstOrder = false: 二阶差分 y[i−1] − 2y[i] + y[i+1] (两端取相邻值).
         /// </summary>
-        public static double[] CalcuDeriByDiff(double[] y, bool flag)
+        public static double[] CalcuDeriByDiff(double[] y, bool firstOrder)
         {
             int n = y.Length;
             double[] result = new double[n];
             if (n < 2)
                 return result;
-            if (flag)
+            if (firstOrder)
             {
                 result[0] = y[1] - y[0];
                 result[n - 1] = y[n - 1] - y[n - 2];
@@ -350,9 +350,9 @@ namespace Qualero.LineGene.Algorithms.Core
         /// 1) 以最小二乘直线拟合 original − y 并加回 y, 消除平滑/积分带来的整体偏移与漂移;
         /// 2) 残差 original − y 经 n 点滑动平均后, 明显超出其噪声 (2~4 倍) 的部分加回 y (超出越多加回越多),
         ///    使平滑在起跳拐角与平台肩部造成的系统偏差回到原曲线, 而基线噪声不回来;
-        /// 3) flag = true 时, 最陡上升处以后不再下降.
+        /// 3) noDropAfterSteepest = true 时, 最陡上升处以后不再下降.
         /// </summary>
-        public static void PlatformOptimization(double[] original, double[] y, int n, bool flag)
+        public static void PlatformOptimization(double[] original, double[] y, int n, bool noDropAfterSteepest)
         {
             int len = Math.Min(original.Length, y.Length);
             if (len < 4)
@@ -394,7 +394,7 @@ namespace Qualero.LineGene.Algorithms.Core
             }
 
             // 3) 单调
-            if (flag)
+            if (noDropAfterSteepest)
             {
                 int steep = 0;
                 double maxStep = double.MinValue;
@@ -514,10 +514,10 @@ namespace Qualero.LineGene.Algorithms.Core
 
         /// <summary>
         /// 曲线美化: 返回每循环 10 个点 (共 长度·10 个, 第 k 个点在 k·0.1 循环处) 的平滑插值曲线.
-        /// flag = true 时用保单调的分段三次 Hermite 插值 (不产生过冲), 否则用 fmm 三次样条.
+        /// monotone = true 时用保单调的分段三次 Hermite 插值 (不产生过冲), 否则用 fmm 三次样条.
         /// 最后一个循环之后的点保持末值.
         /// </summary>
-        public static double[] QuanBeautify(double[] y, bool flag)
+        public static double[] QuanBeautify(double[] y, bool monotone)
         {
             if (y == null)
                 return new double[0];
@@ -538,7 +538,7 @@ namespace Qualero.LineGene.Algorithms.Core
             double[] b = new double[n];
             double[] c = new double[n];
             double[] d = new double[n];
-            if (flag)
+            if (monotone)
                 MonotoneHermite(y, b, c, d);
             else
                 CppFunction.fmm_spline(n, x, y, b, c, d);
