@@ -250,8 +250,8 @@ namespace Qualero.LineGene.Services
             double defaultMinTem = 0;
             double defaultMaxTem = 0;
             //计算降温的开始和停止温度
-            int num = 0;
-            // num tracks the position of the current stage so the previous stage can be reached
+            int stageIndex = 0;
+            // stageIndex tracks the position of the current stage so the previous stage can be reached
             // when the scan step is the first step.
             foreach (var stage in exper.Program.Stages)
             {
@@ -278,18 +278,18 @@ namespace Qualero.LineGene.Services
                     // step of the preceding stage. With no preceding stage it stays 0.
                     if(i>=0)
                         defaultMinTem = stage.Steps[0].Stage.Steps[i].TargetTemp;//扫描步骤的前一步温度
-                    else if(num>0)
-                        defaultMinTem = exper.Program.Stages[num-1].Steps.Last().TargetTemp;
+                    else if(stageIndex>0)
+                        defaultMinTem = exper.Program.Stages[stageIndex-1].Steps.Last().TargetTemp;
                 }
-                num++;
+                stageIndex++;
             }
-            double step2 = 0.5;//温度范围两端各收缩0.5
+            double edgeShrink = 0.5;//温度范围两端各收缩0.5
             // Example: a range of 60 to 95 becomes 60.5 to 94.5. A range of 1.0 or less is left
             // unshrunk so the bounds cannot cross.
-            if(defaultMaxTem-defaultMinTem>step2*2)
+            if(defaultMaxTem-defaultMinTem>edgeShrink*2)
             {
-                defaultMinTem += step2;
-                defaultMaxTem -= step2;
+                defaultMinTem += edgeShrink;
+                defaultMaxTem -= edgeShrink;
             }
             // Only settings already present get these temperatures and MinTm 50. Settings added
             // below are built by CreateDefaultMeltAssayAnalysisSetting instead.
