@@ -959,22 +959,22 @@ namespace Qualero.LineGene.Services.ExperimentEditHelpers {
 						foreach (var aqAssay in oldReportItem.AqAssays) {
 							allReportedAssay.Add(aqAssay.ChannelIndex);
 						}
-						foreach (var well2 in exper.Plate.Wells) {
-							if (!well2.AreEqual(well) && well2.SampleId == well.SampleId) {
-								var tasks2 = well2.FindAssayTasks(x => x.TaskType == AssayTaskType.Unknown);
-								foreach (var task2 in tasks2) {
+						foreach (var otherWell in exper.Plate.Wells) {
+							if (!otherWell.AreEqual(well) && otherWell.SampleId == well.SampleId) {
+								var otherTasks = otherWell.FindAssayTasks(x => x.TaskType == AssayTaskType.Unknown);
+								foreach (var otherTask in otherTasks) {
 									// Adds assays that another well of the same sample has for
 									// this detector, so the item covers the union of channels.
 									// Example: wells with 3 and 4 targets give 4 entries.
-									if (!allReportedAssay.Contains(task2.ChannelIndex)) {
-										if (task.Detector.Name == task2.Detector.Name) {
-											allReportedAssay.Add(task2.ChannelIndex);
+									if (!allReportedAssay.Contains(otherTask.ChannelIndex)) {
+										if (task.Detector.Name == otherTask.Detector.Name) {
+											allReportedAssay.Add(otherTask.ChannelIndex);
 											if (isAllAssayPrint) {
-												var aqAssay = new AqReportAssayItem { ChannelIndex = task2.Assay.ChannelIndex, IsPrinted = true };
+												var aqAssay = new AqReportAssayItem { ChannelIndex = otherTask.Assay.ChannelIndex, IsPrinted = true };
 												newReportItem.AqAssays.Add(aqAssay);
 											}
 											else {
-												var aqAssay = new AqReportAssayItem { ChannelIndex = task2.Assay.ChannelIndex, IsPrinted = false };
+												var aqAssay = new AqReportAssayItem { ChannelIndex = otherTask.Assay.ChannelIndex, IsPrinted = false };
 												newReportItem.AqAssays.Add(aqAssay);
 											}
 										}
@@ -998,14 +998,14 @@ namespace Qualero.LineGene.Services.ExperimentEditHelpers {
 								newReportItem.AqAssays.Add(aqAssay);
 							}
 						}
-						foreach (var well2 in exper.Plate.Wells) {
-							if (!well2.AreEqual(well) && well2.SampleId == well.SampleId) {
-								var tasks2 = well2.FindAssayTasks(x => x.TaskType == AssayTaskType.Unknown);
-								foreach (var task2 in tasks2) {
-									if (!allAssayDyeSameDetector.Contains(task2.Assay.DyeName)) {
-										if (task.Detector.Name == task2.Detector.Name) {
-											allAssayDyeSameDetector.Add(task2.Assay.DyeName);
-											var aqAssay = new AqReportAssayItem { ChannelIndex = task2.Assay.ChannelIndex, IsPrinted = false };
+						foreach (var otherWell in exper.Plate.Wells) {
+							if (!otherWell.AreEqual(well) && otherWell.SampleId == well.SampleId) {
+								var otherTasks = otherWell.FindAssayTasks(x => x.TaskType == AssayTaskType.Unknown);
+								foreach (var otherTask in otherTasks) {
+									if (!allAssayDyeSameDetector.Contains(otherTask.Assay.DyeName)) {
+										if (task.Detector.Name == otherTask.Detector.Name) {
+											allAssayDyeSameDetector.Add(otherTask.Assay.DyeName);
+											var aqAssay = new AqReportAssayItem { ChannelIndex = otherTask.Assay.ChannelIndex, IsPrinted = false };
 											newReportItem.AqAssays.Add(aqAssay);
 										}
 									}
