@@ -529,14 +529,14 @@ namespace Qualero.LineGene.Services.ExperimentEditHelpers {
 			else if (ExperimentPurpose.IsCrosstalkMeasurement(exper)) {
 				// 1 means a well holds more than one dye, 2 no unknown, 3 no water; the checks run
 				// in that order.
-				int flag=IsValidCrosstalkMeasurement(exper);
-				if (flag == 1) {
+				int problem=GetCrosstalkMeasurementProblem(exper);
+				if (problem == 1) {
 					return new PrepareRunResult(I18nHelper.GetMessage("Setup.AWellCanOnlyBePlacedADye"));
 				}
-				if (flag == 2) {
+				if (problem == 2) {
 					return new PrepareRunResult(I18nHelper.GetMessage("Setup.SetUpPlateDetectorsUnknownProperty"));
 				}
-				if (flag ==3) {
+				if (problem ==3) {
 					return new PrepareRunResult(I18nHelper.GetMessage("Setup.SetUpPlateDetectorsNegativeProperty"));
 				}
 			}
@@ -708,11 +708,11 @@ namespace Qualero.LineGene.Services.ExperimentEditHelpers {
 		}
 
 		/// <summary>
-		/// 是否为有效的交叉串扰测定实验
+		/// 检查交叉串扰测定实验，返回问题代码（0 为有效）
 		/// </summary>
 		/// <param name="exp"></param>
 		/// <returns></returns>
-		private static int IsValidCrosstalkMeasurement(this Experiment exp) {
+		private static int GetCrosstalkMeasurementProblem(this Experiment exp) {
 			//板子上的任意孔，不能放有两种以上染料
 			if (exp.Plate.Wells.Any(x => x.FindAssayTasks(y => true).Count() > 1)) {
 				logger.Warn("A well can only be placed a dye.");
