@@ -512,7 +512,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                 // the cached derivative array.
                 validCount = 0;
                 var wellIdx = well.WellIndex;
-                bool flag = false;
+                bool anyChannelSampled = false;
                 // Derivatives are computed once per channel per well and reused for every raw
                 // point of that well.
                 var MeltWcResultCaches = new Dictionary<int, double[]>();
@@ -530,14 +530,14 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                             continue;
                         }
                         dr[_samplingChannels[channelIdx]] = GetIntensity(prc, channelIdx, wellIdx).ToString("f2");
-                        flag = true;
+                        anyChannelSampled = true;
 
                     }
 
 
-                    // flag is set once per well, outside the point loop. After one point has a
+                    // anyChannelSampled is set once per well, outside the point loop. After one point has a
                     // sampled channel, every later point of that well is written too.
-                    if (flag == false)
+                    if (anyChannelSampled == false)
                     {
                         continue;
                     }
@@ -1572,7 +1572,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                 foreach (var well in wells)
                 {
                     var wellIdx = well.WellIndex;
-                    bool flag = false;
+                    bool anyChannelSampled = false;
 
                     dr = dt.NewRow();
                     foreach (var channel in channels)
@@ -1588,12 +1588,12 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                         // This assumes every exported channel has an entry in _samplingChannels. A
                         // missing key throws.
                         dr[_samplingChannels[channelIdx]] = flrdata.ToString("f2");
-                        flag = true;
+                        anyChannelSampled = true;
                     }
 
                     // A well with no sampled channel at this point is left out rather than written
                     // as an empty row.
-                    if (flag == false)
+                    if (anyChannelSampled == false)
                     {
                         continue;
                     }
@@ -1674,7 +1674,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                 foreach (var well in wells)
                 {
                     var wellIdx = well.WellIndex;
-                    bool flag = false;
+                    bool anyChannelSampled = false;
 
                     dr = dt.NewRow();
                     foreach (var channel in channels)
@@ -1686,10 +1686,10 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                             continue;
                         }
                         dr[_samplingChannels[channelIdx]] = flrdata.ToString("f2");
-                        flag = true;
+                        anyChannelSampled = true;
                     }
 
-                    if (flag == false)
+                    if (anyChannelSampled == false)
                     {
                         continue;
                     }
