@@ -103,29 +103,29 @@ namespace Qualero.LineGene.View.UI.Views.Other
         {
             tbSummary.Clear();
 
-            Well[] wellsa = null;
+            Well[] orderedWells = null;
             // Horizontal keeps the order of Plate.Wells as stored.
             if (rdbHor.IsChecked.GetValueOrDefault())
-                wellsa = Experiment.Plate.Wells.ToArray();
+                orderedWells = Experiment.Plate.Wells.ToArray();
             else
             {
                 // Vertical order puts each well at column * RowCount + row. With 8 rows, X=2 and
                 // Y=3 give slot 19. Slots with no well stay null, and the array must be at least
                 // as large as the highest computed slot.
-                wellsa = new Well[Experiment.GetWellCount()];
+                orderedWells = new Well[Experiment.GetWellCount()];
                 foreach (Well well in Experiment.Plate.Wells)
                 {
-                    System.Drawing.Point context = Experiment.Plate.PlateType.GetWellLocation(well.WellIndex);
-                    wellsa[context.X * Experiment.Plate.PlateType.RowCount + context.Y] = well;
+                    System.Drawing.Point location = Experiment.Plate.PlateType.GetWellLocation(well.WellIndex);
+                    orderedWells[location.X * Experiment.Plate.PlateType.RowCount + location.Y] = well;
                 }
             }
-            foreach (Well well2 in wellsa)
+            foreach (Well well in orderedWells)
             {
-                if (well2 == null)
+                if (well == null)
                 {
                     continue;
                 }
-                AssayTask[] assayTasks = well2.Tasks.SelectMany((DetectorTask x) => x.AssayTasks).ToArray();
+                AssayTask[] assayTasks = well.Tasks.SelectMany(x => x.AssayTasks).ToArray();
                 // Wells without assay tasks produce no rows at all.
                 if (assayTasks.Length == 0)
                 {
@@ -135,7 +135,7 @@ namespace Qualero.LineGene.View.UI.Views.Other
                 for (int k = 0; k < assayTaskArray.Length; k++)
                 {
                     AssayTask task = assayTaskArray[k];
-                    Sample sample = (string.IsNullOrEmpty(well2.SampleId) ? null : Experiment.Samples.FirstOrDefault((Sample x) => x.SampleId == well2.SampleId));
+                    Sample sample = (string.IsNullOrEmpty(well.SampleId) ? null : Experiment.Samples.FirstOrDefault(x => x.SampleId == well.SampleId));
                     // No positive ranges: one row per task. A peak in the quality range gives
                     // Negative, no peak gives UnableJudge, and no quality range at all gives
                     // Negative.
@@ -145,7 +145,7 @@ namespace Qualero.LineGene.View.UI.Views.Other
                         string qualityTemp = task.Assay.QualityTemp;
                         DataRow dataRow = this.tbSummary.NewRow();
                         dataRow[2] = (sample == null ? string.Empty : sample.SampleId);
-                        dataRow[1] = this.Experiment.Plate.GetWellName(well2.WellIndex);
+                        dataRow[1] = this.Experiment.Plate.GetWellName(well.WellIndex);
                         dataRow[3] = task.Assay.GetTargetName();
                         dataRow[4] = (sample == null ? string.Empty : sample.Properties.Get(KnownColumns.Name));
                         if (string.IsNullOrEmpty(qualityTemp))
@@ -154,8 +154,8 @@ namespace Qualero.LineGene.View.UI.Views.Other
                         }
                         else
                         {
-                            string str = this.GetMeltPeakTemp(meltAssayResult, task, qualityTemp, well2);
-                            if (string.IsNullOrEmpty(str))
+                            string qualityPeakTemp = this.GetMeltPeakTemp(meltAssayResult, task, qualityTemp, well);
+                            if (string.IsNullOrEmpty(qualityPeakTemp))
                             {
                                 dataRow[5] = I18nHelper.GetMessage("Report.Melt.UnableJudge");
                             }
@@ -168,80 +168,80 @@ namespace Qualero.LineGene.View.UI.Views.Other
                     }
                     else
                     {
-                        MeltAssayResult meltAssayResult1 = this.getMeltAssayResult(task.Assay.Detector.Name, task.Assay.ChannelIndex);
+                        MeltAssayResult meltAssayResult = this.getMeltAssayResult(task.Assay.Detector.Name, task.Assay.ChannelIndex);
                         // PositiveTemp holds ';'-separated entries of the form "label-low,high".
                         // Each entry produces its own row.
-                        string[] strArrays = task.Assay.PositiveTemp.Split(new char[] { ';' });
-                        string qualityTemp1 = task.Assay.QualityTemp;
-                        if (strArrays.Length > 0)
+                        string[] positiveRanges = task.Assay.PositiveTemp.Split(new char[] { ';' });
+                        string qualityTemp = task.Assay.QualityTemp;
+                        if (positiveRanges.Length > 0)
                         {
                             int num = 0;
-                            for (int i = 0; i < strArrays.Length; i++)
+                            for (int i = 0; i < positiveRanges.Length; i++)
                             {
-                                DataRow item = this.tbSummary.NewRow();
+                                DataRow row = this.tbSummary.NewRow();
                                 // Only the first row of a task carries well and sample id, so
                                 // following rows read as a continuation. num is reset per task, so
                                 // every task of a well repeats the well name.
                                 if (num == 0)
                                 {
-                                    item[2] = (sample == null ? string.Empty : sample.SampleId);
-                                    item[1] = this.Experiment.Plate.GetWellName(well2.WellIndex);
+                                    row[2] = (sample == null ? string.Empty : sample.SampleId);
+                                    row[1] = this.Experiment.Plate.GetWellName(well.WellIndex);
                                     num++;
                                 }
                                 else
                                 {
-                                    item[2] = string.Empty;
-                                    item[1] = string.Empty;
+                                    row[2] = string.Empty;
+                                    row[1] = string.Empty;
                                 }
                                 // Text before the first '-' is the target label. An entry starting
                                 // with '-' has no label and falls back to detector name plus dye
                                 // name.
-                                string str1 = strArrays[i].Split(new char[] { '-' }).First<string>();
-                                if (string.IsNullOrEmpty(str1))
+                                string targetLabel = positiveRanges[i].Split(new char[] { '-' }).First();
+                                if (string.IsNullOrEmpty(targetLabel))
                                 {
-                                    item[3] = string.Concat(task.Assay.Detector.Name, task.Assay.Dye.Name);
+                                    row[3] = string.Concat(task.Assay.Detector.Name, task.Assay.Dye.Name);
                                 }
                                 else
                                 {
-                                    item[3] = string.Concat(task.Assay.Detector.Name, "-", str1);
+                                    row[3] = string.Concat(task.Assay.Detector.Name, "-", targetLabel);
                                 }
-                                item[4] = (sample == null ? string.Empty : sample.Properties.Get(KnownColumns.Name));
-                                string meltPeakTemp = this.GetMeltPeakTemp(meltAssayResult1, task, strArrays[i], well2);
+                                row[4] = (sample == null ? string.Empty : sample.Properties.Get(KnownColumns.Name));
+                                string meltPeakTemp = this.GetMeltPeakTemp(meltAssayResult, task, positiveRanges[i], well);
                                 // Any peak inside the positive range gives Positive. Without one,
                                 // a quality peak gives Negative, and no quality peak gives
                                 // UnableJudge, so the quality range only matters when the positive
                                 // range is empty.
-                                if (string.IsNullOrEmpty(qualityTemp1))
+                                if (string.IsNullOrEmpty(qualityTemp))
                                 {
                                     if (string.IsNullOrEmpty(meltPeakTemp))
                                     {
-                                        item[5] = I18nHelper.GetMessage("Report.Melt.Negative");
+                                        row[5] = I18nHelper.GetMessage("Report.Melt.Negative");
                                     }
                                     else
                                     {
-                                        item[5] = I18nHelper.GetMessage("Report.Melt.Positive");
+                                        row[5] = I18nHelper.GetMessage("Report.Melt.Positive");
                                     }
                                 }
                                 else
                                 {
-                                    string str2 = this.GetMeltPeakTemp(meltAssayResult1, task, qualityTemp1, well2);
+                                    string qualityPeakTemp = this.GetMeltPeakTemp(meltAssayResult, task, qualityTemp, well);
                                     if (string.IsNullOrEmpty(meltPeakTemp))
                                     {
-                                        if (string.IsNullOrEmpty(str2))
+                                        if (string.IsNullOrEmpty(qualityPeakTemp))
                                         {
-                                            item[5] = I18nHelper.GetMessage("Report.Melt.UnableJudge");
+                                            row[5] = I18nHelper.GetMessage("Report.Melt.UnableJudge");
                                         }
                                         else
                                         {
-                                            item[5] = I18nHelper.GetMessage("Report.Melt.Negative");
+                                            row[5] = I18nHelper.GetMessage("Report.Melt.Negative");
                                         }
                                     }
                                     else
                                     {
-                                        item[5] = I18nHelper.GetMessage("Report.Melt.Positive");
+                                        row[5] = I18nHelper.GetMessage("Report.Melt.Positive");
                                     }
                                 }
-                                this.tbSummary.Rows.Add(item);
+                                this.tbSummary.Rows.Add(row);
                             }
                         }
                     }
@@ -258,23 +258,23 @@ namespace Qualero.LineGene.View.UI.Views.Other
         /// </summary>
         private string GetMeltPeakTemp(MeltAssayResult mRes, AssayTask task, string strTemp, Well well)
         {
-            double num = Convert.ToDouble(strTemp.Split(new char[] { '-' }).Last<string>().Split(new char[] { ',' }).First<string>(), CultureInfo.InvariantCulture);
-            double num1 = Convert.ToDouble(strTemp.Split(new char[] { '-' }).Last<string>().Split(new char[] { ',' }).Last<string>(), CultureInfo.InvariantCulture);
+            double low = Convert.ToDouble(strTemp.Split(new char[] { '-' }).Last().Split(new char[] { ',' }).First(), CultureInfo.InvariantCulture);
+            double high = Convert.ToDouble(strTemp.Split(new char[] { '-' }).Last().Split(new char[] { ',' }).Last(), CultureInfo.InvariantCulture);
             if (mRes == null)
             {
                 return string.Empty;
             }
             bool flag = false;
-            MeltWcResult meltWcResult = mRes.WcResults.FirstOrDefault<MeltWcResult>((MeltWcResult w) => w.ChannelIndex == task.Assay.ChannelIndex && w.WellIndex == well.WellIndex);
+            MeltWcResult meltWcResult = mRes.WcResults.FirstOrDefault(w => w.ChannelIndex == task.Assay.ChannelIndex && w.WellIndex == well.WellIndex);
             if (meltWcResult == null)
             {
                 return string.Empty;
             }
             // Only the first ValidPeakCount entries of Peaks are considered. Peaks are tested in
             // stored order, not by height.
-            foreach (MeltPeakInfo meltPeakInfo in meltWcResult.Peaks.Take<MeltPeakInfo>((int)meltWcResult.ValidPeakCount))
+            foreach (MeltPeakInfo meltPeakInfo in meltWcResult.Peaks.Take((int)meltWcResult.ValidPeakCount))
             {
-                if (meltPeakInfo.Temp <= num1 && meltPeakInfo.Temp >= num)
+                if (meltPeakInfo.Temp <= high && meltPeakInfo.Temp >= low)
                 {
                     flag = true;
                     return meltPeakInfo.Temp.ToString("0.#");
