@@ -80,7 +80,7 @@ namespace Qualero.LineGene.View.UI.Controls
         public bool EventActive = false;
         private Qualero.LineGene.Models.AnalysisResult analysisResult;
 
-        private int flag = 0;
+        private int sizeChangedCallCount = 0;
         private int lastTcSelctetIdx = -1;
         private bool _isFirstLoad = true;
         bool isTargetSelectChanged = false;
@@ -1796,16 +1796,16 @@ namespace Qualero.LineGene.View.UI.Controls
 
         /// <summary>
         /// Every plate cell is subscribed here, so one resize of the grid raises this once per
-        /// cell. Only the first call of each round does the work. flag counts the rest and goes
+        /// cell. Only the first call of each round does the work. sizeChangedCallCount counts the rest and goes
         /// back to zero after rowcount * colcount calls, e.g. after 96 calls on an 8 x 12 plate.
         /// </summary>
         public void dg_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            if (flag++ != 0)
+            if (sizeChangedCallCount++ != 0)
             {
-                if (flag == rowcount * colcount)
+                if (sizeChangedCallCount == rowcount * colcount)
                 {
-                    flag = 0;
+                    sizeChangedCallCount = 0;
                 }
                 return;
             }

@@ -72,7 +72,7 @@ namespace Qualero.LineGene.View.UI.Controls
         private Boolean _isWellOmit = false;
         private Boolean _isRunFlrGraph = false;
         public Boolean EventActive = false;
-        private int flag = 0; //dg_SizeChanged只在一轮单元格尺寸变化的第一次处理
+        private int sizeChangedCallCount = 0; //dg_SizeChanged只在一轮单元格尺寸变化的第一次处理
 
         private Boolean _isFirstLoad = true; //控制Loaded事件只在第一次加载时处理
         private Boolean isForMelt = false;
@@ -1296,12 +1296,12 @@ namespace Qualero.LineGene.View.UI.Controls
             // Only the first SizeChanged of a round is handled, and the rest are counted and
             // ignored. Each realized cell raises one event per resize, so the counter wraps at
             // rowcount * colcount. With 8 rows and 12 columns, the 1st event resizes the grid and
-            // the 96th resets flag to 0 for the next round.
-            if (flag++ != 0)
+            // the 96th resets sizeChangedCallCount to 0 for the next round.
+            if (sizeChangedCallCount++ != 0)
             {
-                if (flag == rowcount * colcount)
+                if (sizeChangedCallCount == rowcount * colcount)
                 {
-                    flag = 0;
+                    sizeChangedCallCount = 0;
                 }
                 return;
             }
