@@ -1064,19 +1064,19 @@ namespace Qualero.LineGene.View.UI.Controls
 
             if (dgPlate.SelectedCells.Count() <= 0) return;
 
-            List<int> list = new List<int>();
-            List<int> list2 = new List<int>();
+            List<int> selectedColumns = new List<int>();
+            List<int> selectedRows = new List<int>();
 
             foreach (DataGridCellInfo dgcInfo in dgPlate.SelectedCells)
             {
-                list.Add(dgcInfo.Column.DisplayIndex);
-                list2.Add((dgcInfo.Item as MyRowWellViewModel).RowWellViewModel.RowNumber);
+                selectedColumns.Add(dgcInfo.Column.DisplayIndex);
+                selectedRows.Add((dgcInfo.Item as MyRowWellViewModel).RowWellViewModel.RowNumber);
             }
 
             // The frame covers the bounding box of the selection, not each cell. Columns 2–4 and
             // rows 1–3 give width 3 and height 3, so a scattered selection is framed as one block.
-            int width = list.Max() - list.Min() + 1;
-            int height = list2.Max() - list2.Min() + 1;
+            int width = selectedColumns.Max() - selectedColumns.Min() + 1;
+            int height = selectedRows.Max() - selectedRows.Min() + 1;
 
             AdornerLayer dataGridAdornerLayer = this.dataGridAdornerLayer;
             // The previous frame is taken off the layer first, so only one frame is shown.
@@ -1088,14 +1088,14 @@ namespace Qualero.LineGene.View.UI.Controls
             }
 
             // Nothing is drawn when the top-left cell of the box cannot be found.
-            var firstCell = Qualero.LineGene.View.Commons.Util.DataGridHelper.GetCell(dgPlate, list2.Min(), list.Min());
+            var firstCell = Qualero.LineGene.View.Commons.Util.DataGridHelper.GetCell(dgPlate, selectedRows.Min(), selectedColumns.Min());
             if (firstCell == null)
             {
                 return;
             }
-            Rect selectCellRect = new Rect(new Point(list2.Min(), list.Min()), new Size(width, height));
-            DataGridRow row = Qualero.LineGene.View.Commons.Util.DataGridHelper.GetRow(dgPlate, list2.Min());
-            _adorner = new DragAdorner(row, firstCell, list2.Min(), list.Min(), height, width);
+            Rect selectCellRect = new Rect(new Point(selectedRows.Min(), selectedColumns.Min()), new Size(width, height));
+            DataGridRow row = Qualero.LineGene.View.Commons.Util.DataGridHelper.GetRow(dgPlate, selectedRows.Min());
+            _adorner = new DragAdorner(row, firstCell, selectedRows.Min(), selectedColumns.Min(), height, width);
 
             _adorner.MouseDown += _adorner_MouseDown;
             _adorner.MouseUp += wellCtrlTable_MouseLeftButtonUp;
