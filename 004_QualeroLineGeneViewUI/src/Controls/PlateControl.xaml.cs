@@ -159,15 +159,15 @@ namespace Qualero.LineGene.View.UI.Controls
                 // count column 14. Otherwise only the peak count is hidden.
                 if (IsForMelt)
                 {
-                    setWellInfoShowHidden(7, false);
-                    setWellInfoShowHidden(8, false);
-                    setWellInfoShowHidden(9, false);
-                    setWellInfoShowHidden(10, false);
+                    setWellInfoShowHidden(ColIdxCt, false);
+                    setWellInfoShowHidden(ColIdxCtMean, false);
+                    setWellInfoShowHidden(ColIdxCtSD, false);
+                    setWellInfoShowHidden(ColIdxStdCon, false);
 
-                    setWellInfoShowHidden(11, false);
-                    setWellInfoShowHidden(12, false);
-                    setWellInfoShowHidden(13, false);
-                    setWellInfoShowHidden(14, true);
+                    setWellInfoShowHidden(ColIdxCalCon, false);
+                    setWellInfoShowHidden(ColIdxCalConMean, false);
+                    setWellInfoShowHidden(ColIdxCalConSD, false);
+                    setWellInfoShowHidden(ColIdxPeakCount, true);
                 }
                 else
                 {
@@ -674,23 +674,23 @@ namespace Qualero.LineGene.View.UI.Controls
             if (isFor && !v.isForMelt)
             {
                 v.setWellInfoShowHidden(6, true);
-                v.setWellInfoShowHidden(7, true);
-                v.setWellInfoShowHidden(8, true);
-                v.setWellInfoShowHidden(10, true);
-                v.setWellInfoShowHidden(11, true);
-                v.setWellInfoShowHidden(12, true);
+                v.setWellInfoShowHidden(ColIdxCt, true);
+                v.setWellInfoShowHidden(ColIdxCtMean, true);
+                v.setWellInfoShowHidden(ColIdxStdCon, true);
+                v.setWellInfoShowHidden(ColIdxCalCon, true);
+                v.setWellInfoShowHidden(ColIdxCalConMean, true);
             }
             else
             {
 
                 v.setWellInfoShowHidden(6, false);
-                v.setWellInfoShowHidden(10, false);
-                v.setWellInfoShowHidden(7, false);
-                v.setWellInfoShowHidden(11, false);
-                v.setWellInfoShowHidden(8, false);
-                v.setWellInfoShowHidden(12, false);
+                v.setWellInfoShowHidden(ColIdxStdCon, false);
+                v.setWellInfoShowHidden(ColIdxCt, false);
+                v.setWellInfoShowHidden(ColIdxCalCon, false);
+                v.setWellInfoShowHidden(ColIdxCtMean, false);
+                v.setWellInfoShowHidden(ColIdxCalConMean, false);
             }
-            v.setWellInfoShowHidden(9, !isFor);
+            v.setWellInfoShowHidden(ColIdxCtSD, !isFor);
 
             v.setIsForAnalysis(bool.Parse(args.NewValue.ToString()));
         }
@@ -1350,40 +1350,40 @@ namespace Qualero.LineGene.View.UI.Controls
             }
             else if (IsForAnalysis)
             {
-                dgwellInfo.Columns[7].Visibility = Visibility.Visible;
-                dgwellInfo.Columns[8].Visibility = Visibility.Visible;
-                dgwellInfo.Columns[9].Visibility = Visibility.Visible;
+                dgwellInfo.Columns[ColIdxCt].Visibility = Visibility.Visible;
+                dgwellInfo.Columns[ColIdxCtMean].Visibility = Visibility.Visible;
+                dgwellInfo.Columns[ColIdxCtSD].Visibility = Visibility.Visible;
                 if (IsSNP)
                 {
-                    dgwellInfo.Columns[11].Visibility = Visibility.Collapsed;
-                    dgwellInfo.Columns[10].Visibility = Visibility.Collapsed;
-                    dgwellInfo.Columns[12].Visibility = Visibility.Collapsed;
+                    dgwellInfo.Columns[ColIdxCalCon].Visibility = Visibility.Collapsed;
+                    dgwellInfo.Columns[ColIdxStdCon].Visibility = Visibility.Collapsed;
+                    dgwellInfo.Columns[ColIdxCalConMean].Visibility = Visibility.Collapsed;
                     dgwellInfo.Columns[ColIdxCalConSD].Visibility = Visibility.Collapsed;
                 }
                 else
                 {
-                    dgwellInfo.Columns[11].Visibility = Visibility.Visible;
-                    dgwellInfo.Columns[10].Visibility = Visibility.Collapsed;
-                    dgwellInfo.Columns[12].Visibility = Visibility.Visible;
+                    dgwellInfo.Columns[ColIdxCalCon].Visibility = Visibility.Visible;
+                    dgwellInfo.Columns[ColIdxStdCon].Visibility = Visibility.Collapsed;
+                    dgwellInfo.Columns[ColIdxCalConMean].Visibility = Visibility.Visible;
                     dgwellInfo.Columns[ColIdxCalConSD].Visibility = Visibility.Visible;
                 }
             }
             else
             {
-                dgwellInfo.Columns[7].Visibility = Visibility.Collapsed;
+                dgwellInfo.Columns[ColIdxCt].Visibility = Visibility.Collapsed;
                 if (IsSNP)
                 {
-                    dgwellInfo.Columns[10].Visibility = Visibility.Collapsed;
-                    dgwellInfo.Columns[11].Visibility = Visibility.Collapsed;
+                    dgwellInfo.Columns[ColIdxStdCon].Visibility = Visibility.Collapsed;
+                    dgwellInfo.Columns[ColIdxCalCon].Visibility = Visibility.Collapsed;
                 }
                 else
                 {
-                    dgwellInfo.Columns[10].Visibility = Visibility.Visible;
-                    dgwellInfo.Columns[11].Visibility = Visibility.Visible;
+                    dgwellInfo.Columns[ColIdxStdCon].Visibility = Visibility.Visible;
+                    dgwellInfo.Columns[ColIdxCalCon].Visibility = Visibility.Visible;
                 }
-                dgwellInfo.Columns[7].Visibility = Visibility.Collapsed;
-                dgwellInfo.Columns[12].Visibility = Visibility.Collapsed;
-                dgwellInfo.Columns[9].Visibility = Visibility.Collapsed;
+                dgwellInfo.Columns[ColIdxCt].Visibility = Visibility.Collapsed;
+                dgwellInfo.Columns[ColIdxCalConMean].Visibility = Visibility.Collapsed;
+                dgwellInfo.Columns[ColIdxCtSD].Visibility = Visibility.Collapsed;
                 dgwellInfo.Columns[ColIdxCalConSD].Visibility = Visibility.Collapsed;
             }
         }
