@@ -425,16 +425,16 @@ namespace Qualero.LineGene.View.UI.Windows
                     // The second argument follows the window mode, so deleting from the deleted
                     // view is a different request from deleting an active run. Only a return of 1
                     // counts as success.
-                    int flag = -1;
+                    int deleteResult = -1;
                     if (isDeletedExper)
                     {
-                        flag = UpperService.Current.ExperServProvider.DelExper(myExper.ExperID, true);
+                        deleteResult = UpperService.Current.ExperServProvider.DelExper(myExper.ExperID, true);
                     }
                     else
                     {
-                        flag = UpperService.Current.ExperServProvider.DelExper(myExper.ExperID, false);
+                        deleteResult = UpperService.Current.ExperServProvider.DelExper(myExper.ExperID, false);
                     }
-                    if (flag == 1)
+                    if (deleteResult == 1)
                     {
                         //获取查询条件
                         List<QueryCond> queryConds = QueryCond();
@@ -625,8 +625,8 @@ namespace Qualero.LineGene.View.UI.Windows
                 {
                     // Recover only appears in deleted mode, so the requery below asks for deleted
                     // runs again. The recovered run then leaves the list.
-                    int flag = UpperService.Current.ExperServProvider.RecoverExper(myExper.ExperID);
-                    if (flag == 1)
+                    int recoverResult = UpperService.Current.ExperServProvider.RecoverExper(myExper.ExperID);
+                    if (recoverResult == 1)
                     {
                         List<QueryCond> queryConds = QueryCond();
                         UpperExperQueryCond upperExperQueryCond = new UpperExperQueryCond();
