@@ -21,13 +21,13 @@ namespace Qualero.LineGene.View.UI.Windows
         public UserLoginWindow()
         {
             InitializeComponent();
-            List<string[]> temp = UserManagementHelper.AllUserData();
-            if (temp != null)
+            List<string[]> userRecords = UserManagementHelper.AllUserData();
+            if (userRecords != null)
             {
-                for (int i = 0; i < temp.Count; i++)//先添加
+                for (int i = 0; i < userRecords.Count; i++)//先添加
                 {
-                    string[] array = temp[i];
-                    cmbUpperService.Items.Add(array[0]);
+                    string[] fields = userRecords[i];
+                    cmbUpperService.Items.Add(fields[0]);
 
                 }
             }
