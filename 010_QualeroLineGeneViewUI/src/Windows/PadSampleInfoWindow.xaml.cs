@@ -274,7 +274,7 @@ namespace Qualero.LineGene.View.UI.Windows
             // a match found later overwrites the reset; with no match the fields end up reset.
             foreach (var sample in listSample)
             {
-                if (sample.SampleId != null && tbx.Text.ToString() == sample.SampleId)
+                if (sample.SampleId != null && tbx.Text == sample.SampleId)
                 {
                     foreach (var item in listTextBox)
                     {

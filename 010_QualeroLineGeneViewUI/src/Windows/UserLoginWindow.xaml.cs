@@ -37,12 +37,12 @@ namespace Qualero.LineGene.View.UI.Windows
         }
         private void btnOk_Click(object sender, RoutedEventArgs e)
         {
-            if(cmbUpperService.Text.ToString()==String.Empty)
+            if(cmbUpperService.Text==String.Empty)
             {
                 MsgBoxHelper.MsgBox.ShowWarning(I18nHelper.GetMessage("UserLoginWindow.NoIPEmpty"));
                 return;
             }
-            string addr = cmbUpperService.Text.ToString().Trim();
+            string addr = cmbUpperService.Text.Trim();
             string userName = txtUserName.Text.Trim();
             string password = txtPassword.Password.Trim();
             bool autoLogin = false;
@@ -194,7 +194,7 @@ namespace Qualero.LineGene.View.UI.Windows
             {
                 string[] word = words[i].Split(',');
               
-                if (word[0] == cmbUpperService.Text.ToString()&&word[1]=="AutomaticLogin")
+                if (word[0] == cmbUpperService.Text&&word[1]=="AutomaticLogin")
                 {
                     txtUserName.Text = new EncryptionHelper().DecryptDES(word[2]);
                     txtPassword.Password = new EncryptionHelper().DecryptDES(word[3]);
