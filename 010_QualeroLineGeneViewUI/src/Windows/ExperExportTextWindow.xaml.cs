@@ -40,8 +40,8 @@ namespace Qualero.LineGene.View.UI.Windows
         private void SetOkButtonState()
         {
             // Re-reads the grid each time, so it cannot run before Window_Loaded sets ItemsSource.
-            var array = gridExportItems.ItemsSource as IEnumerable<ExperExportSelectItem>;
-            var selectedItems = array.Where(x => x.IsSelected).ToArray();
+            var items = gridExportItems.ItemsSource as IEnumerable<ExperExportSelectItem>;
+            var selectedItems = items.Where(x => x.IsSelected).ToArray();
             // Per-item files need a non-blank name for every selected item; single-file mode
             // ignores the names.
             if (rdoOneFilePerExportItem.IsChecked.GetValueOrDefault())
@@ -113,9 +113,9 @@ namespace Qualero.LineGene.View.UI.Windows
 
         private void btnOk_Click(object sender, RoutedEventArgs e)
         {
-            var array = gridExportItems.ItemsSource as IEnumerable<ExperExportSelectItem>;
+            var items = gridExportItems.ItemsSource as IEnumerable<ExperExportSelectItem>;
             // Callers read ExportItems only after DialogResult is true.
-            ExportItems = array.Where(x => x.IsSelected).ToArray();
+            ExportItems = items.Where(x => x.IsSelected).ToArray();
 
             //如果是写到专有文件夹，事先创建好文件夹
             if (rdoOneFilePerExportItem.IsChecked.GetValueOrDefault())
