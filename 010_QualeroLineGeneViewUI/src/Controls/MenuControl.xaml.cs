@@ -20,7 +20,7 @@ namespace Qualero.LineGene.View.UI.Controls
 
         object[] _systemMaintainChildren;
 
-        public void IsScanMethodCollapsed()
+        public void CollapseScanMethod()
         {
             scanMethodMenuItem.Visibility = Visibility.Collapsed;
         }
