@@ -271,17 +271,16 @@ namespace Qualero.LineGene.View.UI.Views
         //定位到运行模块
         public void NavigateToRun()
         {
-            PageInfo runPi = null;
-            runPi = PageGroups.SelectMany((PageGroup pageGroup) =>
+            PageInfo runPi = PageGroups.SelectMany(pageGroup =>
             {
-                return pageGroup.Pages.Select((PageInfo page) =>
+                return pageGroup.Pages.Select(page =>
                 {
                     if (page.PageUri == UIConsts.Uri_RunFlrGraphPage)
                         return page;
                     return null;
                 });
             })
-            .Where((PageInfo page) => page != null)
+            .Where(page => page != null)
             .FirstOrDefault();
 
             if (runPi != null)
@@ -297,7 +296,7 @@ namespace Qualero.LineGene.View.UI.Views
                 }
                 else
                 {
-                    PageGroup parentGroup = PageGroups.Where<PageGroup>(pageGroup =>
+                    PageGroup parentGroup = PageGroups.Where(pageGroup =>
                     {
                         if (pageGroup.Pages.Contains(runPi))
                             return true;
