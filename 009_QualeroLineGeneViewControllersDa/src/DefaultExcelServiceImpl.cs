@@ -512,7 +512,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                 // the cached derivative array.
                 validCount = 0;
                 var wellIdx = well.WellIndex;
-                bool flag = false;
+                bool anyChannelSampled = false;
                 // Derivatives are computed once per channel per well and reused for every raw
                 // point of that well.
                 var MeltWcResultCaches = new Dictionary<int, double[]>();
@@ -530,14 +530,14 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                             continue;
                         }
                         dr[_samplingChannels[channelIdx]] = GetIntensity(prc, channelIdx, wellIdx).ToString("f2");
-                        flag = true;
+                        anyChannelSampled = true;
 
                     }
 
 
-                    // flag is set once per well, outside the point loop. After one point has a
+                    // anyChannelSampled is set once per well, outside the point loop. After one point has a
                     // sampled channel, every later point of that well is written too.
-                    if (flag == false)
+                    if (anyChannelSampled == false)
                     {
                         continue;
                     }
@@ -1547,9 +1547,9 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
             foreach (KeyValuePair<int, string> pair in _samplingChannels) dt.Columns.Add(pair.Value);
 
 
-            // Stage types come from the run-time program. A RawData StageIndex outside it would
-            // throw here.
-            var stages = _exper.RunInfo.Program.Stages;
+            // Stage types come from the run-time program, or from the planned program when none
+            // was recorded. A RawData StageIndex outside it would throw here.
+            var stages = _exper.RunInfo.Program != null ? _exper.RunInfo.Program.Stages : _exper.Program.Stages;
             var list = _exper.RawData.Where(x => stages[x.StageIndex].StageType != RunStageType.Melting).ToList();
             
 
@@ -1572,7 +1572,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                 foreach (var well in wells)
                 {
                     var wellIdx = well.WellIndex;
-                    bool flag = false;
+                    bool anyChannelSampled = false;
 
                     dr = dt.NewRow();
                     foreach (var channel in channels)
@@ -1588,12 +1588,12 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                         // This assumes every exported channel has an entry in _samplingChannels. A
                         // missing key throws.
                         dr[_samplingChannels[channelIdx]] = flrdata.ToString("f2");
-                        flag = true;
+                        anyChannelSampled = true;
                     }
 
                     // A well with no sampled channel at this point is left out rather than written
                     // as an empty row.
-                    if (flag == false)
+                    if (anyChannelSampled == false)
                     {
                         continue;
                     }
@@ -1674,7 +1674,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                 foreach (var well in wells)
                 {
                     var wellIdx = well.WellIndex;
-                    bool flag = false;
+                    bool anyChannelSampled = false;
 
                     dr = dt.NewRow();
                     foreach (var channel in channels)
@@ -1686,10 +1686,10 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                             continue;
                         }
                         dr[_samplingChannels[channelIdx]] = flrdata.ToString("f2");
-                        flag = true;
+                        anyChannelSampled = true;
                     }
 
-                    if (flag == false)
+                    if (anyChannelSampled == false)
                     {
                         continue;
                     }
@@ -2350,6 +2350,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                         if (harAResult != null)
                         {
                             var harMwr = harAResult.HRMWcResults.FirstOrDefault(x => x.WellIndex == well.WellIndex);
+                            if (harMwr != null)
                             for (int i = 0; i < harMwr.TempData.Count(); i++)  //依次导出荧光数据
                             {
                                 // Points beyond the aligned data length are skipped, so the sheet
@@ -2432,6 +2433,7 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                         if (harAResult != null)
                         {
                             var harMwr = harAResult.HRMWcResults.FirstOrDefault(x => x.WellIndex == well.WellIndex);
+                            if (harMwr != null)
                             for (int i = 0; i < harMwr.TempData.Count(); i++) //依次导出荧光数据
                             {
                                 // Points beyond the difference data length are skipped, in the
@@ -3220,9 +3222,11 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                 }
             }
 
-            // getAnyData returns null when there are no intensities. Indexing it below then
-            // throws.
+            // getAnyData returns null when there are no intensities. The table then keeps only its
+            // header columns.
             ObservableCollection<SingleFlrLine>[,] anyData = getAnyData(_exper);
+            if (anyData == null)
+                return dataTable;
 
             int count = 0;
             for (int i = 0; i < _exper.Plate.PlateType.WellCount; ++i)
@@ -3679,6 +3683,11 @@ namespace Qualero.LineGene.View.Controllers.DataProvider
                 }
 
                 ObservableCollection<SingleFlrLine>[,] anyData = getAnyData(_exper);
+                if (anyData == null)
+                {
+                    this.DataTable.Add(dataTable);
+                    continue;
+                }
                 // stages is read but not used. Every cycle of the analysed Ct data is written.
                 var stages = _exper.Analysis.Setting.CtSetting.UsedStages;
                 int count = 0;

@@ -259,8 +259,10 @@ namespace Qualero.LineGene.View.UI.Views
                     break;
                 }
             }
-            // Restores the selection of the page still shown after a refused navigation. This
-            // relies on CurrentUri matching a page in PageGroups.
+            // Restores the selection of the page still shown after a refused navigation. Nothing
+            // is restored when CurrentUri matches no page in PageGroups.
+            if (currentPi == null)
+                return;
             currentPi.OwnerPageGroup.IsSelected = true;
             currentPi.IsChecked = true;
         }
@@ -269,17 +271,16 @@ namespace Qualero.LineGene.View.UI.Views
         //定位到运行模块
         public void NavigateToRun()
         {
-            PageInfo runPi = null;
-            runPi = PageGroups.SelectMany((PageGroup pageGroup) =>
+            PageInfo runPi = PageGroups.SelectMany(pageGroup =>
             {
-                return pageGroup.Pages.Select((PageInfo page) =>
+                return pageGroup.Pages.Select(page =>
                 {
                     if (page.PageUri == UIConsts.Uri_RunFlrGraphPage)
                         return page;
                     return null;
                 });
             })
-            .Where((PageInfo page) => page != null)
+            .Where(page => page != null)
             .FirstOrDefault();
 
             if (runPi != null)
@@ -295,7 +296,7 @@ namespace Qualero.LineGene.View.UI.Views
                 }
                 else
                 {
-                    PageGroup parentGroup = PageGroups.Where<PageGroup>(pageGroup =>
+                    PageGroup parentGroup = PageGroups.Where(pageGroup =>
                     {
                         if (pageGroup.Pages.Contains(runPi))
                             return true;

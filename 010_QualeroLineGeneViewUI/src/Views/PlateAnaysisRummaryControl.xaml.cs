@@ -230,13 +230,17 @@ namespace Qualero.LineGene.View.UI.Views
             // strTemp is read as "name-low,high": the text after the last '-' is split on ','. For
             // "HPV-78.5,82" the window is 78.5 to 82; a name containing '-' still works because
             // only the last part is parsed.
-            double LTempRange = Convert.ToDouble(strTemp.Split('-').Last().Split(',').First());
-            double HTempRange = Convert.ToDouble(strTemp.Split('-').Last().Split(',').Last());
+            double LTempRange = Convert.ToDouble(strTemp.Split('-').Last().Split(',').First(), System.Globalization.CultureInfo.InvariantCulture);
+            double HTempRange = Convert.ToDouble(strTemp.Split('-').Last().Split(',').Last(), System.Globalization.CultureInfo.InvariantCulture);
 
             if (mRes != null)
             {
                 bool jugeResult = false;
                 var wellResult = mRes.WcResults.FirstOrDefault(w => w.ChannelIndex == task.Assay.ChannelIndex && w.WellIndex == well.WellIndex);
+                if (wellResult == null)
+                {
+                    return string.Empty;
+                }
 
                 // Only the first ValidPeakCount peaks are considered; the first one inside the
                 // window (bounds inclusive) decides the result, formatted to one decimal, e.g.
