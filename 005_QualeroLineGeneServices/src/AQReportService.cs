@@ -184,7 +184,7 @@ namespace Qualero.LineGene.Services
                 if (kits.Length==0)
                     return false;
 
-                var detectorNames = kits.Where(x => x.Detectors != null).SelectMany(x => x.Detectors.Where(d => d.DetectorType == CrDetectorType.SNP).Select(d=>d.Name))
+                var detectorNames = kits.SelectMany(x => x.Detectors.Where(d => d.DetectorType == CrDetectorType.SNP).Select(d=>d.Name))
                     .Distinct()
                     .ToArray();
                 

@@ -49,11 +49,6 @@ namespace Qualero.LineGene.Services.CustomReport201604
             foreach (var kit in Kits)
             {
                 bool match = true;
-                if (kit.Detectors == null)
-                {
-                    result.Add(kit);
-                    continue;
-                }
                 foreach (var detector in kit.Detectors)
                 {
                     string[] dyeNames = aqAssayTitles.Where(x => x.Key == detector.Name).Select(x => x.Value).Distinct().ToArray();

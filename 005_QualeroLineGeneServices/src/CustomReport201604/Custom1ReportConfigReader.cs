@@ -59,10 +59,10 @@ namespace Qualero.LineGene.Services.CustomReport201604
         {
             if (reader.Name == "kit")
             {
-                var kit = new CrKit();
+                var kit = new CrKit { Detectors = new List<CrDetector>() };
                 kits.Add(kit);
                 // The kit is added before its children are read so it is kept even if it has no
-                // detectors or results.
+                // detectors or results; without a detectors section its detector list is empty.
                 kit.Name = reader.GetAttribute("name");
                 ExecuteReadSubtree(reader, kit, OnReadKit);
             }

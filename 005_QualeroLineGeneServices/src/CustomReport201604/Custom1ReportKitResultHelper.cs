@@ -26,7 +26,7 @@ namespace Qualero.LineGene.Services.CustomReport201604
                     var cond = new List<char>();
                     // Order of cond characters follows the detectors and then their dyes as
                     // configured, so it lines up with the Cond pattern in the XML.
-                    var aqAssayNames = (kit.Detectors ?? new List<CrDetector>()).SelectMany(x => x.Dyes.Select(dye => Custom1ReportHelper.EncodeAqAssayTitle(x.Name, dye))).ToArray();
+                    var aqAssayNames = kit.Detectors.SelectMany(x => x.Dyes.Select(dye => Custom1ReportHelper.EncodeAqAssayTitle(x.Name, dye))).ToArray();
                     foreach (var aqAssayTitle in aqAssayNames)
                     {
                         // Per assay: '1' positive, '0' negative, 'x' any other conclusion, '?'
