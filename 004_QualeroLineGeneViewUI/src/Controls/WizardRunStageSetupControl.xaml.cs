@@ -27,7 +27,6 @@ namespace Qualero.LineGene.View.UI.Controls
         /// Top of the ruler scale, used by getOffset.
         /// </summary>
         private double MaxTemp = 105;
-        private int currentSelectedIdx = 0;
         /// <summary>
         /// Index of the melt stage that cannot be deleted in melt experiments. It is shifted on
         /// stage inserts and deletes.
@@ -203,7 +202,6 @@ namespace Qualero.LineGene.View.UI.Controls
                 e.CanExecute = false;
                 return;
             }
-            currentSelectedIdx = lv.SelectedIndex;
             if (Experiment != null)
             {
                 if (Experiment.Properties.ExperimentType == ExperimentType.Gen9660_Melt)
@@ -320,7 +318,6 @@ namespace Qualero.LineGene.View.UI.Controls
             if (svm != null)
             {
                 bool include = true;
-                currentSelectedIdx = lv.SelectedIndex;
                 if (Experiment != null)
                 {
                     if (Experiment.Properties.ExperimentType == ExperimentType.Gen9660_Melt)
