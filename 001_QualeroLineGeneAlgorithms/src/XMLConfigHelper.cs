@@ -161,8 +161,9 @@ namespace Qualero.LineGene.Algorithms
                     // one.
                     for (int i = 0; i < xnList.Count; i++)
                     {
-                        XmlElement xe = (XmlElement)xnList.Item(i);
-                        if (xe.GetAttribute("key") == key)
+                        // Comment nodes are kept by readXml; only elements are compared.
+                        XmlElement xe = xnList.Item(i) as XmlElement;
+                        if (xe != null && xe.GetAttribute("key") == key)
                         {
                             xn.RemoveChild(xe);
                             if (i < xnList.Count)
@@ -197,7 +198,7 @@ namespace Qualero.LineGene.Algorithms
             {
                 try
                 {
-                    foreach (XmlElement xe in xnList)
+                    foreach (XmlElement xe in xnList.OfType<XmlElement>())
                     {
                         if (xe.GetAttribute("key") == key)
                         {
@@ -232,7 +233,7 @@ namespace Qualero.LineGene.Algorithms
             {
                 try
                 {
-                    foreach (XmlElement xe in xnList)
+                    foreach (XmlElement xe in xnList.OfType<XmlElement>())
                     {
                         if (xe.GetAttribute("key") == key)
                         {

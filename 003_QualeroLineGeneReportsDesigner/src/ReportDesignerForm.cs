@@ -280,7 +280,8 @@ namespace Qualero.LineGene.Reports.Designer
 
         private void RptDesignCtrl_DragEnter(object sender, DragEventArgs e)
         {
-            e.Effect = DragDropEffects.Move;
+            // Only a node dragged from the available-controls tree can be dropped.
+            e.Effect = e.Data.GetDataPresent(typeof(TreeNode)) ? DragDropEffects.Move : DragDropEffects.None;
         }
 
         #endregion

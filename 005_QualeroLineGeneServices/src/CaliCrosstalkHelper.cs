@@ -210,6 +210,7 @@ namespace Qualero.LineGene.Services
             // file is rebuilt from scratch.
             if (data != null && data.Properties.Get("SerialNo") == serialNo)
             {
+                model = data.Model;
                 if (dyeCoes != null)
                     model = Merge(data.Model, dyeCoes);
 

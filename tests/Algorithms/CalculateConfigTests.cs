@@ -83,6 +83,21 @@ namespace Qualero.LineGene.Tests.Algorithms
         }
 
         [Fact]
+        public void ConfigHelper_ReadsChangesAndRemovesKeysInAFileWithAComment()
+        {
+            string path = NewConfigPath();
+            File.WriteAllText(path, "<?xml version=\"1.0\"?>\n<calculate>\n  <!-- thresholds -->\n  <add key=\"a\" value=\"1\" />\n  <add key=\"b\" value=\"2\" />\n</calculate>\n");
+            var xml = XMLConfigHelper.readXml(path);
+
+            Assert.Equal("2", XMLConfigHelper.getNode(xml, "b"));
+            XMLConfigHelper.setNode(xml, "b", "3");
+            XMLConfigHelper.removeNode(xml, "a");
+            Assert.True(XMLConfigHelper.SaveXml(xml, path));
+            Assert.Equal("3", ValueOf(path, "b"));
+            Assert.DoesNotContain(XDocument.Load(path).Descendants("add"), x => (string)x.Attribute("key") == "a");
+        }
+
+        [Fact]
         public void SetThreshold_ReplacesAnUnreadableFileWithDefaults()
         {
             string path = NewConfigPath();

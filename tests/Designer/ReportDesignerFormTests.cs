@@ -7,6 +7,7 @@ namespace Qualero.LineGene.Tests.Designer
     using System.Drawing;
     using System.IO;
     using System.Linq;
+    using System.Reflection;
     using System.Threading;
     using System.Windows.Forms;
     using Qualero.LineGene.Reports;
@@ -138,6 +139,11 @@ namespace Qualero.LineGene.Tests.Designer
                 ListBox used = (ListBox)s.Field<UsedReportCtrlsCtrl>("ctrlUsedRptCtrls").Controls[0];
                 Assert.Equal(3, s.Get(() => used.Items.Count));
                 Assert.Same(s.Surface.CurrentControl, s.Get(() => used.SelectedItem));
+
+                // a file dragged in from outside is refused, so it never reaches the drop
+                DragEventArgs file = new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { "a.txt" }), 0, 0, 0, DragDropEffects.All, DragDropEffects.Move);
+                s.Do(() => typeof(Control).GetMethod("OnDragEnter", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(s.Surface, new object[] { file }));
+                Assert.Equal(DragDropEffects.None, file.Effect);
             }
         }
 

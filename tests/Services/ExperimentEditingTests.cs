@@ -150,6 +150,18 @@ namespace Qualero.LineGene.Tests.Services
             var reopened = new TargetLibraryEditor(ExperimentType.Snp, PlateType.Pt96);
             Assert.Contains(reopened.Detectors, x => x.Name == "rs123");
             Assert.DoesNotContain(new TargetLibraryEditor(ExperimentType.Hrm, PlateType.Pt96).Detectors, x => x.Name == "rs123");
+
+            // a target whose dye is no longer in the dye list is not shown, and a save keeps it in the library
+            reopened.CurrentDetector = reopened.CreateDetector();
+            reopened.CurrentDetector.Name = "removed dye";
+            reopened.CurrentDetector.Assays[0].Dye = new Dye("GONE", 1, false);
+            reopened.Detectors.Add(reopened.CurrentDetector);
+            reopened.Save();
+            var withoutTheDye = new TargetLibraryEditor(ExperimentType.Snp, PlateType.Pt96);
+            Assert.DoesNotContain(withoutTheDye.Detectors, x => x.Name == "removed dye");
+            withoutTheDye.Save();
+            Detector kept = AppHelper.ConfigFile.GetSnpDetectorFile().Load().Model.Single(x => x.Name == "removed dye");
+            Assert.Equal("GONE", kept.Assays[0].DyeName);
         }
 
         [Fact]

@@ -174,8 +174,8 @@ namespace Qualero.LineGene.View.UI.Views
                     return experiment.RawData;
                 }
 
-                // When calibrated data is wanted, a new collection is returned each time, so the
-                // clamp below changes the entries it holds and not the collection itself.
+                // When calibrated data is wanted, a new collection of copies is returned each time,
+                // so the clamp below leaves the experiment's stored entries as they are.
                 if (!experiment.IsUseRawData)
                 {
                     RawFlrDataCollection resultData = new RawFlrDataCollection();
@@ -200,7 +200,7 @@ namespace Qualero.LineGene.View.UI.Views
                     {
                         foreach (var flrData in experiment.CaliIntensities)
                         {
-                            resultData.Add(flrData);
+                            resultData.Add(flrData.DeepClone());
                         }
                     }
 

@@ -181,10 +181,9 @@ namespace Qualero.LineGene.View.UI.Views
             {
                 foreach (PageInfo pi in pg.Pages)
                 {
-                    // Each DataContextKey is mapped once, to the first PageUri that carries it.
-                    // Later pages sharing that key get no data context from loadDataContext. Add
-                    // throws if one PageUri appears twice with different keys.
-                    if (pi.DataContextKey != null && !dataContextCahce.ContainsValue(pi.DataContextKey))
+                    // Each PageUri is mapped once, to its first DataContextKey; pages may share a
+                    // key.
+                    if (pi.DataContextKey != null && !dataContextCahce.ContainsKey(pi.PageUri))
                     {
                         dataContextCahce.Add(pi.PageUri, pi.DataContextKey);
                     }

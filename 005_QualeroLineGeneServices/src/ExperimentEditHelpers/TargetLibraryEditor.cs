@@ -8,6 +8,8 @@ namespace Qualero.LineGene.Services.ExperimentEditHelpers
     {
         private readonly Experiment _exper;
         private readonly IModelFile2<DetectorCollection> _detectorFile;
+        // Library detectors with a dye that the current dye list lacks: not edited, saved back as loaded.
+        private readonly DetectorCollection _unlistedDyeDetectors = new DetectorCollection();
 
         public DetectorCollection Detectors { get { return _exper.Detectors; } }
         public ExperimentType ExperimentType { get { return _exper.Properties.ExperimentType; } }
@@ -50,12 +52,15 @@ namespace Qualero.LineGene.Services.ExperimentEditHelpers
                         {
                             foreach (var assay in detector.Assays)
                             {
-                                assay.Dye = _exper.Dyes.Where(x => x.Name == assay.DyeName).FirstOrDefault();
+                                assay.Dye = _exper.Dyes.Where(x => x.Name == assay.DyeName).FirstOrDefault() ?? assay.Dye;
                             }
                             // Detectors with any assay whose dye is not in the current dye list
-                            // are dropped, and are lost on the next Save.
-                            if (detector.Assays.Any(x => x.Dye == null)) // 识别器对应的染料未必在染料列表设置中找到
+                            // are not shown; Save writes them back unchanged.
+                            if (detector.Assays.Any(x => !_exper.Dyes.Contains(x.Dye))) // 识别器对应的染料未必在染料列表设置中找到
+                            {
+                                _unlistedDyeDetectors.Add(detector);
                                 continue;
+                            }
                             _exper.Detectors.Add(detector);
                         }
                     }
@@ -82,7 +87,7 @@ namespace Qualero.LineGene.Services.ExperimentEditHelpers
 
         public void Save()
         {
-            _detectorFile.Save(_exper.Detectors);
+            _detectorFile.Save(new DetectorCollection(_exper.Detectors.Concat(_unlistedDyeDetectors)));
         }
 
         private Detector _detectorBackup;

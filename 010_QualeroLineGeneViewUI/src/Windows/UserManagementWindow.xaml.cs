@@ -362,9 +362,9 @@ namespace Qualero.LineGene.View.UI.Windows
                     if (myUserInfo.LastLockedTime != String.Empty)
                         userInfo.LastLockedTime = Convert.ToDateTime(myUserInfo.LastLockedTime);
 
-                    UpperService.Current.UserServProvider.DeletePermissions(userInfo.UserID);
                     if (UpperService.Current.UserServProvider.UpdateUserInfo(userInfo) == 1)
                     {
+                        UpperService.Current.UserServProvider.DeletePermissions(userInfo.UserID);
                         List<UserInfo> usersInfoList = UpperService.Current.UserServProvider.UserQuery();
                         UserPermission permission = new UserPermission();
                         if (userUpdateWindow.UserManage.IsChecked == true)

@@ -197,6 +197,11 @@ namespace Qualero.LineGene.Tests.Services
             Assert.True(firstSaturated < 7);
             Assert.Equal(firstSaturated + 1, gain.MaxGain);
             Assert.Equal(8, crosstalk.Gains.Single(x => x.Channel == 1).MaxGain);
+
+            // a measurement with a reading missing gives no gains and keeps the saved ones
+            exper.RawData.RemoveAt(exper.RawData.Count - 1);
+            CaliCrosstalkHelper.Save(exper, exper.GainSetting);
+            Assert.Equal(2, AppHelper.ConfigFile.GetCrosstalkFile(serialNo).Load().Model.Gains.Count);
         }
     }
 }
