@@ -212,10 +212,10 @@ namespace Qualero.LineGene.Services
             {
                 model = data.Model;
                 if (dyeCoes != null)
-                    model = Merge(data.Model, dyeCoes);
+                    model = Merge(model, dyeCoes);
 
                 if (channelGains != null)
-                    model = Merge(model != null ? model : data.Model, channelGains);
+                    model = Merge(model, channelGains);
 
                 properties = data.Properties;
             }
